@@ -1,0 +1,39 @@
+using System;
+
+namespace Simple.Settings.Wizard
+{
+ /// <summary>
+ /// Wizard step for a SQL Server source; it only checks that a source was entered.
+ /// </summary>
+ internal class DatasourceSqlVM : ControlLibrary.Wizard.Models.WizardStepViewModelBase<DatasourceSettings>
+  {
+  #region Constructor
+  public DatasourceSqlVM(DatasourceSettings u) : base(u)
+   {
+   base.IsCurrentStep = true;
+   }
+  #endregion
+  #region Properties
+
+  public override string DisplayName
+   { get { return "SQL Server"; } }
+  #endregion
+  #region Methods
+
+  /// <summary>
+  /// Whitespace-only input counts as empty, so the user cannot move on with blanks in the field.
+  /// </summary>
+  public override bool IsValid()
+   {
+   // This makes sure we have something in the SQL query window before proceeding.
+   // From there the SQL connection should gripe if there is anything wrong.
+   if (BusinessObject.Source.Trim().Length > 0) return true;
+   return false;
+   }
+
+  protected override void OnPropertyChanged(string propertyName)
+   { base.OnPropertyChanged(propertyName); }
+
+  #endregion
+  }
+ }
