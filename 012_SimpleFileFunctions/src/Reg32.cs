@@ -1,0 +1,48 @@
+using System;
+using Microsoft.Win32;
+
+namespace Simple.FileFunctions
+{
+	/// <summary>
+	/// Reads the program's settings from the 32-bit view of the registry, under
+	/// <c>HKEY_LOCAL_MACHINE\SOFTWARE\&lt;root&gt;\&lt;section&gt;</c>.
+	/// </summary>
+	public static class Reg32
+	{
+		/// <summary>
+		/// A machine setting, e.g. <c>GetLMSetting("JalnoNix", "Misc", "InstallScope", "")</c>;
+		/// <paramref name="defaultValue"/> when the key or value is missing or cannot be read.
+		/// </summary>
+		public static string GetLMSetting(string root, string section, string key, string defaultValue = "")
+		{
+			try
+			{
+				using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+				using (RegistryKey settings = hklm.OpenSubKey(SettingsPath(root, section)))
+				{
+					object value = settings == null ? null : settings.GetValue(key);
+					return value == null ? defaultValue : value.ToString();
+				}
+			}
+			catch (Exception)
+			{
+				return defaultValue;
+			}
+		}
+
+		/// <summary>
+		/// The name a product is sold under: the <c>Misc\OEMName</c> machine setting of
+		/// <paramref name="product"/>, or the product's own name when none is set.
+		/// </summary>
+		public static string GetOEMName(string product)
+		{
+			string name = GetLMSetting(product, "Misc", "OEMName", string.Empty);
+			return string.IsNullOrWhiteSpace(name) ? product : name.Trim();
+		}
+
+		private static string SettingsPath(string root, string section)
+		{
+			return string.IsNullOrEmpty(section) ? "SOFTWARE\\" + root : "SOFTWARE\\" + root + "\\" + section;
+		}
+	}
+}
