@@ -111,10 +111,10 @@ namespace Simple.FileFunctions.Update
                     // is skipped.
                     if (string.IsNullOrEmpty(relative)) continue;
 
-                    string target = Path.GetFullPath(Path.Combine(stageFolder, relative.Replace('/', '\\')));
+                    string target = Path.GetFullPath(Path.Combine(stageFolder, relative.Replace('/', Path.DirectorySeparatorChar)));
                     // The resolved path must lie inside the stage folder, which rejects entries
                     // that climb out with ".." or use rooted paths.
-                    if (!target.StartsWith(Path.GetFullPath(stageFolder).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (!target.StartsWith(Path.GetFullPath(stageFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         throw new UpdateException("The update package contains an invalid file path: " + entry.FullName);
 
                     string directory = Path.GetDirectoryName(target);
@@ -145,7 +145,7 @@ namespace Simple.FileFunctions.Update
         {
             // Sentinel paths use forward slashes and are checked relative to the stage, after
             // stripping.
-            var missing = manifest.Sentinels.Where(s => !File.Exists(Path.Combine(stageFolder, s.Replace('/', '\\')))).ToList();
+            var missing = manifest.Sentinels.Where(s => !File.Exists(Path.Combine(stageFolder, s.Replace('/', Path.DirectorySeparatorChar)))).ToList();
             if (missing.Count > 0)
                 throw new UpdateException("The update package is incomplete - these files are missing: " +
                     string.Join(", ", missing.ToArray()) + ". Nothing has been changed.");
@@ -162,7 +162,7 @@ namespace Simple.FileFunctions.Update
 
             // Backups sit in a sibling folder of the installation, so the backup copy never
             // includes itself.
-            string root = Path.Combine(Path.GetDirectoryName(_installFolder.TrimEnd('\\')) ?? _installFolder, "JalnoNix.backup");
+            string root = Path.Combine(Path.GetDirectoryName(_installFolder.TrimEnd(Path.DirectorySeparatorChar)) ?? _installFolder, "JalnoNix.backup");
             Directory.CreateDirectory(root);
 
             // The version and a second-resolution timestamp form the folder name; two backups
@@ -174,7 +174,7 @@ namespace Simple.FileFunctions.Update
             var files = Directory.GetFiles(_installFolder, "*", SearchOption.AllDirectories);
             for (int i = 0; i < files.Length; i++)
             {
-                string relative = files[i].Substring(_installFolder.TrimEnd('\\').Length + 1);
+                string relative = files[i].Substring(_installFolder.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
                 string target = Path.Combine(folder, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(files[i], target, true);
@@ -213,7 +213,7 @@ namespace Simple.FileFunctions.Update
             var staged = Directory.GetFiles(stageFolder, "*", SearchOption.AllDirectories);
             for (int i = 0; i < staged.Length; i++)
             {
-                string relative = staged[i].Substring(stageFolder.TrimEnd('\\').Length + 1);
+                string relative = staged[i].Substring(stageFolder.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
                 string target = Path.Combine(_installFolder, relative);
                 string directory = Path.GetDirectoryName(target);
                 if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
@@ -249,7 +249,7 @@ namespace Simple.FileFunctions.Update
             var original = Directory.GetFiles(backupFolder, "*", SearchOption.AllDirectories);
             foreach (var file in original)
             {
-                string relative = file.Substring(backupFolder.TrimEnd('\\').Length + 1);
+                string relative = file.Substring(backupFolder.TrimEnd(Path.DirectorySeparatorChar).Length + 1);
                 string target = Path.Combine(_installFolder, relative);
                 string directory = Path.GetDirectoryName(target);
                 if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
