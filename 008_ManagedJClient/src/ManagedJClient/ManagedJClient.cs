@@ -445,9 +445,8 @@ unsafe public	JVWIndexArray	getIndices()
 	if ( *((int*)m_indices) != 0)
 	{
 		// The native index list is a run of 4-byte pointers ended by a zero entry; i steps by 4
-		// bytes, so i = 8 reads the third entry. The (UInt32) cast assumes 32-bit pointers and
-		// would truncate addresses in a 64-bit process.
-		ind = *((int*)((UInt32)m_indices + i));
+		// bytes, so i = 8 reads the third entry.
+		ind = *((int*)((long)m_indices + i));
 		do
 		{
 			// Each pointer value is passed as an int to the JVWIndex(int) constructor, which calls
@@ -455,7 +454,7 @@ unsafe public	JVWIndexArray	getIndices()
 			JVWIndex index  = new JVWIndex( ind);
 			indexArray.Add(index);
 			i+=4;
-			ind = *((int*)((UInt32)m_indices + i));
+			ind = *((int*)((long)m_indices + i));
 		}while(ind != 0);
 	}
 	return indexArray;
@@ -491,9 +490,9 @@ unsafe public	void	setIndices(JVWIndexArray iArray)
 		jVWIndex** value = (jVWIndex**)Module1.@new( size);
 		for(ct = 0; ct<iArray.getSize() ; ct++)
 		{
-			*((int*)(( Int32)value+(ct * 4))) = (int)iArray.GetAt(ct).GetjIndex();
+			*((int*)(( long)value+(ct * 4))) = (int)iArray.GetAt(ct).GetjIndex();
 		}
-		*(uint*)(ct * 4 + (uint)value) = 0;
+		*(uint*)(ct * 4 + (long)value) = 0;
 		// The block from @new is passed to setIndices and not freed here, and the stored pointers
 		// still belong to the JVWIndex wrappers in iArray.
 		Module1.setIndices(unmanagedjVWDocType, (jVWIndex**)value);
@@ -622,7 +621,7 @@ unsafe public	JVWIndexArray	getIndices()
 			JVWIndex index = new JVWIndex( ind);
 			indexArray.Add(index);
 			i+=4;
-			ind = *((int*)(i + (UInt32)indices));
+			ind = *((int*)(i + (long)indices));
 		}while(ind != 0);
 	}
 	return indexArray;
