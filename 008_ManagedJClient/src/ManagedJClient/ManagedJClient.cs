@@ -195,8 +195,7 @@ unsafe public JVWIndex(jVWIndex* index)
 }
 
 /// <summary>
-/// The int argument is passed to newjVWIndex; getIndices uses this constructor with a pointer value
-/// taken from a native array.
+/// The int argument is passed to newjVWIndex.
 /// </summary>
 unsafe public JVWIndex(int  lId)
 {
@@ -449,9 +448,8 @@ unsafe public	JVWIndexArray	getIndices()
 		ind = *((int*)((long)m_indices + i));
 		do
 		{
-			// Each pointer value is passed as an int to the JVWIndex(int) constructor, which calls
-			// newjVWIndex with it; the array returned by getIndices is not wrapped directly.
-			JVWIndex index  = new JVWIndex( ind);
+			// Each pointer value wraps the index object the native array holds.
+			JVWIndex index  = new JVWIndex( (jVWIndex*)ind);
 			indexArray.Add(index);
 			i+=4;
 			ind = *((int*)((long)m_indices + i));
@@ -618,7 +616,7 @@ unsafe public	JVWIndexArray	getIndices()
 	{
 		do
 		{
-			JVWIndex index = new JVWIndex( ind);
+			JVWIndex index = new JVWIndex( (jVWIndex*)ind);
 			indexArray.Add(index);
 			i+=4;
 			ind = *((int*)(i + (long)indices));

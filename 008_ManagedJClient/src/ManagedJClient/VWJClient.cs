@@ -50,7 +50,8 @@ public partial class VWJClient : IDisposable
 	}
 	unsafe public void deleteDocumentComment(int sid, JVWDocComment pDocComment)
 	{
-		umVWClient->delete_doc_comment(sid, pDocComment.GetjDocComment());
+		int nError = umVWClient->delete_doc_comment(sid, pDocComment.GetjDocComment());
+		if(nError != 0) throw new VWCException("delete_doc_comment", nError, getErrorDescription(nError));
 	}
 	/// <summary>
 	/// Releases the previously cached comment array before fetching a new one.
