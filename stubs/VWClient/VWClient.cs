@@ -2,6 +2,7 @@
 // HelperClass (string conversion and the allocator), VWClient (the session calls to the server),
 // NativeAcl, jVWAclEntry, jVWPrincipal, jVWSearch and jVWSearchCond. Only the members 008 calls.
 // The server's data lives in VWServer; fetched objects are copies that update_and_free_* writes back.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -61,15 +62,15 @@ public unsafe struct VWClient
 		return (jVWDocComment**)Native.Array(VWServer.Comments.Values.Where(c => c.I("DocId") == id).Select(c => c.Clone()).ToList());
 	}
 	/// <summary>
-	/// Documents in nodePath or below, of type docTypeName, whose index field indexName holds indexValue.
-	/// The key flag is not used by this stand-in.
+	/// Documents in nodePath (node names joined by '/'; empty for all) or below, of type docTypeName,
+	/// whose index field indexName holds indexValue. The key flag is not used by this stand-in.
 	/// </summary>
 	public jVWDocument** get_doc_by_index(int sid, char* nodePath, char* docTypeName, char* indexName, char* indexValue, bool key)
 	{
 		string path = new string(nodePath).Replace('\\', '/').Trim('/'), type = new string(docTypeName);
 		string name = new string(indexName), value = new string(indexValue);
 		return (jVWDocument**)Native.Array(VWServer.Docs.Values.Where(d =>
-			(VWServer.PathOf(d.I("ParentId")) + "/").StartsWith(path + "/") && (string)((Rec)d["DocType"])["Name"] == type
+			(path.Length == 0 || (VWServer.PathOf(d.I("ParentId")) + "/").StartsWith(path + "/", StringComparison.Ordinal)) && (string)((Rec)d["DocType"])["Name"] == type
 			&& ((Rec)d["DocType"]).L("Indices").Any(i => (string)i["Name"] == name && i.ContainsKey("Value") && (string)i["Value"] == value))
 			.Select(d => VWServer.Fetch(d, sid)).ToList());
 	}
