@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
 
-using Simple.Interfaces;
 using Simple.FileFunctions;
 
 namespace Simple.Settings {

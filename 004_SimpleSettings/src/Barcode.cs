@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 
 
-using Simple.Interfaces;
 
 
 namespace Simple.Settings {

@@ -1,5 +1,4 @@
 using Simple.FileFunctions;
-using Simple.OCREditor;
 using System;
 using System.Collections.Generic;
 using System.IO;

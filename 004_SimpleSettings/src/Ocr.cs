@@ -333,11 +333,11 @@ namespace Simple.Settings
         private static bool IsAwsEngine(int engine)
         {
             OCREngine e = (OCREngine)engine;
-            return e == Simple.Export.OCREngine.AWSText
-                || e == Simple.Export.OCREngine.AWSForms
-                || e == Simple.Export.OCREngine.AWSInvoice
-                || e == Simple.Export.OCREngine.AWSFormsTables
-                || e == Simple.Export.OCREngine.AWSTables;
+            return e == OCREngine.AWSText
+                || e == OCREngine.AWSForms
+                || e == OCREngine.AWSInvoice
+                || e == OCREngine.AWSFormsTables
+                || e == OCREngine.AWSTables;
         }
 
         private static bool IsCloudEngine(int engine)

@@ -1,5 +1,4 @@
 using Simple.ControlLibrary;
-using Simple.OCREditor;
 using System.Linq.Expressions;
 using System.Xml.Serialization;
 namespace Simple.Settings;

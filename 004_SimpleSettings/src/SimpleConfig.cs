@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.ComponentModel;
 
 using Simple.FileFunctions;
-using Simple.OCREditor.Panel.FindPattern;
 
 namespace Simple.Settings
 {
@@ -19,6 +18,9 @@ namespace Simple.Settings
       #region PropertyChanged
       public event PropertyChangedEventHandler PropertyChanged;
       #endregion
+
+      /// <summary>The job's CONFIG_TYPE numbers, as UserSettings.WizType writes them.</summary>
+      public enum ConfigTypes { Scanner = 0, Folder = 1, Multi = 2, Email = 3 }
 
       private UserSettings _SettingsRoot = null;
       [XmlIgnore] public UserSettings SettingsRoot

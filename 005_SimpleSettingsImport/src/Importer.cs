@@ -222,7 +222,7 @@ namespace Simple.Settings.Import
                 try
                 {
                     // Fields become index settings only on success. Each one is added as a
-                    // Character field named after the source field.
+                    // Text field named after the source field.
                     bool bResult = ImportSettingsLink.GetFieldList();
                     if (bResult)
                     {
@@ -236,7 +236,7 @@ namespace Simple.Settings.Import
                         {
                             fld = new IndexField();
                             fld.Name = myfld.FieldName;
-                            fld.Type = FieldType.Character.ToString();
+                            fld.Type = FieldType.Text.ToString();
                             ConfigSettings.Job.Index.FieldList.Add(fld);
                         }
 

@@ -44,5 +44,32 @@ namespace Simple.FileFunctions
 		{
 			return string.IsNullOrEmpty(section) ? "SOFTWARE\\" + root : "SOFTWARE\\" + root + "\\" + section;
 		}
+
+		/// <summary>A default folder as set at install time (<c>JalnoNix\DefaultFolders\&lt;name&gt;</c>), as stored.</summary>
+		public static string GetDefaultFolder(string name)
+		{
+			return GetLMSetting("JalnoNix", "DefaultFolders", name, string.Empty);
+		}
+
+		/// <summary>
+		/// A user setting kept where VB's GetSetting keeps them:
+		/// <c>HKEY_CURRENT_USER\Software\VB and VBA Program Settings\JalnoNix\&lt;section&gt;</c>.
+		/// </summary>
+		public static string GetVBSetting(string key, string section, string defaultValue)
+		{
+			string path = "Software\\VB and VBA Program Settings\\JalnoNix" + (string.IsNullOrEmpty(section) ? string.Empty : "\\" + section);
+			try
+			{
+				using (RegistryKey settings = Registry.CurrentUser.OpenSubKey(path))
+				{
+					object value = settings == null ? null : settings.GetValue(key);
+					return value == null ? defaultValue : value.ToString();
+				}
+			}
+			catch (Exception)
+			{
+				return defaultValue;
+			}
+		}
 	}
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Simple.FileFunctions
@@ -44,6 +46,76 @@ namespace Simple.FileFunctions
 		public static string TimeMS()
 		{
 			return DateTime.Now.ToString("HH:mm:ss.fff");
+		}
+
+		/// <summary>VB's CInt: the whole number a value holds, or <paramref name="defaultValue"/> when it holds none.</summary>
+		public static int CInt(object value, int defaultValue)
+		{
+			int result;
+			double real;
+			string text = value == null ? string.Empty : Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
+			if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out result)) return result;
+			if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out real)) return (int)Math.Round(real);
+			return defaultValue;
+		}
+
+		/// <summary>VB's CBool for stored settings: "True"/"False" by name, a number by being other than 0; anything else is false.</summary>
+		public static bool CBool(string value)
+		{
+			bool flag;
+			double number;
+			string text = value == null ? string.Empty : value.Trim();
+			if (bool.TryParse(text, out flag)) return flag;
+			return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) && number != 0;
+		}
+
+		/// <summary>True when the text is non-empty Base64 (the form <see cref="EncryptionUtility"/> stores).</summary>
+		public static bool IsBase64String(this string value)
+		{
+			if (string.IsNullOrEmpty(value) || value.Length % 4 != 0) return false;
+			try
+			{
+				Convert.FromBase64String(value);
+				return true;
+			}
+			catch (FormatException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>Replaces <paramref name="find"/> in <paramref name="text"/>, optionally ignoring case, every occurrence or only the first.</summary>
+		public static string Replace(string text, string find, string replacement, bool ignoreCase, bool all)
+		{
+			if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(find)) return text;
+			Regex pattern = new Regex(Regex.Escape(find), ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
+			return pattern.Replace(text, m => replacement ?? string.Empty, all ? -1 : 1);
+		}
+
+		/// <summary>Pads a number's text with leading zeros to <paramref name="length"/> characters.</summary>
+		public static string L0Pad(this string value, int length)
+		{
+			return (value ?? string.Empty).PadLeft(length, '0');
+		}
+
+		/// <summary>Joins <paramref name="add"/> to <paramref name="value"/> with <paramref name="separator"/> between; an empty part adds no separator.</summary>
+		public static string StringAdd(this string value, string add, string separator)
+		{
+			if (string.IsNullOrEmpty(add)) return value ?? string.Empty;
+			return string.IsNullOrEmpty(value) ? add : value + separator + add;
+		}
+
+		/// <summary>The keywords a text holds between pairs of <paramref name="delimiter"/>, e.g. DATE and USER in "Inv_%DATE%_%USER%".</summary>
+		public static List<string> GetFixedKeywords(this string value, string delimiter)
+		{
+			List<string> keywords = new List<string>();
+			if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(delimiter)) return keywords;
+			string d = Regex.Escape(delimiter);
+			foreach (Match m in Regex.Matches(value, d + "([^" + d + "\\s]+)" + d))
+			{
+				keywords.Add(m.Groups[1].Value);
+			}
+			return keywords;
 		}
 	}
 }
