@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -12,7 +13,7 @@ using Xunit;
 namespace Simple.Tests.Settings
 {
 	/// <summary>
-	/// Jobs 6 and 8 of the settings part against the servers .ci/dovecot.sh and .ci/postgres.sh
+	/// Jobs 5, 6 and 8 of the settings part against the servers .ci/dovecot.sh and .ci/postgres.sh
 	/// start (SIMPLE_IMAP_SERVER, default 127.0.0.1:1143; SIMPLE_PG_SERVER, default 127.0.0.1).
 	/// </summary>
 	[Collection("FileFunctions")]
@@ -45,6 +46,33 @@ namespace Simple.Tests.Settings
 			string text = File.ReadAllText(log);
 			Assert.Contains(expected, text);
 			Assert.DoesNotContain(expected == "Great Success!" ? "Connection Failed" : "Great Success!", text);
+		}
+
+		/// <summary>
+		/// Job 5 reads the column through ODBCHelper, whose given SQL quotes the table in brackets
+		/// (SQL Server, Access and SQLite take that; PostgreSQL does not), so the database here is
+		/// SQLite through its ODBC driver.
+		/// </summary>
+		[Fact]
+		public void FieldDictionaryIsReadFromTheMatchTableColumn()
+		{
+			string database = Path.Combine(_folder, "vendors.db");
+			using (OdbcConnection connection = new OdbcConnection("Driver=SQLite3;Database=" + database))
+			using (OdbcCommand command = new OdbcCommand("CREATE TABLE Vendors (Name TEXT); INSERT INTO Vendors VALUES ('Acme'); INSERT INTO Vendors VALUES ('Zeta'); INSERT INTO Vendors VALUES ('Acme');", connection))
+			{
+				connection.Open();
+				command.ExecuteNonQuery();
+			}
+			UserSettings settings = new UserSettings();
+			settings.ConfigFile.Job.Autofill.MatchSource = "Driver=SQLite3;Database=" + database;
+			settings.ConfigFile.Job.Autofill.MatchTable = "Vendors";
+			IndexField field = new IndexField { Name = "Vendor", Type = FieldType.List.ToString(), DictFile = "Name" };
+			field.SettingsRoot = settings;
+
+			field.GetDict();
+
+			Assert.Equal(new[] { "Acme", "Zeta" }, field.DictValues.OrderBy(v => v));
+			Assert.Equal(field.DictValues, field.DictMatcher.OCRDict);
 		}
 
 		[Fact]
