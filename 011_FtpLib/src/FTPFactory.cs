@@ -480,10 +480,16 @@ namespace FtpLib
                 throw new IOException(m_reply.Substring(4));
             }
 
+            if (!m_usePassive)
+            {
+                dataSocket = dataSocket.Accept();
+            }
+            Stream stream = CreateDataConnectionStream(dataSocket);
+
             int bytesGot;
             do
             {
-                bytesGot = dataSocket.Receive(m_buffer, m_buffer.Length, SocketFlags.None);
+                bytesGot = stream.Read(m_buffer, 0, m_buffer.Length);
                 result += m_encoding.GetString(m_buffer, 0, bytesGot);
             } while (bytesGot >= m_buffer.Length);
 
@@ -558,7 +564,7 @@ namespace FtpLib
                 }
 
                 // If resuming then append to the local file
-                output = new FileStream(locFileName, FileMode.Open);
+                output = new FileStream(locFileName, resume ? FileMode.Open : FileMode.Create);
 
                 // open transfer channel
                 dataSocket = createDataSocket();
@@ -597,11 +603,12 @@ namespace FtpLib
                 {
                     dataSocket = dataSocket.Accept();
                 }
+                Stream input = CreateDataConnectionStream(dataSocket);
 
                 // got it
                 while (true)
                 {
-                    int bytesGot = dataSocket.Receive(m_buffer, m_buffer.Length, SocketFlags.None);
+                    int bytesGot = input.Read(m_buffer, 0, m_buffer.Length);
                     output.Write(m_buffer, 0, bytesGot);
                     if (bytesGot <= 0)
                     {
