@@ -151,11 +151,11 @@ namespace Atalasoft.Imaging.ImageProcessing
 			for (int y = Math.Max(0, -_position.Y); y < _overlay.Height && y + _position.Y < result.Height; y++)
 				for (int x = Math.Max(0, -_position.X); x < _overlay.Width && x + _position.X < result.Width; x++)
 				{
-					Color over = _overlay.GetColor(x, y);
+					System.Drawing.Color over = _overlay.GetColor(x, y);
 					double a = over.A / 255.0 * Opacity;
 					if (a <= 0) continue;
-					Color under = result.GetColor(x + _position.X, y + _position.Y);
-					result.SetColor(x + _position.X, y + _position.Y, Color.FromArgb(under.A,
+					System.Drawing.Color under = result.GetColor(x + _position.X, y + _position.Y);
+					result.SetColor(x + _position.X, y + _position.Y, System.Drawing.Color.FromArgb(under.A,
 						(int)Math.Round(under.R * (1 - a) + over.R * a), (int)Math.Round(under.G * (1 - a) + over.G * a), (int)Math.Round(under.B * (1 - a) + over.B * a)));
 				}
 			return result;
@@ -174,8 +174,8 @@ namespace Atalasoft.Imaging.ImageProcessing.Channels
 			{
 				for (int i = 0; i < result.Palette.Length; i++)
 				{
-					Color c = result.Palette[i];
-					result.Palette[i] = Color.FromArgb(c.A, 255 - c.R, 255 - c.G, 255 - c.B);
+					System.Drawing.Color c = result.Palette[i];
+					result.Palette[i] = System.Drawing.Color.FromArgb(c.A, 255 - c.R, 255 - c.G, 255 - c.B);
 				}
 				return result;
 			}
@@ -199,7 +199,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Transforms
 			Rectangle area = Rectangle.Intersect(_area, imageArea);
 			if (area.Width <= 0 || area.Height <= 0) throw new ArgumentException("The crop area lies outside the image.");
 			AtalaImage result = new AtalaImage(area.Width, area.Height, source.PixelFormat) { Resolution = source.Resolution };
-			if (source.Palette != null) result.Palette = (Color[])source.Palette.Clone();
+			if (source.Palette != null) result.Palette = (System.Drawing.Color[])source.Palette.Clone();
 			int bits = AtalaImage.GetPixelFormatDepth(source.PixelFormat);
 			for (int y = 0; y < area.Height; y++)
 				for (int x = 0; x < area.Width; x++)
@@ -229,7 +229,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Transforms
 			{
 				using (Graphics g = Graphics.FromImage(to))
 				{
-					g.Clear(alpha ? Color.Transparent : Color.White);
+					g.Clear(alpha ? System.Drawing.Color.Transparent : System.Drawing.Color.White);
 					g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 					g.TranslateTransform(width / 2f, height / 2f);
 					g.RotateTransform((float)angle);
@@ -253,7 +253,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Transforms
 			int width = turn ? source.Height : source.Width, height = turn ? source.Width : source.Height;
 			AtalaImage result = new AtalaImage(width, height, source.PixelFormat);
 			result.Resolution = turn ? new Dpi(source.Resolution.Y, source.Resolution.X, source.Resolution.Units) : source.Resolution;
-			if (source.Palette != null) result.Palette = (Color[])source.Palette.Clone();
+			if (source.Palette != null) result.Palette = (System.Drawing.Color[])source.Palette.Clone();
 			int bits = AtalaImage.GetPixelFormatDepth(source.PixelFormat);
 			for (int y = 0; y < source.Height; y++)
 				for (int x = 0; x < source.Width; x++)
@@ -406,7 +406,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Document
 				for (int y = 0; y < source.Height && !color; y++)
 					for (int x = 0; x < source.Width && !color; x++)
 					{
-						Color c = source.GetColor(x, y);
+						System.Drawing.Color c = source.GetColor(x, y);
 						color = Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) > 24;
 					}
 			results = new ColorExtractionResults(source, color);

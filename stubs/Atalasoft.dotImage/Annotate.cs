@@ -1,0 +1,313 @@
+// Stand-in for Atalasoft DotImage's annotation stack (Atalasoft.Annotate..., AnnotateViewer): plain
+// annotation data (text and embedded images) and layers. Text annotations go into a PDF as FreeText
+// annotations and come back out of one; layers are written to and read from an XML packet stored as
+// an image's XMP. Wang (TIFF tag 32932) annotations are not decoded: they read as an empty layer.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Atalasoft.Annotate;
+using Atalasoft.Annotate.UI;
+using Atalasoft.Imaging;
+using Atalasoft.Imaging.Codec;
+using Atalasoft.PdfDoc.Generating;
+using Atalasoft.PdfDoc.Generating.Annotations;
+using PS = PdfSharp.Pdf;
+
+namespace Atalasoft.Annotate
+{
+	public enum AnnotationUnit { Pixel, Display, Point }
+
+	public class AnnotationData : ICloneable
+	{
+		public virtual object Clone() { return MemberwiseClone(); }
+	}
+
+	public class AnnotationDataCollection : List<AnnotationData> { }
+
+	public class LayerData : AnnotationData
+	{
+		public AnnotationDataCollection Items { get; private set; } = new AnnotationDataCollection();
+
+		public override object Clone()
+		{
+			LayerData copy = new LayerData();
+			foreach (AnnotationData item in Items) copy.Items.Add((AnnotationData)item.Clone());
+			return copy;
+		}
+	}
+
+	public class AnnotationBrush
+	{
+		public AnnotationBrush(Color color) { Color = color; }
+		public Color Color { get; }
+	}
+
+	public class AnnotationPen
+	{
+		public AnnotationPen(Color color, float width) { Color = color; Width = width; }
+		public Color Color { get; }
+		public float Width { get; }
+	}
+
+	public class AnnotationFont
+	{
+		public AnnotationFont(string name, float size) { Name = name; Size = size; }
+		public string Name { get; }
+		public float Size { get; }
+	}
+
+	/// <summary>A text annotation; Bounds are in the page's units with the origin at the top left.</summary>
+	public class TextData : AnnotationData
+	{
+		public TextData(RectangleF bounds, string text) { Bounds = bounds; Text = text; Font = new AnnotationFont("Arial", 12); }
+		public RectangleF Bounds { get; set; }
+		public string Text { get; set; }
+		public AnnotationPen Outline { get; set; }
+		public AnnotationBrush Shadow { get; set; }
+		public AnnotationBrush Fill { get; set; }
+		public AnnotationFont Font { get; set; }
+	}
+
+	public class AnnotationImage : IDisposable
+	{
+		public AnnotationImage(string file)
+		{
+			File = file;
+			ImageInfo info = RegisteredDecoders.GetImageInfo(file);
+			Width = info.Size.Width;
+			Height = info.Size.Height;
+		}
+		public string File { get; }
+		public int Width { get; }
+		public int Height { get; }
+		public void Dispose() { }
+	}
+
+	public class EmbeddedImageData : AnnotationData, IDisposable
+	{
+		public EmbeddedImageData(AnnotationImage image, PointF location) { Image = image; Location = location; }
+		public AnnotationImage Image { get; }
+		public PointF Location { get; }
+		public float Rotation { get; set; }
+		public SizeF Size { get; set; }
+		public void Dispose() { }
+	}
+}
+
+namespace Atalasoft.Annotate.UI
+{
+	public abstract class AnnotationUI
+	{
+		protected AnnotationUI(AnnotationData data) { Data = data; }
+		public AnnotationData Data { get; }
+	}
+
+	public class TextAnnotation : AnnotationUI
+	{
+		public TextAnnotation(TextData data) : base(data) { }
+		public bool AllowEditing { get; set; }
+		public bool AutoSize { get; set; }
+		public bool CanMove { get; set; }
+		public float Rotation { get; set; }
+		public AnnotationFont Font { get { return ((TextData)Data).Font; } set { ((TextData)Data).Font = value; } }
+	}
+
+	public class EmbeddedImageAnnotation : AnnotationUI
+	{
+		public EmbeddedImageAnnotation(EmbeddedImageData data) : base(data) { }
+		public float Rotation { get { return ((EmbeddedImageData)Data).Rotation; } set { ((EmbeddedImageData)Data).Rotation = value; } }
+	}
+
+	public class AnnotationUICollection : List<AnnotationUI>
+	{
+		public AnnotationUICollection(AnnotationUI[] annotations) : base(annotations) { }
+	}
+
+	/// <summary>A layer of annotations; its Data holds the annotations' data.</summary>
+	public class LayerAnnotation : AnnotationUI
+	{
+		public LayerAnnotation(AnnotationUICollection annotations) : base(new LayerData())
+		{
+			foreach (AnnotationUI annotation in annotations) ((LayerData)Data).Items.Add(annotation.Data);
+		}
+
+		internal LayerAnnotation(LayerData data) : base(data) { }
+	}
+
+	public class LayerCollection : List<LayerAnnotation> { }
+
+	public class AnnotationController : IDisposable
+	{
+		public LayerCollection Layers { get; } = new LayerCollection();
+		public void Dispose() { }
+	}
+}
+
+namespace Atalasoft.Imaging.WinControls
+{
+	/// <summary>Holds one page of a file with its annotations (read from a PDF's annotations or an
+	/// image's XMP); nothing is shown.</summary>
+	public class AnnotateViewer : IDisposable
+	{
+		public AnnotationController Annotations { get; private set; } = new AnnotationController();
+
+		public void Open(string file) { Open(file, 0, true); }
+
+		public void Open(string file, int frame, bool loadAnnotations)
+		{
+			Annotations = new AnnotationController();
+			if (!loadAnnotations) return;
+			using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+			{
+				LayerData layer;
+				if (new Codec.Pdf.PdfDecoder().IsValidFormat(fs))
+				{
+					Annotate.Importers.PdfAnnotationDataImporter importer = new Annotate.Importers.PdfAnnotationDataImporter(fs);
+					importer.Load();
+					layer = importer.Import(frame);
+				}
+				else
+				{
+					byte[] xmp = new Metadata.XmpParser().BytesFromImage(fs, frame);
+					layer = xmp == null ? null : new Annotate.Formatters.XmpFormatter().Deserialize(new MemoryStream(xmp)) as LayerData;
+				}
+				if (layer != null && layer.Items.Count > 0) Annotations.Layers.Add(new LayerAnnotation(layer));
+			}
+		}
+
+		public void Dispose() { }
+	}
+}
+
+namespace Atalasoft.Annotate.Formatters
+{
+	/// <summary>Layers of text annotations as an XML packet for an image's XMP.</summary>
+	public class XmpFormatter
+	{
+		private static readonly XNamespace Ns = "urn:simple:annotations";
+
+		public void Serialize(Stream stream, object layers)
+		{
+			IEnumerable<AnnotationData> items = layers is LayerCollection ? ((LayerCollection)layers).SelectMany(l => ((LayerData)l.Data).Items)
+				: layers is LayerData ? ((LayerData)layers).Items : (IEnumerable<AnnotationData>)layers;
+			XElement root = new XElement(Ns + "annotations");
+			foreach (TextData text in Flatten(items).OfType<TextData>())
+				root.Add(new XElement(Ns + "text", new XAttribute("x", text.Bounds.X), new XAttribute("y", text.Bounds.Y),
+					new XAttribute("width", text.Bounds.Width), new XAttribute("height", text.Bounds.Height),
+					new XAttribute("font", text.Font.Name), new XAttribute("size", text.Font.Size), text.Text));
+			XNamespace x = "adobe:ns:meta/";
+			new XDocument(new XElement(x + "xmpmeta", new XAttribute(XNamespace.Xmlns + "x", x), root)).Save(stream);
+		}
+
+		internal static IEnumerable<AnnotationData> Flatten(IEnumerable<AnnotationData> items)
+		{
+			foreach (AnnotationData item in items)
+				if (item is LayerData) foreach (AnnotationData child in Flatten(((LayerData)item).Items)) yield return child;
+				else yield return item;
+		}
+
+		/// <summary>A LayerData of the packet's text annotations.</summary>
+		public object Deserialize(Stream stream)
+		{
+			LayerData layer = new LayerData();
+			XDocument document = XDocument.Load(stream);
+			foreach (XElement text in document.Descendants(Ns + "text"))
+			{
+				Func<string, float> number = name => float.Parse((string)text.Attribute(name), CultureInfo.InvariantCulture);
+				layer.Items.Add(new TextData(new RectangleF(number("x"), number("y"), number("width"), number("height")), text.Value)
+				{
+					Font = new AnnotationFont((string)text.Attribute("font"), number("size"))
+				});
+			}
+			return layer;
+		}
+	}
+
+	/// <summary>Plain: Wang annotations are not decoded; they read as an empty layer.</summary>
+	public class WangFormatter
+	{
+		public object Deserialize(Stream stream) { return new LayerData(); }
+	}
+}
+
+namespace Atalasoft.Annotate.Exporters
+{
+	/// <summary>Adds each page's text annotations to a PDF as FreeText annotations.</summary>
+	public class PdfAnnotationDataExporter
+	{
+		public bool AlwaysEmbedAnnotationData { get; set; }
+		public bool OverwriteExistingAnnotations { get; set; }
+
+		/// <summary>Annotation coordinates are in pixels at dpis[i] on a page sizes[i] big (top left
+		/// origin); data[i] holds page i's annotations.</summary>
+		public void ExportOver(Stream stream, SizeF[] sizes, AnnotationUnit unit, Dpi[] dpis, AnnotationDataCollection data)
+		{
+			MemoryStream output = new MemoryStream();
+			using (PdfGeneratedDocument doc = new PdfGeneratedDocument(stream))
+			{
+				for (int i = 0; i < doc.Pages.Count && i < data.Count; i++)
+				{
+					PdfGeneratedPage page = (PdfGeneratedPage)doc.Pages[i];
+					PdfDoc.Geometry.PdfBounds box = page.MediaBox;
+					double fx = sizes[i].Width > 0 ? box.Width / sizes[i].Width : 72 / Math.Max(1, dpis[i].X);
+					double fy = sizes[i].Height > 0 ? box.Height / sizes[i].Height : 72 / Math.Max(1, dpis[i].Y);
+					if (OverwriteExistingAnnotations) page.Annotations.RemoveAll(a => !(a is BaseWidgetAnnotation));
+					foreach (TextData text in Formatters.XmpFormatter.Flatten(new[] { data[i] }).OfType<TextData>())
+					{
+						PS.PdfDictionary annotation = new PS.PdfDictionary(doc.Doc);
+						RectangleF b = text.Bounds;
+						double left = box.Left + b.Left * fx, top = box.Bottom + box.Height - b.Top * fy;
+						annotation.Elements["/Type"] = new PS.PdfName("/Annot");
+						annotation.Elements["/Subtype"] = new PS.PdfName("/FreeText");
+						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(left), new PS.PdfReal(top - b.Height * fy), new PS.PdfReal(left + b.Width * fx), new PS.PdfReal(top));
+						annotation.Elements["/Contents"] = new PS.PdfString(text.Text ?? "", PS.PdfStringEncoding.Unicode);
+						annotation.Elements["/DA"] = new PS.PdfString("/Helv " + (text.Font.Size * fy * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture) + " Tf 0 g");
+						page.Annotations.Add(BaseAnnotation.Wrap(annotation));
+					}
+				}
+				doc.Save(output);
+			}
+			stream.SetLength(0);
+			stream.Position = 0;
+			output.WriteTo(stream);
+		}
+	}
+}
+
+namespace Atalasoft.Annotate.Importers
+{
+	/// <summary>Reads a PDF's text and FreeText annotations as TextData, in 96 dpi pixels from the
+	/// page's top left.</summary>
+	public class PdfAnnotationDataImporter
+	{
+		private readonly byte[] _pdf;
+		private PdfGeneratedDocument _doc;
+
+		public PdfAnnotationDataImporter(Stream stream) { _pdf = ImageDecoder.AllBytes(stream); }
+
+		public void Load() { _doc = new PdfGeneratedDocument(new MemoryStream(_pdf)); }
+
+		public LayerData Import(int page)
+		{
+			LayerData layer = new LayerData();
+			PdfGeneratedPage pdfPage = (PdfGeneratedPage)_doc.Pages[page];
+			PdfDoc.Geometry.PdfBounds box = pdfPage.MediaBox;
+			foreach (BaseAnnotation annotation in pdfPage.Annotations)
+			{
+				string subtype = annotation.Dict.Elements.GetName("/Subtype");
+				PS.PdfArray rect = annotation.Dict.Elements.GetArray("/Rect");
+				if ((subtype != "/FreeText" && subtype != "/Text") || rect == null || rect.Elements.Count < 4) continue;
+				double x1 = Math.Min(rect.Elements.GetReal(0), rect.Elements.GetReal(2)), x2 = Math.Max(rect.Elements.GetReal(0), rect.Elements.GetReal(2));
+				double y1 = Math.Min(rect.Elements.GetReal(1), rect.Elements.GetReal(3)), y2 = Math.Max(rect.Elements.GetReal(1), rect.Elements.GetReal(3));
+				const double scale = 96.0 / 72.0;
+				layer.Items.Add(new TextData(new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale)),
+					PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
+			}
+			return layer;
+		}
+	}
+}

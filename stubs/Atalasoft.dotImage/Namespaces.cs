@@ -1,0 +1,20 @@
+// Stand-in for namespaces of Atalasoft DotImage that part 007 imports but takes nothing from: one
+// empty marker type each, so the using directives compile.
+namespace Atalasoft.Annotate.Editors { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Dtp { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Gif { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Internal { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Jpeg { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Metafile { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Office { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Codec.Png { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Dcme { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Dicom { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Filtering { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Color { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Colors { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Document.Skew { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Effects { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Morphology { public static class AtalasoftNamespace { } }
+namespace Atalasoft.PdfDoc.Drawing { public static class AtalasoftNamespace { } }
+namespace Atalasoft.PdfDoc.Generating.Validation { public static class AtalasoftNamespace { } }
