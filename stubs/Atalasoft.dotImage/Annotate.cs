@@ -13,6 +13,7 @@ using Atalasoft.Annotate;
 using Atalasoft.Annotate.UI;
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
+using Atalasoft.Imaging.Metadata;
 using Atalasoft.PdfDoc.Generating;
 using Atalasoft.PdfDoc.Generating.Annotations;
 using PS = PdfSharp.Pdf;
@@ -147,7 +148,7 @@ namespace Atalasoft.Annotate.UI
 	}
 }
 
-namespace Atalasoft.Imaging.WinControls
+namespace Atalasoft.Annotate.UI
 {
 	/// <summary>Holds one page of a file with its annotations (read from a PDF's annotations or an
 	/// image's XMP); nothing is shown.</summary>
@@ -164,16 +165,16 @@ namespace Atalasoft.Imaging.WinControls
 			using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 			{
 				LayerData layer;
-				if (new Codec.Pdf.PdfDecoder().IsValidFormat(fs))
+				if (new Imaging.Codec.Pdf.PdfDecoder().IsValidFormat(fs))
 				{
-					Annotate.Importers.PdfAnnotationDataImporter importer = new Annotate.Importers.PdfAnnotationDataImporter(fs);
+					Importers.PdfAnnotationDataImporter importer = new Importers.PdfAnnotationDataImporter(fs);
 					importer.Load();
 					layer = importer.Import(frame);
 				}
 				else
 				{
-					byte[] xmp = new Metadata.XmpParser().BytesFromImage(fs, frame);
-					layer = xmp == null ? null : new Annotate.Formatters.XmpFormatter().Deserialize(new MemoryStream(xmp)) as LayerData;
+					byte[] xmp = new Imaging.Metadata.XmpParser().BytesFromImage(fs, frame);
+					layer = xmp == null ? null : new Formatters.XmpFormatter().Deserialize(new MemoryStream(xmp)) as LayerData;
 				}
 				if (layer != null && layer.Items.Count > 0) Annotations.Layers.Add(new LayerAnnotation(layer));
 			}

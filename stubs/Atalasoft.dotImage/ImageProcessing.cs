@@ -161,6 +161,25 @@ namespace Atalasoft.Imaging.ImageProcessing
 			return result;
 		}
 	}
+
+	public class CropCommand : ImageCommand
+	{
+		private readonly Rectangle _area;
+		public CropCommand(Rectangle area) { _area = area; }
+
+		protected override AtalaImage PerformActualCommand(AtalaImage source, AtalaImage dest, Rectangle imageArea, ref ImageResults results)
+		{
+			Rectangle area = Rectangle.Intersect(_area, imageArea);
+			if (area.Width <= 0 || area.Height <= 0) throw new ArgumentException("The crop area lies outside the image.");
+			AtalaImage result = new AtalaImage(area.Width, area.Height, source.PixelFormat) { Resolution = source.Resolution };
+			if (source.Palette != null) result.Palette = (System.Drawing.Color[])source.Palette.Clone();
+			int bits = AtalaImage.GetPixelFormatDepth(source.PixelFormat);
+			for (int y = 0; y < area.Height; y++)
+				for (int x = 0; x < area.Width; x++)
+					Transforms.Transfer.Copy(source, area.X + x, area.Y + y, result, x, y, bits);
+			return result;
+		}
+	}
 }
 
 namespace Atalasoft.Imaging.ImageProcessing.Channels
@@ -189,25 +208,6 @@ namespace Atalasoft.Imaging.ImageProcessing.Channels
 
 namespace Atalasoft.Imaging.ImageProcessing.Transforms
 {
-	public class CropCommand : ImageCommand
-	{
-		private readonly Rectangle _area;
-		public CropCommand(Rectangle area) { _area = area; }
-
-		protected override AtalaImage PerformActualCommand(AtalaImage source, AtalaImage dest, Rectangle imageArea, ref ImageResults results)
-		{
-			Rectangle area = Rectangle.Intersect(_area, imageArea);
-			if (area.Width <= 0 || area.Height <= 0) throw new ArgumentException("The crop area lies outside the image.");
-			AtalaImage result = new AtalaImage(area.Width, area.Height, source.PixelFormat) { Resolution = source.Resolution };
-			if (source.Palette != null) result.Palette = (System.Drawing.Color[])source.Palette.Clone();
-			int bits = AtalaImage.GetPixelFormatDepth(source.PixelFormat);
-			for (int y = 0; y < area.Height; y++)
-				for (int x = 0; x < area.Width; x++)
-					Transfer.Copy(source, area.X + x, area.Y + y, result, x, y, bits);
-			return result;
-		}
-	}
-
 	/// <summary>Turns the image clockwise by the angle; right angles move pixels exactly, other angles
 	/// enlarge the canvas and fill the corners with white (transparent for images with alpha).</summary>
 	public class RotateCommand : ImageCommand

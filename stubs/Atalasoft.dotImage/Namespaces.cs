@@ -18,3 +18,4 @@ namespace Atalasoft.Imaging.ImageProcessing.Effects { public static class Atalas
 namespace Atalasoft.Imaging.ImageProcessing.Morphology { public static class AtalasoftNamespace { } }
 namespace Atalasoft.PdfDoc.Drawing { public static class AtalasoftNamespace { } }
 namespace Atalasoft.PdfDoc.Generating.Validation { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.WinControls { public static class AtalasoftNamespace { } }

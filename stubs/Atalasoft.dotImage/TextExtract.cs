@@ -88,8 +88,8 @@ namespace Atalasoft.Pdf.TextExtract
 
 		internal PdfTextPage(UglyToad.PdfPig.Content.Page page, bool lineEnds)
 		{
-			Width = page.Width;
-			Height = page.Height;
+			Width = (float)page.Width;
+			Height = (float)page.Height;
 			UglyToad.PdfPig.Content.Letter last = null;
 			foreach (UglyToad.PdfPig.Content.Letter letter in page.Letters)
 			{
@@ -116,8 +116,8 @@ namespace Atalasoft.Pdf.TextExtract
 			}
 		}
 
-		public double Width { get; }
-		public double Height { get; }
+		public float Width { get; }
+		public float Height { get; }
 		public int CharCount { get { return _text.Length; } }
 
 		public char CharAt(int index) { return _text[index]; }
