@@ -119,7 +119,7 @@ namespace Atalasoft.Imaging.Codec.Pdf
 			{
 				foreach (UglyToad.PdfPig.Content.Letter letter in page.Letters)
 				{
-					if (string.IsNullOrWhiteSpace(letter.Value) || letter.PointSize <= 0) continue;
+					if (string.IsNullOrWhiteSpace(letter.Value) || letter.PointSize <= 0 || letter.RenderingMode == UglyToad.PdfPig.Core.TextRenderingMode.Neither) continue;
 					int size = Math.Max(1, (int)Math.Round(letter.PointSize * scale));
 					Font font;
 					if (!fonts.TryGetValue(size, out font)) fonts[size] = font = new Font(FontFamily.GenericSansSerif, size, GraphicsUnit.Pixel);

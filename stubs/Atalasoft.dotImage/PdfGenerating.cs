@@ -134,13 +134,26 @@ namespace Atalasoft.PdfDoc.Generating
 				if (annots.Elements.Count > 0) Page.Elements["/Annots"] = annots;
 				else Page.Elements.Remove("/Annots");
 			}
-			if (DrawingList.Count == 0) return;
+			List<PdfShape> invisible = DrawingList.Where(s => s is PdfTextLine && ((PdfTextLine)s).RenderMode == PdfTextRenderMode.Invisible).ToList();
+			Draw(doc, DrawingList.Except(invisible).ToList());
+			if (invisible.Count > 0)
+			{
+				// Text render mode 3 (neither fill nor stroke) around the invisible lines.
+				Page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes("3 Tr\n"));
+				Draw(doc, invisible);
+				Page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes("0 Tr\n"));
+			}
+			DrawingList.Clear();
+		}
+
+		private void Draw(PdfGeneratedDocument doc, List<PdfShape> shapes)
+		{
+			if (shapes.Count == 0) return;
 			using (XGraphics g = XGraphics.FromPdfPage(Page, XGraphicsPdfPageOptions.Append))
 			{
 				PdfBounds box = MediaBox;
-				foreach (PdfShape shape in DrawingList) shape.Draw(g, doc, box);
+				foreach (PdfShape shape in shapes) shape.Draw(g, doc, box);
 			}
-			DrawingList.Clear();
 		}
 	}
 
@@ -511,7 +524,7 @@ namespace Atalasoft.PdfDoc.Generating.Shapes
 		{
 			XFont font = new XFont(doc.Resources.Fonts.Get(_fontId).Family, _size);
 			Color color = FillColor == null ? Color.Black : FillColor.Color;
-			XBrush brush = new XSolidBrush(RenderMode == PdfTextRenderMode.Invisible ? XColor.FromArgb(0, color.R, color.G, color.B) : XColor.FromArgb(color.R, color.G, color.B));
+			XBrush brush = new XSolidBrush(XColor.FromArgb(color.R, color.G, color.B));
 			double x = _location.X - page.Left, y = page.Bottom + page.Height - _location.Y;
 			XGraphicsState state = g.Save();
 			if (HorizontalScaling > 0 && HorizontalScaling != 100) g.ScaleAtTransform(HorizontalScaling / 100, 1, x, y);
