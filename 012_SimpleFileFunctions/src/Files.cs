@@ -74,5 +74,164 @@ namespace Simple.FileFunctions
 				Thread.Sleep(100);
 			}
 		}
+
+		/// <summary>
+		/// Deletes a file, waiting up to two seconds while it is in use; errors are ignored.
+		/// </summary>
+		public static bool Delete(string fileName)
+		{
+			return Delete(fileName, true, false, 2000);
+		}
+
+		/// <summary>
+		/// A new, not yet existing file name in the temp folder (under <paramref name="company"/>
+		/// when given) with the extension <paramref name="extension"/>: either an extension such as
+		/// "pdf" or a file name whose extension is taken.
+		/// </summary>
+		public static string TempFileExt(string extension, string company = "")
+		{
+			string ext = Path.GetExtension(extension ?? string.Empty);
+
+			if (string.IsNullOrEmpty(ext))
+			{
+				ext = "." + (extension ?? string.Empty).TrimStart('.');
+			}
+
+			string folder = string.IsNullOrEmpty(company) ? Path.GetTempPath() : Path.Combine(Path.GetTempPath(), company);
+			Directory.CreateDirectory(folder);
+
+			return Path.Combine(folder, Guid.NewGuid().ToString("N") + ext);
+		}
+
+		/// <summary>
+		/// Moves a file, replacing the destination when <paramref name="overwrite"/> is set.
+		/// </summary>
+		/// <param name="source">The file to move.</param>
+		/// <param name="destination">Where it goes.</param>
+		/// <param name="overwrite">When true an existing destination is replaced; otherwise the move fails.</param>
+		/// <param name="waitInUse">When true a file still held by another process is retried for up to two seconds.</param>
+		/// <param name="createFolder">When true the destination folder is created first.</param>
+		public static bool Move(string source, string destination, bool overwrite = false, bool waitInUse = false, bool createFolder = false)
+		{
+			if (createFolder)
+			{
+				Folders.CreateAnyFolder(Path.GetDirectoryName(Path.GetFullPath(destination)));
+			}
+
+			DateTime giveUp = DateTime.Now.AddMilliseconds(waitInUse ? 2000 : 0);
+
+			while (true)
+			{
+				try
+				{
+					if (overwrite && File.Exists(destination) && !string.Equals(Path.GetFullPath(source), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase))
+					{
+						File.Delete(destination);
+					}
+
+					File.Move(source, destination);
+					return true;
+				}
+				catch (IOException)
+				{
+					if (DateTime.Now >= giveUp || !File.Exists(source))
+					{
+						throw;
+					}
+				}
+
+				Thread.Sleep(100);
+			}
+		}
+
+		/// <summary>
+		/// A file name that does not exist yet, made by numbering <paramref name="fileName"/>:
+		/// <c>name&lt;separator&gt;0001.ext</c> with <paramref name="numberLength"/> digits. When
+		/// <paramref name="numberFirst"/> is false the first file keeps its own name while it is free
+		/// and numbering starts at 2.
+		/// </summary>
+		public static string UniqueFile(string fileName, int numberLength = 4, string separator = "_", bool numberFirst = false)
+		{
+			if (!numberFirst && !File.Exists(fileName))
+			{
+				return fileName;
+			}
+
+			string stem = GetFilePathNoExt(fileName) + separator;
+			string ext = Path.GetExtension(fileName);
+
+			for (int n = numberFirst ? 1 : 2; ; n++)
+			{
+				string name = stem + n.ToString().L0Pad(numberLength) + ext;
+
+				if (!File.Exists(name))
+				{
+					return name;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Waits while another process holds the file, checking every <paramref name="intervalMs"/>
+		/// milliseconds for up to <paramref name="maxWaitMs"/>. True when the file is free or missing.
+		/// </summary>
+		public static bool WaitForFileInUse(string fileName, int maxWaitMs = 5000, int intervalMs = 100)
+		{
+			DateTime giveUp = DateTime.Now.AddMilliseconds(maxWaitMs);
+
+			while (true)
+			{
+				try
+				{
+					if (!File.Exists(fileName))
+					{
+						return true;
+					}
+
+					using (new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+					{
+						return true;
+					}
+				}
+				catch (IOException)
+				{
+					if (DateTime.Now >= giveUp)
+					{
+						return false;
+					}
+				}
+				catch (UnauthorizedAccessException)
+				{
+					// Read-only: nobody can be writing to it.
+					return true;
+				}
+
+				Thread.Sleep(Math.Max(1, intervalMs));
+			}
+		}
+
+		/// <summary>
+		/// The size of a file in bytes; 0 when it does not exist.
+		/// </summary>
+		public static long GetFileSize(string fileName)
+		{
+			FileInfo info = new FileInfo(fileName);
+			return info.Exists ? info.Length : 0;
+		}
+
+		/// <summary>
+		/// True for a path that names its drive or root folder, e.g. <c>C:\out\a.txt</c> or
+		/// <c>\\server\share\a.txt</c>, rather than a bare or relative name.
+		/// </summary>
+		public static bool IsFullPath(string path)
+		{
+			if (string.IsNullOrWhiteSpace(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+			{
+				return false;
+			}
+
+			// A path with a single leading backslash is rooted but still relative to the current drive.
+			return Path.IsPathRooted(path) && !(path.StartsWith("\\") && !path.StartsWith("\\\\"));
+		}
 	}
 }

@@ -40,6 +40,43 @@ namespace Simple.FileFunctions
 			return string.IsNullOrWhiteSpace(name) ? product : name.Trim();
 		}
 
+		/// <summary>
+		/// A user setting kept the way Visual Basic's SaveSetting keeps it, under
+		/// <c>HKEY_CURRENT_USER\Software\VB and VBA Program Settings\JalnoNix\&lt;section&gt;</c>
+		/// ("Settings" when no section is given); <paramref name="defaultValue"/> when it is missing.
+		/// </summary>
+		public static string GetVBSetting(string key, string section, string defaultValue)
+		{
+			try
+			{
+				using (RegistryKey settings = Registry.CurrentUser.OpenSubKey(VBSettingsPath(section)))
+				{
+					object value = settings == null ? null : settings.GetValue(key);
+					return value == null ? defaultValue : value.ToString();
+				}
+			}
+			catch (Exception)
+			{
+				return defaultValue;
+			}
+		}
+
+		/// <summary>
+		/// Stores a user setting read by <see cref="GetVBSetting"/>.
+		/// </summary>
+		public static void SetVBSetting(string key, string section, string value)
+		{
+			using (RegistryKey settings = Registry.CurrentUser.CreateSubKey(VBSettingsPath(section)))
+			{
+				settings.SetValue(key, value ?? string.Empty);
+			}
+		}
+
+		private static string VBSettingsPath(string section)
+		{
+			return "Software\\VB and VBA Program Settings\\JalnoNix\\" + (string.IsNullOrEmpty(section) ? "Settings" : section);
+		}
+
 		private static string SettingsPath(string root, string section)
 		{
 			return string.IsNullOrEmpty(section) ? "SOFTWARE\\" + root : "SOFTWARE\\" + root + "\\" + section;

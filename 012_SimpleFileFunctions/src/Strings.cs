@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Security;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Simple.FileFunctions
@@ -44,6 +47,142 @@ namespace Simple.FileFunctions
 		public static string TimeMS()
 		{
 			return DateTime.Now.ToString("HH:mm:ss.fff");
+		}
+
+		/// <summary>
+		/// The given strings as an array, e.g. one file name handed to a method that takes a list.
+		/// </summary>
+		public static string[] StringArray(params string[] values)
+		{
+			return values;
+		}
+
+		/// <summary>
+		/// Replaces character codes written as %NN% with the character itself, e.g. the page break
+		/// setting "%12%" becomes a form feed. Other text is kept.
+		/// </summary>
+		public static string ReplaceAscii(string text)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return text;
+			}
+
+			return Regex.Replace(text, "%([0-9]{1,3})%", m =>
+			{
+				int code = int.Parse(m.Groups[1].Value);
+				return code < 256 ? ((char)code).ToString() : m.Value;
+			});
+		}
+
+		/// <summary>
+		/// Adds a key and value to a table; an existing key keeps its value unless
+		/// <paramref name="overwrite"/> is set. A missing table is created. True when the value was stored.
+		/// </summary>
+		public static bool TryAdd(ref Dictionary<string, string> table, string key, string value, bool overwrite)
+		{
+			if (table == null)
+			{
+				table = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+			}
+
+			if (key == null)
+			{
+				return false;
+			}
+
+			if (table.ContainsKey(key) && !overwrite)
+			{
+				return false;
+			}
+
+			table[key] = value;
+			return true;
+		}
+
+		/// <summary>
+		/// Joins <paramref name="addition"/> to <paramref name="text"/> with the separator between
+		/// them; an empty text gives the addition alone.
+		/// </summary>
+		public static string Append(string text, string separator, string addition)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return addition;
+			}
+
+			return text + separator + addition;
+		}
+
+		/// <summary>
+		/// Pads a number with leading zeros to <paramref name="length"/> characters, e.g. "7" to "007".
+		/// </summary>
+		public static string L0Pad(this string text, int length)
+		{
+			return (text ?? string.Empty).PadLeft(length, '0');
+		}
+
+		/// <summary>
+		/// The message of an exception followed by those of its inner exceptions, joined with
+		/// <paramref name="separator"/>.
+		/// </summary>
+		public static string ExMessage(this Exception ex, string separator)
+		{
+			StringBuilder text = new StringBuilder();
+
+			for (Exception e = ex; e != null; e = e.InnerException)
+			{
+				if (text.Length > 0)
+				{
+					text.Append(separator);
+				}
+
+				text.Append(e.Message);
+			}
+
+			return text.ToString();
+		}
+
+		/// <summary>
+		/// The names written between a pair of delimiters, e.g. "ImageWidth" and "DateCreated" in
+		/// "%ImageWidth% x %DateCreated%" for the delimiter "%". Each name is listed once.
+		/// </summary>
+		public static List<string> GetFixedKeywords(this string text, string delimiter)
+		{
+			List<string> keywords = new List<string>();
+
+			if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(delimiter))
+			{
+				return keywords;
+			}
+
+			string d = Regex.Escape(delimiter);
+
+			foreach (Match m in Regex.Matches(text, d + "([^" + d + @"\r\n]+)" + d))
+			{
+				if (!keywords.Contains(m.Groups[1].Value))
+				{
+					keywords.Add(m.Groups[1].Value);
+				}
+			}
+
+			return keywords;
+		}
+
+		/// <summary>
+		/// The text as a read-only <see cref="SecureString"/>; null or empty text gives an empty one.
+		/// </summary>
+		public static SecureString ToSecureString(this string text)
+		{
+			SecureString secure = new SecureString();
+
+			foreach (char c in text ?? string.Empty)
+			{
+				secure.AppendChar(c);
+			}
+
+			secure.MakeReadOnly();
+			return secure;
 		}
 	}
 }

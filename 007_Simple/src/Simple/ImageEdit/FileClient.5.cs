@@ -25,7 +25,7 @@ namespace Simple.ImageEdit
   /// Reads metadata for one file at a time into TagData and substitutes it into %name%
   /// placeholders. SetTagFlag decides which tag groups ReadAllTags reads.
   /// </summary>
-  public class FileClient : FileBase
+  public partial class FileClient : FileBase
     {
     private SecureString _PdfSecPassword = null;
     private string OEMName;
