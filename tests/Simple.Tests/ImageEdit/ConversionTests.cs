@@ -1,0 +1,35 @@
+using System.IO;
+using Simple.ImageEdit;
+using Xunit;
+
+namespace Simple.Tests.ImageEdit
+{
+	/// <summary>Job 1: format conversion.</summary>
+	public class ConversionTests
+	{
+		private readonly string _folder = Samples.Folder();
+		private readonly FileClient _client = new FileClient();
+
+		[Fact]
+		public void ConvertsBetweenTiffPdfAndImages()
+		{
+			string tif = Samples.Tiff(_folder, "scan.tif", 2);
+			string pdf = Path.Combine(_folder, "scan.pdf");
+			Assert.True(_client.ConvertMultiPage(tif, pdf));
+			Assert.Equal(2, Samples.PdfPages(pdf));
+
+			string back = Path.Combine(_folder, "back.tif");
+			Assert.True(_client.ConvertMultiPage(pdf, back));
+			Assert.Equal(2, _client.GetPageCount(back));
+
+			string png = Samples.Image(_folder, "photo.png");
+			string photoPdf = Path.Combine(_folder, "photo.pdf");
+			Assert.True(_client.ExportFile(png, photoPdf, true, false));
+			Assert.Equal(1, Samples.PdfPages(photoPdf));
+
+			Assert.True(_client.ExportFile(tif, Path.Combine(_folder, "page.png"), true, false));
+			Assert.True(File.Exists(Path.Combine(_folder, "page_0001.png")));
+			Assert.True(File.Exists(Path.Combine(_folder, "page_0002.png")));
+		}
+	}
+}

@@ -1,0 +1,54 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Atalasoft.Imaging.ImageProcessing;
+using Simple.ImageEdit;
+using Xunit;
+
+namespace Simple.Tests.ImageEdit
+{
+	/// <summary>
+	/// Job 8: redaction, invisible text layer, translated PDF, PDF/A, in-place page cleanup and
+	/// repair, each run to its result on the stand-in.
+	/// </summary>
+	public class PdfHelperTests
+	{
+		private readonly string _folder = Samples.Folder();
+		private readonly FileClient _client = new FileClient();
+
+		[Fact]
+		public void RedactsLayersTranslatesConvertsCleansAndRepairs()
+		{
+			string pdf = Samples.Pdf(_folder, "account.pdf", 1, "Account 12345");
+			var areas = PdfRedactor.FindMatches(pdf, new[] { new Regex(@"\d{5}") });
+			Assert.Equal(5, areas.Count);
+			Assert.Equal(1, PdfRedactor.Apply(pdf, areas));
+			string redacted = _client.GetPDFText(pdf);
+			Assert.Contains("Account", redacted);
+			Assert.DoesNotContain("12345", redacted);
+
+			string scan = Path.Combine(_folder, "scan.pdf");
+			Assert.True(_client.ConvertMultiPage(Samples.Tiff(_folder, "scan.tif", 1), scan));
+			Assert.True(PlainTextPdfLayer.Add(scan, "hidden words"));
+			Assert.Contains("hidden words", _client.GetPDFText(scan));
+
+			string source = Samples.Pdf(_folder, "english.pdf", 1, "Good morning");
+			string json = _client.GetPdfLineGeometryJson(source).Replace("Page 1 Good morning", "Seite 1 Guten Morgen");
+			string translated = Path.Combine(_folder, "german.pdf");
+			Assert.True(TranslatedPdfWriter.Write(source, translated, json));
+			Assert.Contains("Seite 1 Guten Morgen", _client.GetPDFText(translated));
+
+			string pdfa = Path.Combine(_folder, "archive.pdf");
+			PdfAConverter.Convert(source, pdfa);
+			Assert.Equal(1, Samples.PdfPages(pdfa));
+
+			string cleaned = Path.Combine(_folder, "cleaned.pdf");
+			var result = PdfPageCleanup.Process(scan, cleaned, new InvertCommand(), null, null, null, () => false, null);
+			Assert.Equal(1, result.Processed);
+			Assert.Equal(1, Samples.PdfPages(cleaned));
+
+			string repaired = Path.Combine(_folder, "repaired.pdf");
+			Assert.DoesNotContain("FAILED", _client.FixPDF(source, repaired));
+			Assert.Equal(1, Samples.PdfPages(repaired));
+		}
+	}
+}
