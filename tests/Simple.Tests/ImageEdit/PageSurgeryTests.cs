@@ -53,6 +53,23 @@ namespace Simple.Tests.ImageEdit
 				Assert.Equal(new Size(50, 120), new Size(image.Width, image.Height));
 		}
 
+		[Fact]
+		public void OpensAPasswordProtectedPdfWithTheClientsPassword()
+		{
+			string plain = Samples.Pdf(_folder, "plain.pdf", 3);
+			string locked = Path.Combine(_folder, "locked.pdf");
+			using (PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(plain, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+			{
+				doc.SecuritySettings.UserPassword = "secret";
+				doc.SecuritySettings.OwnerPassword = "secret";
+				doc.Save(locked);
+			}
+
+			_client.PdfPassword = "secret";
+			Assert.True(_client.DeletePages(locked, new[] { 1 }));
+			Assert.Equal(2, Samples.PdfPages(locked));
+		}
+
 		private string Make(string name, int pages)
 		{
 			return name.EndsWith("pdf") ? Samples.Pdf(_folder, name, pages) : Samples.Tiff(_folder, name, pages);

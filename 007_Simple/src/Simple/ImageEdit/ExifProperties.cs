@@ -421,8 +421,9 @@ namespace Simple.ImageEdit
 					break;
 				case 7://UNDEFINED
 					var unicodePrefix = Encoding.ASCII.GetBytes((value ?? string.Empty));
-					// The value's ASCII bytes are appended after this fixed 8-byte header.
-					var undefinedBytes = new byte[] { 41, 53, 43, 49, 49, 0, 0, 0 };
+					// The value's ASCII bytes are appended after this fixed 8-byte header, "ASCII"
+					// and three NULs.
+					var undefinedBytes = new byte[] { 0x41, 0x53, 0x43, 0x49, 0x49, 0, 0, 0 };
 					Array.Resize(ref undefinedBytes, undefinedBytes.Length + unicodePrefix.Length);
 					Array.Copy(unicodePrefix, 0, undefinedBytes, 8,unicodePrefix.Length);
 					item.Id = (int)tagName;

@@ -27,7 +27,7 @@ namespace Simple.ImageEdit
   /// </summary>
   public partial class FileClient : FileBase
     {
-    private SecureString _PdfSecPassword = null;
+    private SecureString _PdfSecPassword => PdfPassword.ToSecureString();
     private string OEMName;
     private ExifCollection curTags;
     private string curFile;

@@ -191,7 +191,7 @@ namespace Simple.ImageEdit
                                         var sz = Canvas.CalculateTextSize(NewText, new System.Drawing.Font(FontName, FontSize));
                                         TextAnnotation tAnn = null;
                                         //Make compatible on 300 and 600dpi images                                
-                                        double ratio = (double)(PDFXResolution / 96);
+                                        double ratio = PDFXResolution / 96.0;
                                         // Get the visual extents of the text, using the font characteristics to normalized 96Dpi or?
                                         // The visual extents is the length and height of the text in page coordinates
                                         // add adjusment from 96dpi to resolution of the image, can be 96,150,200,300,600

@@ -422,7 +422,7 @@ namespace Simple.ImageEdit
                 }
                 catch (Exception ex1)
                 {
-                    ProcLog.Append(string.Format("Error in Save to PDF {0}", ex1.Message), "", DiagLevel.Notice);
+                    ProcLog.Append(string.Format("Error in Save to TIFF {0}", ex1.Message), "", DiagLevel.Notice);
                     throw ex1;
                 }
             }
