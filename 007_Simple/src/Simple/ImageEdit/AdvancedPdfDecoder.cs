@@ -52,9 +52,10 @@ namespace Simple.ImageEdit
 
       try
       {
-        decoder = RegisteredDecoders.GetDecoderFromType(typeof(PdfDecoder)) as PdfDecoder;
         // The shared decoder is taken out of the registry so this class owns it and its resolution
-        // changes do not leak to other readers.
+        // changes do not leak to other readers. When another instance already took it, this one
+        // gets its own.
+        decoder = RegisteredDecoders.GetDecoderFromType(typeof(PdfDecoder)) as PdfDecoder ?? new PdfDecoder();
         RegisteredDecoders.Decoders.Remove(decoder);
       }
       catch

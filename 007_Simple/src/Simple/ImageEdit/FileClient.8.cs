@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using Atalasoft.Imaging.Codec;
-using Atalasoft.Imaging.Codec.Pdf;
 using Perceptive.DocumentFilters;
 using Simple.ControlLibrary.Controls;
 using Simple.FileEditor;
@@ -18,7 +17,12 @@ namespace Simple.ImageEdit
     {
         #region Conversion and PDF state
 
-        private PdfDecoder _pdfd = new PdfDecoder();
+        /// <summary>
+        /// The PDF decoder every reader uses: an AdvancedPdfDecoder registered once in place of the
+        /// plain one, whose page height SetPDFAdjustedHeight sets.
+        /// </summary>
+        private readonly AdvancedPdfDecoder _pdfd = RegisteredPdfDecoder();
+        private static readonly object _pdfdLock = new object();
         private int PDFAdjustedHeight;
         private string _PDFProblems = string.Empty;
         /// <summary>File names (lower case) MoveBadImages never moves.</summary>
@@ -29,6 +33,20 @@ namespace Simple.ImageEdit
         private ControlLibrary.EML _eml;
         private string curPdfFormFile;
         private Dictionary<string, string> FieldValues = new Dictionary<string, string>();
+
+        private static AdvancedPdfDecoder RegisteredPdfDecoder()
+        {
+            lock (_pdfdLock)
+            {
+                AdvancedPdfDecoder decoder = RegisteredDecoders.GetDecoderFromType(typeof(AdvancedPdfDecoder)) as AdvancedPdfDecoder;
+                if (decoder == null)
+                {
+                    decoder = new AdvancedPdfDecoder();
+                    RegisteredDecoders.Decoders.Add(decoder);
+                }
+                return decoder;
+            }
+        }
 
         #endregion
 
