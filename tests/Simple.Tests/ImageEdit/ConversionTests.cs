@@ -19,7 +19,7 @@ namespace Simple.Tests.ImageEdit
 			Assert.Equal(2, Samples.PdfPages(pdf));
 
 			string back = Path.Combine(_folder, "back.tif");
-			Assert.True(_client.ConvertMultiPage(pdf, back));
+			Assert.True(_client.ConvertMultiPage(pdf, back), _client.LastException?.ToString());
 			Assert.Equal(2, _client.GetPageCount(back));
 
 			string png = Samples.Image(_folder, "photo.png");

@@ -1,5 +1,5 @@
 using Atalasoft.Imaging;
-using Atalasoft.Imaging.ImageProcessing;
+using Atalasoft.Imaging.ImageProcessing.Transforms;
 using Atalasoft.Imaging.ImageProcessing.Document;
 using Simple.FileEditor;
 using Simple.ImageEdit;

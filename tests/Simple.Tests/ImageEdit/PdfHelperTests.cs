@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text.RegularExpressions;
-using Atalasoft.Imaging.ImageProcessing;
+using Atalasoft.Imaging.ImageProcessing.Channels;
 using Simple.ImageEdit;
 using Xunit;
 

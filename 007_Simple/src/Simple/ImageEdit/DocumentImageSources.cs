@@ -62,8 +62,8 @@ namespace Simple.ImageEdit
         public TiffDocumentImageSource(TiffDocument document, ImageCommand command, int[] pages, int resX, int resY, PageProgressHandler progress)
             : base(command, pages, progress)
         {
-            document.Save(_file);
             _pageCount = document.Pages.Count;
+            document.Save(_file);
         }
 
         protected override int PageCount => _pageCount;
@@ -85,8 +85,8 @@ namespace Simple.ImageEdit
         public PdfDocumentImageSource(PdfDocument document, ImageCommand command, int[] pages, int resX, int resY, PageProgressHandler progress)
             : base(command, pages, progress)
         {
-            document.Save(_file);
             _pageCount = document.Pages.Count;
+            document.Save(_file);
             _decoder.Resolution = resX;
         }
 
