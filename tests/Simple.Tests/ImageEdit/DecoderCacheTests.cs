@@ -15,6 +15,8 @@ namespace Simple.Tests.ImageEdit
 		public void DecodesCachesInspectsAndCleans()
 		{
 			string pdf = Samples.Pdf(_folder, "doc.pdf", 2, "text");
+			// A client registers the shared decoder; one made after it renders on its own.
+			new FileClient();
 			AdvancedPdfDecoder decoder = new AdvancedPdfDecoder(100);
 			using (FileStream fs = File.OpenRead(pdf))
 			{
@@ -39,8 +41,9 @@ namespace Simple.Tests.ImageEdit
 			using (AtalaImage dark = Dark(400, 400))
 			{
 				Assert.True(DarkBackgroundCleaner.BackgroundLevel(dark) < 128);
-				using (AtalaImage clean = DarkBackgroundCleaner.CleanForRecognition(dark))
-					Assert.NotNull(clean);
+				DarkBackgroundCleaner.Assessment assessment;
+				using (AtalaImage clean = DarkBackgroundCleaner.CleanForRecognition(dark, out assessment))
+					Assert.True(clean != null, assessment.ToString());
 			}
 
 			using (AtalaImage holes = Dark(400, 400))
@@ -48,16 +51,19 @@ namespace Simple.Tests.ImageEdit
 				Assert.Equal(400, result.Width);
 		}
 
-		/// <summary>A dark gray page with a few light strokes, at 200 dpi.</summary>
+		/// <summary>A dark halftone page (a dot screen) with a few black strokes, at 200 dpi.</summary>
 		private static AtalaImage Dark(int width, int height)
 		{
 			using (Bitmap bitmap = new Bitmap(width, height))
 			{
 				using (Graphics g = Graphics.FromImage(bitmap))
 				{
-					g.Clear(Color.FromArgb(60, 60, 60));
+					g.Clear(Color.FromArgb(50, 50, 50));
+					for (int y = 0; y < height; y += 2)
+						for (int x = y % 4; x < width; x += 4)
+							g.FillRectangle(Brushes.DimGray, x, y, 1, 1);
 					for (int y = 50; y < height - 50; y += 40)
-						g.FillRectangle(Brushes.White, 60, y, width - 120, 6);
+						g.FillRectangle(Brushes.Black, 60, y, width - 120, 3);
 				}
 				bitmap.SetResolution(200, 200);
 				return AtalaImage.FromBitmap(bitmap, false);

@@ -25,11 +25,9 @@ namespace Simple.Tests.ImageEdit
 			_client.ImprintImage(pdf, "RECEIVED", 1, 1, new Point(100, 100), 24, "DejaVu Sans", false, 4, "-", false, false, true, false, false, 1.0, 0);
 			Assert.Contains("RECEIVED-0001", _client.GetPDFText(pdf));
 
-			using (AtalaImage white = new AtalaImage(40, 40, PixelFormat.Pixel24bppBgr))
-			using (Bitmap black = new Bitmap(10, 10))
+			using (Bitmap black = Fill(10, 10, Color.Black))
+			using (Bitmap page = Fill(40, 40, Color.White))
 			{
-				using (Graphics g = Graphics.FromImage(black)) g.Clear(Color.Black);
-				using (Bitmap page = Fill(white, Color.White))
 				using (AtalaImage blended = _client.ApplyWatermark(AtalaImage.FromBitmap(black, false), AtalaImage.FromBitmap(page, false), new Point(5, 5), 0.5, 0, true))
 				using (Bitmap result = blended.ToBitmap())
 				{
@@ -40,25 +38,26 @@ namespace Simple.Tests.ImageEdit
 
 			string demo = Samples.Tiff(_folder, "demo.tif", 1);
 			_client.BurnAnnotations(demo, true);
-			Assert.True(Ink(demo, 0, new Rectangle(50, 150, 100, 100)) > 0);
+			// The notice is burned at 35% opacity across the middle of the page.
+			Assert.True(Ink(demo, 0, new Rectangle(50, 150, 100, 100), 0.95f) > 0);
 		}
 
-		private static Bitmap Fill(AtalaImage size, Color color)
+		private static Bitmap Fill(int width, int height, Color color)
 		{
-			Bitmap bitmap = new Bitmap(size.Width, size.Height);
+			Bitmap bitmap = new Bitmap(width, height);
 			using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(color);
 			return bitmap;
 		}
 
 		/// <summary>The number of dark pixels of a page inside an area.</summary>
-		private static int Ink(string file, int frame, Rectangle area)
+		private static int Ink(string file, int frame, Rectangle area, float brightness = 0.5f)
 		{
 			int ink = 0;
 			using (AtalaImage image = new AtalaImage(file, frame, null))
 			using (Bitmap bitmap = image.ToBitmap())
 				for (int y = area.Top; y < area.Bottom; y++)
 					for (int x = area.Left; x < area.Right; x++)
-						if (bitmap.GetPixel(x, y).GetBrightness() < 0.5f)
+						if (bitmap.GetPixel(x, y).GetBrightness() < brightness)
 							ink++;
 			return ink;
 		}
