@@ -1022,12 +1022,10 @@ namespace Simple.ImageEdit {
                         {
                             TiffDocument origDoc = new TiffDocument(infs);
                             TiffDocument splitDoc = new TiffDocument();
-                            // One slot per output file, rounded up: 10 pages with FileSize 3 need
-                            // 4 slots. A FileSize of 0 throws here, and the method returns null.
-                            if (origDoc.Pages.Count % FileSize > 0)
-                                res = new string[origDoc.Pages.Count / FileSize + 1];
-                            else
-                                res = new string[origDoc.Pages.Count / FileSize];
+                            // One slot per page at most, since split positions (SelPages) can
+                            // make more files than FileSize alone; the array is cut to the files
+                            // written below.
+                            res = new string[origDoc.Pages.Count];
                             foreach (TiffPage page in origDoc.Pages)
                             {
                                 if (CancelCurrentOp)
@@ -1075,6 +1073,7 @@ namespace Simple.ImageEdit {
                                 splitDoc = null;
                                 counter += 1;
                             }
+                            Array.Resize(ref res, counter);
                             splitDoc = null;
                             origDoc = null;
                         }

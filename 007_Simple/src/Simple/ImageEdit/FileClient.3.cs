@@ -29,12 +29,9 @@ namespace Simple.ImageEdit
 
 			PdfDocument dDoc = new PdfDocument();
 			tdoc = new PdfDocument(afs, null, null, null, GetPDFRepairOptions());
-			// There is one slot per output file, rounding up: 10 pages with FileSize 3 give 4
-			// files. FileSize must be above zero, or this divides by zero.
-			if (tdoc.Pages.Count % FileSize > 0)
-				DestFiles = new string[tdoc.Pages.Count / FileSize + 1];
-			else
-				DestFiles = new string[tdoc.Pages.Count / FileSize];
+			// One slot per page at most, since split positions (SelPages) can make more files
+			// than FileSize alone; the array is cut to the files written below.
+			DestFiles = new string[tdoc.Pages.Count];
 
 			foreach (PdfPage page in tdoc.Pages)
 			{
@@ -87,6 +84,7 @@ namespace Simple.ImageEdit
 			tdoc.Close();
 			dDoc = null;
 			tdoc = null;
+			Array.Resize(ref DestFiles, cPage);
 			return DestFiles;
 		}
 
