@@ -343,7 +343,7 @@ namespace Simple.ImageEdit
         public void ConvertFilesToPDF(string[] files, bool delete)
         {
             // Created once and handed ConvertToPdfWebView, then reused for every email after that.
-            if (_eml == null) { _eml = new ControlLibrary.EML(ConvertToPdfWebView); }
+            if (_eml == null) { _eml = new ControlLibrary.EML.EmailToPdf(ConvertToPdfWebView); }
             foreach (string fl in files)
             {
                 // PDFs are skipped, and so are files whose type is not in the list below. The

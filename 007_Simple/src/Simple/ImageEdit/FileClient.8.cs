@@ -30,7 +30,7 @@ namespace Simple.ImageEdit
         private readonly PdfEncoder _encPDF = new PdfEncoder();
         private readonly TiffEncoder _encTIFF = new TiffEncoder();
         private HtmlToPdfHost _host;
-        private ControlLibrary.EML _eml;
+        private ControlLibrary.EML.EmailToPdf _eml;
         private string curPdfFormFile;
         private Dictionary<string, string> FieldValues = new Dictionary<string, string>();
 

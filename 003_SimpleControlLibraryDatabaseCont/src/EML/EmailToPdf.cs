@@ -5,18 +5,18 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace Simple.ControlLibrary
+namespace Simple.ControlLibrary.EML
 {
     /// <summary>
     /// Turns a saved e-mail (.eml, MIME) into a PDF: the message's headers and body are written as
     /// an HTML page, which the printer handed in prints to the PDF file.
     /// </summary>
-    public class EML
+    public class EmailToPdf
     {
         private readonly Action<string, string> _printToPdf;
 
         /// <param name="printToPdf">Prints an HTML file (first argument) to a PDF file (second).</param>
-        public EML(Action<string, string> printToPdf)
+        public EmailToPdf(Action<string, string> printToPdf)
         {
             _printToPdf = printToPdf;
         }
