@@ -9,10 +9,12 @@ using System.Linq;
 using System.Net;
 
 using Microsoft.VisualBasic;
+using Strings = Microsoft.VisualBasic.Strings;
 
 using System.Runtime.InteropServices.ComTypes;
 
 using Microsoft.SharePoint.Client;
+using Microsoft.Graph;
 
 using File = Microsoft.SharePoint.Client.File;
 
@@ -857,6 +859,7 @@ namespace Simple.SharePoint
             return new Simple.ControlLibrary.OAuth.MsalTokenSource(
                 new Simple.ControlLibrary.OAuth.MsalTokenSourceOptions
                 {
+                    Instance = Reg32.GetLMSetting("JalnoNix", "Misc", "SharePointLoginUrl", "https://login.microsoftonline.com"),
                     ClientId = clientId,
                     TenantId = tenantId,
                     ClientSecret = clientSecret,
@@ -956,7 +959,7 @@ namespace Simple.SharePoint
             catch (NotSupportedException) { }
             var authProvider = new Microsoft.Kiota.Abstractions.Authentication.BaseBearerTokenAuthenticationProvider(
                 new MsalAccessTokenProvider(this));
-            _graphClient = new Microsoft.Graph.GraphServiceClient(authProvider);
+            _graphClient = new Microsoft.Graph.GraphServiceClient(authProvider, Reg32.GetLMSetting("JalnoNix", "Misc", "SharePointGraphUrl", "https://graph.microsoft.com/v1.0"));
         }
 
         /// <summary>

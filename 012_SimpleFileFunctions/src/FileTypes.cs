@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Simple.FileFunctions
@@ -19,6 +20,16 @@ namespace Simple.FileFunctions
 			}
 
 			return Path.GetExtension(fileName).TrimStart('.');
+		}
+
+		/// <summary>
+		/// True when the file's extension is one of <paramref name="types"/>, a comma-separated
+		/// list such as "tif,pdf" (any case).
+		/// </summary>
+		public static bool IsInType(string fileName, string types)
+		{
+			string ext = GetFileExtension(fileName);
+			return ext.Length > 0 && Array.Exists(types.Split(','), t => t.Trim().TrimStart('.').Equals(ext, StringComparison.OrdinalIgnoreCase));
 		}
 	}
 }

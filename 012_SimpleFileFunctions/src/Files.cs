@@ -74,5 +74,38 @@ namespace Simple.FileFunctions
 				Thread.Sleep(100);
 			}
 		}
+
+		/// <summary>
+		/// A new file name in the temp folder of <paramref name="company"/>, with the extension
+		/// given, or that of the file given (e.g. "pdf" or <c>C:\in\scan.pdf</c>).
+		/// </summary>
+		public static string TempFileExt(string extension, string company = "Simple")
+		{
+			if (extension.IndexOfAny(new[] { '.', '\\', '/' }) >= 0)
+				extension = FileTypes.GetFileExtension(extension);
+			string folder = Path.Combine(Path.GetTempPath(), company ?? "Simple");
+			Directory.CreateDirectory(folder);
+			return Path.Combine(folder, Guid.NewGuid().ToString("N") + "." + extension);
+		}
+
+		/// <summary>
+		/// Moves a file; with <paramref name="overwrite"/> an existing destination is deleted
+		/// first. False when the move failed and <paramref name="ignoreErrors"/> is set.
+		/// </summary>
+		public static bool Move(string sourceFile, string destFile, bool overwrite = false, bool removeReadOnly = false, bool ignoreErrors = false)
+		{
+			try
+			{
+				if (overwrite)
+					Delete(destFile, false, removeReadOnly, 2000);
+				File.Move(sourceFile, destFile);
+				return true;
+			}
+			catch (Exception)
+			{
+				if (ignoreErrors) return false;
+				throw;
+			}
+		}
 	}
 }
