@@ -959,7 +959,9 @@ namespace Simple.SharePoint
             catch (NotSupportedException) { }
             var authProvider = new Microsoft.Kiota.Abstractions.Authentication.BaseBearerTokenAuthenticationProvider(
                 new MsalAccessTokenProvider(this));
-            _graphClient = new Microsoft.Graph.GraphServiceClient(authProvider, Reg32.GetLMSetting("JalnoNix", "Misc", "SharePointGraphUrl", "https://graph.microsoft.com/v1.0"));
+            // Mono lacks winhttp.dll, the SDK's default handler on .NET Framework: there the managed handler sends.
+            var httpClient = Microsoft.Graph.GraphClientFactory.Create(finalHandler: Type.GetType("Mono.Runtime") != null ? new System.Net.Http.HttpClientHandler() : null);
+            _graphClient = new Microsoft.Graph.GraphServiceClient(httpClient, authProvider, Reg32.GetLMSetting("JalnoNix", "Misc", "SharePointGraphUrl", "https://graph.microsoft.com/v1.0"));
         }
 
         /// <summary>
@@ -1106,7 +1108,7 @@ namespace Simple.SharePoint
             // never the bare "/sites" segment (take stops at 2). Any other URL, or a /sites/ path
             // with only one segment, tries the root site alone. The empty string always comes last
             // and means the root site.
-            var segs = siteUri.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var segs = SafeUnescape(siteUri.AbsolutePath).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             if (segs.Length >= 2 && (segs[0].Equals("sites", StringComparison.OrdinalIgnoreCase) || segs[0].Equals("teams", StringComparison.OrdinalIgnoreCase)))
             {
                 for (int take = segs.Length; take >= 2; take--)
@@ -1317,7 +1319,7 @@ namespace Simple.SharePoint
                 if (strField.Contains("="))
                 {
                     var strData = Strings.Split(strField, "=");
-                    // Keys go to Graph exactly as written, with no title-to-internal-name lookup
+                    // Keys are column titles or internal names, resolved to internal names below
                     // as on the on-premises path. A repeated key keeps its last value, and every
                     // value is sent as a string.
                     if (strData.Length >= 2) updates[strData[0]] = strData[1];
@@ -1334,6 +1336,9 @@ namespace Simple.SharePoint
                 return;
             }
             var listItemId = ids.ListItemId;
+            var columns = RunSync(() => _graphClient.Sites[ids.SiteId].Lists[ids.ListId].Columns.GetAsync())?.Value ?? new List<Microsoft.Graph.Models.ColumnDefinition>();
+            updates = updates.GroupBy(kvp => columns.FirstOrDefault(c => c.DisplayName == kvp.Key || c.Name == kvp.Key)?.Name ?? kvp.Key)
+                .ToDictionary(g => g.Key, g => g.Last().Value);
             try
             {
                 // One PATCH sets all columns. If it is rejected, each column is retried alone so
@@ -1417,7 +1422,8 @@ namespace Simple.SharePoint
             // error string. All outcomes come back as strings, "" on success.
             if (!Connected)
             {
-                Reconnect(true);
+                try { Reconnect(true); }
+                catch (Exception ex) { return ex.Message; }
                 if (!Connected)
                     return "Not Connected to SharePoint";
             }

@@ -1,0 +1,34 @@
+using System.IO;
+using Simple.SharePoint;
+using Xunit;
+
+namespace Simple.Tests.SharePoint
+{
+	/// <summary>On-premises SharePoint through the client object model, on the CSOM stand-in.</summary>
+	[Collection("FileFunctions")]
+	public class OnPremisesTests
+	{
+		private const string Url = SharePointSite.OnPremUrl;
+
+		[Fact]
+		public void UploadSetsFieldsThatGetDocumentDataFindsTheFileBy()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint();
+				Assert.True(sp.Connect(Url + "/In"));
+				var src = site.Source("a.pdf", 1000);
+
+				Assert.Equal("", sp.UploadAndSetData(src, Url + "/In/2026/a.pdf", "Title=A|Due Date=2026-01-02"));
+				Assert.Equal("", sp.UploadAndSetData(site.Source("b.pdf", 10), Url + "/In/2026/b.pdf", "Title=B|Due Date=2026-01-02"));
+
+				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(Path.Combine(site.Library(SharePointSite.OnPremHost), "In", "2026", "a.pdf")));
+				var data = sp.GetDocumentData("Shared Documents", "Due_x0020_Date", "2026-01-02", "Title", "A", null, null);
+				var names = data[0].Split('|');
+				var values = data[1].Split('|');
+				Assert.Equal("a.pdf", values[System.Array.IndexOf(names, "FileLeafRef")]);
+				Assert.Equal("2026-01-02", values[System.Array.IndexOf(names, "Due_x0020_Date")]);
+			}
+		}
+	}
+}

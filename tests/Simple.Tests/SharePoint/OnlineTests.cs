@@ -1,0 +1,103 @@
+using System.IO;
+using System.Linq;
+using Simple.SharePoint;
+using Xunit;
+
+namespace Simple.Tests.SharePoint
+{
+	/// <summary>SharePoint Online through Microsoft Graph, on the Graph stand-in.</summary>
+	[Collection("FileFunctions")]
+	public class OnlineTests
+	{
+		private const string Url = SharePointSite.Url;
+
+		[Fact]
+		public void UploadStoresTheFileSetsItsFieldsAndCreatesItsFolders()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url + "/In"));
+				var src = site.Source("a.pdf", 1000);
+
+				Assert.Equal("", sp.UploadAndSetData(src, Url + "/In/2026/a.pdf", "Title=A|Due Date=2026-01-02"));
+
+				var stored = Path.Combine(site.Library(), "In", "2026", "a.pdf");
+				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(stored));
+				Assert.Equal("A", SharePointSite.Field(stored, "Title"));
+				Assert.Equal("2026-01-02", SharePointSite.Field(stored, "Due_x0020_Date"));
+			}
+		}
+
+		[Fact]
+		public void FileOver4MiBGoesThroughAnUploadSession()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url));
+				var src = site.Source("big.tif", 5 * 1024 * 1024 + 7);
+
+				Assert.Equal("", sp.UploadAndSetData(src, Url + "/big.tif", "Title=Big"));
+
+				var stored = Path.Combine(site.Library(), "big.tif");
+				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(stored));
+				Assert.Equal("Big", SharePointSite.Field(stored, "Title"));
+				Assert.Contains(site.Server.Requests, r => r.StartsWith("PUT /upload/"));
+			}
+		}
+
+		[Fact]
+		public void UploadIntoALibraryThatChecksFilesOutChecksTheFileIn()
+		{
+			using (var site = new SharePointSite("ForceCheckout=\"TRUE\""))
+			{
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url));
+
+				Assert.Equal("", sp.UploadAndSetData(site.Source("c.pdf", 100), Url + "/c.pdf", ""));
+
+				Assert.Null(SharePointSite.Item(Path.Combine(site.Library(), "c.pdf")).Attribute("CheckOutType"));
+				Assert.Contains(site.Server.Requests, r => r.Contains("/checkin "));
+			}
+		}
+
+		[Fact]
+		public void BrowsesSitesLibrariesFoldersAndFiles()
+		{
+			using (var site = new SharePointSite())
+			{
+				Directory.CreateDirectory(Path.Combine(site.Library(), "In", "2026"));
+				File.WriteAllText(Path.Combine(site.Library(), "In", "x.pdf"), "x");
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url));
+
+				Assert.Contains(sp.ListSites(""), s => s.EndsWith("|" + SharePointSite.Host + "|https://" + SharePointSite.Host));
+				var found = Assert.Single(sp.ListSites("team")).Split('|');
+				Assert.Equal("Team Site", found[1]);
+				var library = Assert.Single(sp.ListDocumentLibraries(found[0])).Split('|');
+				Assert.Equal("Shared Documents", library[1]);
+				Assert.Equal("In", Assert.Single(sp.ListFolders(library[0], "")).Split('|')[2]);
+				Assert.Equal("In/2026", Assert.Single(sp.ListFolders(library[0], "In")).Split('|')[2]);
+
+				Assert.True(sp.FileExists(Url + "/In/x.pdf"));
+				Assert.False(sp.FileExists(Url + "/In/y.pdf"));
+				Assert.True(sp.FolderExists(Url + "/In/2026"));
+			}
+		}
+
+		[Fact]
+		public void UnknownSiteGivesTheErrorString()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.False(sp.Connect("https://fabrikam.sharepoint.com/sites/x/Docs"));
+
+				var result = sp.UploadAndSetData(site.Source("a.pdf", 10), "https://fabrikam.sharepoint.com/sites/x/Docs/a.pdf", "Title=A");
+
+				Assert.StartsWith("Could not resolve a SharePoint site", result);
+			}
+		}
+	}
+}
