@@ -11,9 +11,9 @@ namespace Simple.Tests.SharePoint
 		private const string Url = SharePointSite.OnPremUrl;
 
 		[Fact]
-		public void UploadSetsFieldsThatGetDocumentDataFindsTheFileBy()
+		public void UploadSetsFieldsAndChecksInAndGetDocumentDataFindsTheFileByThem()
 		{
-			using (var site = new SharePointSite())
+			using (var site = new SharePointSite("ForceCheckout=\"TRUE\""))
 			{
 				var sp = new SimpleSharePoint();
 				Assert.True(sp.Connect(Url + "/In"));
@@ -22,7 +22,9 @@ namespace Simple.Tests.SharePoint
 				Assert.Equal("", sp.UploadAndSetData(src, Url + "/In/2026/a.pdf", "Title=A|Due Date=2026-01-02"));
 				Assert.Equal("", sp.UploadAndSetData(site.Source("b.pdf", 10), Url + "/In/2026/b.pdf", "Title=B|Due Date=2026-01-02"));
 
-				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(Path.Combine(site.Library(SharePointSite.OnPremHost), "In", "2026", "a.pdf")));
+				var stored = Path.Combine(site.Library(SharePointSite.OnPremHost), "In", "2026", "a.pdf");
+				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(stored));
+				Assert.Null(SharePointSite.Item(stored).Attribute("CheckOutType"));
 				var data = sp.GetDocumentData("Shared Documents", "Due_x0020_Date", "2026-01-02", "Title", "A", null, null);
 				var names = data[0].Split('|');
 				var values = data[1].Split('|');

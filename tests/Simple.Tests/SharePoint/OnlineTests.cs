@@ -30,6 +30,22 @@ namespace Simple.Tests.SharePoint
 		}
 
 		[Fact]
+		public void AColumnTheLibraryLacksLeavesTheOtherFieldsSet()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url));
+
+				Assert.Equal("", sp.UploadAndSetData(site.Source("a.pdf", 10), Url + "/a.pdf", "Title=A|Nope=1|Due Date=2026-01-02"));
+
+				var stored = Path.Combine(site.Library(), "a.pdf");
+				Assert.Equal("A", SharePointSite.Field(stored, "Title"));
+				Assert.Equal("2026-01-02", SharePointSite.Field(stored, "Due_x0020_Date"));
+			}
+		}
+
+		[Fact]
 		public void FileOver4MiBGoesThroughAnUploadSession()
 		{
 			using (var site = new SharePointSite())
