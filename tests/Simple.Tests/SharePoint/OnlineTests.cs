@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using Simple.FileFunctions;
 using Simple.SharePoint;
+using Simple.Tests.ImageEdit;
 using Xunit;
 
 namespace Simple.Tests.SharePoint
@@ -26,6 +28,23 @@ namespace Simple.Tests.SharePoint
 				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(stored));
 				Assert.Equal("A", SharePointSite.Field(stored, "Title"));
 				Assert.Equal("2026-01-02", SharePointSite.Field(stored, "Due_x0020_Date"));
+			}
+		}
+
+		[Fact]
+		public void AppendAddsTheFileToTheServerCopy()
+		{
+			using (var site = new SharePointSite())
+			{
+				Samples.Pdf(site.Library(), "a.pdf", 1, "server");
+				var src = Samples.Pdf(Samples.Folder(), "a.pdf", 1, "local");
+				var sp = new SimpleSharePoint { ServerMode = true, AppendMode = (int)SrcDestFileOptions.Append };
+				Assert.True(sp.Connect(Url));
+
+				Assert.Equal("", sp.UploadAndSetData(src, Url + "/a.pdf", ""));
+
+				using (var doc = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(site.Library(), "a.pdf")))
+					Assert.Equal(new[] { "server", "local" }, doc.GetPages().Select(p => p.Text.Contains("server") ? "server" : p.Text.Contains("local") ? "local" : p.Text).ToArray());
 			}
 		}
 
