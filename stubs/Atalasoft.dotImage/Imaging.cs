@@ -42,10 +42,28 @@ namespace Atalasoft.Imaging
 	/// <summary>An image held as rows of packed pixels (Bgr byte order, 1 bpp most significant bit first).</summary>
 	public class AtalaImage : IDisposable, ICloneable
 	{
-		internal byte[] Bits;
+		private byte[] _bits;
 		internal Color[] Palette;
-		private GCHandle _pin;
 		private Bitmap _drawing;
+
+		/// <summary>The packed pixels; what GetGraphics drew comes back into them on the first read after.</summary>
+		internal byte[] Bits
+		{
+			get
+			{
+				if (_drawing != null)
+				{
+					Bitmap drawing = _drawing;
+					_drawing = null;
+					using (AtalaImage drawn = FromBitmap(drawing, true))
+						for (int y = 0; y < Height; y++)
+							for (int x = 0; x < Width; x++) SetColor(x, y, drawn.GetColor(x, y));
+					drawing.Dispose();
+				}
+				return _bits;
+			}
+			set { _bits = value; }
+		}
 
 		public AtalaImage(int width, int height, PixelFormat pixelFormat)
 		{
@@ -279,23 +297,21 @@ namespace Atalasoft.Imaging
 			return true;
 		}
 
-		/// <summary>A Graphics that draws straight onto this image's pixels (24 and 32 bpp images).</summary>
+		/// <summary>A Graphics that draws on a 32 bpp copy of this image (libgdiplus draws on no 24 bpp or
+		/// indexed memory); the drawing is written back in the image's own format when its pixels are next read.</summary>
 		public Graphics GetGraphics()
 		{
-			System.Drawing.Imaging.PixelFormat format = GdiFormat(PixelFormat);
-			if (Palette != null || PixelFormat == PixelFormat.Pixel8bppGrayscale || format == System.Drawing.Imaging.PixelFormat.Undefined)
-				throw new NotSupportedException("Graphics can't draw on an image in " + PixelFormat + ".");
 			if (_drawing == null)
 			{
-				_pin = GCHandle.Alloc(Bits, GCHandleType.Pinned);
-				_drawing = new Bitmap(Width, Height, RowStride, format, _pin.AddrOfPinnedObject());
+				new AtalaImage(1, 1, PixelFormat).SetColor(0, 0, Color.Black);   // refuses formats the drawing can't come back into
+				using (AtalaImage copy = GetChangedPixelFormat(PixelFormat.Pixel32bppBgra)) _drawing = copy.ToBitmap();
 			}
 			return Graphics.FromImage(_drawing);
 		}
 
 		public void Dispose()
 		{
-			if (_drawing != null) { _drawing.Dispose(); _drawing = null; _pin.Free(); }
+			if (_drawing != null) { _drawing.Dispose(); _drawing = null; }
 		}
 	}
 

@@ -1,5 +1,7 @@
+using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
+using Atalasoft.Imaging.Codec.Pdf;
 using Atalasoft.Imaging.ImageProcessing.Channels;
 using Simple.ImageEdit;
 using Xunit;
@@ -21,8 +23,14 @@ namespace Simple.Tests.ImageEdit
 			string pdf = Samples.Pdf(_folder, "account.pdf", 1, "Account 12345");
 			var areas = PdfRedactor.FindMatches(pdf, new[] { new Regex(@"\d{5}") });
 			Assert.NotEmpty(areas);
-			// Apply draws its black boxes through the stand-in's AtalaImage.GetGraphics, which
-			// libgdiplus refuses to draw on (GDI+ GenericError), so only the matching runs here.
+			Assert.Equal(1, PdfRedactor.Apply(pdf, areas));
+			string redacted = _client.GetPDFText(pdf);
+			Assert.Contains("Page 1 Account", redacted);
+			Assert.DoesNotContain("12345", redacted);
+			using (FileStream stream = File.OpenRead(pdf))
+			using (Bitmap page = new PdfDecoder { Resolution = 72 }.Read(stream, 0, null).ToBitmap())
+				foreach (PdfRedactor.Area area in areas)
+					Assert.Equal(Color.Black.ToArgb(), page.GetPixel((int)area.Box.Left, (int)area.Box.Top).ToArgb());
 
 			string scan = Path.Combine(_folder, "scan.pdf");
 			Assert.True(_client.ConvertMultiPage(Samples.Tiff(_folder, "scan.tif", 1), scan));
