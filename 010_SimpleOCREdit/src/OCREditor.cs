@@ -488,7 +488,7 @@ namespace Simple.OCREdit
 					if (FileTypes.IsInType(FileList[i], "dwg"))
 					{
 						string PDFPath = FileTypes.SetType(FileList[i], "pdf");
-						if (ExportFile(FileList[i], PDFPath, true))
+						if (ExportFile(FileList[i], PDFPath, true, false))
 							FileList[i] = PDFPath;
 					}
 				}

@@ -20,5 +20,18 @@ namespace Simple.FileFunctions
 				return entry == null ? AppDomain.CurrentDomain.BaseDirectory : Path.GetDirectoryName(entry.Location);
 			}
 		}
+
+		/// <summary>
+		/// The path of the program's executable (of the application's base folder when the process
+		/// has no entry assembly).
+		/// </summary>
+		public static string EXEPath
+		{
+			get
+			{
+				Assembly entry = Assembly.GetEntryAssembly();
+				return entry == null ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName) : entry.Location;
+			}
+		}
 	}
 }

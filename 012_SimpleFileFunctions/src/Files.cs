@@ -104,6 +104,14 @@ namespace Simple.FileFunctions
 		}
 
 		/// <summary>
+		/// The name and extension of a file without its folder, e.g. <c>run.txt</c> for <c>C:\log\run.txt</c>.
+		/// </summary>
+		public static string GetFileName(string fileName)
+		{
+			return string.IsNullOrEmpty(fileName) ? fileName : Path.GetFileName(fileName);
+		}
+
+		/// <summary>
 		/// Moves a file, replacing the destination when <paramref name="overwrite"/> is set.
 		/// </summary>
 		/// <param name="source">The file to move.</param>
