@@ -23,5 +23,19 @@ namespace Simple.FileFunctions
 			byte[] data = ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser);
 			return Convert.ToBase64String(data);
 		}
+
+		/// <summary>
+		/// The text <see cref="EncryptString"/> encrypted; an empty text stays empty.
+		/// </summary>
+		public static string DecryptString(ref string text)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return string.Empty;
+			}
+
+			byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(text), null, DataProtectionScope.CurrentUser);
+			return Encoding.UTF8.GetString(data);
+		}
 	}
 }
