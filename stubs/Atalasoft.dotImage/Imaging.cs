@@ -61,6 +61,14 @@ namespace Atalasoft.Imaging
 			else if (pixelFormat == PixelFormat.Pixel4bppIndexed || pixelFormat == PixelFormat.Pixel8bppIndexed) Palette = GrayPalette(pixelFormat == PixelFormat.Pixel4bppIndexed ? 16 : 256);
 		}
 
+		/// <summary>An image of one colour.</summary>
+		public AtalaImage(int width, int height, PixelFormat pixelFormat, Color fill) : this(width, height, pixelFormat)
+		{
+			for (int y = 0; y < height; y++)
+				for (int x = 0; x < width; x++)
+					SetColor(x, y, fill);
+		}
+
 		public AtalaImage(string file) : this(file, 0, null) { }
 		public AtalaImage(string file, int frame, ProgressEventHandler progress)
 		{
