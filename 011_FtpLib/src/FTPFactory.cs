@@ -475,7 +475,7 @@ namespace FtpLib
             Socket dataSocket = createDataSocket();
 
             sendCommand("NLST " + mask);
-            if (m_retValue != 150 && m_retValue != 125)
+            if (m_retValue != 150 && m_retValue != 125 && m_retValue != 226)
             {
                 throw new IOException(m_reply.Substring(4));
             }
@@ -496,7 +496,8 @@ namespace FtpLib
             string[] files = result.Split(new string[] { "\r\n" }, StringSplitOptions.None);
             dataSocket.Close();
 
-            readReply();
+            // The 150 and the 226 may arrive together, in which case the transfer is already confirmed.
+            if (m_retValue != 226) readReply();
             if (m_retValue != 226)
             {
                 throw new IOException(m_reply.Substring(4));
