@@ -49,9 +49,7 @@ namespace JalnoNix
 				}
 			}
 
-			Diag.Error("The job " + job + " was not run: running jobs in this copy comes with the job settings part, which is not in this build yet.");
-			Console.Error.WriteLine("The job " + job + " was not run: running jobs is not in this build yet.");
-			return JobHandoff.ResultError;
+			return JobRun.Run(job);
 		}
 
 		/// <summary>The job file of a <c>/c:&lt;job&gt;</c> (or <c>-c:</c>) argument, quotes removed; null when none.</summary>

@@ -23,7 +23,7 @@ namespace Simple.Settings
     /// controls, output and log previews, and the commands that open, save and run a job. Most list
     /// properties call WizardCollections on every read; the ones that cache say so.
     /// </summary>
-    public class UserSettings : INotifyPropertyChanged
+    public partial class UserSettings : INotifyPropertyChanged
     {
         public string ConfigString = string.Empty;
         private SimpleConfig _ConfigFile;

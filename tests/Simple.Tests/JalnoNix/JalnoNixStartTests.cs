@@ -9,7 +9,7 @@ namespace Simple.Tests
 	/// <summary>JalnoNix.exe as UserSettings.RunJalnoNix starts it: <c>JalnoNix.exe /c:"job"</c>.</summary>
 	public class JalnoNixStartTests
 	{
-		private static int Run(string job, out string errors)
+		internal static int Run(string job, out string errors)
 		{
 			// The project reference puts JalnoNix.exe beside the tests; off Windows it runs under Mono.
 			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalnoNix.exe");
@@ -35,16 +35,6 @@ namespace Simple.Tests
 
 			Assert.Equal(1, code);
 			Assert.Contains("cannot run unattended. Its input is the scanner", errors);
-		}
-
-		[Fact]
-		public void UnattendedJobWithNoOpenCopyIsNotRunYet()
-		{
-			string errors;
-			int code = Run(Scratch.Job(Scratch.Folder(), "<INDEX><PRE-INDEX_BATCH>true</PRE-INDEX_BATCH></INDEX>"), out errors);
-
-			Assert.Equal(2, code);
-			Assert.Contains("was not run", errors);
 		}
 	}
 }
