@@ -9,7 +9,7 @@ using Simple.Tests.FileFunctions;
 using Simple.Tests.SharePoint;
 using Xunit;
 
-namespace Simple.Tests
+namespace Simple.Tests.JalnoNix
 {
 	/// <summary>JalnoNix.exe /c:"job" runs the job: issue 5 job 9 and issue 6 job 7.</summary>
 	[Collection("FileFunctions")]
