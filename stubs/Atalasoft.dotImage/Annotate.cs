@@ -2,6 +2,7 @@
 // annotation data (text and embedded images) and layers. Text annotations go into a PDF as FreeText
 // annotations and come back out of one; layers are written to and read from an XML packet stored as
 // an image's XMP. Wang (TIFF tag 32932) annotations are not decoded: they read as an empty layer.
+// Pens (with line caps), fonts and the PDF markup kinds are the settings the WPF annotations carry.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -49,16 +50,32 @@ namespace Atalasoft.Annotate
 
 	public class AnnotationPen
 	{
+		public AnnotationPen(Color color) : this(color, 1) { }
 		public AnnotationPen(Color color, float width) { Color = color; Width = width; }
 		public Color Color { get; }
 		public float Width { get; }
+		public AnnotationLineCap StartCap { get; set; }
+		public AnnotationLineCap EndCap { get; set; }
 	}
+
+	public enum AnnotationLineCapStyle { None, OpenArrow, Diamond, DiamondAnchor }
+
+	/// <summary>The shape drawn at one end of a line, Size big.</summary>
+	public class AnnotationLineCap
+	{
+		public AnnotationLineCap(AnnotationLineCapStyle style, SizeF size) { Style = style; Size = size; }
+		public AnnotationLineCapStyle Style { get; }
+		public SizeF Size { get; }
+	}
+
+	/// <summary>Whether an annotation shows its grips (resize handles) when selected.</summary>
+	public enum AnnotationGripMode { None, Rectangular }
 
 	public class AnnotationFont
 	{
 		public AnnotationFont(string name, float size) { Name = name; Size = size; }
 		public string Name { get; }
-		public float Size { get; }
+		public float Size { get; set; }
 	}
 
 	/// <summary>A text annotation; Bounds are in the page's units with the origin at the top left.</summary>
@@ -97,6 +114,12 @@ namespace Atalasoft.Annotate
 		public SizeF Size { get; set; }
 		public void Dispose() { }
 	}
+}
+
+namespace Atalasoft.Annotate.Pdf
+{
+	/// <summary>The kinds of PDF text markup an annotation can be.</summary>
+	public enum PdfMarkupType { Highlight, Underline, StrikeOut }
 }
 
 namespace Atalasoft.Annotate.UI

@@ -161,10 +161,12 @@ namespace Atalasoft.Imaging.Codec
 			return multi != null ? multi.GetImageInfo(stream, frame) : decoder.GetImageInfo(stream);
 		}
 
-		public static ImageInfo GetImageInfo(string path)
+		public static ImageInfo GetImageInfo(string path) { return GetImageInfo(path, 0); }
+
+		public static ImageInfo GetImageInfo(string path, int frame)
 		{
 			using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-				return GetImageInfo(fs);
+				return GetImageInfo(fs, frame);
 		}
 
 		internal static AtalaImage Read(Stream stream, int frame)

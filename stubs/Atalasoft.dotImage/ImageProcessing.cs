@@ -1,5 +1,5 @@
 // Stand-in for Atalasoft DotImage's image commands (Atalasoft.Imaging.ImageProcessing...). Rotate,
-// crop, invert, resample, overlay, pixel-format change, thresholding and colour detection do the pixel
+// flip, crop, invert, resample, overlay, pixel-format change, thresholding and colour detection do the pixel
 // work; the document-cleanup commands with no served equivalent (deskew, despeckle, border, hole-punch
 // and blob removal) are plain and hand the image back unchanged.
 using System;
@@ -25,6 +25,8 @@ namespace Atalasoft.Imaging.ImageProcessing
 
 		/// <summary>Converts an image in an unsupported pixel format first, instead of refusing it.</summary>
 		public bool ApplyToAnyPixelFormat { get; set; }
+		/// <summary>Plain: commands run on the calling thread whatever this says.</summary>
+		public bool AutoThread { get; set; }
 		public virtual PixelFormat[] SupportedPixelFormats { get { return _all; } }
 
 		public bool IsPixelFormatSupported(PixelFormat pixelFormat) { return SupportedPixelFormats.Contains(pixelFormat); }
@@ -266,6 +268,27 @@ namespace Atalasoft.Imaging.ImageProcessing.Transforms
 		}
 	}
 
+	public enum FlipDirection { Horizontal, Vertical }
+
+	/// <summary>Mirrors the image left to right (Horizontal) or top to bottom (Vertical).</summary>
+	public class FlipCommand : ImageCommand
+	{
+		public FlipCommand(FlipDirection direction) { Direction = direction; }
+		public FlipDirection Direction { get; }
+
+		protected override AtalaImage PerformActualCommand(AtalaImage source, AtalaImage dest, Rectangle imageArea, ref ImageResults results)
+		{
+			AtalaImage result = new AtalaImage(source.Width, source.Height, source.PixelFormat) { Resolution = source.Resolution };
+			if (source.Palette != null) result.Palette = (System.Drawing.Color[])source.Palette.Clone();
+			int bits = AtalaImage.GetPixelFormatDepth(source.PixelFormat);
+			bool horizontal = Direction == FlipDirection.Horizontal;
+			for (int y = 0; y < source.Height; y++)
+				for (int x = 0; x < source.Width; x++)
+					Transfer.Copy(source, x, y, result, horizontal ? source.Width - 1 - x : x, horizontal ? y : source.Height - 1 - y, bits);
+			return result;
+		}
+	}
+
 	internal static class Transfer
 	{
 		/// <summary>Copies one pixel's stored value between images of the same pixel format.</summary>
@@ -414,7 +437,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Document
 		}
 	}
 
-	public enum AutoDeskewCropMode { Off, Crop }
+	public enum AutoDeskewCropMode { Off, None, Crop }
 
 	/// <summary>Plain: skew is not measured; the image comes back unchanged.</summary>
 	public class AutoDeskewCommand : ImageCommand

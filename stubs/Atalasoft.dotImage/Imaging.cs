@@ -231,6 +231,12 @@ namespace Atalasoft.Imaging
 			}
 		}
 
+		/// <summary>Puts the image on the clipboard; the owner window is not needed here.</summary>
+		public void CopyToClipboard(IntPtr owner)
+		{
+			using (Bitmap bitmap = ToBitmap()) System.Windows.Forms.Clipboard.SetImage(bitmap);
+		}
+
 		public Bitmap ToBitmap()
 		{
 			System.Drawing.Imaging.PixelFormat format = GdiFormat(PixelFormat);
@@ -328,7 +334,7 @@ namespace Atalasoft.Imaging
 		public ImageException(string message) : base(message) { }
 	}
 
-	public class ImageCollection : List<AtalaImage>
+	public class ImageCollection : List<AtalaImage>, IDisposable
 	{
 		public ImageCollection() { }
 		public ImageCollection(Stream s, ProgressEventHandler progress)
@@ -339,6 +345,9 @@ namespace Atalasoft.Imaging
 			for (int i = 0; i < frames; i++) base.Add(new AtalaImage(s, i, decoder, progress));
 		}
 		public new int Add(AtalaImage image) { base.Add(image); return Count - 1; }
+
+		/// <summary>Disposes the images it holds.</summary>
+		public void Dispose() { foreach (AtalaImage image in this) image.Dispose(); }
 	}
 
 	public class ImageSourceNode

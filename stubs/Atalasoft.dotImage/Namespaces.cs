@@ -1,4 +1,4 @@
-// Stand-in for namespaces of Atalasoft DotImage that part 007 imports but takes nothing from: one
+// Stand-in for namespaces of Atalasoft DotImage that parts 007 and 009 import but take nothing from: one
 // empty marker type each, so the using directives compile.
 namespace Atalasoft.Annotate.Editors { public static class AtalasoftNamespace { } }
 namespace Atalasoft.Dtp { public static class AtalasoftNamespace { } }
@@ -18,4 +18,14 @@ namespace Atalasoft.Imaging.ImageProcessing.Effects { public static class Atalas
 namespace Atalasoft.Imaging.ImageProcessing.Morphology { public static class AtalasoftNamespace { } }
 namespace Atalasoft.PdfDoc.Drawing { public static class AtalasoftNamespace { } }
 namespace Atalasoft.PdfDoc.Generating.Validation { public static class AtalasoftNamespace { } }
-namespace Atalasoft.Imaging.WinControls { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Annotate.ToolOptions { public static class AtalasoftNamespace { } }
+namespace Atalasoft.ImageEdit { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.AdvancedDocClean.Barcodes { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.AdvancedDocClean.Drawing { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.Filters.ColorMatrix { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.ImageProcessing.Geometry { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.PdfDoc { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Net { public static class AtalasoftNamespace { } }
+namespace Atalasoft.OText { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Text { public static class AtalasoftNamespace { } }
+namespace Atalasoft.Imaging.AdvancedDocClean.Document { public static class AtalasoftNamespace { } }
