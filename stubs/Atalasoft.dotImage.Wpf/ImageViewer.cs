@@ -1,7 +1,7 @@
-// Stand-in for Atalasoft DotImage's WPF image viewer (Atalasoft.Imaging.Wpf): a scroll viewer that
-// shows its AtalaImage at the zoom asked (or fitted to the view) and keeps the mouse tool it is
-// given. The mouse tools are plain: they hold their settings and selection, and the viewer does not
-// act on the mouse with them.
+// Stand-in for Atalasoft DotImage's WPF image viewer (Atalasoft.Imaging.Wpf): an element that draws
+// its AtalaImage at the zoom asked (or fitted to the view) and keeps the mouse tool it is given. The
+// mouse tools are plain: they hold their settings and selection, and the viewer does not act on the
+// mouse with them (a selection stays empty).
 using System;
 using System.Drawing.Imaging;
 using System.IO;
@@ -58,21 +58,23 @@ namespace Atalasoft.Imaging.Wpf
 		public bool IsEmpty { get { return Bounds.IsEmpty || Bounds.Width <= 0 || Bounds.Height <= 0; } }
 	}
 
-	public class AtalaImageViewer : ScrollViewer
+	/// <summary>Draws its image at Zoom, moved by ScrollPosition; there are no scroll bars.</summary>
+	public class AtalaImageViewer : FrameworkElement
 	{
-		private readonly Image _picture = new Image { Stretch = Stretch.Fill, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
 		private AtalaImage _image;
+		private BitmapSource _bitmap;
 		private double _zoom = 1;
 		private AutoZoomMode _autoZoom;
 
-		public AtalaImageViewer()
-		{
-			Content = _picture;
-			HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
-			SizeChanged += (s, e) => ShowZoom();
-		}
+		public AtalaImageViewer() { ClipToBounds = true; }
 
 		public MouseTool MouseTool { get; set; }
+		public bool CanContentScroll { get; set; }
+		public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
+		public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
+
+		/// <summary>The offset of the view into the zoomed image, in display pixels.</summary>
+		public Point ScrollPosition { get; private set; }
 
 		public AtalaImage Image
 		{
@@ -80,8 +82,9 @@ namespace Atalasoft.Imaging.Wpf
 			set
 			{
 				_image = value;
-				_picture.Source = value == null ? null : ToBitmapSource(value);
-				ShowZoom();
+				_bitmap = value == null ? null : ToBitmapSource(value);
+				ScrollPosition = new Point();
+				InvalidateVisual();
 			}
 		}
 
@@ -91,16 +94,16 @@ namespace Atalasoft.Imaging.Wpf
 		{
 			get
 			{
-				if (_autoZoom == AutoZoomMode.None || _image == null || ViewportWidth <= 0) return _zoom;
-				double width = ViewportWidth / _image.Width;
-				return _autoZoom == AutoZoomMode.FitToWidth || ViewportHeight <= 0 ? width : Math.Min(width, ViewportHeight / _image.Height);
+				if (_autoZoom == AutoZoomMode.None || _image == null || ActualWidth <= 0) return _zoom;
+				double width = ActualWidth / _image.Width;
+				return _autoZoom == AutoZoomMode.FitToWidth || ActualHeight <= 0 ? width : Math.Min(width, ActualHeight / _image.Height);
 			}
 			set
 			{
 				if (!(value > 0)) throw new ArgumentOutOfRangeException("value", "The zoom must be above 0.");
 				_zoom = value;
 				_autoZoom = AutoZoomMode.None;
-				ShowZoom();
+				InvalidateVisual();
 			}
 		}
 
@@ -111,26 +114,26 @@ namespace Atalasoft.Imaging.Wpf
 			{
 				_zoom = Zoom;
 				_autoZoom = value;
-				ShowZoom();
+				InvalidateVisual();
 			}
 		}
 
-		/// <summary>The scroll offset in display pixels.</summary>
-		public Point ScrollPosition { get { return new Point(HorizontalOffset, VerticalOffset); } }
+		public void InvalidateScrollInfo() { InvalidateVisual(); }
 
-		/// <summary>Scrolls the rectangle (in image pixels) to the middle of the view.</summary>
+		/// <summary>Scrolls so the rectangle (in image pixels) is in the middle of the view.</summary>
 		public void CenterInViewer(Rect bounds, bool animate)
 		{
 			double zoom = Zoom;
-			ScrollToHorizontalOffset((bounds.X + bounds.Width / 2) * zoom - ViewportWidth / 2);
-			ScrollToVerticalOffset((bounds.Y + bounds.Height / 2) * zoom - ViewportHeight / 2);
+			ScrollPosition = new Point(Math.Max(0, (bounds.X + bounds.Width / 2) * zoom - ActualWidth / 2), Math.Max(0, (bounds.Y + bounds.Height / 2) * zoom - ActualHeight / 2));
+			InvalidateVisual();
 		}
 
-		private void ShowZoom()
+		protected override void OnRender(DrawingContext drawingContext)
 		{
-			if (_image == null) return;
-			_picture.Width = _image.Width * Zoom;
-			_picture.Height = _image.Height * Zoom;
+			// The transparent ground makes the viewer itself the element under the mouse.
+			drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
+			if (_bitmap != null)
+				drawingContext.DrawImage(_bitmap, new Rect(-ScrollPosition.X, -ScrollPosition.Y, _image.Width * Zoom, _image.Height * Zoom));
 		}
 
 		private static BitmapSource ToBitmapSource(AtalaImage image)

@@ -68,8 +68,6 @@ namespace Atalasoft.Imaging.WinControls
 			if (_view.Items.Contains(thumbnail)) thumbnail.Selected = true;
 		}
 
-		public void Remove(Thumbnail thumbnail) { thumbnail.Selected = false; }
-
 		public void Clear()
 		{
 			foreach (Thumbnail thumbnail in _view.Items) thumbnail.Selected = false;
