@@ -269,5 +269,11 @@ namespace Simple.FileFunctions
 			// A path with a single leading backslash is rooted but still relative to the current drive.
 			return Path.IsPathRooted(path) && !(path.StartsWith("\\") && !path.StartsWith("\\\\"));
 		}
+
+		/// <summary>Opens a file in the program the system associates with it.</summary>
+		public static void OpenWithDefaultProgram(string fileName)
+		{
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fileName) { UseShellExecute = true });
+		}
 	}
 }

@@ -236,5 +236,23 @@ namespace Simple.FileFunctions
 			secure.MakeReadOnly();
 			return secure;
 		}
+
+		/// <summary>
+		/// A connection string fit for a log: the value of each password part (Pwd, Password) is
+		/// replaced by ***. <paramref name="separator"/> divides the parts.
+		/// </summary>
+		public static string RemovePassword(string connectionString, string separator)
+		{
+			if (string.IsNullOrEmpty(connectionString)) return connectionString ?? string.Empty;
+			string[] parts = connectionString.Split(new[] { separator }, StringSplitOptions.None);
+			for (int i = 0; i < parts.Length; i++)
+			{
+				int equals = parts[i].IndexOf('=');
+				string key = equals < 0 ? string.Empty : parts[i].Substring(0, equals).Trim();
+				if (key.Equals("pwd", StringComparison.OrdinalIgnoreCase) || key.Equals("password", StringComparison.OrdinalIgnoreCase))
+					parts[i] = parts[i].Substring(0, equals + 1) + "***";
+			}
+			return string.Join(separator, parts);
+		}
 	}
 }

@@ -99,6 +99,20 @@ namespace Simple.ControlLibrary.DatabaseControl.Drivers
             }
         }
 
+        /// <summary>The dialect's name as the user knows it.</summary>
+        public static string DisplayName(SqlDialect dialect)
+        {
+            switch (dialect)
+            {
+                case SqlDialect.SqlServer: return "SQL Server";
+                case SqlDialect.Access: return "Microsoft Access";
+                case SqlDialect.Sqlite: return "SQLite";
+                case SqlDialect.PostgreSql: return "PostgreSQL";
+                case SqlDialect.MySql: return "MySQL/MariaDB";
+                default: return "an unknown database";
+            }
+        }
+
         /// <summary>
         /// The character around date literals: Access writes #2024-01-31#, the others '2024-01-31'.
         /// </summary>

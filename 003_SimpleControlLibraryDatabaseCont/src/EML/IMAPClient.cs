@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
 using Simple.ControlLibrary.OAuth;
@@ -18,6 +21,14 @@ namespace Simple.ControlLibrary.EML
         public IMAPClient()
         {
             StatusMessage = string.Empty;
+        }
+
+        public IMAPClient(string server, string user, string pwd)
+            : this()
+        {
+            Server = server;
+            User = user;
+            Pwd = pwd;
         }
 
         /// <summary>The server as <c>host</c> or <c>host:port</c>. Port 993 is TLS from the start; any other port uses STARTTLS where the server offers it.</summary>
@@ -54,6 +65,42 @@ namespace Simple.ControlLibrary.EML
                 StatusMessage = ex.Message;
                 Diag.Warn("IMAP connection to " + Server + " failed: " + ex.Message);
                 return false;
+            }
+        }
+
+        /// <summary>One mailbox folder: its full name, its own name and how deep it is nested.</summary>
+        public sealed class FolderInfo
+        {
+            public string Name { get; set; }
+
+            public string ShortName { get; set; }
+
+            public int NestingLevel { get; set; }
+        }
+
+        /// <summary>The folders of the user's mailbox (INBOX first, then by name). Throws when the server can't be reached.</summary>
+        public List<FolderInfo> GetFolders()
+        {
+            using (ImapClient client = Connect())
+            {
+                List<IMailFolder> folders = new List<IMailFolder> { client.Inbox };
+                foreach (FolderNamespace space in client.PersonalNamespaces)
+                {
+                    folders.AddRange(client.GetFolders(space, false));
+                }
+                List<FolderInfo> result = folders
+                    .Where(f => !f.Attributes.HasFlag(FolderAttributes.NonExistent))
+                    .GroupBy(f => f.FullName, StringComparer.OrdinalIgnoreCase).Select(g => g.First())
+                    .Select(f => new FolderInfo
+                    {
+                        Name = f.FullName,
+                        ShortName = f.Name,
+                        NestingLevel = f.DirectorySeparator == '\0' ? 0 : f.FullName.Count(c => c == f.DirectorySeparator)
+                    })
+                    .OrderBy(f => f.Name.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? 0 : 1).ThenBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
+                    .ToList();
+                client.Disconnect(true);
+                return result;
             }
         }
 
