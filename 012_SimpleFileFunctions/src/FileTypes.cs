@@ -16,7 +16,9 @@ namespace Simple.FileFunctions
 			OtherFile,
 			TIF,
 			TIFF = TIF,
+			Tiff = TIF,
 			PDF,
+			pdf = PDF,
 			PDFA,
 			Jpeg,
 			Jpeg2000,
@@ -40,9 +42,9 @@ namespace Simple.FileFunctions
 		}
 
 		/// <summary>
-		/// True when the file's extension is in one of the comma-separated lists, e.g.
-		/// <c>IsInType("a.TIF", new[] { "jpg,tif", "pdf" })</c>. "tif" also matches ".tiff" and
-		/// "jpg" also matches ".jpeg".
+		/// True when the file's extension is in one of the comma- or semicolon-separated lists, e.g.
+		/// <c>IsInType("a.TIF", new[] { "jpg,tif", "pdf" })</c> or <c>IsInType("a.pdf", "*.tif;*.pdf")</c>.
+		/// "tif" also matches ".tiff" and "jpg" also matches ".jpeg".
 		/// </summary>
 		public static bool IsInType(this string fileName, string[] types)
 		{
@@ -58,9 +60,9 @@ namespace Simple.FileFunctions
 
 			foreach (string list in types)
 			{
-				foreach (string type in (list ?? string.Empty).Split(','))
+				foreach (string type in (list ?? string.Empty).Split(',', ';'))
 				{
-					if (type.Trim().TrimStart('.').ToLowerInvariant() == ext)
+					if (type.Trim().TrimStart('*', '.').ToLowerInvariant() == ext)
 					{
 						return true;
 					}
@@ -119,6 +121,20 @@ namespace Simple.FileFunctions
 		public static bool IsMultiPage(string fileName)
 		{
 			return IsMultiPage(GetFileType(fileName));
+		}
+
+		/// <summary>
+		/// True when a search hit is left out of the list: a file whose type is not in the
+		/// extension filter ("*.pdf;*.tif"); folders and an empty or "*.*" filter keep everything.
+		/// </summary>
+		public static bool SearchExclude(string fileName, string extensionFilter)
+		{
+			if (string.IsNullOrEmpty(extensionFilter) || extensionFilter.Contains("*.*") || Directory.Exists(fileName))
+			{
+				return false;
+			}
+
+			return !IsInType(fileName, extensionFilter);
 		}
 
 		/// <summary>

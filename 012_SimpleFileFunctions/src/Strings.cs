@@ -50,6 +50,12 @@ namespace Simple.FileFunctions
 			return DateTime.Now.ToString("HH:mm:ss.fff");
 		}
 
+		/// <summary>Milliseconds as seconds with two decimals, e.g. "1.25" for 1250.</summary>
+		public static string ConvertMSToSeconds(long milliseconds)
+		{
+			return (milliseconds / 1000.0).ToString("0.00");
+		}
+
 		/// <summary>VB's CInt: the whole number a value holds, or <paramref name="defaultValue"/> when it holds none.</summary>
 		public static int CInt(object value, int defaultValue)
 		{
@@ -235,6 +241,28 @@ namespace Simple.FileFunctions
 
 			secure.MakeReadOnly();
 			return secure;
+		}
+	}
+}
+
+namespace UtilityFunctions
+{
+	/// <summary>
+	/// VB-style tests and conversions of text, as extension methods.
+	/// </summary>
+	public static class StringExtensions
+	{
+		/// <summary>True when the text holds a number (VB's IsNumeric); null and empty are not numbers.</summary>
+		public static bool IsNumeric(this string value)
+		{
+			double number;
+			return !string.IsNullOrWhiteSpace(value) && double.TryParse(value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>The whole number the text holds (VB's CInt); 0 when it holds none.</summary>
+		public static int CInt(this string value)
+		{
+			return Simple.FileFunctions.Strings.CInt(value, 0);
 		}
 	}
 }

@@ -2,7 +2,6 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.Wpf;
 using Atalasoft.Imaging.WpfControls;
 using Atalasoft.Imaging.WinControls;
-using Simple.ImageEditor;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Simple.OCREditor.ExtensionMethods;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -22,13 +20,10 @@ using ImageSource = System.Windows.Media.ImageSource;
 using System.Windows.Media;
 using Point = System.Windows.Point;
 using Application = System.Windows.Application;
-using Simple.OCREditor.Scripting;
 using System.ComponentModel;
 using System.Windows.Threading;
 using Simple.FileFunctions;
 using Simple.ImageEdit;
-using Simple.OCREditor;
-using Simple.OCREditor.DataEntry;
 using Thumbnail = Atalasoft.Imaging.WinControls.Thumbnail;
 using Config = System.Configuration.Configuration;
 using Simple.ImageControls.Properties;
@@ -850,10 +845,10 @@ namespace Simple.ImageControls.FileModel
                 // are only replaced when at least one favorite exists.
                 if (FolderFavorites != null && FolderFavorites.Count > 0)
                 {
-                    if (Settings.Default.Favorites == null) Settings.Default.Favorites = new StringCollection();
-                    Settings.Default.Favorites.Clear();
+                    if (Properties.Settings.Default.Favorites == null) Properties.Settings.Default.Favorites = new StringCollection();
+                    Properties.Settings.Default.Favorites.Clear();
                     foreach (string favorite in FolderFavorites)
-                        Settings.Default.Favorites.Add(favorite);
+                        Properties.Settings.Default.Favorites.Add(favorite);
                 }
             }
             catch (Exception ex) { HandleErr(ex, true, "Save Folder Favorites"); }
@@ -863,25 +858,25 @@ namespace Simple.ImageControls.FileModel
             {
                 if (SearchFavorites != null && SearchFavorites.Count > 0)
                 {
-                    if (Settings.Default.Searches == null) Settings.Default.Searches = new StringCollection();
-                    Settings.Default.Searches.Clear();
+                    if (Properties.Settings.Default.Searches == null) Properties.Settings.Default.Searches = new StringCollection();
+                    Properties.Settings.Default.Searches.Clear();
                     foreach (string favorite in SearchFavorites)
-                        Settings.Default.Searches.Add(favorite);
+                        Properties.Settings.Default.Searches.Add(favorite);
                 }
             }
             catch (Exception ex) { HandleErr(ex, true, "Save Search Favorites"); }
             try
             {
-                Settings.Default.ThumbSizeFolder = ThumbSizeFolder;
-                Settings.Default.ThumbSizePage = ThumbSizePage;
+                Properties.Settings.Default.ThumbSizeFolder = ThumbSizeFolder;
+                Properties.Settings.Default.ThumbSizePage = ThumbSizePage;
                 // Zoom is stored as float and the zoom mode as its int value. LoadFavorites
                 // converts them back.
-                Settings.Default.Zoom = (float)ataViewer.Zoom;
-                Settings.Default.ZoomMode = (int)ataViewer.AutoZoom;
-                Settings.Default.AnnotationLineColor = GetDrawingColor(LineColor);
-                Settings.Default.AnnotationFillColor = GetDrawingColor(FillColor);
-                Settings.Default.AnnotationFontSize = FontSize;
-                Settings.Default.Save();
+                Properties.Settings.Default.Zoom = (float)ataViewer.Zoom;
+                Properties.Settings.Default.ZoomMode = (int)ataViewer.AutoZoom;
+                Properties.Settings.Default.AnnotationLineColor = GetDrawingColor(LineColor);
+                Properties.Settings.Default.AnnotationFillColor = GetDrawingColor(FillColor);
+                Properties.Settings.Default.AnnotationFontSize = FontSize;
+                Properties.Settings.Default.Save();
             }
             catch (Exception ex) { HandleErr(ex, true, "Save View Settings"); }
         }
@@ -892,32 +887,32 @@ namespace Simple.ImageControls.FileModel
             {
                 // Stored entries are added to the existing collections without clearing them, and
                 // both collections must already exist.
-                if (Settings.Default.Favorites != null)
+                if (Properties.Settings.Default.Favorites != null)
                 {
-                    foreach (string favorite in Settings.Default.Favorites)
+                    foreach (string favorite in Properties.Settings.Default.Favorites)
                         FolderFavorites.Add(favorite);
                 }
             }
             catch (Exception ex) { HandleErr(ex, true, "Load Folder Favorites"); }
             try
             {
-                if (Settings.Default.Searches != null)
+                if (Properties.Settings.Default.Searches != null)
                 {
-                    foreach (string favorite in Settings.Default.Searches)
+                    foreach (string favorite in Properties.Settings.Default.Searches)
                         SearchFavorites.Add(favorite);
                 }
             }
             catch (Exception ex) { HandleErr(ex, true, "Load Search Favorites"); }
             try
             {
-                ThumbSizeFolder = Settings.Default.ThumbSizeFolder;
-                ThumbSizePage = Settings.Default.ThumbSizePage;
+                ThumbSizeFolder = Properties.Settings.Default.ThumbSizeFolder;
+                ThumbSizePage = Properties.Settings.Default.ThumbSizePage;
 
-                ataViewer.AutoZoom = (Atalasoft.Imaging.Wpf.AutoZoomMode)Settings.Default.ZoomMode;
+                ataViewer.AutoZoom = (Atalasoft.Imaging.Wpf.AutoZoomMode)Properties.Settings.Default.ZoomMode;
                 // A stored zoom is used only in manual zoom mode and only when it is positive.
                 // Otherwise the viewer keeps the zoom it worked out.
-                if (ataViewer.AutoZoom == Atalasoft.Imaging.Wpf.AutoZoomMode.None && Settings.Default.Zoom > 0)
-                    ataViewer.Zoom = Settings.Default.Zoom;
+                if (ataViewer.AutoZoom == Atalasoft.Imaging.Wpf.AutoZoomMode.None && Properties.Settings.Default.Zoom > 0)
+                    ataViewer.Zoom = Properties.Settings.Default.Zoom;
                 _PageZoom = ataViewer.Zoom;
                 NotifyPropertyChanged("PageZoom");
             }

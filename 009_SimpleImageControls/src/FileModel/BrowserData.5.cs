@@ -12,31 +12,13 @@ using Atalasoft.Net;
 using Atalasoft.OText;
 using Atalasoft.PdfDoc;
 using Atalasoft.Text;
-using Microsoft.Web.WebView2.Wpf;
 using Simple.ControlLibrary;
-using Simple.ControlLibrary.EventsArgs;
 using Simple.FileEditor;
 using Simple.FileFunctions;
-using Simple.ImageControls.Editing;
 using Simple.ImageControls.FileModel;
-using Simple.ImageControls.FileModel.FileDetails;
-using Simple.ImageControls.Interfaces;
 using Simple.ImageControls.Properties;
-using Simple.ImageControls.UserControls;
 using Simple.ImageEdit;
-using Simple.ImageEdit.Classes;
-using Simple.ImageEdit.Editing;
 using Simple.OCREdit;
-using Simple.WPF.Annotation;
-using Simple.WPF.Annotation.ExtraToolOptions;
-using Simple.WPF.Annotation.Interfaces;
-using Simple.WPF.Annotation.OCRAnnotations;
-using Simple.WPF.ToolControls;
-using Simple.WPF.ToolControls.Annotation;
-using Simple.WPF.ToolControls.EditHistory;
-using Simple.WPF.ToolControls.ExtraToolOptions;
-using Simple.WPF.ToolControls.OCR;
-using Simple.WPF.ToolControls.Pages;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -668,7 +650,7 @@ namespace Simple.ImageControls.FileModel
             OCREditor ocr = OCREngineFor(engine);
             // The language setting is read here on the calling thread and captured, so the
             // background work does not read settings itself.
-            string language = Settings.Default.OCRLanguage;
+            string language = Properties.Settings.Default.OCRLanguage;
 
             ProcessSpawn(() =>
             {
@@ -710,7 +692,7 @@ namespace Simple.ImageControls.FileModel
             {
                 ProcessSpawn(() =>
                 {
-                    imgOCR.OCRImages(ThumbnailEdit.GetSelectedFiles(ataThumbFolder), DestFile, Settings.Default.OCRLanguage);
+                    imgOCR.OCRImages(ThumbnailEdit.GetSelectedFiles(ataThumbFolder), DestFile, Properties.Settings.Default.OCRLanguage);
 
                 }, "OCR");
             }
@@ -718,7 +700,7 @@ namespace Simple.ImageControls.FileModel
             {
                 ProcessSpawn(() =>
                 {
-                    imgOCR.OCRImages(new string[] { _DisplayFile }, DestFile, Settings.Default.OCRLanguage);
+                    imgOCR.OCRImages(new string[] { _DisplayFile }, DestFile, Properties.Settings.Default.OCRLanguage);
                 }, "OCR", true);
             }
         }

@@ -22,14 +22,11 @@ using Atalasoft.Utils.Geometry;
 using Atalasoft.Imaging.AdvancedDocClean.Barcodes;
 using Simple.ControlLibrary;
 using Atalasoft.Imaging.Metadata;
-using Simple.OCREditor;
 using System.Windows.Input;
 using System.Windows;
 using System.Threading;
 using System.Xml.Linq;
-using Simple.BarcodeEditor;
 using System.Windows.Forms;
-using Simple.ImageEditor;
 using System.Windows.Threading;
 
 namespace Simple.ImageControls.FileModel

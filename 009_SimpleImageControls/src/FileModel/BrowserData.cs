@@ -28,8 +28,6 @@ namespace Simple.ImageControls.FileModel
     using System.Windows.Threading;
     using System.Threading;
     using System.Collections.Generic;
-    using Microsoft.Web.WebView2.Wpf;
-    using Microsoft.Web.WebView2.Core;
 
     using Microsoft.Win32.SafeHandles;
     using Atalasoft.Imaging.Codec.Pdf;
@@ -363,28 +361,19 @@ namespace Simple.ImageControls.FileModel
         {
             return System.Drawing.Color.FromArgb(fromColor.A, fromColor.R, fromColor.G, fromColor.B);
         }
-        public delegate void StartEventHandler(object sender, EventArgs e);
         public event StartEventHandler StartEvent;
 
-        public delegate void FinishEventHandler(object sender, EventArgs e);
         public event FinishEventHandler FinishEvent;
 
-        public delegate void FileListUpdatedHandler();
         public event FileListUpdatedHandler FileListUpdated;
 
-        public delegate void SelectionRectDrawnHandler();
         public event SelectionRectDrawnHandler SelectionRectDrawn;
-        public delegate void OCRClickHandler(string Text);
         public event OCRClickHandler OCRClickDone;
-        public delegate void OCRZoneChangedHandler(OCREdit.OCRZone SelZone);
         public event OCRZoneChangedHandler OCRZoneChanged;
 
-        public delegate void FileChangedHandler();
         public event FileChangedHandler FileChanged;
 
-        public delegate void PageChangedHandler();
         public event PageChangedHandler PageChanged;
-        public delegate void ChangedEventHandler();
         public event ChangedEventHandler Changed;
 
         /// <summary>
