@@ -150,7 +150,7 @@ namespace Simple.Settings.Wizard
         private void LoadCredentials()
         {
             string provider = ProviderBox.SelectedItem as string;
-            if (WizardCollections.GetCloudOcrCredentialKind(provider) == CloudOcrCredentialKind.AwsKeys)
+            if (WizardCollections.GetCloudOcrCredentialKind(provider) == CloudOcrCredentialKind.AwsProfileFiles)
             {
                 string folder = AwsCredentialsFile.CurrentUserProfileFolder();
                 ProfilePathBox.Text = folder;
@@ -160,7 +160,7 @@ namespace Simple.Settings.Wizard
                 RegionBox.Text = string.IsNullOrEmpty(saved.Region) ? Regions[0] : saved.Region;
                 KeyIdBox.Text = saved.AccessKeyId;
             }
-            else if (WizardCollections.GetCloudOcrCredentialKind(provider) == CloudOcrCredentialKind.ServiceAccount)
+            else if (WizardCollections.GetCloudOcrCredentialKind(provider) == CloudOcrCredentialKind.ServiceAccountJson)
             {
                 LocationBox.ItemsSource = GoogleLocations;
                 LocationBox.Text = CloudOcrCredentials.ReadSetting(provider, "location");
@@ -189,7 +189,7 @@ namespace Simple.Settings.Wizard
         {
             string provider = ProviderBox.SelectedItem as string;
             CloudOcrCredentialKind kind = WizardCollections.GetCloudOcrCredentialKind(provider);
-            if (kind == CloudOcrCredentialKind.ServiceAccount)
+            if (kind == CloudOcrCredentialKind.ServiceAccountJson)
             {
                 string saved = CloudOcrCredentials.Read(provider).Key;
                 // The status reads the stored key, not one picked this session, so it describes
@@ -199,7 +199,7 @@ namespace Simple.Settings.Wizard
                     : "No service account key is saved yet.";
                 return;
             }
-            if (kind != CloudOcrCredentialKind.AwsKeys)
+            if (kind != CloudOcrCredentialKind.AwsProfileFiles)
             {
                 return;
             }
@@ -248,8 +248,8 @@ namespace Simple.Settings.Wizard
         private void ApplyCredentialKind()
         {
             CloudOcrCredentialKind kind = WizardCollections.GetCloudOcrCredentialKind(ProviderBox.SelectedItem as string);
-            bool aws = kind == CloudOcrCredentialKind.AwsKeys;
-            bool google = kind == CloudOcrCredentialKind.ServiceAccount;
+            bool aws = kind == CloudOcrCredentialKind.AwsProfileFiles;
+            bool google = kind == CloudOcrCredentialKind.ServiceAccountJson;
             bool azureShaped = kind == CloudOcrCredentialKind.EndpointAndKey;
 
             Show(aws, RegionLabel, RegionBox,
@@ -435,16 +435,16 @@ namespace Simple.Settings.Wizard
         {
             string provider = ProviderBox.SelectedItem as string;
             CloudOcrCredentialKind kind = WizardCollections.GetCloudOcrCredentialKind(provider);
-            bool aws = kind == CloudOcrCredentialKind.AwsKeys;
+            bool aws = kind == CloudOcrCredentialKind.AwsProfileFiles;
 
             // The inputs are checked here; the call itself runs off the UI thread.
             Func<string> work;
             switch (kind)
             {
-                case CloudOcrCredentialKind.AwsKeys:
+                case CloudOcrCredentialKind.AwsProfileFiles:
                     work = PrepareAwsTest();
                     break;
-                case CloudOcrCredentialKind.ServiceAccount:
+                case CloudOcrCredentialKind.ServiceAccountJson:
                     work = PrepareServiceAccountTest(provider);
                     break;
                 default:
@@ -614,7 +614,7 @@ namespace Simple.Settings.Wizard
         private async void ProcessorBox_DropDownOpened(object sender, System.EventArgs e)
         {
             string provider = ProviderBox.SelectedItem as string;
-            if (WizardCollections.GetCloudOcrCredentialKind(provider) != CloudOcrCredentialKind.ServiceAccount)
+            if (WizardCollections.GetCloudOcrCredentialKind(provider) != CloudOcrCredentialKind.ServiceAccountJson)
             {
                 return;
             }
@@ -903,7 +903,7 @@ namespace Simple.Settings.Wizard
         private async void BucketBox_DropDownOpened(object sender, System.EventArgs e)
         {
             string provider = ProviderBox.SelectedItem as string;
-            if (WizardCollections.GetCloudOcrCredentialKind(provider) != CloudOcrCredentialKind.AwsKeys)
+            if (WizardCollections.GetCloudOcrCredentialKind(provider) != CloudOcrCredentialKind.AwsProfileFiles)
             {
                 return;
             }
@@ -1072,12 +1072,12 @@ namespace Simple.Settings.Wizard
         {
             string provider = ProviderBox.SelectedItem as string;
             CloudOcrCredentialKind kind = WizardCollections.GetCloudOcrCredentialKind(provider);
-            if (kind == CloudOcrCredentialKind.ServiceAccount)
+            if (kind == CloudOcrCredentialKind.ServiceAccountJson)
             {
                 SaveServiceAccount(provider);
                 return;
             }
-            if (kind != CloudOcrCredentialKind.AwsKeys)
+            if (kind != CloudOcrCredentialKind.AwsProfileFiles)
             {
                 SaveEndpointAndKey(provider);
                 return;

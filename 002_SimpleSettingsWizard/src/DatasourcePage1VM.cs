@@ -33,7 +33,7 @@ namespace Simple.Settings.Wizard
   public override bool IsValid()
    { return _OptionSelected; }
 
-  public ControlLibrary.Wizard.Models.RouteOptionGroupViewModel<Wizard.DatasourceType> WizardTypes
+  public ControlLibrary.Wizard.Models.RouteOptionGroupViewModel<DatasourceType> WizardTypes
    {
    get
     {
@@ -53,17 +53,17 @@ namespace Simple.Settings.Wizard
    var options = new List<ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>>();
 
    // Each option skips the pages for the other source types, so only the matching step is shown.
-   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.SqlServer, 0)
+   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.SQLCompatibleDatabase, 0)
     {
     ViewTypesToSkip = new List<Type>() { typeof(DatasourceAccess), typeof(DatasourceDsn) }
     });
 
-   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.AccessServer, 1)
+   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.MicrosoftAccess, 1)
     {
     ViewTypesToSkip = new List<Type>() { typeof(DatasourceSql), typeof(DatasourceDsn) }
     });
 
-   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.Dsn, 2)
+   options.Add(new ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>(DatasourceType.ODBCDataSource, 2)
     {
     ViewTypesToSkip = new List<Type>() { typeof(DatasourceSql), typeof(DatasourceAccess) }
     });
@@ -94,7 +94,7 @@ namespace Simple.Settings.Wizard
    base.SetRouteOptionGroup(o);
 
    string s = "Select Data Source Type";
-   _WizardTypes = new ControlLibrary.Wizard.Models.RouteOptionGroupViewModel<Wizard.DatasourceType>(s)
+   _WizardTypes = new ControlLibrary.Wizard.Models.RouteOptionGroupViewModel<DatasourceType>(s)
     {
     RouteOptionViewModels = new System.Collections.ObjectModel.ReadOnlyCollection<ControlLibrary.Wizard.Models.RouteOptionViewModel<DatasourceType>>(options)
     };
@@ -106,7 +106,7 @@ namespace Simple.Settings.Wizard
   /// </summary>
   void OptionChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
    {
-   var o = sender as ControlLibrary.Wizard.Models.OptionViewModel<Wizard.DatasourceType>;
+   var o = sender as ControlLibrary.Wizard.Models.OptionViewModel<DatasourceType>;
 
    if (o.IsSelected)
     {

@@ -45,7 +45,7 @@ namespace Simple.Settings.Wizard
    // returning true alone is not enough to show the message.
    SqlQuoteStyle before = db.QuoteStyle;
 
-   if (db.ApplyDialectDefaults(e.Dialect, notifyUser: true) && before != db.QuoteStyle)
+   if (db.ApplyDialectDefaults(e.Dialect, includeDateChar: true) && before != db.QuoteStyle)
     {
     MessageBox.Show(
      $"Connected to {SqlDialectRules.DisplayName(e.Dialect)}.{Environment.NewLine}{Environment.NewLine}" +
@@ -63,9 +63,9 @@ namespace Simple.Settings.Wizard
    {
    switch (style)
     {
-    case SqlQuoteStyle.Double: return "double quotes";
-    case SqlQuoteStyle.Backtick: return "backticks";
-    case SqlQuoteStyle.Bracket: return "square brackets";
+    case SqlQuoteStyle.QuotedIdentifier: return "double quotes";
+    case SqlQuoteStyle.Backticks: return "backticks";
+    case SqlQuoteStyle.Brackets: return "square brackets";
     default: return "no quoting";
     }
    }
@@ -92,7 +92,7 @@ namespace Simple.Settings.Wizard
    if (SqlDialectRules.IsActionable(tableControl.Dialect) && WizardReferences.UserSettingsRef != null)
     {
     WizardReferences.UserSettingsRef.ConfigFile.Job.Database.ApplyDialectDefaults(
-     tableControl.Dialect, notifyUser: true);
+     tableControl.Dialect, includeDateChar: true);
     }
    }
   }

@@ -111,7 +111,7 @@ namespace Simple.Settings.Wizard
 
             // A token only counts when it was issued for the provider now shown; a token for
             // another provider reads as "Not signed in."
-            bool signedInForThis = _settings.EmailAuthType == EmailAuthenticationType.OAuth2
+            bool signedInForThis = _settings.EmailAuthType == EmailAuthenticationType.OAuth
                                    && _settings.EmailOAuthProvider == selected.Provider
                                    && !string.IsNullOrEmpty(_settings.EmailOAuthTokenValue);
             SignedInText.Text = signedInForThis
@@ -155,7 +155,7 @@ namespace Simple.Settings.Wizard
                         selectedProvider.Provider, _settings.EmailUser, hwnd);
                 if (signInResult.Success)
                 {
-                    _settings.EmailAuthType        = EmailAuthenticationType.OAuth2;
+                    _settings.EmailAuthType        = EmailAuthenticationType.OAuth;
                     _settings.EmailOAuthProvider   = selectedProvider.Provider;
                     _settings.EmailOAuthTokenValue = signInResult.TokenBlob;
                     _settings.EmailOAuthAccount    = signInResult.AccountEmail;
@@ -213,7 +213,7 @@ namespace Simple.Settings.Wizard
                         "Email Settings", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                _settings.EmailAuthType      = EmailAuthenticationType.OAuth2;
+                _settings.EmailAuthType      = EmailAuthenticationType.OAuth;
                 _settings.EmailOAuthProvider = selectedProvider.Provider;
             }
 

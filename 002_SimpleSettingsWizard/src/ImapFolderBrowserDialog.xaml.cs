@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Simple.ControlLibrary;
+using Simple.ControlLibrary.EML;
 using Simple.ControlLibrary.OAuth;
 
 namespace Simple.Settings.Wizard
@@ -106,7 +107,7 @@ namespace Simple.Settings.Wizard
         {
             // With OAuth2 the password is passed as empty and the token provider supplies the
             // credentials instead.
-            bool useOAuth = batch.EmailAuthType == EmailAuthenticationType.OAuth2;
+            bool useOAuth = batch.EmailAuthType == EmailAuthenticationType.OAuth;
             IMAPClient client = new IMAPClient(
                 batch.EmailServer,
                 batch.EffectiveEmailUser,
@@ -114,7 +115,7 @@ namespace Simple.Settings.Wizard
 
             if (useOAuth)
             {
-                client.AuthType      = EmailAuthenticationType.OAuth2;
+                client.AuthType      = EmailAuthenticationType.OAuth;
                 client.TokenProvider = EmailOAuthService.CreateTokenProvider(
                     batch.EmailOAuthProvider, batch.EmailOAuthTokenValue);
             }

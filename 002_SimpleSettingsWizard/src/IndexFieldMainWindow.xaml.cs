@@ -50,7 +50,7 @@ namespace Simple.Settings.Wizard
 
             List<CompleteStep<IndexFieldSettings>> steps = new List<CompleteStep<IndexFieldSettings>>();
             IndexFieldPage1VM indexFieldPage1 = new IndexFieldPage1VM(wizModel.BusinessObject);
-            List<WizardTypeListItem> wizList = indexFieldPage1.WizardTypes;//create the ddl so we can use it
+            RouteOptionGroupViewModel<FieldType> wizList = indexFieldPage1.WizardTypes;//create the ddl so we can use it
             // Only the first step starts as visited; the rest become reachable as the user moves
             // forward.
             CompleteStep<IndexFieldSettings> completeStep = new CompleteStep<IndexFieldSettings>() { ViewModel = indexFieldPage1, ViewType = typeof(IndexFieldPage1), Visited = true };
@@ -93,7 +93,7 @@ namespace Simple.Settings.Wizard
                 {
                     if (indexField.UsePattern.Value == true)
                     {
-                        wizModel.BusinessObject.MatchType = MatchingType.PatternDictionary;
+                        wizModel.BusinessObject.MatchType = MatchingType.Both;
                     }
                     else
                     {
@@ -102,7 +102,7 @@ namespace Simple.Settings.Wizard
                 }
                 else if (indexField.UsePattern.Value == true)
                 {
-                    wizModel.BusinessObject.MatchType = MatchingType.Pattern;
+                    wizModel.BusinessObject.MatchType = MatchingType.Template;
                 }
                 else
                 {

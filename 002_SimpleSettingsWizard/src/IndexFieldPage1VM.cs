@@ -80,7 +80,7 @@ namespace Simple.Settings.Wizard
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.AutoZone, 0) { ViewTypesToSkip = viewTypesToSkip });
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Barcode, 1) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldZones), typeof(IndexFieldDict) } });
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Date, 2) { ViewTypesToSkip = new List<Type>() });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Digits, 3) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Numbers, 3) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Email, 4) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict), typeof(IndexFieldTemplate), typeof(IndexFieldZones) } });
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.EventLogic, 5) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
             liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.FolderBarcode, 6) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldTemplate) } });

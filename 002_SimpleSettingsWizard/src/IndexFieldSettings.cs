@@ -81,7 +81,7 @@ namespace Simple.Settings.Wizard
         {
             // Only a change of Type affects visibility, the template list and the description.
             // Every other property change is ignored.
-            if (e.PropertyName != nameof(Simple.Settings.Wizard.IndexField.Type))
+            if (e.PropertyName != nameof(Simple.Settings.IndexField.Type))
             {
                 return;
             }
@@ -425,12 +425,12 @@ namespace Simple.Settings.Wizard
                 switch (type)
                 {
                     // Constant and Calculated fields offer the same fixed list.
-                    case FieldType.Constant:
+                    case FieldType.Fixed:
                     case FieldType.Calculated:
                         lst = WizardCollections.GetFixed();
                         break;
-                    case FieldType.Database:
-                        List<string> datasource = WizardReferences.AutofillDatasource;
+                    case FieldType.Autofill:
+                        var datasource = WizardReferences.AutofillDatasource;
                         // Database fields list the field mapping from the user settings.
                         foreach (String field in WizardReferences.UserSettingsRef.FieldMapping)
                         {
@@ -448,10 +448,10 @@ namespace Simple.Settings.Wizard
                     case FieldType.Date:
                         lst = WizardCollections.GetDate();
                         break;
-                    case FieldType.Dropdown:
+                    case FieldType.List:
                         lst = WizardCollections.GetList();
                         break;
-                    case FieldType.Number:
+                    case FieldType.Numbers:
                         lst = WizardCollections.GetNumbers();
                         break;
                     case FieldType.OMR:
@@ -542,13 +542,13 @@ namespace Simple.Settings.Wizard
                     FieldType type = (FieldType)Enum.Parse(typeof(FieldType), IndexField.Type, true);
                     switch (type)
                     {
-                        case FieldType.Constant:
+                        case FieldType.Fixed:
                             description = "Enter default value for this field. Fixed field constants may also be used.";
                             break;
                         case FieldType.Calculated:
                             description = "Enter any text or use preset constants to fill field with calculated values, or a mix of both.";
                             break;
-                        case FieldType.Database:
+                        case FieldType.Autofill:
                             description = "Select the database field that will be used to populate this index.";
                             break;
                         case FieldType.Autonumber:
@@ -566,10 +566,10 @@ namespace Simple.Settings.Wizard
                         case FieldType.Date:
                             description = "Enter the default value for this field or a date format pattern to use to standardize entered dates.";
                             break;
-                        case FieldType.Dropdown:
+                        case FieldType.List:
                             description = "List fields don't use templates. You shouldn't be seeing this.";
                             break;
-                        case FieldType.Number:
+                        case FieldType.Numbers:
                             description = "Enter the default numeric value for this field.";
                             break;
                         case FieldType.OMR:

@@ -17,7 +17,6 @@ using Simple.Settings.Import;
 using Simple.ControlLibrary.Wizard.Models;
 using Simple.ControlLibrary.Wizard.Views;
 using Simple.ControlLibrary.Wizard;
-using Simple.OCREditor;
 
 namespace Simple.Settings.Wizard
 {
@@ -551,7 +550,7 @@ namespace Simple.Settings.Wizard
             {
                 // Table and File fields cannot be link sources; each other field is stored by its
                 // number as "FIELD:n".
-                if (field.Type == FieldType.Table.ToString() || field.Type == FieldType.File.ToString())
+                if (field.Type == FieldType.Table.ToString() || field.Type == FieldType.Filename.ToString())
                     continue;
                 _ForeignKeySources.Add(new ForeignKeySourceOption(
                     "Index field: " + field.Name,

@@ -12,7 +12,6 @@ using Simple.Settings.Import;
 using Simple.ControlLibrary.Wizard.Models;
 using Simple.ControlLibrary.Wizard.Views;
 using Simple.ControlLibrary.Wizard;
-using Simple.OCREditor;
 using Collections = System.Collections.ObjectModel;
 
 namespace Simple.Settings.Wizard

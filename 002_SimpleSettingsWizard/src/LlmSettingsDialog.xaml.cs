@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Simple.ControlLibrary;
 using Simple.FileFunctions;
-using Simple.OCREditor;
-using Simple.Settings.Properties;
 
 namespace Simple.Settings.Wizard
 {

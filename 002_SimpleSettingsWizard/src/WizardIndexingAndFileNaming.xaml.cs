@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using Simple.ControlLibrary; 
 using Simple.ControlLibrary.Wizard.Models; 
-using Simple.BarcodeEditor;
 using Simple.FileFunctions;
 
 namespace Simple.Settings.Wizard

@@ -38,7 +38,7 @@ namespace Simple.Settings.Wizard
                 // The language pack is fetched for the engine currently chosen: PaddleOCR packs
                 // for PaddleOCR, Tesseract packs for every other engine.
                 bool isPaddle = WizardReferences.UserSettingsRef.ConfigFile.Job.Ocr.OcrEngine
-                    == ControlLibrary.OCR.OcrEngine.PaddleOCR;
+                    == (int)OCREngine.PaddleOCR;
                 bool installed = LanguageDownloadWindow.EnsureInstalled(
                     Window.GetWindow(this),
                     chosen.DisplayName,
@@ -78,11 +78,11 @@ namespace Simple.Settings.Wizard
             Window dlg;
             // LLM has its own settings dialog; every other engine opens the cloud OCR dialog in
             // its primary-engine role.
-            if (settings.OcrEngine == ControlLibrary.OCR.OcrEngine.LLM)
+            if (settings.OcrEngine == (int)OCREngine.LLM)
                 dlg = new LlmSettingsDialog(settings);
             else
                 dlg = new CloudOcrSettingsDialog(settings,
-                    CloudOcrDialogRole.PrimaryEngine);
+                    CloudOcrDialogRole.CloudOcrEngine);
 
             dlg.Owner = owner;
             dlg.Icon = owner.Icon;

@@ -181,11 +181,11 @@ namespace Simple.Settings.Wizard
             liszt.Add(option);
 
             // Multi-thread skips no pages, so every input page remains in the route.
-            option = new RouteOptionViewModel<WizardType>(WizardType.MultiThread, 3)
+            option = new RouteOptionViewModel<WizardType>(WizardType.Multi, 3)
             {
                 ViewTypesToSkip = new List<Type>() { }
             };
-            if (BusinessObject.WizType == WizardType.MultiThread)
+            if (BusinessObject.WizType == WizardType.Multi)
                 option.IsSelected = true;
             else
                 option.IsSelected = false;
@@ -263,7 +263,7 @@ namespace Simple.Settings.Wizard
                         OptionChanged(rov, null); // Run this method to recalculate the route options.
                         BusinessObject.ConfigFile.Job.ConfigType = 3;
                     }
-                    if (rov.DisplayName == "Multi" && BusinessObject.WizType == WizardType.MultiThread)
+                    if (rov.DisplayName == "Multi" && BusinessObject.WizType == WizardType.Multi)
                     {
                         rov.IsSelected = true;
                         _OptionSelected = true;
@@ -317,7 +317,7 @@ namespace Simple.Settings.Wizard
                         BusinessObject.ConfigFile.Job.Batch.ScanInput = false;
                         BusinessObject.ConfigFile.Job.ConfigType = 3;
                         break;
-                    case WizardType.MultiThread:
+                    case WizardType.Multi:
                         BusinessObject.ConfigFile.Job.Batch.ScanInput = true;
                         BusinessObject.ConfigFile.Job.ConfigType = 2;
                         break;
@@ -326,7 +326,7 @@ namespace Simple.Settings.Wizard
                 _OptionSelected = true; // This Passes "IsValid" check 
                 // Only Email and MultiThread can keep the email batch flags; every other route
                 // clears all three.
-                if (BusinessObject.WizType != WizardType.MultiThread && BusinessObject.WizType != WizardType.Email)
+                if (BusinessObject.WizType != WizardType.Multi && BusinessObject.WizType != WizardType.Email)
                 {
                     BusinessObject.ConfigFile.Job.Batch.EmailAttachments = false;
                     BusinessObject.ConfigFile.Job.Batch.EmailBody = false;

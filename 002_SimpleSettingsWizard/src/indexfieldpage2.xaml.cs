@@ -107,7 +107,7 @@ namespace Simple.Settings.Wizard
                 if (_FieldMappingsDatasource == null)
                 {
 
-                    if (UserSettingsRef.ConfigFile.Job.Database.DatabaseMode != DatabaseModeOptions.None)
+                    if (UserSettingsRef.ConfigFile.Job.Database.DatabaseMode != (int)DBModes.DBDisabled)
                     {
                         _FieldMappingsDatasource = WizardReferences.LoadDataSource(UserSettingsRef.ConfigFile.Job.Database.DataSource, null, UserSettingsRef.ConfigFile.Job.Database.DataTable);
                     }
@@ -298,7 +298,7 @@ namespace Simple.Settings.Wizard
             if (bo == null) { return; }
 
 
-            if (WizardReferences.UserSettingsRef.ConfigFile.Job.Database.DatabaseMode == DatabaseModeOptions.None)
+            if (WizardReferences.UserSettingsRef.ConfigFile.Job.Database.DatabaseMode == (int)DBModes.DBDisabled)
                 return;
 
           
@@ -413,7 +413,7 @@ namespace Simple.Settings.Wizard
 
 
             //None
-            r = new RouteOptionViewModel<MatchingType>(MatchingType.none, 0);
+            r = new RouteOptionViewModel<MatchingType>(MatchingType.None, 0);
             r.ViewTypesToSkip = new List<Type>();
             if (this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.DROPDOWN.ToString() || this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.COMBOBOX.ToString())
             {
@@ -426,19 +426,19 @@ namespace Simple.Settings.Wizard
             routeOptions.Add(r);
 
             //Template
-            r = new RouteOptionViewModel<MatchingType>(MatchingType.template, 1);
+            r = new RouteOptionViewModel<MatchingType>(MatchingType.Template, 1);
             r.ViewTypesToSkip = new List<Type>();
             r.ViewTypesToSkip.Add(typeof(IndexFieldDict));
             routeOptions.Add(r);
 
             //Dictionary
-            r = new RouteOptionViewModel<MatchingType>(MatchingType.dictionary, 2);
+            r = new RouteOptionViewModel<MatchingType>(MatchingType.Dictionary, 2);
             r.ViewTypesToSkip = new List<Type>();
             r.ViewTypesToSkip.Add(typeof(IndexFieldTemplate));
             routeOptions.Add(r);
 
             //Both
-            r = new RouteOptionViewModel<MatchingType>(MatchingType.both, 3);
+            r = new RouteOptionViewModel<MatchingType>(MatchingType.Both, 3);
             r.ViewTypesToSkip = new List<Type>();
             routeOptions.Add(r);
 
@@ -534,7 +534,7 @@ namespace Simple.Settings.Wizard
                     base.BusinessObject.MatchType = target.GetValue();
 
                     //set the Pattern, Dictionary and Template Features depending on whioch MAtchType is being modifird.
-                    if (base.BusinessObject.MatchType == MatchingType.dictionary) //Dictionary
+                    if (base.BusinessObject.MatchType == MatchingType.Dictionary) //Dictionary
                     {
                         base.BusinessObject.IndexField.UseDictionary = true;
                         base.BusinessObject.IndexField.UsePattern = false;
@@ -545,7 +545,7 @@ namespace Simple.Settings.Wizard
 
 
                     }
-                    else if (base.BusinessObject.MatchType == MatchingType.template) //Template
+                    else if (base.BusinessObject.MatchType == MatchingType.Template) //Template
                     {
                         base.BusinessObject.IndexField.UsePattern = true;
                         base.BusinessObject.IndexField.UseDictionary = false;
@@ -557,7 +557,7 @@ namespace Simple.Settings.Wizard
                     
 
                     }
-                    else if (base.BusinessObject.MatchType == MatchingType.none) //None
+                    else if (base.BusinessObject.MatchType == MatchingType.None) //None
                     {
                         base.BusinessObject.IndexField.UsePattern = false;
                         base.BusinessObject.IndexField.UseDictionary = false;
@@ -568,7 +568,7 @@ namespace Simple.Settings.Wizard
                         base.BusinessObject.IndexField.DictFile = "";
                         base.BusinessObject.IndexField.Template = "";
                     }
-                    else if (base.BusinessObject.MatchType == MatchingType.both) //Both
+                    else if (base.BusinessObject.MatchType == MatchingType.Both) //Both
                     {
                         base.BusinessObject.IndexField.UsePattern = true;
                         base.BusinessObject.IndexField.UseDictionary = true;

@@ -24,7 +24,8 @@ namespace Simple.Settings
         AWSFormsTables,
         AWSTables,
         LLM,
-        CloudOCR
+        CloudOCR,
+        PaddleOCR
     }
 
     public enum CloudOcrCredentialKind
@@ -194,6 +195,18 @@ namespace Simple.Settings
         Filename = 11,
         Table = 12,
         Unused = 13,
+        // Kinds the Index Field Wizard offers.
+        AutoZone = 14,
+        Email = 15,
+        EventLogic = 16,
+        FolderBarcode = 17,
+        Image = 18,
+        LinkedReturn = 19,
+        MessageBox = 20,
+        Last = 21,
+        NoPrompt = 22,
+        Barcode2d = 23,
+        Calculated = 24,
     }
 
     /// <summary>
