@@ -864,7 +864,7 @@ namespace Simple.Settings.Wizard
                 }
                 return null;
             }
-            catch (AccessDeniedException)
+            catch (Amazon.Textract.Model.AccessDeniedException)
             {
                 return "The key is valid but this account is not allowed to call Textract. Add the Textract permission to its IAM policy.";
             }

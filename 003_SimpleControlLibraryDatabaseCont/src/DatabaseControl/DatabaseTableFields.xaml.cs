@@ -80,7 +80,7 @@ namespace Simple.ControlLibrary.DatabaseControl
         /// <summary>Loads an Access database file's tables.</summary>
         public void LoadAccessDatabase(string path, string selectedTable)
         {
-            Load("Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + path, new List<string>(), selectedTable);
+            Load(TableFieldLoader.ConnectionStringFor(path), new List<string>(), selectedTable);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace Simple.ControlLibrary.DatabaseControl
         /// </summary>
         public void LoadDsnDatabase(string path, List<string> activeTables, string selectedTable, bool useRawPath)
         {
-            Load(useRawPath || path.Contains("=") ? path : "DSN=" + path, activeTables, selectedTable);
+            Load(useRawPath ? path : TableFieldLoader.ConnectionStringFor(path), activeTables, selectedTable);
         }
 
         private void Load(string connectionString, List<string> activeTables, string selectedTable)

@@ -42,6 +42,18 @@ namespace Simple.ControlLibrary.DatabaseControl
             return new OdbcConnection(connectionString);
         }
 
+        /// <summary>
+        /// The connection string of a job's data source: an Access file is opened through the ACE
+        /// provider, a connection string is kept, a bare name is an ODBC data source name.
+        /// </summary>
+        public static string ConnectionStringFor(string dataSource)
+        {
+            string source = (dataSource ?? string.Empty).Trim();
+            if (source.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase) || source.EndsWith(".accdb", StringComparison.OrdinalIgnoreCase))
+                return "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + source;
+            return source.Contains("=") ? source : "DSN=" + source;
+        }
+
         /// <summary>The dialect a connection string names, else the one its ODBC driver names.</summary>
         public static SqlDialect DetectDialect(DbConnection connection)
         {
