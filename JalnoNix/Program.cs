@@ -28,7 +28,8 @@ namespace JalnoNix
 
 			if (string.IsNullOrWhiteSpace(job))
 			{
-				return Refuse("No job file was given. Start JalnoNix with /c:\"<job file>\".");
+				// Without a job to run, the Settings Wizard edits one.
+				return WizardStart.Run(args);
 			}
 
 			job = Path.GetFullPath(job);

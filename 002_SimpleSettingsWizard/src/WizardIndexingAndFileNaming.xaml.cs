@@ -8,6 +8,54 @@ using Simple.FileFunctions;
 
 namespace Simple.Settings.Wizard
 {
+    /// <summary>
+    /// Interaction logic for WizardIndexingAndFileNaming.xaml: the job's index fields, each added or
+    /// edited in the Index Field Wizard.
+    /// </summary>
+    public partial class WizardIndexingAndFileNaming : UserControl
+    {
+        public WizardIndexingAndFileNaming()
+        {
+            InitializeComponent();
+        }
+
+        private void cmdAdd_Click(object sender, RoutedEventArgs e)
+        {
+            IndexField field = new IndexField();
+            if (EditField(field))
+            {
+                WizardReferences.UserSettingsRef.ConfigFile.Job.Index.FieldList.Add(field);
+            }
+        }
+
+        private void cmdEdit_Click(object sender, RoutedEventArgs e)
+        {
+            IndexField field = FieldList.SelectedItem as IndexField;
+            if (field != null)
+            {
+                EditField(field);
+                FieldList.Items.Refresh();
+            }
+        }
+
+        private void cmdRemove_Click(object sender, RoutedEventArgs e)
+        {
+            IndexField field = FieldList.SelectedItem as IndexField;
+            if (field != null)
+            {
+                WizardReferences.UserSettingsRef.ConfigFile.Job.Index.FieldList.Remove(field);
+            }
+        }
+
+        // The Index Field Wizard edits the field in place; false when it was cancelled.
+        private bool EditField(IndexField field)
+        {
+            IndexFieldMainWindow wizard = new IndexFieldMainWindow(field, WizardReferences.UserSettingsRef.ConfigFile.Job.Database) { Owner = Window.GetWindow(this) };
+            wizard.ShowDialog();
+            return !wizard.IsCanceled;
+        }
+    }
+
     #region Models
 
     /// <summary>

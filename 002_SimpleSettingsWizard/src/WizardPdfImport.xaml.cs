@@ -6,6 +6,17 @@ using Simple.ControlLibrary.Wizard.Models;
 
 namespace Simple.Settings.Wizard
 { 
+	/// <summary>
+	/// Interaction logic for WizardPdfImport.xaml
+	/// </summary>
+	public partial class WizardPdfImport : UserControl
+	{
+		public WizardPdfImport()
+		{
+			InitializeComponent();
+		}
+	}
+
 	#region Models
 
 	/// <summary>

@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using Simple.ControlLibrary;
+using Simple.ControlLibrary.Wizard.Models;
+using Simple.ControlLibrary.Wizard.Views;
+using Simple.FileFunctions;
+using Simple.Settings;
+using Simple.Settings.Import;
+using Simple.Settings.Wizard;
+
+namespace JalnoNix
+{
+	/// <summary>
+	/// JalnoNix started without <c>/c:</c>: the Settings Wizard over the job named on the command
+	/// line, or a new one. Where this machine's registration names an import plug-in
+	/// (<c>IntegratedMode</c>), a new job starts from the import window and the settings its
+	/// importer builds.
+	/// </summary>
+	public static class WizardStart
+	{
+		public static int Run(string[] args)
+		{
+			Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+			UserSettings settings = OpenJob(args);
+			WizardViewModel<UserSettings> wizard = CreateWizard(settings);
+
+			Window window = new Window
+			{
+				Title = ((WizardStepViewModelBase<UserSettings>)wizard.CurrentViewModel).DisplayName,
+				Width = 820,
+				Height = 620,
+				WindowStartupLocation = WindowStartupLocation.CenterScreen,
+				Content = new WizardView { DataContext = wizard }
+			};
+			wizard.RequestClose += (s, e) =>
+			{
+				if (!wizard.Canceled)
+				{
+					Finish(settings);
+				}
+				window.Close();
+			};
+			app.ShutdownMode = ShutdownMode.OnMainWindowClose;
+			return app.Run(window);
+		}
+
+		/// <summary>
+		/// The Settings Wizard over <paramref name="settings"/>: the first page, then the steps in
+		/// the order the input routes take them.
+		/// </summary>
+		public static WizardViewModel<UserSettings> CreateWizard(UserSettings settings)
+		{
+			WizardViewModel<UserSettings> wizard = new WizardViewModel<UserSettings> { BusinessObject = settings };
+			settings.WizModel = wizard;
+			WizardReferences.UserSettingsRef = settings;
+
+			List<CompleteStep<UserSettings>> steps = new List<CompleteStep<UserSettings>>
+			{
+				Step(new WizardPage1VM(settings), typeof(WizardPage1)),
+				Step(new WizardScannerVM(settings), typeof(WizardScanner)),
+				Step(new WizardFileInputVM(settings), typeof(WizardFileInput)),
+				Step(new WizardEmailVM(settings), typeof(WizardEmail)),
+				Step(new WizardPdfImportVM(settings), typeof(WizardPdfImport)),
+				Step(new WizardBarcodeVM(settings), typeof(WizardBarcode)),
+				Step(new WizardZoneOcrVM(settings), typeof(WizardZoneOcr)),
+				Step(new WizardIndexingAndFileNamingVM(settings), typeof(WizardIndexingAndFileNaming)),
+				Step(new WizardImprintingVM(settings), typeof(WizardImprinting)),
+				Step(new WizardFileOutputVM(settings), typeof(WizardFileOutput)),
+				Step(new WizardExportAndLoggingVM(settings), typeof(WizardExportAndLogging)),
+				Step(new WizardCompleteVM(settings), typeof(WizardComplete))
+			};
+			wizard.ProvideSteps(steps);
+			return wizard;
+		}
+
+		private static CompleteStep<UserSettings> Step(WizardStepViewModelBase<UserSettings> viewModel, Type viewType)
+		{
+			return new CompleteStep<UserSettings> { ViewModel = viewModel, ViewType = viewType };
+		}
+
+		// The job named on the command line (a path that is no switch), else a new job: from the
+		// import plug-in where the registration names one.
+		private static UserSettings OpenJob(string[] args)
+		{
+			string job = args.FirstOrDefault(a => a.Length > 0 && a[0] != '/' && a[0] != '-');
+			UserSettings settings = new UserSettings();
+			if (job != null)
+			{
+				settings.OpenConfigFile(Path.GetFullPath(job.Trim('"')));
+				return settings;
+			}
+
+			string mode = Reg32.GetLMSetting("JalnoNix", "Registration", "IntegratedMode");
+			if (string.IsNullOrWhiteSpace(mode))
+			{
+				return settings;
+			}
+
+			ConnectionScreen screen = new ConnectionScreen(mode.Trim());
+			screen.ShowDialog();
+			if (screen.Import == null || screen.Import.UserConfig == null)
+			{
+				return settings;
+			}
+
+			UserSettings imported = screen.Import.UserConfig;
+			imported.IntegratedMode = mode.Trim();
+			imported.ServerSettings = screen.ServerSettings;
+			imported.UpdateTransformLog();
+			return imported;
+		}
+
+		// Saves the job (asking where when it is new) and offers to run it.
+		private static void Finish(UserSettings settings)
+		{
+			if (!settings.SaveConfigFile(settings.ConfigFilePath, string.IsNullOrEmpty(settings.ConfigFilePath)))
+			{
+				return;
+			}
+			if (Dialogs.MsgBoxYesNo("The job is saved. Run it now?", settings.AppName))
+			{
+				settings.RunJalnoNix();
+			}
+		}
+	}
+}
