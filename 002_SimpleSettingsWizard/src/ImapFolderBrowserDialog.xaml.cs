@@ -111,7 +111,7 @@ namespace Simple.Settings.Wizard
             IMAPClient client = new IMAPClient(
                 batch.EmailServer,
                 batch.EffectiveEmailUser,
-                useOAuth ? "" : batch.EmailPassword);
+                useOAuth ? "" : batch.EmailPasswordValue);
 
             if (useOAuth)
             {

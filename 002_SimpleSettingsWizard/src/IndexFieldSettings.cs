@@ -790,10 +790,9 @@ namespace Simple.Settings.Wizard
             // Add sample text, everything but the parenthetical stuff
             if (SelectedTemplate.Contains('('))
             {
-                // Everything from the character before '(' onward is dropped, which assumes one
-                // space before the parenthesis. For example "ABC-123 (Invoice)" has '(' at index
-                // 8, so Substring(0, 7) gives "ABC-123".
-                addedString = SelectedTemplate.Substring(0, SelectedTemplate.IndexOf('(') - 1).Trim();
+                // Everything from '(' onward is dropped and the rest trimmed. For example
+                // "ABC-123 (Invoice)" gives "ABC-123", and "(Any text)" adds nothing.
+                addedString = SelectedTemplate.Substring(0, SelectedTemplate.IndexOf('(')).Trim();
             }
             else
             {
