@@ -38,7 +38,11 @@ namespace Simple.FileEditor
                         pages.Add(pair.Frame);
             }
             Pages = pages.ToArray();
+            Items = new List<FileFramePair>(pairs ?? new FileFramePair[0]);
         }
+
+        /// <summary>All the pages selected, of any file.</summary>
+        public List<FileFramePair> Items { get; set; }
 
         public string SourceFile { get; set; }
 

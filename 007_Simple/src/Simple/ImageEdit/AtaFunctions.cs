@@ -4,6 +4,7 @@ using System.Windows;
 using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.ImageProcessing;
+using Atalasoft.Imaging.Wpf;
 using Atalasoft.Pdf.TextExtract;
 using Atalasoft.Utils.Geometry;
 
@@ -90,6 +91,19 @@ namespace Simple.ImageEdit
                 result = bw;
             }
             return result;
+        }
+
+        /// <summary>Runs a command on an image as it is; returns the result, which may be the image itself.</summary>
+        public static AtalaImage ApplyCommand(ImageCommand command, AtalaImage image)
+        {
+            return ApplyCommand(command, image, false, 0, 0);
+        }
+
+        /// <summary>Where a mouse event falls on the viewer's image, in image pixels (scroll and zoom taken out).</summary>
+        public static Point GetImageCoordinates(System.Windows.Input.MouseButtonEventArgs e, AtalaImageViewer viewer)
+        {
+            Point place = e.GetPosition(viewer);
+            return new Point((place.X + viewer.ScrollPosition.X) / viewer.Zoom, (place.Y + viewer.ScrollPosition.Y) / viewer.Zoom);
         }
     }
 }
