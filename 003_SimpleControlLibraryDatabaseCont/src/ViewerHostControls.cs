@@ -8,7 +8,7 @@ namespace Simple.ControlLibrary
     /// <summary>
     /// The viewer's workspace: it holds the viewer's panes (its Content, a panel of them).
     /// </summary>
-    public class ImageEditor : ContentControl
+    public class ImageEditor : UserControl
     {
         /// <summary>
         /// Arranges the panes as the named layout has them. The "default" layout shows every pane;

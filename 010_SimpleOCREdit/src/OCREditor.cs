@@ -899,7 +899,7 @@ namespace Simple.OCREdit
                 }
         }
         #endregion OCR PDF methods
-        public void OCRBatch(string[] FileList, string FileType, bool RemoveOriginal)
+        public void OCRBatch(string[] FileList, string FileType, bool RemoveOriginal = false)
         {
             try
             {

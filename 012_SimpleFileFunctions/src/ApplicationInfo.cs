@@ -33,5 +33,21 @@ namespace Simple.FileFunctions
 				return entry == null ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName) : entry.Location;
 			}
 		}
+
+		/// <summary>The window the user works in (Windows); IntPtr.Zero where there is none to be had.</summary>
+		public static IntPtr GetForegroundWindow()
+		{
+			try
+			{
+				return NativeGetForegroundWindow();
+			}
+			catch (Exception)
+			{
+				return IntPtr.Zero;
+			}
+		}
+
+		[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
+		private static extern IntPtr NativeGetForegroundWindow();
 	}
 }

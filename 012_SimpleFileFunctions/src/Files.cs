@@ -76,6 +76,35 @@ namespace Simple.FileFunctions
 			}
 		}
 
+		/// <summary>
+		/// Deletes a file, waiting up to two seconds while it is in use; with
+		/// <paramref name="ignoreErrors"/> a failure returns false (logged when <paramref name="LogErr"/>)
+		/// instead of being thrown.
+		/// </summary>
+		public static bool Delete(string fileName, bool ignoreErrors, bool LogErr)
+		{
+			bool deleted = Delete(fileName, ignoreErrors, false, 2000);
+			if (!deleted && LogErr) Diag.Warn("Could not delete " + fileName);
+			return deleted;
+		}
+
+		/// <summary>True when another process holds the file open so that it can't be written.</summary>
+		public static bool IsFileInUse(string fileName)
+		{
+			try
+			{
+				using (new FileStream(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) return false;
+			}
+			catch (IOException)
+			{
+				return File.Exists(fileName);
+			}
+			catch (UnauthorizedAccessException)
+			{
+				return false;
+			}
+		}
+
 		/// <summary>The folder of a file's path; empty when it names none.</summary>
 		public static string GetFileFolder(string fileName)
 		{

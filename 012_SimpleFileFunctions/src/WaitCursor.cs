@@ -50,5 +50,11 @@ namespace Simple.FileFunctions
 			Rect bounds = control.TransformToAncestor(window).TransformBounds(new Rect(0, 0, control.ActualWidth, control.ActualHeight));
 			return new Rect(0, 0, window.ActualWidth, window.ActualHeight).IntersectsWith(bounds);
 		}
+
+		/// <summary>True when the Windows Forms control (e.g. one hosted in a WPF window) and its parents are visible.</summary>
+		public static bool IsControlVisibleToUser(System.Windows.Forms.Control control)
+		{
+			return control != null && control.Visible;
+		}
 	}
 }

@@ -99,6 +99,7 @@ namespace Atalasoft.Imaging.WinControls
 
 		public ThumbLoadMethod LoadMethod { get; set; }
 		public bool Asynchronous { get; set; }
+		public Size ThumbSize { get; set; } = new Size(200, 200);
 
 		/// <summary>Plain: nothing is drawn to scroll.</summary>
 		public void ScrollTo(Thumbnail thumbnail) { }

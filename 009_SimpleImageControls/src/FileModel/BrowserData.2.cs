@@ -25,7 +25,6 @@ using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using DataObject = System.Windows.DataObject;
 using Files = Simple.FileFunctions.Files;
-using Selection = Atalasoft.Annotate.Selection;
 
 namespace Simple.ImageControls.FileModel
 {

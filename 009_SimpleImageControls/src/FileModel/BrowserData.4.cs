@@ -447,7 +447,7 @@ namespace Simple.ImageControls.FileModel
          }
       }
 
-      public void ConvertSpawn(string FileType, bool OCR, bool BW = false)
+      public void ConvertSpawn(string FileType, bool OCR = false, bool BW = false)
       {
          try
          {
@@ -619,7 +619,7 @@ namespace Simple.ImageControls.FileModel
       /// Runs ProcessFunction on a new named STA thread between StartTimer and StopTimer. When
       /// Clear is set, the displayed image is cleared first on the caller's thread.
       /// </summary>
-      public void ProcessSpawn(Action ProcessFunction, string ProcessName, bool Clear, bool Refresh = false, Action OnComplete = null) 
+      public void ProcessSpawn(Action ProcessFunction, string ProcessName, bool Clear = false, bool Refresh = false, Action OnComplete = null) 
       {
          if (Clear)
          {

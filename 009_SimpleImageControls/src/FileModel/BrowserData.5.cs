@@ -36,7 +36,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using UtilityFunctions;
-using PageOrientation = Atalasoft.Imaging.PageOrientation;
 
 
 namespace Simple.ImageControls.FileModel

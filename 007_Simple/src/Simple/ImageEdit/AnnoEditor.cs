@@ -12,6 +12,7 @@ using Atalasoft.Imaging;
 using Atalasoft.Imaging.Codec;
 using Atalasoft.Imaging.WinControls;
 using Atalasoft.Pdf.TextExtract;
+using Atalasoft.Utils.Geometry;
 using Simple.FileEditor;
 using Simple.FileFunctions;
 using PdfSharp.Pdf;
@@ -179,7 +180,7 @@ namespace Simple.ImageEdit
                 double top = page.Height.Point - area.Box.Top, bottom = top - area.Box.Height, left = area.Box.Left, right = area.Box.Right;
                 PdfDictionary annotation = new PdfDictionary(pdf);
                 annotation.Elements["/Type"] = new PdfName("/Annot");
-                annotation.Elements["/Subtype"] = new PdfName("/" + (_markup == PdfMarkupType.StrikeOut ? "StrikeOut" : _markup.ToString()));
+                annotation.Elements["/Subtype"] = new PdfName("/" + _markup);
                 annotation.Elements["/Rect"] = new PdfArray(pdf, new PdfReal(left), new PdfReal(bottom), new PdfReal(right), new PdfReal(top));
                 annotation.Elements["/QuadPoints"] = new PdfArray(pdf, new PdfReal(left), new PdfReal(top), new PdfReal(right), new PdfReal(top), new PdfReal(left), new PdfReal(bottom), new PdfReal(right), new PdfReal(bottom));
                 annotation.Elements["/C"] = new PdfArray(pdf, new PdfReal(_markColor.R / 255.0), new PdfReal(_markColor.G / 255.0), new PdfReal(_markColor.B / 255.0));
