@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Simple.ControlLibrary;
+using Simple.ControlLibrary.EML;
 using Simple.ControlLibrary.OAuth;
 
 namespace Simple.Settings.Wizard
@@ -106,15 +107,15 @@ namespace Simple.Settings.Wizard
         {
             // With OAuth2 the password is passed as empty and the token provider supplies the
             // credentials instead.
-            bool useOAuth = batch.EmailAuthType == EmailAuthenticationType.OAuth2;
+            bool useOAuth = batch.EmailAuthType == EmailAuthenticationType.OAuth;
             IMAPClient client = new IMAPClient(
                 batch.EmailServer,
                 batch.EffectiveEmailUser,
-                useOAuth ? "" : batch.EmailPassword);
+                useOAuth ? "" : batch.EmailPasswordValue);
 
             if (useOAuth)
             {
-                client.AuthType      = EmailAuthenticationType.OAuth2;
+                client.AuthType      = EmailAuthenticationType.OAuth;
                 client.TokenProvider = EmailOAuthService.CreateTokenProvider(
                     batch.EmailOAuthProvider, batch.EmailOAuthTokenValue);
             }

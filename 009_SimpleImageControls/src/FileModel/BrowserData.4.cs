@@ -10,18 +10,9 @@ using Atalasoft.Imaging.Wpf;
 using Microsoft.Win32;
 using Simple.BarcodeEdit;
 using Simple.ControlLibrary;
-using Simple.ControlLibrary.vlc;
 using Simple.FileEditor;
-using Simple.FileEditor.Viewer;
 using Simple.FileFunctions;
 using Simple.ImageEdit;
-using Simple.ImageFilterEdit;
-using Simple.ImageView;
-using Simple.ImageView.Browser;
-using Simple.MetaView;
-using Simple.OCREditor;
-using Simple.OCREditor.Spell;
-using Simple.OCREditor.Tesseract;
 using Simple.PDFEdit;
 using Simple.ScanControls;
 using Simple.Settings;
@@ -456,7 +447,7 @@ namespace Simple.ImageControls.FileModel
          }
       }
 
-      public void ConvertSpawn(string FileType, bool OCR, bool BW = false)
+      public void ConvertSpawn(string FileType, bool OCR = false, bool BW = false)
       {
          try
          {
@@ -628,7 +619,7 @@ namespace Simple.ImageControls.FileModel
       /// Runs ProcessFunction on a new named STA thread between StartTimer and StopTimer. When
       /// Clear is set, the displayed image is cleared first on the caller's thread.
       /// </summary>
-      public void ProcessSpawn(Action ProcessFunction, string ProcessName, bool Clear, bool Refresh = false, Action OnComplete = null) 
+      public void ProcessSpawn(Action ProcessFunction, string ProcessName, bool Clear = false, bool Refresh = false, Action OnComplete = null) 
       {
          if (Clear)
          {
