@@ -269,9 +269,12 @@ namespace Simple.ImageControls.FileModel
                     if (PdfDisplayed())
                     {
                         // The search starts again from the current page only after the term
-                        // changed. Otherwise it goes on from the last match.
-                        if (annoEdit.NewSearch)
+                        // changed (or the last search ended). Otherwise it goes on from the last match.
+                        if (annoEdit.NewSearch || _newSearch)
+                        {
                             annoEdit.StartSearch(_SearchTerm, _PageNumber, _SearchRegEx, _PdfMarkup, System.Windows.Media.Colors.Yellow);
+                            _newSearch = false;
+                        }
                         string TextFound = annoEdit.SearchNextText(false, _DisplayFile);
                         if (String.IsNullOrEmpty(TextFound))
                         {

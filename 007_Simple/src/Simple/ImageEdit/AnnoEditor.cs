@@ -28,13 +28,12 @@ namespace Simple.ImageEdit
     /// </summary>
     public class AnnoEditor : FileClient
     {
-        private readonly AtalaAnnotationViewer _viewer;
-        private readonly ThumbnailView _pages;
-        private readonly FolderThumbnailView _folder;
+        // Held untyped, so the file work loads where WPF can't (Mono); only ShowMatch uses it.
+        private readonly object _viewer;
 
         private Regex _search;
         private PdfMarkupType _markup;
-        private System.Windows.Media.Color _markColor;
+        private Color _markColor;
         private int _searchPage;
         private int _searchIndex;
         private string _searchFile;
@@ -46,8 +45,6 @@ namespace Simple.ImageEdit
         public AnnoEditor(AtalaAnnotationViewer viewer, ThumbnailView pages, FolderThumbnailView folder, ErrorHandler handleErr)
         {
             _viewer = viewer;
-            _pages = pages;
-            _folder = folder;
             if (handleErr != null)
                 HandleErr = handleErr;
         }
@@ -66,6 +63,12 @@ namespace Simple.ImageEdit
         /// <paramref name="pageNumber"/> (1-based); matches are marked with the markup type and colour.
         /// </summary>
         public void StartSearch(string term, int pageNumber, bool regEx, PdfMarkupType markup, System.Windows.Media.Color color)
+        {
+            BeginSearch(term, pageNumber, regEx, markup, Color.FromArgb(color.A, color.R, color.G, color.B));
+        }
+
+        /// <summary>StartSearch with the colour given as a System.Drawing colour.</summary>
+        public void BeginSearch(string term, int pageNumber, bool regEx, PdfMarkupType markup, Color color)
         {
             ClosePDF();
             _search = new Regex(regEx ? term : Regex.Escape(term), RegexOptions.IgnoreCase, TimeSpan.FromSeconds(5));
@@ -106,7 +109,8 @@ namespace Simple.ImageEdit
                     {
                         _searchIndex = match.Index + match.Length;
                         SearchPageNumber = _searchPage + 1;
-                        ShowMatch(fileName, page, match);
+                        if (_viewer != null)
+                            ShowMatch(fileName, page, match);
                         return match.Value;
                     }
                 }
@@ -198,21 +202,20 @@ namespace Simple.ImageEdit
         /// <summary>Opens the match's page in the viewer and marks the match on its search layer (layer 0).</summary>
         private void ShowMatch(string fileName, PdfTextPage page, Match match)
         {
-            if (_viewer == null)
-                return;
+            AtalaAnnotationViewer viewer = (AtalaAnnotationViewer)_viewer;
             int frame = _searchPage;
             QuadrilateralF[] boxes = page.GetBoxes(match.Index, match.Length);
-            _viewer.Dispatcher.Invoke(new Action(() =>
+            viewer.Dispatcher.Invoke(new Action(() =>
             {
-                _viewer.Open(fileName, frame);
-                Dpi dpi = _viewer.ImageViewer.Image == null ? new Dpi(PDFXResolution, PDFYResolution) : _viewer.ImageViewer.Image.Resolution;
+                viewer.Open(fileName, frame);
+                Dpi dpi = viewer.ImageViewer.Image == null ? new Dpi(PDFXResolution, PDFYResolution) : viewer.ImageViewer.Image.Resolution;
                 WpfLayerAnnotation layer = new WpfLayerAnnotation();
                 foreach (QuadrilateralF box in boxes)
                 {
                     System.Windows.Rect place = AtaFunctions.GetPDFRect(page, box, dpi);
                     layer.Items.Add(new WpfRectangleAnnotation(place, new AnnotationBrush(Color.FromArgb(120, _markColor.R, _markColor.G, _markColor.B)), null));
                 }
-                _viewer.Annotations.Layers.Insert(0, layer);
+                viewer.Annotations.Layers.Insert(0, layer);
             }));
         }
 

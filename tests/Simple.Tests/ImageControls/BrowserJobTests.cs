@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Specialized;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using Atalasoft.Annotate;
+using Atalasoft.Annotate.UI;
+using Atalasoft.Imaging;
+using Atalasoft.Imaging.Codec;
+using Atalasoft.Imaging.WinControls;
+using Simple.BarcodeEdit;
+using Simple.FileEditor;
+using Simple.FileFunctions;
+using Simple.ImageEdit;
+using Simple.Tests.ImageEdit;
+using Xunit;
+
+namespace Simple.Tests.ImageControls
+{
+	/// <summary>
+	/// The viewer's (BrowserData's) jobs below its window: the editor, thumbnail views, page
+	/// selection and settings it drives, called as BrowserData calls them.
+	/// </summary>
+	public class BrowserJobTests
+	{
+		private readonly string _folder = Samples.Folder();
+
+		private AnnoEditor Editor()
+		{
+			return new AnnoEditor(null, null, null, null);
+		}
+
+		/// <summary>Page thumbnails of a file, as the viewer lists them, with the given pages (0-based) selected.</summary>
+		private static ThumbnailView Pages(string file, int count, params int[] selected)
+		{
+			ThumbnailView view = new ThumbnailView();
+			for (int i = 0; i < count; i++)
+				view.Items.Add(new Thumbnail(file, i, (i + 1).ToString(), file));
+			ThumbnailEdit.SelectThumbnails(selected, view);
+			return view;
+		}
+
+		[Fact]
+		public void SearchGoesFromMatchToMatchThenEnds()
+		{
+			string pdf = Samples.Pdf(_folder, "search.pdf", 3, "Total due");
+			AnnoEditor editor = Editor();
+			Assert.True(editor.NewSearch);
+			editor.BeginSearch("total", 2, false, Atalasoft.Annotate.Pdf.PdfMarkupType.Highlight, Color.Yellow);
+			Assert.Equal("Total", editor.SearchNextText(false, pdf));
+			Assert.Equal(2, editor.SearchPageNumber);
+			Assert.Equal("Total", editor.SearchNextText(false, pdf));
+			Assert.Equal(3, editor.SearchPageNumber);
+			Assert.Equal("", editor.SearchNextText(false, pdf));
+			Assert.True(editor.NewSearch);
+
+			editor.BeginSearch(@"Page \d", 1, true, Atalasoft.Annotate.Pdf.PdfMarkupType.Highlight, Color.Yellow);
+			Assert.Equal("Page 1", editor.SearchNextText(false, pdf));
+		}
+
+		[Fact]
+		public void SearchMarksUpOrRedactsTheSelectedFiles()
+		{
+			string marked = Samples.Pdf(_folder, "marked.pdf", 2, "Account 12345");
+			string redacted = Samples.Pdf(_folder, "redacted.pdf", 1, "Account 12345");
+			AnnoEditor editor = Editor();
+			editor.BeginSearch("12345", 1, false, Atalasoft.Annotate.Pdf.PdfMarkupType.StrikeOut, Color.Red);
+			editor.SearchSelectedFiles(new[] { marked }, false);
+			using (UglyToad.PdfPig.PdfDocument doc = UglyToad.PdfPig.PdfDocument.Open(marked))
+				foreach (UglyToad.PdfPig.Content.Page page in doc.GetPages())
+					Assert.Contains(page.ExperimentalAccess.GetAnnotations(), a => a.Type == UglyToad.PdfPig.Annotations.AnnotationType.StrikeOut);
+			Assert.Contains("12345", editor.GetPDFText(marked));
+
+			editor.SearchSelectedFiles(new[] { redacted }, true);
+			Assert.DoesNotContain("12345", editor.GetPDFText(redacted));
+			Assert.Contains("Account", editor.GetPDFText(redacted));
+		}
+
+		[Fact]
+		public void SplitsSelectedPagesAndMergesSelectedFiles()
+		{
+			string tiff = Samples.Tiff(_folder, "split.tif", 4);
+			PageSelection selection = new PageSelection(ThumbnailEdit.GetSelectedPages(Pages(tiff, 4, 1, 3)));
+			string[] parts = Editor().SplitFile(tiff, tiff, true, 1, selection.Pages);
+			// The selected pages are where new files start: pages 1 | 2-3 | 4.
+			Assert.Equal(new[] { 1, 2, 1 }, parts.Select(p => Widths(p).Length).ToArray());
+			Assert.Equal(new[] { 200, 201, 203 }, parts.Select(p => Widths(p)[0]).ToArray());
+			Assert.False(File.Exists(tiff));
+
+			string first = Samples.Tiff(_folder, "first.tif", 2);
+			string second = Samples.Tiff(_folder, "second.tif", 3);
+			FolderThumbnailView folder = new FolderThumbnailView { ExtensionFilter = "*.tif", ImageFolder = _folder };
+			ThumbnailEdit.SelectThumbnails(new[] { folder.Items.IndexOf(folder.Items.Single(t => t.FilePath == first)), folder.Items.IndexOf(folder.Items.Single(t => t.FilePath == second)) }, folder);
+			string[] selected = ThumbnailEdit.GetSelectedFiles(folder);
+			Assert.True(Editor().ExportSelectedFiles(selected, selected[0], true, true));
+			Assert.Equal(5, RegisteredDecoders.GetImageInfo(first).FrameCount);
+			Assert.False(File.Exists(second));
+		}
+
+		[Fact]
+		public void CutPagesGoThroughTheClipboardIntoAnotherFile()
+		{
+			string source = Samples.Tiff(_folder, "source.tif", 3);
+			string target = Samples.Tiff(_folder, "target.tif", 1);
+			PageSelection copied = new PageSelection(ThumbnailEdit.GetSelectedPages(Pages(source, 3, 0, 2)));
+			PageSelection pasted;
+			using (MemoryStream clipboard = new MemoryStream())
+			{
+				new BinaryFormatter().Serialize(clipboard, copied);
+				clipboard.Position = 0;
+				pasted = (PageSelection)new BinaryFormatter().Deserialize(clipboard);
+			}
+			Assert.Equal(2, pasted.Items.Count);
+			Assert.True(Editor().ExportSelectedFrames(pasted.Items.ToArray(), target, false, true));
+			Assert.Equal(new[] { 200, 200, 202 }, Widths(target));
+			Assert.Equal(new[] { 201 }, Widths(source));
+		}
+
+		private static int[] Widths(string file)
+		{
+			return Enumerable.Range(0, RegisteredDecoders.GetImageInfo(file).FrameCount).Select(f => RegisteredDecoders.GetImageInfo(file, f).Size.Width).ToArray();
+		}
+
+		/// <summary>A TIFF page carrying a text annotation, stored as the viewer stores it.</summary>
+		private string Annotated(string name)
+		{
+			string file = Path.Combine(_folder, name);
+			LayerCollection layers = new LayerCollection();
+			layers.Add(new LayerAnnotation(new AnnotationUICollection(new AnnotationUI[] { new TextAnnotation(new TextData(new RectangleF(20, 20, 150, 40), "APPROVED")) })));
+			using (Bitmap white = new Bitmap(200, 300))
+			using (Graphics g = Graphics.FromImage(white))
+			{
+				g.Clear(Color.White);
+				using (Stream s = File.Create(file))
+					Editor().Save(s, AtalaImage.FromBitmap(white, false), layers, new TiffEncoder());
+			}
+			return file;
+		}
+
+		[Fact]
+		public void BurnsAndDeletesAnnotations()
+		{
+			string burned = Annotated("burned.tif");
+			string deleted = Annotated("deleted.tif");
+			AnnoEditor editor = Editor();
+			Assert.Equal(new[] { 0 }, editor.PagesWithAnnotations(burned));
+
+			editor.ProcessMultipleFiles(editor.BurnAnnotations, new[] { burned });
+			Assert.False(editor.PageHasAnnotation(burned, 0));
+			Assert.False(editor.PageIsBlank(burned, 0));
+
+			editor.DeleteAnnotations(deleted);
+			Assert.False(editor.PageHasAnnotation(deleted, 0));
+			Assert.True(editor.PageIsBlank(deleted, 0));
+		}
+
+		[Fact]
+		public void ReadsTheBarcodeToRenameTheFile()
+		{
+			string file = Path.Combine(_folder, "barcode.png");
+			ZXing.BarcodeWriter writer = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.CODE_128, Options = { Width = 400, Height = 120, Margin = 20 } };
+			using (Bitmap code = writer.Write("INV-4711"))
+				code.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+			Assert.Equal("INV-4711", new BarcodeAtalasoft("").GetFirstBarcode(file));
+			Assert.Equal("INV-4711", new BarcodeAtalasoft("Code 128").GetFirstBarcode(file));
+			Assert.Equal("", new BarcodeAtalasoft("QR Code").GetFirstBarcode(file));
+			Assert.Equal("", new BarcodeAtalasoft("").GetFirstBarcode(Samples.Image(_folder, "plain.png")));
+		}
+
+		[Fact]
+		public void FolderSearchFindsNamesInSubfoldersOfTheShownTypes()
+		{
+			Directory.CreateDirectory(Path.Combine(_folder, "2024"));
+			File.WriteAllText(Path.Combine(_folder, "2024", "invoice-17.pdf"), "");
+			File.WriteAllText(Path.Combine(_folder, "invoice-18.tif"), "");
+			File.WriteAllText(Path.Combine(_folder, "invoice-19.exe"), "");
+			File.WriteAllText(Path.Combine(_folder, "receipt.pdf"), "");
+			string[] found = Folders.DirSearch(_folder, true, false, false, false, "invoice*")
+				.Where(f => !FileTypes.SearchExclude(f, "*.pdf;*.tif")).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+			Assert.Equal(new[] { "invoice-17.pdf", "invoice-18.tif" }, found);
+			Assert.Empty(Folders.DirSearch(_folder, false, false, true, false, @"^invoice-1[7]\.pdf$"));
+		}
+
+		[Fact]
+		public void FavouritesAreSavedAndLoadedAgain()
+		{
+			Simple.ImageControls.Properties.Settings settings = Simple.ImageControls.Properties.Settings.Default;
+			settings.Favorites = new StringCollection { _folder };
+			settings.Searches = new StringCollection { "invoice*" };
+			settings.ThumbSizeFolder = 120;
+			settings.Save();
+			settings.Favorites = null;
+			settings.ThumbSizeFolder = 50;
+			settings.Reload();
+			Assert.Equal(new[] { _folder }, settings.Favorites.Cast<string>().ToArray());
+			Assert.Equal(new[] { "invoice*" }, settings.Searches.Cast<string>().ToArray());
+			Assert.Equal(120, settings.ThumbSizeFolder);
+		}
+	}
+}
