@@ -50,6 +50,12 @@ namespace Simple.FileFunctions
 			return DateTime.Now.ToString("HH:mm:ss.fff");
 		}
 
+		/// <summary>Milliseconds as seconds with two decimals, e.g. "1.25" for 1250.</summary>
+		public static string ConvertMSToSeconds(long milliseconds)
+		{
+			return (milliseconds / 1000.0).ToString("0.00");
+		}
+
 		/// <summary>VB's CInt: the whole number a value holds, or <paramref name="defaultValue"/> when it holds none.</summary>
 		public static int CInt(object value, int defaultValue)
 		{
@@ -235,6 +241,46 @@ namespace Simple.FileFunctions
 
 			secure.MakeReadOnly();
 			return secure;
+		}
+
+		/// <summary>
+		/// A connection string fit for a log: the value of each password part (Pwd, Password) is
+		/// replaced by ***. <paramref name="separator"/> divides the parts.
+		/// </summary>
+		public static string RemovePassword(string connectionString, string separator)
+		{
+			if (string.IsNullOrEmpty(connectionString)) return connectionString ?? string.Empty;
+			string[] parts = connectionString.Split(new[] { separator }, StringSplitOptions.None);
+			for (int i = 0; i < parts.Length; i++)
+			{
+				int equals = parts[i].IndexOf('=');
+				string key = equals < 0 ? string.Empty : parts[i].Substring(0, equals).Trim();
+				if (key.Equals("pwd", StringComparison.OrdinalIgnoreCase) || key.Equals("password", StringComparison.OrdinalIgnoreCase))
+					parts[i] = parts[i].Substring(0, equals + 1) + "***";
+			}
+			return string.Join(separator, parts);
+		}
+	}
+}
+
+namespace UtilityFunctions
+{
+	/// <summary>
+	/// VB-style tests and conversions of text, as extension methods.
+	/// </summary>
+	public static class StringExtensions
+	{
+		/// <summary>True when the text holds a number (VB's IsNumeric); null and empty are not numbers.</summary>
+		public static bool IsNumeric(this string value)
+		{
+			double number;
+			return !string.IsNullOrWhiteSpace(value) && double.TryParse(value.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number);
+		}
+
+		/// <summary>The whole number the text holds (VB's CInt); 0 when it holds none.</summary>
+		public static int CInt(this string value)
+		{
+			return Simple.FileFunctions.Strings.CInt(value, 0);
 		}
 	}
 }
