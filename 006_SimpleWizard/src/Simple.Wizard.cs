@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using SimpleRegister;
-using Simple.Settings.Wizard;
-using Ionic.Zip;
 using System.Security.Cryptography;
 using System.Reflection;
 using System.Windows.Threading;
@@ -15,11 +13,12 @@ using System.ComponentModel;
 using System.Windows.Resources;
 using Microsoft.Win32;
 using Simple.ControlLibrary;
-using Simple.ControlLibrary.Wizard.Controls;
 using Simple.ControlLibrary.Wizard.Models;
-using Simple.ControlLibrary.Wizard.Steps;
 using Simple.Settings;
 using Simple.FileFunctions;
+// The registration DLL's own enums, not 004's of the same names.
+using SimpleProgram = SimpleRegister.SimpleProgram;
+using LicenseType = SimpleRegister.LicenseType;
 
 
 namespace Simple.Wizard

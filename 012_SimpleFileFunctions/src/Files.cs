@@ -270,6 +270,18 @@ namespace Simple.FileFunctions
 			return Path.IsPathRooted(path) && !(path.StartsWith("\\") && !path.StartsWith("\\\\"));
 		}
 
+		/// <summary>The first of the two files that exists, else <paramref name="notFound"/>.</summary>
+		public static string WhichFileExists(string file1, string file2, string notFound)
+		{
+			return File.Exists(file1) ? file1 : File.Exists(file2) ? file2 : notFound;
+		}
+
+		/// <summary>The file version a program file carries, e.g. <c>9.0.1.2</c>; empty when it has none.</summary>
+		public static string GetInfo(string fileName)
+		{
+			return System.Diagnostics.FileVersionInfo.GetVersionInfo(fileName).FileVersion ?? string.Empty;
+		}
+
 		/// <summary>Opens a file in the program the system associates with it.</summary>
 		public static void OpenWithDefaultProgram(string fileName)
 		{
