@@ -10,6 +10,8 @@ using Simple.FileFunctions;
 using Simple.Settings;
 using Simple.Settings.Import;
 using Simple.Settings.Wizard;
+using Simple.Wizard;
+using SimpleProgram = SimpleRegister.SimpleProgram;
 
 namespace JalnoNix
 {
@@ -24,8 +26,14 @@ namespace JalnoNix
 		public static int Run(string[] args)
 		{
 			Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+			// With an admin password set, the wizard opens only once WizardPassword accepts it.
+			string adminPassword = new Globals().AdminPW;
+			if (!string.IsNullOrEmpty(adminPassword) && new WizardPassword(adminPassword).ShowDialog() != true)
+			{
+				return Program.ResultRefused;
+			}
 			UserSettings settings = OpenJob(args);
-			WizardViewModel<UserSettings> wizard = CreateWizard(settings);
+			WizardViewModel<UserSettings> wizard = CreateWizard(settings, !CheckLicense(settings));
 
 			Window window = new Window
 			{
@@ -49,9 +57,10 @@ namespace JalnoNix
 
 		/// <summary>
 		/// The Settings Wizard over <paramref name="settings"/>: the first page, then the steps in
-		/// the order the input routes take them.
+		/// the order the input routes take them; with <paramref name="setupSteps"/>, the setup steps
+		/// (006) come first.
 		/// </summary>
-		public static WizardViewModel<UserSettings> CreateWizard(UserSettings settings)
+		public static WizardViewModel<UserSettings> CreateWizard(UserSettings settings, bool setupSteps = false)
 		{
 			WizardViewModel<UserSettings> wizard = new WizardViewModel<UserSettings> { BusinessObject = settings };
 			settings.WizModel = wizard;
@@ -72,8 +81,34 @@ namespace JalnoNix
 				Step(new WizardExportAndLoggingVM(settings), typeof(WizardExportAndLogging)),
 				Step(new WizardCompleteVM(settings), typeof(WizardComplete))
 			};
+			if (setupSteps)
+			{
+				steps.InsertRange(0, new[]
+				{
+					Step(new WizardRegisterVM(settings) { IsCurrentStep = true }, typeof(WizardRegister)),
+					Step(new WizardFileAssociationVM(settings), typeof(WizardFileAssociation)),
+					Step(new WizardFinereaderVM(settings), typeof(WizardFinereader)),
+					Step(new WizardDownloadVM(settings), typeof(WizardDownload)),
+					Step(new WizardUpdateVM(settings), typeof(WizardUpdate))
+				});
+			}
 			wizard.ProvideSteps(steps);
 			return wizard;
+		}
+
+		/// <summary>
+		/// Checks this program's licence and turns on the features it licenses: the full and server
+		/// levels are Pro, any activated licence licenses e-mail and SharePoint. True when activated.
+		/// </summary>
+		public static bool CheckLicense(UserSettings settings)
+		{
+			using (SimpleProgramLicense license = new SimpleProgramLicense(SimpleProgram.JalnoNix))
+			{
+				settings.ProLicensed = license.IsFull || license.IsServer;
+				settings.EmailLicensed = license.IsActivated;
+				settings.SharePointLicensed = license.IsActivated;
+				return license.IsActivated;
+			}
 		}
 
 		private static CompleteStep<UserSettings> Step(WizardStepViewModelBase<UserSettings> viewModel, Type viewType)
