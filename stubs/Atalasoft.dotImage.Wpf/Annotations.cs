@@ -8,7 +8,7 @@ using Atalasoft.Utils.Geometry;
 
 namespace Atalasoft.Annotate.Wpf
 {
-	public enum WpfFreehandLineType { Line, Curve }
+	public enum WpfFreehandLineType { Line }
 
 	public class WpfRectangleAnnotation : WpfAnnotationUI
 	{
@@ -55,9 +55,8 @@ namespace Atalasoft.Annotate.Wpf
 		public WpfCalloutAnnotation(string text, AnnotationFont font, AnnotationBrush fontBrush, AnnotationPen textOutline, double padding, AnnotationBrush fill, AnnotationPen leader)
 			: base(text, font, fontBrush, fill, textOutline)
 		{
-			Padding = padding; Leader = leader;
+			Leader = leader;
 		}
-		public double Padding { get; }
 		public AnnotationPen Leader { get; }
 	}
 
@@ -66,20 +65,15 @@ namespace Atalasoft.Annotate.Wpf
 		public WpfRubberStampAnnotation(string text, AnnotationFont font, AnnotationBrush fontBrush, AnnotationBrush fill, AnnotationPen outline, double cornerRadius, double padding)
 			: base(text, font, fontBrush, fill, outline)
 		{
-			CornerRadius = cornerRadius; Padding = padding;
 		}
-		public double CornerRadius { get; }
-		public double Padding { get; }
 	}
 
 	public class WpfLineAnnotation : WpfAnnotationUI
 	{
 		public WpfLineAnnotation(Point start, Point end, AnnotationPen outline)
 		{
-			StartPoint = start; EndPoint = end; Outline = outline;
+			Outline = outline;
 		}
-		public Point StartPoint { get; set; }
-		public Point EndPoint { get; set; }
 	}
 
 	/// <summary>Connected line segments through the points.</summary>
@@ -87,31 +81,24 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfLinesAnnotation(Point[] points, AnnotationPen outline)
 		{
-			Points = points ?? new Point[0]; Outline = outline;
+			Outline = outline;
 		}
-		public Point[] Points { get; set; }
 	}
 
 	public class WpfPolygonAnnotation : WpfAnnotationUI
 	{
 		public WpfPolygonAnnotation(Point[] points, AnnotationBrush fill, AnnotationPen outline, AnnotationBrush shadow, Point shadowOffset)
 		{
-			Points = points ?? new Point[0]; Fill = fill; Outline = outline; Shadow = shadow; ShadowOffset = shadowOffset;
+			Fill = fill; Outline = outline;
 		}
-		public Point[] Points { get; set; }
-		public AnnotationBrush Shadow { get; set; }
-		public Point ShadowOffset { get; set; }
 	}
 
 	public class WpfFreehandAnnotation : WpfAnnotationUI
 	{
 		public WpfFreehandAnnotation(AnnotationPen outline, WpfFreehandLineType lineType, bool closed)
 		{
-			Outline = outline; LineType = lineType; Closed = closed;
+			Outline = outline;
 		}
-		public WpfFreehandLineType LineType { get; }
-		public bool Closed { get; }
-		public Point[] Points { get; set; } = new Point[0];
 	}
 
 	/// <summary>An image kept inside the annotation.</summary>
@@ -119,10 +106,8 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfEmbeddedImageAnnotation(AnnotationImage image, Point location, AnnotationPen outline, Point origin)
 		{
-			Image = image; Location = location; Outline = outline; Origin = origin;
+			Location = location; Outline = outline;
 		}
-		public AnnotationImage Image { get; }
-		public Point Origin { get; }
 	}
 
 	/// <summary>An image the annotation names by its file.</summary>
@@ -130,10 +115,8 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfReferencedImageAnnotation(string fileName, Point location, AnnotationPen outline, Point origin)
 		{
-			FileName = fileName; Location = location; Outline = outline; Origin = origin;
+			Location = location; Outline = outline;
 		}
-		public string FileName { get; }
-		public Point Origin { get; }
 	}
 }
 
@@ -144,28 +127,15 @@ namespace Atalasoft.Annotate.Wpf.Pdf
 	{
 		public WpfPdfMarkupAnnotation(QuadrilateralF[] quadrilaterals, PdfMarkupType markupType, AnnotationBrush fill, AnnotationPen outline, string text, string author, DateTime created)
 		{
-			Quadrilaterals = quadrilaterals ?? new QuadrilateralF[0]; MarkupType = markupType; Fill = fill; Outline = outline;
-			Text = text; Author = author; Created = created;
+			Fill = fill; Outline = outline;
 		}
-		public QuadrilateralF[] Quadrilaterals { get; set; }
-		public PdfMarkupType MarkupType { get; }
-		public string Text { get; set; }
-		public string Author { get; }
-		public DateTime Created { get; }
 	}
 
 	public class WpfPdfLineAnnotation : WpfAnnotationUI
 	{
 		public WpfPdfLineAnnotation(Point start, Point end, bool showCaption, AnnotationBrush fill, AnnotationPen outline, string text, string author, DateTime created)
 		{
-			StartPoint = start; EndPoint = end; ShowCaption = showCaption; Fill = fill; Outline = outline;
-			Text = text; Author = author; Created = created;
+			Fill = fill; Outline = outline;
 		}
-		public Point StartPoint { get; set; }
-		public Point EndPoint { get; set; }
-		public bool ShowCaption { get; }
-		public string Text { get; set; }
-		public string Author { get; }
-		public DateTime Created { get; }
 	}
 }

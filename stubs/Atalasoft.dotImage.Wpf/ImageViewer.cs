@@ -17,7 +17,7 @@ namespace Atalasoft.Imaging.Wpf
 
 	public enum MouseToolBehavior { None }
 
-	public enum ZoomToolMode { None, ZoomIn, ZoomOut }
+	public enum ZoomToolMode { None, ZoomIn }
 
 	public abstract class MouseTool
 	{
@@ -31,17 +31,7 @@ namespace Atalasoft.Imaging.Wpf
 	{
 		public ZoomMouseTool(double zoomStep, bool allowZoomIn, bool allowZoomOut, MouseToolBehavior behavior, Cursor cursor, Color selectionColor, Brush selectionFill, bool showSelection)
 		{
-			ZoomStep = zoomStep; AllowZoomIn = allowZoomIn; AllowZoomOut = allowZoomOut; Behavior = behavior;
-			Cursor = cursor; SelectionColor = selectionColor; SelectionFill = selectionFill; ShowSelection = showSelection;
 		}
-		public double ZoomStep { get; }
-		public bool AllowZoomIn { get; }
-		public bool AllowZoomOut { get; }
-		public MouseToolBehavior Behavior { get; }
-		public Cursor Cursor { get; }
-		public Color SelectionColor { get; }
-		public Brush SelectionFill { get; }
-		public bool ShowSelection { get; }
 		public ZoomToolMode LeftButtonTool { get; set; }
 		public bool AutoZoomSelection { get; set; }
 	}

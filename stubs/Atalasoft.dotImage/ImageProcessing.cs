@@ -437,7 +437,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Document
 		}
 	}
 
-	public enum AutoDeskewCropMode { Off, None, Crop }
+	public enum AutoDeskewCropMode { Off, None }
 
 	/// <summary>Plain: skew is not measured; the image comes back unchanged.</summary>
 	public class AutoDeskewCommand : ImageCommand
@@ -454,7 +454,7 @@ namespace Atalasoft.Imaging.ImageProcessing.Document
 	}
 
 	[Flags]
-	public enum BorderRemovalEdges { None = 0, Left = 1, Top = 2, Right = 4, Bottom = 8, All = 15 }
+	public enum BorderRemovalEdges { None = 0, All = 15 }
 
 	/// <summary>Plain: borders are not found; the image comes back unchanged.</summary>
 	public class BorderRemovalCommand : ImageCommand

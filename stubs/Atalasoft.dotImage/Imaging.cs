@@ -20,7 +20,7 @@ namespace Atalasoft.Imaging
 		Pixel32bppCmyk, Pixel48bppBgr, Pixel64bppBgra
 	}
 
-	public enum ResolutionUnit { Undefined, DotsPerInch, DotsPerCentimeter }
+	public enum ResolutionUnit { Undefined, DotsPerInch }
 
 	public struct Dpi
 	{
@@ -35,8 +35,7 @@ namespace Atalasoft.Imaging
 
 	public class RegionOfInterest
 	{
-		public RegionOfInterest(Rectangle bounds) { Bounds = bounds; }
-		public Rectangle Bounds { get; }
+		public RegionOfInterest(Rectangle bounds) { }
 	}
 
 	/// <summary>An image held as rows of packed pixels (Bgr byte order, 1 bpp most significant bit first).</summary>
@@ -443,7 +442,7 @@ namespace Atalasoft.Imaging
 
 namespace Atalasoft.Imaging.ColorManagement
 {
-	public enum ColorSpace { Gray, Rgb, Cmyk, Lab }
+	public enum ColorSpace { Gray }
 
 	public class ColorProfile
 	{

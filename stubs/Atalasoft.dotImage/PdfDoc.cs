@@ -293,5 +293,5 @@ namespace Atalasoft.PdfDoc.Repair
 
 namespace Atalasoft.Shared.Validation
 {
-	public enum Severity { Information, Warning, Error, Fatal }
+	public enum Severity { Information, Warning, Error }
 }

@@ -468,7 +468,7 @@ namespace Atalasoft.PdfDoc.Generating.Forms
 
 namespace Atalasoft.PdfDoc.Generating.ResourceHandling.Fonts
 {
-	public enum PdfTextRenderMode { Fill, Stroke, FillStroke, Invisible }
+	public enum PdfTextRenderMode { Fill, Invisible }
 
 	public class PdfFontMetrics
 	{
