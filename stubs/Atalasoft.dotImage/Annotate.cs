@@ -51,9 +51,7 @@ namespace Atalasoft.Annotate
 	public class AnnotationPen
 	{
 		public AnnotationPen(Color color) : this(color, 1) { }
-		public AnnotationPen(Color color, float width) { Color = color; Width = width; }
-		public Color Color { get; }
-		public float Width { get; }
+		public AnnotationPen(Color color, float width) { }
 		public AnnotationLineCap StartCap { get; set; }
 		public AnnotationLineCap EndCap { get; set; }
 	}
@@ -63,9 +61,7 @@ namespace Atalasoft.Annotate
 	/// <summary>The shape drawn at one end of a line, Size big.</summary>
 	public class AnnotationLineCap
 	{
-		public AnnotationLineCap(AnnotationLineCapStyle style, SizeF size) { Style = style; Size = size; }
-		public AnnotationLineCapStyle Style { get; }
-		public SizeF Size { get; }
+		public AnnotationLineCap(AnnotationLineCapStyle style, SizeF size) { }
 	}
 
 	/// <summary>Whether an annotation shows its grips (resize handles) when selected.</summary>

@@ -103,9 +103,7 @@ namespace Atalasoft.Ocr
 
 	public class OcrPage
 	{
-		public OcrPage(int width, int height) { Width = width; Height = height; }
-		public int Width { get; }
-		public int Height { get; }
+		public OcrPage(int width, int height) { }
 		public OcrRegionCollection Regions { get; } = new OcrRegionCollection();
 
 		/// <summary>The page's text, a line each; <paramref name="separateRegions"/> puts a blank line between regions.</summary>

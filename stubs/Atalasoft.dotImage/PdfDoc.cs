@@ -256,12 +256,11 @@ namespace Atalasoft.PdfDoc.Repair
 	{
 		internal Problem(string name, string description, string consequences, Severity severity)
 		{
-			Name = name; Description = description; Consequences = new ProblemConsequences(consequences); Severity = severity;
+			Name = name; Description = description; Consequences = new ProblemConsequences(consequences);
 		}
 		public string Name { get; }
 		public string Description { get; }
 		public ProblemConsequences Consequences { get; }
-		public Severity Severity { get; }
 	}
 
 	public class ProblemEventArgs : EventArgs

@@ -609,7 +609,6 @@ namespace Atalasoft.dotImage.PdfDoc.Bridge
 
 	public class AtalaImageExtractor
 	{
-		public AtalaImageExtractor(PdfDecoder decoder) { Decoder = decoder; }
-		internal PdfDecoder Decoder { get; }
+		public AtalaImageExtractor(PdfDecoder decoder) { }
 	}
 }

@@ -20,12 +20,11 @@ namespace Atalasoft.Imaging.WinControls
 	{
 		public Thumbnail(string filePath, int frameIndex, string text, string toolTipText)
 		{
-			FilePath = filePath; FrameIndex = frameIndex; Text = text; ToolTipText = toolTipText;
+			FilePath = filePath; FrameIndex = frameIndex; Text = text;
 		}
 		public string FilePath { get; }
 		public int FrameIndex { get; }
 		public string Text { get; set; }
-		public string ToolTipText { get; set; }
 		public bool Selected { get; set; }
 	}
 
