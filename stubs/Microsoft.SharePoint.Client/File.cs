@@ -10,15 +10,12 @@ namespace Microsoft.SharePoint.Client
 	public enum CheckOutType
 	{
 		Online,
-		Offline,
 		None
 	}
 
 	public enum CheckinType
 	{
-		MinorCheckIn,
-		MajorCheckIn,
-		OverwriteCheckIn
+		MajorCheckIn
 	}
 
 	public class FileCreationInformation

@@ -3,12 +3,6 @@
 using System;
 using System.Windows.Controls;
 
-namespace Simple.ScanControls
-{
-	/// <summary>Marks the namespace the scanning callers import.</summary>
-	public static class ScanControlsNamespace { }
-}
-
 namespace Simple.ScanControls.TWAIN
 {
 	public class TWAINScan
