@@ -415,7 +415,7 @@ namespace Simple.Settings.Wizard
             //None
             r = new RouteOptionViewModel<MatchingType>(MatchingType.None, 0);
             r.ViewTypesToSkip = new List<Type>();
-            if (this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.DROPDOWN.ToString() || this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.COMBOBOX.ToString())
+            if (this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.List.ToString() || this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.COMBOBOX.ToString())
             {
                 r.ViewTypesToSkip.Add(typeof(IndexFieldTemplate));
             }
@@ -444,7 +444,7 @@ namespace Simple.Settings.Wizard
 
 
             //if the current field is a table field do not allow Dict adn Tempalte
-            if (this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.TABLEFIELD.ToString())
+            if (this.BusinessObject.IndexField.Type == IndexFieldValidationRule.FieldType.Table.ToString())
             {
                 foreach (RouteOptionViewModel<MatchingType> i in routeOptions)
                 {

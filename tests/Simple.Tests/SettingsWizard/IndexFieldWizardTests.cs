@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using Simple.ControlLibrary.Wizard.Models;
 using Simple.OCREdit;
 using Simple.Settings;
 using Simple.Settings.Wizard;
@@ -34,6 +36,29 @@ namespace Simple.Tests.SettingsWizard
 
 			Assert.Contains(settings.IndexField.OcrReplaceText, p => p.findValue == "'" && p.replaceValue == "-");
 			Assert.Equal("12-05-2024", match);
+		}
+
+		[Fact]
+		public void TableFieldKeepsTheTableMatchingStep()
+		{
+			IndexFieldSettings settings = Settings(FieldType.Table.ToString(), string.Empty);
+
+			// The kind the Matching step's route options compare the field's type with.
+			Assert.Equal(settings.IndexField.Type, IndexFieldValidationRule.FieldType.Table.ToString());
+			// The options name the step views, WPF types that load only off Mono.
+			if (Type.GetType("Mono.Runtime") == null)
+				AssertNoMatchingOptionSkipsTheTableStep(settings);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static void AssertNoMatchingOptionSkipsTheTableStep(IndexFieldSettings settings)
+		{
+			settings.WizModel = new WizardViewModel<IndexFieldSettings> { BusinessObject = settings };
+			Type page = typeof(IndexFieldSettings).Assembly.GetType("Simple.Settings.Wizard.IndexFieldPage2VM");
+			object step = Activator.CreateInstance(page, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new object[] { settings }, null);
+			RouteOptionGroupViewModel<MatchingType> options = (RouteOptionGroupViewModel<MatchingType>)page.GetProperty("MatchingTypes").GetValue(step);
+
+			Assert.All(options.RouteOptionViewModels, o => Assert.DoesNotContain(typeof(IndexFieldTable), o.ViewTypesToSkip));
 		}
 
 		[Fact]
