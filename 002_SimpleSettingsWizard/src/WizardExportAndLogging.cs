@@ -194,7 +194,7 @@ namespace Simple.Settings.Wizard
          try
          {
             List<string> names = new List<string>();
-            List<string> dateNames = new List<string>();
+            List<string> tableNames = new List<string>();
             foreach (IndexField field in this.BusinessObject.ConfigFile.Job.Index.FieldList)
             {
                if (string.IsNullOrWhiteSpace(field.Name))
@@ -202,13 +202,13 @@ namespace Simple.Settings.Wizard
 
                names.Add(field.Name);
 
-               // Date fields are passed on separately.
-               if (field.Type == FieldType.Date.ToString())
-                  dateNames.Add(field.Name);
+               // Table fields give the line items.
+               if (field.Type == FieldType.Table.ToString())
+                  tableNames.Add(field.Name);
             }
 
             // The procedure is named after its file name without the extension.
-            WorkflowJobWriter.CreateQuickBooksJob(path, System.IO.Path.GetFileNameWithoutExtension(path), names, dateNames);
+            WorkflowJobWriter.CreateQuickBooksJob(path, System.IO.Path.GetFileNameWithoutExtension(path), names, tableNames);
 
             Dialogs.MsgBox(
                "Created " + System.IO.Path.GetFileName(path) + "." + Environment.NewLine +
