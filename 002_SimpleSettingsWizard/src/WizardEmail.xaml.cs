@@ -146,6 +146,15 @@ namespace Simple.Settings.Wizard
             OAuthProviderSelectionHelper.ShowSetupDialog(meta.Provider, owner);
         }
 
+        // The batch's sign-in (password or OAuth) in its own dialog.
+        private void btnEmailSettings_Click(object sender, RoutedEventArgs e)
+        {
+            var batch = GetBatch();
+            if (batch is null)
+                return;
+            new EmailSettingsDialog(batch) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
         private void btnSetImapFolder_Click(object sender, RoutedEventArgs e)
         {
             var selectedBatch = GetBatch();

@@ -90,6 +90,20 @@ namespace Simple.Settings.Wizard
          ViewModel?.BusinessObject.SharePointLibrarySelected(picked);
       }
 
+      // Picks the upload folder in the chosen library.
+      private void SharePointFolderButton_Click(object sender, RoutedEventArgs e)
+      {
+         UserSettings settings = ViewModel?.BusinessObject;
+         if (settings == null)
+            return;
+         Advanced advanced = settings.ConfigFile.Job.Advanced;
+         Simple.SharePoint.SimpleSharePoint client = settings.CreateSharePointClient();
+         SharePointFolderBrowserDialog dialog = new SharePointFolderBrowserDialog(advanced.SharePointLibraryName, advanced.SharePointFolderPath,
+            path => client.ListFolders(advanced.SharePointDriveId, path)) { Owner = Window.GetWindow(this) };
+         if (dialog.ShowDialog() == true)
+            advanced.SharePointFolderPath = dialog.SelectedFolderPath;
+      }
+
       // Lets the settings know the upload address has changed.
       private void WebUploadUrl_TextChanged(object sender, TextChangedEventArgs e)
       {

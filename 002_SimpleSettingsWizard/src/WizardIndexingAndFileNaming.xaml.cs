@@ -47,6 +47,12 @@ namespace Simple.Settings.Wizard
             }
         }
 
+        // The PDF bookmark settings of the job's index.
+        private void cmdBookmarks_Click(object sender, RoutedEventArgs e)
+        {
+            new PDFBookmarkDialog(WizardReferences.UserSettingsRef.ConfigFile.Job.Index) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
         // The Index Field Wizard edits the field in place; false when it was cancelled.
         private bool EditField(IndexField field)
         {
