@@ -305,6 +305,8 @@ namespace Simple.Wizard
         public WizardRegister()
         {
             InitializeComponent();
+            // Shown, the step opens the registration.
+            Loaded += (s, e) => (DataContext as WizardRegisterVM)?.ShowRegistration();
         }
     }
     public partial class WizardRegisterVM : WizardStepViewModelBase<UserSettings>
@@ -338,6 +340,18 @@ namespace Simple.Wizard
                 _InstructionText = value;
                 OnPropertyChanged("InstructionText");
             }
+        }
+
+        /// <summary>
+        /// Opens this program's registration, where the licence is activated; once per wizard.
+        /// </summary>
+        public void ShowRegistration()
+        {
+            if (_LicenseChecked)
+                return;
+            _LicenseChecked = true;
+            using (SimpleProgramLicense license = new SimpleProgramLicense(SimpleProgram.JalnoNix))
+                license.ShowRegistration(true);
         }
 
         public override bool IsValid()
