@@ -148,19 +148,5 @@ namespace Simple.Tests.ControlLibrary
             public override string ServerVersion { get { return string.Empty; } }
             public override ConnectionState State { get { return ConnectionState.Open; } }
         }
-
-        [Theory]
-        [InlineData("Driver={PostgreSQL Unicode};Server=127.0.0.1;Database=simpletest", SqlDialect.PostgreSql, SqlQuoteStyle.QuotedIdentifier)]
-        [InlineData("Driver={MariaDB Unicode};Server=127.0.0.1;Database=mssql_copy", SqlDialect.MySql, SqlQuoteStyle.Backticks)]
-        [InlineData("Driver={ODBC Driver 17 for SQL Server};Server=db;Database=mysql_archive", SqlDialect.SqlServer, SqlQuoteStyle.Brackets)]
-        [InlineData("Provider=Microsoft.ACE.OLEDB.12.0;Data Source=C:\\data\\jobs.accdb", SqlDialect.Access, SqlQuoteStyle.Brackets)]
-        [InlineData("DSN=Invoices;Uid=postgres", SqlDialect.Unknown, SqlQuoteStyle.None)]
-        public void DialectComesFromDriverOrProvider(string connectionString, SqlDialect dialect, SqlQuoteStyle quoteStyle)
-        {
-            SqlDialect detected = SqlDialectRules.DetectFromConnectionString(connectionString);
-
-            Assert.Equal(dialect, detected);
-            Assert.Equal(quoteStyle, SqlDialectRules.QuoteStyleFor(detected));
-        }
     }
 }

@@ -62,16 +62,14 @@ namespace Simple.Tests.SimpleWizard
 		}
 
 		[Fact]
-		public void StoredAdminPasswordAcceptsOnlyItself()
+		public void StoredAdminPasswordIsTheOneWizardPasswordAsksFor()
 		{
 			string stored = "Admin#Pw1";
 			Scratch.MachineSetting("Security", "AdminPW", EncryptionUtility.EncryptString(ref stored));
 			try
 			{
-				// The password WizardStart hands WizardPassword, compared as its OK button does.
-				string adminPassword = new Globals().AdminPW;
-				Assert.Equal(0, string.Compare(adminPassword, "Admin#Pw1", false));
-				Assert.NotEqual(0, string.Compare(adminPassword, "admin#pw1", false));
+				// The password WizardStart hands WizardPassword, read and decrypted from the machine setting.
+				Assert.Equal("Admin#Pw1", new Globals().AdminPW);
 			}
 			finally
 			{
