@@ -173,10 +173,10 @@ namespace Simple.FileFunctions
 		/// </summary>
 		/// <param name="source">The file to move.</param>
 		/// <param name="destination">Where it goes.</param>
-		/// <param name="overwrite">When true an existing destination is replaced; otherwise the move fails.</param>
+		/// <param name="overwrite">When true (the default) an existing destination is replaced; otherwise the move fails.</param>
 		/// <param name="waitInUse">When true a file still held by another process is retried for up to two seconds.</param>
 		/// <param name="createFolder">When true the destination folder is created first.</param>
-		public static bool Move(string source, string destination, bool overwrite = false, bool waitInUse = false, bool createFolder = false)
+		public static bool Move(string source, string destination, bool overwrite = true, bool waitInUse = false, bool createFolder = false)
 		{
 			if (createFolder)
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -51,18 +52,20 @@ namespace Simple.FileFunctions
 
 		/// <summary>
 		/// Opens the mail client's compose window with this message and returns once the user has
-		/// sent or closed it. Throws when the mail client refuses the message; closing the window
-		/// without sending is not an error.
+		/// sent or closed it. Throws when the mail client refuses the message or can't be reached
+		/// (the mail thread's error is thrown here); closing the window without sending is not an error.
 		/// </summary>
 		public void ShowDialog()
 		{
 			int result = SUCCESS_SUCCESS;
+			ExceptionDispatchInfo error = null;
 
 			// Simple MAPI wants a single-threaded apartment, which the caller's thread need not be.
-			Thread thread = new Thread(() => result = Send());
+			Thread thread = new Thread(() => { try { result = Send(); } catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); } });
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 			thread.Join();
+			error?.Throw();
 
 			if (result != SUCCESS_SUCCESS && result != MAPI_USER_ABORT)
 			{

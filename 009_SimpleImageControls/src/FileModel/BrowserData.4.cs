@@ -54,6 +54,8 @@ namespace Simple.ImageControls.FileModel
                // tool stays until another mode installs its own.
                if (value)
                {
+                  // Zoom, pan and select are one choice: turning one on turns the others off.
+                  MousePan = MouseSelect = false;
                   ataViewer.MouseTool = new ZoomMouseTool(0.2, true, true, MouseToolBehavior.None, null, Colors.White, null, true) {LeftButtonTool = ZoomToolMode.ZoomIn, AutoZoomSelection = true};
                   _lastAnno = AnnoType.None;
                }
@@ -73,6 +75,7 @@ namespace Simple.ImageControls.FileModel
                _MousePan = value;
                if (value)
                {
+                  MouseZoom = MouseSelect = false;
                   _lastAnno = AnnoType.None;
                   ataViewer.MouseTool = new PanningMouseTool();
                }
@@ -92,6 +95,7 @@ namespace Simple.ImageControls.FileModel
                _MouseSelect = value;
                if (value)
                {
+                  MouseZoom = MousePan = false;
                   _lastAnno = AnnoType.None;
 
                   var mouseSelect = new SelectionMouseTool();
@@ -592,8 +596,8 @@ namespace Simple.ImageControls.FileModel
                      // The barcode text becomes the new file name, keeping the original extension
                      // and folder. Invalid name characters become "_", and UniqueFile avoids
                      // overwriting an existing file.
-                     destFile = Path.Combine(Path.GetDirectoryName(ti), Simple.FileFunctions.FileTypes.SetType(destFile, Simple.FileFunctions.FileTypes.GetFileExtension(ti)));
-                     destFile = Files.UniqueFile(Files.ReplaceInvalidFileChars(destFile, "_"));
+                     destFile = Path.Combine(Path.GetDirectoryName(ti), Simple.FileFunctions.FileTypes.SetType(Files.ReplaceInvalidFileChars(destFile, "_"), Simple.FileFunctions.FileTypes.GetFileExtension(ti)));
+                     destFile = Files.UniqueFile(destFile);
                      Files.Move(ti, destFile);
                   }
                   else

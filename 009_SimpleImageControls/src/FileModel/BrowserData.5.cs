@@ -720,10 +720,7 @@ namespace Simple.ImageControls.FileModel
                     return new SimpleCommand
                     {
                         CanExecuteDelegate = x => ProcessingEnabled(),
-                        ExecuteDelegate = x =>
-                        {
-                            StatusMessage = "Select files to convert and use the sub-menu to select output type.";
-                        }
+                        ExecuteDelegate = SelectAllBlank
                     };
                 }
                 return _detectBlankCommand;
@@ -739,10 +736,7 @@ namespace Simple.ImageControls.FileModel
                     _detectAnnoCommand = new SimpleCommand
                     {
                         CanExecuteDelegate = x => ProcessingEnabled(),
-                        ExecuteDelegate = x =>
-                        {
-                            StatusMessage = "Select files to convert and use the sub-menu to select output type.";
-                        }
+                        ExecuteDelegate = SelectAllAnnotated
                     };
                 }
                 return _detectAnnoCommand;

@@ -160,12 +160,33 @@ namespace Simple.Tests.ImageControls
 		{
 			string file = Path.Combine(_folder, "barcode.png");
 			ZXing.BarcodeWriter writer = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.CODE_128, Options = { Width = 400, Height = 120, Margin = 20 } };
-			using (Bitmap code = writer.Write("INV-4711"))
+			using (Bitmap code = writer.Write("INV/4711"))
 				code.Save(file, System.Drawing.Imaging.ImageFormat.Png);
-			Assert.Equal("INV-4711", new BarcodeAtalasoft("").GetFirstBarcode(file));
-			Assert.Equal("INV-4711", new BarcodeAtalasoft("Code 128").GetFirstBarcode(file));
+			string found = new BarcodeAtalasoft("").GetFirstBarcode(file);
+			Assert.Equal("INV/4711", found);
+			Assert.Equal("INV/4711", new BarcodeAtalasoft("Code 128").GetFirstBarcode(file));
 			Assert.Equal("", new BarcodeAtalasoft("QR Code").GetFirstBarcode(file));
 			Assert.Equal("", new BarcodeAtalasoft("").GetFirstBarcode(Samples.Image(_folder, "plain.png")));
+
+			// Renamed as Rename by Barcode (BrowserData.BarcodeSpawn) does: the name cleaned, the folder kept.
+			Files.Move(file, Files.UniqueFile(Path.Combine(Path.GetDirectoryName(file), FileTypes.SetType(Files.ReplaceInvalidFileChars(found, "_"), FileTypes.GetFileExtension(file)))));
+			Assert.True(File.Exists(Path.Combine(_folder, "INV_4711.png")));
+		}
+
+		[Fact]
+		public void UndoThenRedoBringsBackEachVersion()
+		{
+			// The file-level steps of BrowserData's CreateUndoFile, UndoLastOp and RedoLastOp.
+			string file = Path.Combine(_folder, "page.txt"), undo = file + ".UNDO", redo = file + ".REDO";
+			File.WriteAllText(file, "before");
+			File.Copy(file, undo);
+			File.WriteAllText(file, "after");
+			Files.Move(file, redo);
+			Files.Move(undo, file);
+			Assert.Equal("before", File.ReadAllText(file));
+			File.Copy(file, undo);
+			Files.Move(redo, file);
+			Assert.Equal("after", File.ReadAllText(file));
 		}
 
 		[Fact]
