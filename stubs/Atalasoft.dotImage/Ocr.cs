@@ -18,6 +18,7 @@ using Atalasoft.Imaging.ImageProcessing.Channels;
 using Atalasoft.Imaging.ImageProcessing.Document;
 using Atalasoft.PdfDoc;
 using PdfSharp.Drawing;
+using PdfSharp.UniversalAccessibility;
 using PS = PdfSharp.Pdf;
 
 namespace Atalasoft.Ocr
@@ -174,6 +175,8 @@ namespace Atalasoft.Ocr
 					pdfPage.Height = XUnit.FromPoint(image.Height * 72.0 / yres);
 					using (XGraphics g = XGraphics.FromPdfPage(pdfPage))
 					{
+						// PDF/A in PDFsharp is tagged: each page's lines and image are drawn inside one paragraph.
+						if (document.IsPdfA) UAManager.ForDocument(document).StructureBuilder.BeginElement(PdfBlockLevelElementTag.Paragraph);
 						foreach (OcrLine line in page.Value.Lines)
 						{
 							Rectangle box = line.Bounds;
@@ -183,6 +186,7 @@ namespace Atalasoft.Ocr
 						}
 						using (XImage picture = PdfSupport.Picture(Encode(image)))
 							g.DrawImage(picture, 0, 0, pdfPage.Width.Point, pdfPage.Height.Point);
+						if (document.IsPdfA) UAManager.ForDocument(document).StructureBuilder.End();
 					}
 				}
 				document.Save(output, false);

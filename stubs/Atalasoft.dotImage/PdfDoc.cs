@@ -190,7 +190,7 @@ namespace Atalasoft.PdfDoc.Examiner
 	public class ExaminerResults
 	{
 		public bool IsPdf { get; private set; }
-		public string DocumentVersion { get; private set; }
+		public string DocumentVersion { get; private set; } = string.Empty;
 		public bool IsBadlyDamaged { get; private set; }
 		public List<string> ErrorsEncountered { get; } = new List<string>();
 		public bool IsIncorrectVersionForXrefStream { get; private set; }

@@ -2,7 +2,7 @@
 // geometry, forms, annotations, shapes and resources): a PDF read and changed through PDFsharp. Pages
 // can be added, inserted, removed and imported; annotations moved between pages; text form fields
 // read and set; text, rectangles and images drawn onto pages when the document is saved; a page
-// image resource replaced in place. The PDF/A renderer is plain: it writes the document as it is.
+// image resource replaced in place. The PDF/A renderer marks the document PDF/A through PDFsharp.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -564,7 +564,7 @@ namespace Atalasoft.PdfDoc.Generating.Shapes
 
 namespace Atalasoft.PdfDoc.Generating.Rendering
 {
-	/// <summary>Plain: PDF/A conversion is not rebuilt; Render writes the document as it is.</summary>
+	/// <summary>Render has PDFsharp write the document as PDF/A: identification metadata and output intent.</summary>
 	public class PdfARenderer
 	{
 		private readonly Stream _output;
@@ -574,7 +574,7 @@ namespace Atalasoft.PdfDoc.Generating.Rendering
 		public bool ConvertIncompatiblePagesToImages { get; set; }
 		public object ImageExtractor { get; set; }
 
-		public void Render(PdfGeneratedDocument document) { document.Save(_output); }
+		public void Render(PdfGeneratedDocument document) { document.Doc.SetPdfA(); document.Save(_output); }
 	}
 }
 

@@ -21,5 +21,14 @@ namespace Simple.Tests.ImageEdit
 			Assert.Equal("200", client.GetTag("imagewidth"));
 			Assert.Equal("Not Applicable", client.GetTag("ColorSpecMethod"));
 		}
+
+		[Fact]
+		public void ReadsJpegImageTags()
+		{
+			string jpg = Samples.Image(_folder, "photo.jpg");
+			FileClient client = new FileClient();
+			client.SetTagFlag(new List<string> { "PDFVersion" });
+			Assert.Equal("200 0.06 24", client.ReplaceTags("%ImageWidth% %Megapixels% %ColorDepth%", jpg));
+		}
 	}
 }

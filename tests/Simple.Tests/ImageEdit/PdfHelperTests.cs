@@ -46,7 +46,12 @@ namespace Simple.Tests.ImageEdit
 
 			string pdfa = Path.Combine(_folder, "archive.pdf");
 			PdfAConverter.Convert(source, pdfa);
-			Assert.Equal(1, Samples.PdfPages(pdfa));
+			using (UglyToad.PdfPig.PdfDocument doc = UglyToad.PdfPig.PdfDocument.Open(pdfa))
+			{
+				Assert.Equal(1, doc.NumberOfPages);
+				Assert.True(doc.TryGetXmpMetadata(out UglyToad.PdfPig.Content.XmpMetadata xmp) && xmp.GetXDocument().ToString().Contains("pdfaid:part"));
+				Assert.True(doc.Structure.Catalog.CatalogDictionary.Data.ContainsKey("OutputIntents"));
+			}
 
 			string cleaned = Path.Combine(_folder, "cleaned.pdf");
 			var result = PdfPageCleanup.Process(scan, cleaned, new InvertCommand(), null, null, null, () => false, null);

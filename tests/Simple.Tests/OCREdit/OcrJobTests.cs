@@ -60,6 +60,19 @@ namespace Simple.Tests.OCREdit
 		}
 
 		[Fact]
+		public void ImageToSearchablePdfA()
+		{
+			string pdf = Path.Combine(_folder, "archive.pdf");
+			using (OCREditor ocr = new OCREditor(OCREngines.Tesseract) { PDFA = true })
+				ocr.OCRImages(new[] { Page() }, pdf);
+			using (UglyToad.PdfPig.PdfDocument doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+			{
+				Assert.Contains("Invoice number 4711", doc.GetPage(1).Text);
+				Assert.True(doc.TryGetXmpMetadata(out UglyToad.PdfPig.Content.XmpMetadata xmp) && xmp.GetXDocument().ToString().Contains("pdfaid:part"));
+			}
+		}
+
+		[Fact]
 		public void ZoneReadsOnlyItsPart()
 		{
 			string text = Path.Combine(_folder, "zone.txt");
