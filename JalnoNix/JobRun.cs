@@ -21,7 +21,10 @@ namespace JalnoNix
 		/// <summary>The file name the output path shows before an input file is known.</summary>
 		private const string InputFileName = "InputFile";
 
-		/// <summary>Runs the job; 0 when every file went through, else <see cref="JobHandoff.ResultError"/>.</summary>
+		/// <summary>
+		/// Runs the job; 0 when every file went through, <see cref="Program.ResultRefused"/> when its outputs are
+		/// named by index fields, else <see cref="JobHandoff.ResultError"/>.
+		/// </summary>
 		public static int Run(string jobFile)
 		{
 			UserSettings settings = new UserSettings { ServerMode = true };
@@ -31,6 +34,17 @@ namespace JalnoNix
 			}
 
 			JalnoNixJob job = settings.ConfigFile.Job;
+			if (!settings.Output.Contains(InputFileName))
+			{
+				// Named by index fields, every output would be written to the same file.
+				return Program.Refuse("The job " + jobFile + " names its outputs by index fields (" + Local(settings.Output) + "), which only the processing engine captures.");
+			}
+
+			if (job.Ocr.EnableFullPage && !OCREditor.EngineInstalled((OCREngines)job.Ocr.OcrEngine))
+			{
+				return Fail("The job " + jobFile + " failed: its OCR engine " + (OCREngines)job.Ocr.OcrEngine + " is not installed.");
+			}
+
 			try
 			{
 				string input = Local(Folders.ReplaceDefaultSpecialFolders(job.Batch.Input, settings.ConfigFilePath));

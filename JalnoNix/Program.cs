@@ -72,7 +72,7 @@ namespace JalnoNix
 			return arg.IndexOf(' ') >= 0 ? "\"" + arg + "\"" : arg;
 		}
 
-		private static int Refuse(string message)
+		internal static int Refuse(string message)
 		{
 			Diag.Error(message);
 			Console.Error.WriteLine(message);

@@ -108,5 +108,25 @@ namespace Simple.Tests.JalnoNix
 			Assert.Equal(2, JalnoNixStartTests.Run(job, out errors));
 			Assert.Contains("failed", errors);
 		}
+
+		/// <summary>Issue 14: an OCR engine that is not installed fails the job; outputs named by index fields are refused.</summary>
+		[Fact]
+		public void AMissingOcrEngineFailsAndOutputsNamedByFieldsAreRefused()
+		{
+			UserSettings settings = new UserSettings();
+			settings.OpenConfigFile(Job());
+			settings.ConfigFile.Job.Ocr.OcrEngine = 0;
+			Assert.True(settings.SaveConfigFile(settings.ConfigFilePath, false));
+
+			string errors;
+			Assert.Equal(2, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
+			Assert.Contains("is not installed", errors);
+
+			settings.ConfigFile.Job.Index.FieldList.Add(new IndexField { Name = "DocNo", FileName = true });
+			Assert.True(settings.SaveConfigFile(settings.ConfigFilePath, false));
+			Assert.Equal(1, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
+			Assert.Contains("names its outputs by index fields", errors);
+			Assert.False(Directory.Exists(Path.Combine(_folder, "Out")));
+		}
 	}
 }
