@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Threading;
 using Simple.ControlLibrary;
 using Simple.ControlLibrary.Wizard.Models;
 using Simple.ControlLibrary.Wizard.Views;
@@ -51,6 +52,19 @@ namespace JalnoNix
 				}
 				window.Close();
 			};
+			// The open copy: a job another JalnoNix hands over (JobHandoff) runs here with JobRun while this copy runs
+			// none, on the window's thread, so the copy does not close in the middle of it; its result is reported.
+			JobHandoffServer server = JobHandoffServer.Start();
+			DispatcherTimer handoff = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+			handoff.Tick += (s, e) =>
+			{
+				string request = server.TakeRequest(true);
+				if (request.Length > 0)
+				{
+					server.Report(JobRun.Run(request.Split('\t')[0]));
+				}
+			};
+			handoff.Start();
 			app.ShutdownMode = ShutdownMode.OnMainWindowClose;
 			return app.Run(window);
 		}
