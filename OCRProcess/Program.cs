@@ -1,8 +1,15 @@
 using System;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Atalasoft.Imaging.ImageProcessing.Transforms;
 using Simple.FileFunctions;
+using Simple.ImageEdit;
 using Simple.OCREdit;
+using Simple.Settings;
 
 namespace OCRProcess
 {
@@ -12,7 +19,9 @@ namespace OCRProcess
 	/// It connects to the program's pipe and reads a line at a time: <c>source|destination</c>
 	/// recognises that file, <c>START</c> the files it was started with, <c>STOP</c> ends it, and an
 	/// empty line only tests the pipe. Flags: p PDF/A, r rotate, c MRC, b binarize, f fast,
-	/// a FineReader, s the native engine, d delete the source afterwards.
+	/// a FineReader, s the native engine, d delete the source afterwards, z the zones of the job
+	/// file's OCR zone fields. On the rotate channel (pipe SimpleRotate...) it writes the page
+	/// turned upright instead.
 	/// </summary>
 	public static class Program
 	{
@@ -20,6 +29,8 @@ namespace OCRProcess
 		public const int ResultRefused = 2;
 
 		private static string _flags = string.Empty;
+		private static string _zoneFile;
+		private static bool _rotate;
 
 		public static int Main(string[] args)
 		{
@@ -41,6 +52,8 @@ namespace OCRProcess
 			}
 			if (args.Length > 3 && args[3].StartsWith("-"))
 				_flags = args[3].Substring(1);
+			_zoneFile = args.Length > 4 ? args[4] : null;
+			_rotate = args[0].StartsWith("SimpleRotate");
 			using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut))
 			{
 				pipe.Connect(30000);
@@ -63,8 +76,8 @@ namespace OCRProcess
 		{
 			try
 			{
-				string token = Reg32.GetVBSetting("OCRToken", "", "");
-				return EncryptionUtility.DecryptString(ref token) == DateTime.Now.ToString("yyyyMMddhh");
+				string stamp = DateTime.Now.ToString("yyyyMMddhh");
+				return Reg32.GetVBSetting("OCRToken", "", "") == EncryptionUtility.EncryptString(ref stamp);
 			}
 			catch (Exception)
 			{
@@ -74,9 +87,14 @@ namespace OCRProcess
 
 		private static void Recognize(string source, string destination)
 		{
-			if (_flags.StartsWith("aws") || _flags.StartsWith("rr"))
+			if (_flags.StartsWith("aws"))
 			{
-				Diag.Error("OCRProcess: " + (_flags.StartsWith("aws") ? "cloud OCR" : "auto-rotate") + " is not available to this helper.");
+				Diag.Error("OCRProcess: cloud OCR is not available to this helper.");
+				return;
+			}
+			if (_rotate)
+			{
+				Rotate(source, destination);
 				return;
 			}
 			OCREngines engine = _flags.Contains("a") ? OCREngines.FineReader : _flags.Contains("s") ? OCREngines.Native : OCREngines.Tesseract;
@@ -87,11 +105,35 @@ namespace OCRProcess
 				ocr.FastOCR = _flags.Contains("f");
 				ocr.AutoRotate = _flags.Contains("r");
 				ocr.Binarize = _flags.Contains("b");
+				ocr.ZoneMode = _flags.Contains("z");
+				if (ocr.ZoneMode)
+				{
+					UserSettings job = new UserSettings();
+					job.OpenConfigFile(_zoneFile);
+					foreach (IndexField field in job.ConfigFile.Job.Index.FieldList.Where(f => f.Type == FieldType.OCR.ToString() && f.OcrUseFullPage == 0))
+						ocr.Zones.Add(new Zone { Region = new Rectangle(field.ZoneX, field.ZoneY, field.ZoneW, field.ZoneH) });
+				}
 				Diag.Info("OCRProcess: " + source + " to " + destination);
 				ocr.OCRImages(new string[] { source }, destination);
 				if (_flags.Contains("d") && ocr.LastException == null)
 					Files.Delete(source);
 			}
+		}
+
+		/// <summary>The page turned upright by tesseract's orientation detection, written as an image.</summary>
+		private static void Rotate(string source, string destination)
+		{
+			string osd, upright = Files.TempFileExt(destination);
+			using (Process tesseract = Process.Start(new ProcessStartInfo("tesseract", "\"" + source + "\" stdout --psm 0") { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				osd = tesseract.StandardOutput.ReadToEnd();
+				tesseract.WaitForExit();
+			}
+			Match angle = Regex.Match(osd, @"Rotate: (\d+)");
+			File.Copy(source, upright);
+			if (angle.Success)
+				new FileClient().ProcessFile(new RotateCommand(int.Parse(angle.Groups[1].Value)), upright, null, 300, 300);
+			Files.Move(upright, destination, true);
 		}
 	}
 }

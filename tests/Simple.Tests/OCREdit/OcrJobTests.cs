@@ -1,11 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Atalasoft.Imaging;
+using Simple.FileFunctions;
 using Simple.ImageEdit;
 using Simple.OCREdit;
+using Simple.Settings;
 using Xunit;
 
 namespace Simple.Tests.OCREdit
@@ -127,6 +130,54 @@ namespace Simple.Tests.OCREdit
 
 			client.StopOCR();
 			Assert.DoesNotContain(Helpers(), helpers.Contains);
+		}
+
+		[Fact]
+		public void HelperTurnsThePageUprightOnAutoRotate()
+		{
+			string page = Page();
+			using (Bitmap bitmap = new Bitmap(page))
+			using (Bitmap sideways = (Bitmap)bitmap.Clone())
+			{
+				sideways.RotateFlip(RotateFlipType.Rotate90FlipNone);
+				sideways.Save(page, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			FileClient client = new FileClient();
+			client.AutoRotate(page);
+			client.StopOCR();
+			using (OCREditor ocr = new OCREditor(OCREngines.Tesseract))
+			using (AtalaImage upright = new AtalaImage(page))
+				Assert.Equal("Invoice", ocr.GetWordAtPoint(100, 70, upright));
+		}
+
+		[Fact]
+		public void HelperRefusesAPlainToken()
+		{
+			Reg32.SetVBSetting("OCRToken", "", DateTime.Now.ToString("yyyyMMddhh"));
+			string helperExe = Path.Combine(ApplicationInfo.EXEFolder, "OCRProcess.exe");
+			using (Process helper = Process.Start(new ProcessStartInfo(helperExe, "SimplePlainToken \"" + Page() + "\" page.txt") { UseShellExecute = false }))
+			{
+				helper.WaitForExit();
+				new FileClient().SetLicenseKeys();
+				Assert.Equal(OCRProcess.Program.ResultRefused, helper.ExitCode);
+			}
+		}
+
+		[Fact]
+		public void HelperReadsTheZonesOfTheJobFile()
+		{
+			string page = Page(), dest = Path.Combine(_folder, "zones.txt"), job = Path.Combine(_folder, "zones.sic");
+			UserSettings settings = new UserSettings();
+			settings.ConfigFile.Job.Index.FieldList.Add(new IndexField { Type = FieldType.OCR.ToString(), ZoneY = 190, ZoneW = 1200, ZoneH = 120 });
+			Assert.True(settings.SaveConfigFile(job, false));
+			FileClient client = new FileClient();
+			client.StartOCR(page, dest, false, false, " -z \"" + job + "\"");
+			for (int waited = 0; !File.Exists(dest) && waited < 60000; waited += 200)
+				Thread.Sleep(200);
+			client.StopOCR();
+			string zone = File.ReadAllText(dest);
+			Assert.Contains("Total amount due", zone);
+			Assert.DoesNotContain("Invoice", zone);
 		}
 
 		/// <summary>The ids of the running OCRProcess.exe helpers.</summary>
