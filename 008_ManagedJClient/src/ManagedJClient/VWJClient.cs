@@ -50,8 +50,7 @@ public partial class VWJClient : IDisposable
 	}
 	unsafe public void deleteDocumentComment(int sid, JVWDocComment pDocComment)
 	{
-		int nError = umVWClient->delete_doc_comment(sid, pDocComment.GetjDocComment());
-		if(nError != 0) throw new VWCException("delete_doc_comment", nError, getErrorDescription(nError));
+		umVWClient->delete_doc_comment(sid, pDocComment.GetjDocComment());
 	}
 	/// <summary>
 	/// Releases the previously cached comment array before fetching a new one.

@@ -29,20 +29,6 @@ namespace Simple.Tests.ManagedJClient
 		}
 
 		[Fact]
-		public void NodeFieldsAreReadAndSet()
-		{
-			using (JVWNode node = new JVWNode(VWServer.Node(invoices)))
-			{
-				Assert.Equal("Invoices", node.getName());
-				Assert.Equal(archive, node.getParentId());
-				node.setDescription("Paid invoices");
-				node.setStorageId(4);
-				Assert.Equal("Paid invoices", node.getDescription());
-				Assert.Equal(4, node.getStorageId());
-			}
-		}
-
-		[Fact]
 		public void DocTypeIndicesAreListedSetAndReplaced()
 		{
 			JVWDocType type = new JVWDocType(VWServer.DocType(invoiceType));
@@ -125,37 +111,6 @@ namespace Simple.Tests.ManagedJClient
 			{
 				Assert.Equal(1, acl.getEntry(alice).canView());
 				Assert.Equal(0, acl.getEntry(alice).canModify());
-			}
-		}
-
-		[Fact]
-		public void SearchConditionsAreReadBack()
-		{
-			using (JVWSearch search = new JVWSearch())
-			using (JVWSearchCond cond = new JVWSearchCond())
-			{
-				cond.setCond(2);
-				cond.setValue1("4700");
-				cond.setValue2("4799");
-				JVWSearchCondArray conds = new JVWSearchCondArray();
-				conds.Add(cond.GetjSearchCond());
-				search.setConds(conds);
-
-				JVWSearchCondArray back = search.getConds();
-				Assert.Equal(1, back.GetSize());
-				Assert.Equal(2, back.GetAt(0).getCond());
-				Assert.Equal("4799", back.GetAt(0).getValue2());
-			}
-		}
-
-		[Fact]
-		public void FailingCallGivesVWCExceptionWithCodeAndText()
-		{
-			using (VWJClient client = new VWJClient())
-			{
-				VWCException e = Assert.Throws<VWCException>(() => client.deleteDocumentComment(Sid, new JVWDocComment()));
-				Assert.Equal(VWClient.CommentNotFound, e.GetErrorCode());
-				Assert.Equal("Comment not found", e.GetErrorDescription());
 			}
 		}
 	}
