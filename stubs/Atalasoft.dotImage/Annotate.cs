@@ -188,7 +188,8 @@ namespace Atalasoft.Annotate.UI
 				{
 					Importers.PdfAnnotationDataImporter importer = new Importers.PdfAnnotationDataImporter(fs);
 					importer.Load();
-					layer = importer.Import(frame);
+					// In pixels of the page as it is rendered.
+					layer = importer.Import(frame, RegisteredDecoders.GetImageInfo(fs, frame).Resolution.X);
 				}
 				else
 				{
@@ -300,8 +301,8 @@ namespace Atalasoft.Annotate.Exporters
 
 namespace Atalasoft.Annotate.Importers
 {
-	/// <summary>Reads a PDF's text and FreeText annotations as TextData, in 96 dpi pixels from the
-	/// page's top left.</summary>
+	/// <summary>Reads a PDF's text and FreeText annotations as TextData, in pixels at dpi (96 unless
+	/// given) from the page's top left.</summary>
 	public class PdfAnnotationDataImporter
 	{
 		private readonly byte[] _pdf;
@@ -311,7 +312,9 @@ namespace Atalasoft.Annotate.Importers
 
 		public void Load() { _doc = new PdfGeneratedDocument(new MemoryStream(_pdf)); }
 
-		public LayerData Import(int page)
+		public LayerData Import(int page) { return Import(page, 96); }
+
+		internal LayerData Import(int page, double dpi)
 		{
 			LayerData layer = new LayerData();
 			PdfGeneratedPage pdfPage = (PdfGeneratedPage)_doc.Pages[page];
@@ -323,7 +326,7 @@ namespace Atalasoft.Annotate.Importers
 				if ((subtype != "/FreeText" && subtype != "/Text") || rect == null || rect.Elements.Count < 4) continue;
 				double x1 = Math.Min(rect.Elements.GetReal(0), rect.Elements.GetReal(2)), x2 = Math.Max(rect.Elements.GetReal(0), rect.Elements.GetReal(2));
 				double y1 = Math.Min(rect.Elements.GetReal(1), rect.Elements.GetReal(3)), y2 = Math.Max(rect.Elements.GetReal(1), rect.Elements.GetReal(3));
-				const double scale = 96.0 / 72.0;
+				double scale = dpi / 72.0;
 				layer.Items.Add(new TextData(new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale)),
 					PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
 			}

@@ -156,6 +156,32 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void BurnsPdfAnnotationsWhereTheyWere()
+		{
+			string pdf = Samples.Pdf(_folder, "burnpdf.pdf", 1);
+			PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+			PdfSharp.Pdf.PdfDictionary note = new PdfSharp.Pdf.PdfDictionary(doc);
+			note.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
+			note.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/FreeText");
+			// 350-550 pt from the left, 500-560 pt from the top of the 612 x 792 pt page.
+			note.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(350), new PdfSharp.Pdf.PdfReal(232), new PdfSharp.Pdf.PdfReal(550), new PdfSharp.Pdf.PdfReal(292));
+			note.Elements["/Contents"] = new PdfSharp.Pdf.PdfString("BURNME");
+			doc.Internals.AddObject(note);
+			doc.Pages[0].Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, note.Reference);
+			doc.Save(pdf);
+
+			Assert.True(Editor().BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, double, double, int> ink = (left, top, right, bottom) => Enumerable.Range((int)(top / 792 * bitmap.Height), (int)((bottom - top) / 792 * bitmap.Height))
+					.Sum(y => Enumerable.Range((int)(left / 612 * bitmap.Width), (int)((right - left) / 612 * bitmap.Width)).Count(x => bitmap.GetPixel(x, y).GetBrightness() < 0.5f));
+				Assert.True(ink(350, 500, 550, 560) > 200);
+				Assert.Equal(0, ink(100, 150, 350, 500));
+			}
+		}
+
+		[Fact]
 		public void ReadsTheBarcodeToRenameTheFile()
 		{
 			string file = Path.Combine(_folder, "barcode.png");

@@ -64,7 +64,7 @@ namespace Simple.ImageEdit
                 if (text.Fill != null && text.Fill.Color.A > 0)
                     using (Brush fill = new SolidBrush(text.Fill.Color))
                         g.FillRectangle(fill, 0, 0, bounds.Width, bounds.Height);
-                using (Font font = new Font(text.Font.Name, text.Font.Size))
+                using (Font font = new Font(text.Font.Name, text.Font.Size * g.DpiY / 72, GraphicsUnit.Pixel))
                     g.DrawString(text.Text, font, Brushes.Black, 0, 0);
             }
             else if (data is EmbeddedImageData picture)
