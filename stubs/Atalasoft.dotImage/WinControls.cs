@@ -1,7 +1,8 @@
 // Stand-in for Atalasoft DotImage's Windows Forms controls (Atalasoft.Imaging.WinControls): the
 // thumbnail views keep their thumbnails and which of them are selected (a folder view lists the
 // folder's files that match its extension filter), and the print document prints an image
-// collection. Thumbnails are not drawn: the views are plain controls.
+// collection. A view shows each thumbnail as a cell with its text (no picture), one under the other,
+// and a click selects (Ctrl adds or takes away, Shift selects from the last one clicked).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -39,16 +40,24 @@ namespace Atalasoft.Imaging.WinControls
 		/// <summary>Plain: thumbnails are not drawn, so there is no picture to replace.</summary>
 		public void Update(Thumbnail thumbnail, AtalaImage image) { }
 
+		protected override void InsertItem(int index, Thumbnail item)
+		{
+			base.InsertItem(index, item);
+			_view.Arrange();
+		}
+
 		protected override void RemoveItem(int index)
 		{
 			this[index].Selected = false;
 			base.RemoveItem(index);
+			_view.Arrange();
 		}
 
 		protected override void ClearItems()
 		{
 			foreach (Thumbnail thumbnail in this) thumbnail.Selected = false;
 			base.ClearItems();
+			_view.Arrange();
 		}
 	}
 
@@ -76,13 +85,58 @@ namespace Atalasoft.Imaging.WinControls
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
 	}
 
-	/// <summary>A strip of page thumbnails; nothing is drawn.</summary>
-	public class ThumbnailView : Control
+	/// <summary>A strip of thumbnails, each a cell ThumbSize high showing its text.</summary>
+	public class ThumbnailView : ScrollableControl
 	{
+		private int _anchor;
+
 		public ThumbnailView()
 		{
 			Items = new ThumbnailCollection(this);
 			SelectedItems = new SelectedThumbnailCollection(this);
+			AutoScroll = true;
+			DoubleBuffered = true;
+		}
+
+		internal void Arrange()
+		{
+			AutoScrollMinSize = new Size(0, Items.Count * ThumbSize.Height);
+			Invalidate();
+		}
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			base.OnPaint(e);
+			for (int i = 0; i < Items.Count; i++)
+			{
+				Rectangle cell = new Rectangle(0, AutoScrollPosition.Y + i * ThumbSize.Height, ClientSize.Width, ThumbSize.Height);
+				if (Items[i].Selected) e.Graphics.FillRectangle(SystemBrushes.Highlight, cell);
+				TextRenderer.DrawText(e.Graphics, Items[i].Text, Font, cell, Items[i].Selected ? SystemColors.HighlightText : ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+			}
+		}
+
+		/// <summary>A left button press (WM_LBUTTONDOWN, keys in wParam, place in lParam) selects the
+		/// thumbnail under it.</summary>
+		protected override void WndProc(ref Message m)
+		{
+			if (m.Msg == 0x201)
+			{
+				int index = ((short)((long)m.LParam >> 16) - AutoScrollPosition.Y) / ThumbSize.Height;
+				long keys = (long)m.WParam;
+				if (index >= 0 && index < Items.Count)
+				{
+					if ((keys & 0x8) == 0) SelectedItems.Clear();
+					if ((keys & 0x4) != 0)
+						for (int i = Math.Min(_anchor, index); i <= Math.Max(_anchor, index) && i < Items.Count; i++) Items[i].Selected = true;
+					else
+					{
+						Items[index].Selected = !Items[index].Selected || (keys & 0x8) == 0;
+						_anchor = index;
+					}
+					Invalidate();
+				}
+			}
+			base.WndProc(ref m);
 		}
 
 		public ThumbnailCollection Items { get; }
@@ -96,7 +150,16 @@ namespace Atalasoft.Imaging.WinControls
 
 		public ThumbLoadMethod LoadMethod { get; set; }
 		public bool Asynchronous { get; set; }
-		public Size ThumbSize { get; set; } = new Size(200, 200);
+		public Size ThumbSize
+		{
+			get { return _thumbSize; }
+			set
+			{
+				_thumbSize = value;
+				Arrange();
+			}
+		}
+		private Size _thumbSize = new Size(200, 200);
 
 		/// <summary>Plain: nothing is drawn to scroll.</summary>
 		public void ScrollTo(Thumbnail thumbnail) { }

@@ -99,6 +99,24 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void ClicksSelectFilesInTheFolderView()
+		{
+			string[] files = Enumerable.Range(0, 4).Select(i => Samples.Image(_folder, "pick" + i + ".png")).ToArray();
+			using (FolderThumbnailView view = new FolderThumbnailView { ExtensionFilter = "*.png", ImageFolder = _folder, ThumbSize = new Size(40, 40), Size = new Size(100, 300) })
+			{
+				// A left button press on a cell, with Ctrl (8) or Shift (4) held, as the window sends it.
+				Action<int, int> click = (cell, keys) => typeof(System.Windows.Forms.Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.Invoke(view, new object[] { System.Windows.Forms.Message.Create(view.Handle, 0x201, (IntPtr)keys, (IntPtr)((cell * 40 + 5) << 16 | 10)) });
+				click(0, 0);
+				click(2, 4);
+				click(1, 8);
+				Assert.Equal(new[] { files[0], files[2] }, ThumbnailEdit.GetSelectedFiles(view));
+				click(3, 0);
+				Assert.Equal(new[] { files[3] }, ThumbnailEdit.GetSelectedFiles(view));
+			}
+		}
+
+		[Fact]
 		public void CutPagesGoThroughTheClipboardIntoAnotherFile()
 		{
 			string source = Samples.Tiff(_folder, "source.tif", 3);
