@@ -2,7 +2,7 @@
 // with an annotation canvas over it. The canvas keeps the annotations in layers with the current
 // layer, the active and the selected annotations, and copies, cuts and pastes them through an
 // in-process clipboard. CreateAnnotation adds the annotation at once (there is no drawing by mouse),
-// and annotations are not drawn. Open loads a file's page with its text annotations (read as
+// and annotations are not drawn. Open loads a file's page with its annotations (read as
 // Atalasoft.Annotate's AnnotateViewer reads them).
 using System;
 using System.Collections;
@@ -192,8 +192,8 @@ namespace Atalasoft.Annotate.Wpf
 		public AtalaImageViewer ImageViewer { get; } = new AtalaImageViewer();
 		public WpfAnnotationCanvas Annotations { get; } = new WpfAnnotationCanvas();
 
-		/// <summary>Shows the frame (from 0) of the file and puts its text annotations in one layer;
-		/// the layers shown before are dropped.</summary>
+		/// <summary>Shows the frame (from 0) of the file and puts its text annotations, shapes and images
+		/// in one layer; the layers shown before are dropped.</summary>
 		public void Open(string file, int frame)
 		{
 			ImageViewer.Image = new AtalaImage(file, frame, null);
@@ -210,9 +210,29 @@ namespace Atalasoft.Annotate.Wpf
 							Location = new Point(text.Bounds.X, text.Bounds.Y),
 							Size = new Size(text.Bounds.Width, text.Bounds.Height)
 						});
+					foreach (ShapeData shape in ((LayerData)layer.Data).Items.OfType<ShapeData>().Where(d => d.Points.Length > 0))
+						loaded.Items.Add(Shape(shape));
+					foreach (EmbeddedImageData picture in ((LayerData)layer.Data).Items.OfType<EmbeddedImageData>())
+						loaded.Items.Add(new WpfEmbeddedImageAnnotation(picture.Image, new Point(picture.Location.X, picture.Location.Y), null, new Point()) { Size = new Size(picture.Size.Width, picture.Size.Height) });
 					Annotations.Layers.Add(loaded);
 				}
 			}
+		}
+
+		private static WpfAnnotationUI Shape(ShapeData shape)
+		{
+			Point[] p = shape.Points.Select(q => new Point(q.X, q.Y)).ToArray();
+			switch (shape.Kind)
+			{
+				case "Square": return new WpfRectangleAnnotation(new Rect(p[0], p[p.Length - 1]), shape.Fill, shape.Outline);
+				case "Circle": return new WpfEllipseAnnotation(new Rect(p[0], p[p.Length - 1]), shape.Fill, shape.Outline);
+				case "Line": return new WpfLineAnnotation(p[0], p[p.Length - 1], shape.Outline);
+				case "PolyLine": return new WpfLinesAnnotation(p, shape.Outline);
+				case "Polygon": return new WpfPolygonAnnotation(p, shape.Fill, shape.Outline, null, new Point());
+				case "Ink": return new WpfFreehandAnnotation(shape.Outline, WpfFreehandLineType.Line, false) { Points = p };
+			}
+			return new Pdf.WpfPdfMarkupAnnotation(Enumerable.Range(0, shape.Points.Length / 4).Select(i => new Utils.Geometry.QuadrilateralF(shape.Points[4 * i], shape.Points[4 * i + 1], shape.Points[4 * i + 2], shape.Points[4 * i + 3])).ToArray(),
+				(Annotate.Pdf.PdfMarkupType)Enum.Parse(typeof(Annotate.Pdf.PdfMarkupType), shape.Kind), shape.Fill, shape.Outline, "", "", DateTime.Now);
 		}
 	}
 }

@@ -1,6 +1,6 @@
 // Stand-in for Atalasoft DotImage's WPF annotation kinds (Atalasoft.Annotate.Wpf, .Wpf.Pdf): each
-// keeps what it is made with (place, points, text, font, pens and brushes) for the canvas and its
-// readers; none is drawn.
+// keeps what it is made with (place, points, line ends, quadrilaterals, image, text, font, pens and
+// brushes) for the canvas and its readers; none is drawn.
 using System;
 using System.Windows;
 using Atalasoft.Annotate.Pdf;
@@ -72,8 +72,10 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfLineAnnotation(Point start, Point end, AnnotationPen outline)
 		{
-			Outline = outline;
+			StartPoint = start; EndPoint = end; Outline = outline;
 		}
+		public Point StartPoint { get; set; }
+		public Point EndPoint { get; set; }
 	}
 
 	/// <summary>Connected line segments through the points.</summary>
@@ -81,16 +83,18 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfLinesAnnotation(Point[] points, AnnotationPen outline)
 		{
-			Outline = outline;
+			Points = points; Outline = outline;
 		}
+		public Point[] Points { get; set; }
 	}
 
 	public class WpfPolygonAnnotation : WpfAnnotationUI
 	{
 		public WpfPolygonAnnotation(Point[] points, AnnotationBrush fill, AnnotationPen outline, AnnotationBrush shadow, Point shadowOffset)
 		{
-			Fill = fill; Outline = outline;
+			Points = points; Fill = fill; Outline = outline;
 		}
+		public Point[] Points { get; set; }
 	}
 
 	public class WpfFreehandAnnotation : WpfAnnotationUI
@@ -99,6 +103,7 @@ namespace Atalasoft.Annotate.Wpf
 		{
 			Outline = outline;
 		}
+		public Point[] Points { get; set; }
 	}
 
 	/// <summary>An image kept inside the annotation.</summary>
@@ -106,8 +111,9 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfEmbeddedImageAnnotation(AnnotationImage image, Point location, AnnotationPen outline, Point origin)
 		{
-			Location = location; Outline = outline;
+			Image = image; Location = location; Outline = outline;
 		}
+		public AnnotationImage Image { get; }
 	}
 
 	/// <summary>An image the annotation names by its file.</summary>
@@ -115,8 +121,9 @@ namespace Atalasoft.Annotate.Wpf
 	{
 		public WpfReferencedImageAnnotation(string fileName, Point location, AnnotationPen outline, Point origin)
 		{
-			Location = location; Outline = outline;
+			FileName = fileName; Location = location; Outline = outline;
 		}
+		public string FileName { get; }
 	}
 }
 
@@ -127,15 +134,19 @@ namespace Atalasoft.Annotate.Wpf.Pdf
 	{
 		public WpfPdfMarkupAnnotation(QuadrilateralF[] quadrilaterals, PdfMarkupType markupType, AnnotationBrush fill, AnnotationPen outline, string text, string author, DateTime created)
 		{
-			Fill = fill; Outline = outline;
+			Quadrilaterals = quadrilaterals; MarkupType = markupType; Fill = fill; Outline = outline;
 		}
+		public QuadrilateralF[] Quadrilaterals { get; set; }
+		public PdfMarkupType MarkupType { get; }
 	}
 
 	public class WpfPdfLineAnnotation : WpfAnnotationUI
 	{
 		public WpfPdfLineAnnotation(Point start, Point end, bool showCaption, AnnotationBrush fill, AnnotationPen outline, string text, string author, DateTime created)
 		{
-			Fill = fill; Outline = outline;
+			StartPoint = start; EndPoint = end; Fill = fill; Outline = outline;
 		}
+		public Point StartPoint { get; set; }
+		public Point EndPoint { get; set; }
 	}
 }

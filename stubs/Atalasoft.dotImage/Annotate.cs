@@ -1,7 +1,8 @@
 // Stand-in for Atalasoft DotImage's annotation stack (Atalasoft.Annotate..., AnnotateViewer): plain
-// annotation data (text and embedded images) and layers. Text annotations go into a PDF as FreeText
-// annotations and come back out of one; layers are written to and read from an XML packet stored as
-// an image's XMP. Wang (TIFF tag 32932) annotations are not decoded: they read as an empty layer.
+// annotation data (text, shapes and embedded images) and layers. They go into a PDF as FreeText, shape
+// or markup annotations and stamps (an image by its file) and come back out of one; layers are written
+// to and read from an XML packet stored as an image's XMP. Wang (TIFF tag 32932) annotations are not
+// decoded: they read as an empty layer.
 // Pens (with line caps), fonts and the PDF markup kinds are the settings the WPF annotations carry.
 using System;
 using System.Collections.Generic;
@@ -9,6 +10,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 using Atalasoft.Annotate;
 using Atalasoft.Annotate.UI;
@@ -51,7 +53,9 @@ namespace Atalasoft.Annotate
 	public class AnnotationPen
 	{
 		public AnnotationPen(Color color) : this(color, 1) { }
-		public AnnotationPen(Color color, float width) { }
+		public AnnotationPen(Color color, float width) { Color = color; Width = width; }
+		public Color Color { get; }
+		public float Width { get; }
 		public AnnotationLineCap StartCap { get; set; }
 		public AnnotationLineCap EndCap { get; set; }
 	}
@@ -84,6 +88,26 @@ namespace Atalasoft.Annotate
 		public AnnotationBrush Shadow { get; set; }
 		public AnnotationBrush Fill { get; set; }
 		public AnnotationFont Font { get; set; }
+	}
+
+	/// <summary>A drawn shape, named by its PDF annotation subtype: Square or Circle inside its first two
+	/// points, Line, PolyLine, Polygon or Ink through its points, Highlight, Underline or StrikeOut over
+	/// quadrilaterals of four points each; points in the page's units from the top left.</summary>
+	public class ShapeData : AnnotationData
+	{
+		internal static readonly string[] Kinds = { "Square", "Circle", "Line", "PolyLine", "Polygon", "Ink", "Highlight", "Underline", "StrikeOut" };
+
+		public ShapeData(string kind, PointF[] points, AnnotationBrush fill, AnnotationPen outline) { Kind = kind; Points = points; Fill = fill; Outline = outline; }
+		public string Kind { get; }
+		public PointF[] Points { get; }
+		public AnnotationBrush Fill { get; }
+		public AnnotationPen Outline { get; }
+
+		/// <summary>The key of a PDF annotation of the kind that holds the points.</summary>
+		internal static string PdfKey(string kind)
+		{
+			return kind == "Square" || kind == "Circle" ? "/Rect" : kind == "Line" ? "/L" : kind == "Ink" ? "/InkList" : kind == "PolyLine" || kind == "Polygon" ? "/Vertices" : "/QuadPoints";
+		}
 	}
 
 	public class AnnotationImage : IDisposable
@@ -155,7 +179,7 @@ namespace Atalasoft.Annotate.UI
 			foreach (AnnotationUI annotation in annotations) ((LayerData)Data).Items.Add(annotation.Data);
 		}
 
-		internal LayerAnnotation(LayerData data) : base(data) { }
+		public LayerAnnotation(LayerData data) : base(data) { }
 	}
 
 	public class LayerCollection : List<LayerAnnotation> { }
@@ -206,7 +230,8 @@ namespace Atalasoft.Annotate.UI
 
 namespace Atalasoft.Annotate.Formatters
 {
-	/// <summary>Layers of text annotations as an XML packet for an image's XMP.</summary>
+	/// <summary>Layers of text annotations, images (by their file) and shapes as an XML packet for an
+	/// image's XMP.</summary>
 	public class XmpFormatter
 	{
 		private static readonly XNamespace Ns = "urn:simple:annotations";
@@ -220,6 +245,13 @@ namespace Atalasoft.Annotate.Formatters
 				root.Add(new XElement(Ns + "text", new XAttribute("x", text.Bounds.X), new XAttribute("y", text.Bounds.Y),
 					new XAttribute("width", text.Bounds.Width), new XAttribute("height", text.Bounds.Height),
 					new XAttribute("font", text.Font.Name), new XAttribute("size", text.Font.Size), text.Text));
+			foreach (EmbeddedImageData picture in Flatten(items).OfType<EmbeddedImageData>())
+				root.Add(new XElement(Ns + "image", new XAttribute("x", picture.Location.X), new XAttribute("y", picture.Location.Y),
+					new XAttribute("width", picture.Size.Width), new XAttribute("height", picture.Size.Height), picture.Image.File));
+			foreach (ShapeData shape in Flatten(items).OfType<ShapeData>())
+				root.Add(new XElement(Ns + "shape", new XAttribute("kind", shape.Kind), new XAttribute("points", string.Join(" ", shape.Points.Select(p => XmlConvert.ToString(p.X) + "," + XmlConvert.ToString(p.Y)))),
+					shape.Fill == null ? null : new XAttribute("fill", shape.Fill.Color.ToArgb()),
+					shape.Outline == null ? null : new XAttribute("outline", shape.Outline.Color.ToArgb()), shape.Outline == null ? null : new XAttribute("width", shape.Outline.Width)));
 			XNamespace x = "adobe:ns:meta/";
 			new XDocument(new XElement(x + "xmpmeta", new XAttribute(XNamespace.Xmlns + "x", x), root)).Save(stream);
 		}
@@ -231,7 +263,7 @@ namespace Atalasoft.Annotate.Formatters
 				else yield return item;
 		}
 
-		/// <summary>A LayerData of the packet's text annotations.</summary>
+		/// <summary>A LayerData of the packet's text annotations, images and shapes.</summary>
 		public object Deserialize(Stream stream)
 		{
 			LayerData layer = new LayerData();
@@ -244,6 +276,16 @@ namespace Atalasoft.Annotate.Formatters
 					Font = new AnnotationFont((string)text.Attribute("font"), number("size"))
 				});
 			}
+			foreach (XElement picture in document.Descendants(Ns + "image"))
+				layer.Items.Add(new EmbeddedImageData(new AnnotationImage(picture.Value), new PointF((float)picture.Attribute("x"), (float)picture.Attribute("y")))
+				{
+					Size = new SizeF((float)picture.Attribute("width"), (float)picture.Attribute("height"))
+				});
+			foreach (XElement shape in document.Descendants(Ns + "shape"))
+				layer.Items.Add(new ShapeData((string)shape.Attribute("kind"), ((string)shape.Attribute("points")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+					.Select(p => new PointF(XmlConvert.ToSingle(p.Split(',')[0]), XmlConvert.ToSingle(p.Split(',')[1]))).ToArray(),
+					shape.Attribute("fill") == null ? null : new AnnotationBrush(Color.FromArgb((int)shape.Attribute("fill"))),
+					shape.Attribute("outline") == null ? null : new AnnotationPen(Color.FromArgb((int)shape.Attribute("outline")), (float)shape.Attribute("width"))));
 			return layer;
 		}
 	}
@@ -257,7 +299,8 @@ namespace Atalasoft.Annotate.Formatters
 
 namespace Atalasoft.Annotate.Exporters
 {
-	/// <summary>Adds each page's text annotations to a PDF as FreeText annotations.</summary>
+	/// <summary>Adds each page's text annotations to a PDF as FreeText annotations, its shapes as the
+	/// annotations of their kind, its images as stamps naming the image's file.</summary>
 	public class PdfAnnotationDataExporter
 	{
 		public bool AlwaysEmbedAnnotationData { get; set; }
@@ -277,16 +320,36 @@ namespace Atalasoft.Annotate.Exporters
 					double fx = sizes[i].Width > 0 ? box.Width / sizes[i].Width : 72 / Math.Max(1, dpis[i].X);
 					double fy = sizes[i].Height > 0 ? box.Height / sizes[i].Height : 72 / Math.Max(1, dpis[i].Y);
 					if (OverwriteExistingAnnotations) page.Annotations.RemoveAll(a => !(a is BaseWidgetAnnotation));
-					foreach (TextData text in Formatters.XmpFormatter.Flatten(new[] { data[i] }).OfType<TextData>())
+					foreach (AnnotationData item in Formatters.XmpFormatter.Flatten(new[] { data[i] }).Where(d => d is TextData || d is EmbeddedImageData))
 					{
 						PS.PdfDictionary annotation = new PS.PdfDictionary(doc.Doc);
-						RectangleF b = text.Bounds;
+						TextData text = item as TextData;
+						EmbeddedImageData picture = item as EmbeddedImageData;
+						RectangleF b = text != null ? text.Bounds : new RectangleF(picture.Location, picture.Size);
 						double left = box.Left + b.Left * fx, top = box.Bottom + box.Height - b.Top * fy;
 						annotation.Elements["/Type"] = new PS.PdfName("/Annot");
-						annotation.Elements["/Subtype"] = new PS.PdfName("/FreeText");
+						annotation.Elements["/Subtype"] = new PS.PdfName(text != null ? "/FreeText" : "/Stamp");
 						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(left), new PS.PdfReal(top - b.Height * fy), new PS.PdfReal(left + b.Width * fx), new PS.PdfReal(top));
-						annotation.Elements["/Contents"] = new PS.PdfString(text.Text ?? "", PS.PdfStringEncoding.Unicode);
-						annotation.Elements["/DA"] = new PS.PdfString("/Helv " + (text.Font.Size * fy * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture) + " Tf 0 g");
+						if (picture != null) annotation.Elements["/ImageFile"] = new PS.PdfString(picture.Image.File, PS.PdfStringEncoding.Unicode);
+						if (text != null) annotation.Elements["/Contents"] = new PS.PdfString(text.Text ?? "", PS.PdfStringEncoding.Unicode);
+						if (text != null) annotation.Elements["/DA"] = new PS.PdfString("/Helv " + (text.Font.Size * fy * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture) + " Tf 0 g");
+						page.Annotations.Add(BaseAnnotation.Wrap(annotation));
+					}
+					foreach (ShapeData shape in Formatters.XmpFormatter.Flatten(new[] { data[i] }).OfType<ShapeData>().Where(d => d.Points.Length > 0))
+					{
+						double[] xy = shape.Points.SelectMany(p => new[] { box.Left + p.X * fx, box.Bottom + box.Height - p.Y * fy }).ToArray();
+						Func<IEnumerable<double>, PS.PdfArray> numbers = values => new PS.PdfArray(doc.Doc, values.Select(v => (PS.PdfItem)new PS.PdfReal(v)).ToArray());
+						IEnumerable<double> xs = xy.Where((v, k) => k % 2 == 0), ys = xy.Where((v, k) => k % 2 == 1);
+						PS.PdfDictionary annotation = new PS.PdfDictionary(doc.Doc);
+						annotation.Elements["/Type"] = new PS.PdfName("/Annot");
+						annotation.Elements["/Subtype"] = new PS.PdfName("/" + shape.Kind);
+						annotation.Elements["/Rect"] = numbers(new[] { xs.Min(), ys.Min(), xs.Max(), ys.Max() });
+						string key = ShapeData.PdfKey(shape.Kind);
+						if (key != "/Rect") annotation.Elements[key] = shape.Kind == "Ink" ? new PS.PdfArray(doc.Doc, numbers(xy)) : numbers(xy);
+						if (shape.Outline != null) annotation.Elements["/C"] = numbers(new[] { shape.Outline.Color.R / 255.0, shape.Outline.Color.G / 255.0, shape.Outline.Color.B / 255.0 });
+						if (shape.Outline != null) annotation.Elements["/BS"] = new PS.PdfDictionary(doc.Doc) { Elements = { { "/W", new PS.PdfReal(shape.Outline.Width * fx) } } };
+						if (shape.Fill != null) annotation.Elements["/IC"] = numbers(new[] { shape.Fill.Color.R / 255.0, shape.Fill.Color.G / 255.0, shape.Fill.Color.B / 255.0 });
+						if (shape.Fill != null) annotation.Elements["/CA"] = new PS.PdfReal(shape.Fill.Color.A / 255.0);
 						page.Annotations.Add(BaseAnnotation.Wrap(annotation));
 					}
 				}
@@ -301,7 +364,8 @@ namespace Atalasoft.Annotate.Exporters
 
 namespace Atalasoft.Annotate.Importers
 {
-	/// <summary>Reads a PDF's text and FreeText annotations as TextData, in pixels at dpi (96 unless
+	/// <summary>Reads a PDF's text and FreeText annotations as TextData, its shape and markup
+	/// annotations as ShapeData and its image stamps as EmbeddedImageData, in pixels at dpi (96 unless
 	/// given) from the page's top left.</summary>
 	public class PdfAnnotationDataImporter
 	{
@@ -323,12 +387,27 @@ namespace Atalasoft.Annotate.Importers
 			{
 				string subtype = annotation.Dict.Elements.GetName("/Subtype");
 				PS.PdfArray rect = annotation.Dict.Elements.GetArray("/Rect");
-				if ((subtype != "/FreeText" && subtype != "/Text") || rect == null || rect.Elements.Count < 4) continue;
+				double scale = dpi / 72.0;
+				if (ShapeData.Kinds.Contains(subtype.TrimStart('/')))
+				{
+					PS.PdfArray xy = annotation.Dict.Elements.GetArray(ShapeData.PdfKey(subtype.TrimStart('/')));
+					if (subtype == "/Ink" && xy != null) xy = xy.Elements.GetArray(0);
+					PS.PdfArray c = annotation.Dict.Elements.GetArray("/C"), ic = annotation.Dict.Elements.GetArray("/IC");
+					PS.PdfDictionary bs = annotation.Dict.Elements.GetDictionary("/BS");
+					Func<PS.PdfArray, int, Color> colour = (rgb, alpha) => Color.FromArgb(alpha, (int)(rgb.Elements.GetReal(0) * 255), (int)(rgb.Elements.GetReal(1) * 255), (int)(rgb.Elements.GetReal(2) * 255));
+					if (xy != null) layer.Items.Add(new ShapeData(subtype.TrimStart('/'), Enumerable.Range(0, xy.Elements.Count / 2)
+						.Select(k => new PointF((float)((xy.Elements.GetReal(2 * k) - box.Left) * scale), (float)((box.Bottom + box.Height - xy.Elements.GetReal(2 * k + 1)) * scale))).ToArray(),
+						ic == null ? null : new AnnotationBrush(colour(ic, (int)((annotation.Dict.Elements.ContainsKey("/CA") ? annotation.Dict.Elements.GetReal("/CA") : 1) * 255))),
+						c == null ? null : new AnnotationPen(colour(c, 255), (float)((bs == null || !bs.Elements.ContainsKey("/W") ? 1 : bs.Elements.GetReal("/W")) * scale))));
+					continue;
+				}
+				string picture = PdfItems.Text(annotation.Dict.Elements["/ImageFile"]);
+				if ((subtype != "/FreeText" && subtype != "/Text" && picture == null) || rect == null || rect.Elements.Count < 4) continue;
 				double x1 = Math.Min(rect.Elements.GetReal(0), rect.Elements.GetReal(2)), x2 = Math.Max(rect.Elements.GetReal(0), rect.Elements.GetReal(2));
 				double y1 = Math.Min(rect.Elements.GetReal(1), rect.Elements.GetReal(3)), y2 = Math.Max(rect.Elements.GetReal(1), rect.Elements.GetReal(3));
-				double scale = dpi / 72.0;
-				layer.Items.Add(new TextData(new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale)),
-					PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
+				RectangleF bounds = new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale));
+				layer.Items.Add(picture != null ? new EmbeddedImageData(new AnnotationImage(picture), bounds.Location) { Size = bounds.Size }
+					: (AnnotationData)new TextData(bounds, PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
 			}
 			return layer;
 		}

@@ -200,6 +200,35 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void SavedShapesAndMarkupAreBurnedWhereTheyWereDrawn()
+		{
+			string pdf = Samples.Pdf(_folder, "shapes.pdf", 1);
+			AnnoEditor editor = Editor();
+			using (AtalaImage shown = new AtalaImage(pdf, 0, null))
+			{
+				float w = shown.Width, h = shown.Height;
+				Atalasoft.Annotate.Wpf.WpfAnnotationUI[] drawn =
+				{
+					new Atalasoft.Annotate.Wpf.Pdf.WpfPdfMarkupAnnotation(new[] { new Atalasoft.Utils.Geometry.QuadrilateralF(new PointF(w * .5f, h * .5f), new PointF(w * .8f, h * .5f), new PointF(w * .8f, h * .55f), new PointF(w * .5f, h * .55f)) },
+						Atalasoft.Annotate.Pdf.PdfMarkupType.Highlight, new AnnotationBrush(Color.FromArgb(120, Color.Yellow)), null, "", "", DateTime.Now),
+					new Atalasoft.Annotate.Wpf.WpfEllipseAnnotation(new System.Windows.Rect(w * .1, h * .7, w * .2, h * .1), new AnnotationBrush(Color.Blue), new AnnotationPen(Color.Blue, 2)),
+					new Atalasoft.Annotate.Wpf.WpfLineAnnotation(new System.Windows.Point(w * .1, h * .3), new System.Windows.Point(w * .9, h * .3), new AnnotationPen(Color.Red, 6))
+				};
+				editor.SaveImage(pdf, 1, shown, drawn);
+			}
+			Assert.True(editor.BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, Color> at = (x, y) => bitmap.GetPixel((int)(x * bitmap.Width), (int)(y * bitmap.Height));
+				Assert.True(at(.65, .525).B < 200 && at(.65, .525).R > 200);
+				Assert.True(at(.2, .75).B > 200 && at(.2, .75).R < 100);
+				Assert.True(at(.5, .3).R > 200 && at(.5, .3).G < 100);
+				Assert.Equal(255, at(.65, .45).B);
+			}
+		}
+
+		[Fact]
 		public void ReadsTheBarcodeToRenameTheFile()
 		{
 			string file = Path.Combine(_folder, "barcode.png");

@@ -301,17 +301,16 @@ namespace Simple.ImageEdit
         /// </summary>
         public void SaveImage(string fileName, int pageNumber, AtalaAnnotationViewer viewer)
         {
+            SaveImage(fileName, pageNumber, viewer.ImageViewer.Image, viewer.Annotations.Layers.SelectMany(l => l.Items));
+        }
+
+        /// <summary>The work of SaveImage on the viewer's image and annotations.</summary>
+        public void SaveImage(string fileName, int pageNumber, AtalaImage image, IEnumerable<WpfAnnotationUI> annotations)
+        {
             try
             {
-                AtalaImage image = viewer.ImageViewer.Image;
                 LayerData data = new LayerData();
-                foreach (WpfLayerAnnotation layer in viewer.Annotations.Layers)
-                    foreach (WpfAnnotationUI annotation in layer.Items)
-                        if (annotation is WpfTextAnnotation)
-                        {
-                            WpfTextAnnotation text = (WpfTextAnnotation)annotation;
-                            data.Items.Add(new TextData(new RectangleF((float)text.Location.X, (float)text.Location.Y, (float)text.Size.Width, (float)text.Size.Height), text.Text) { Font = text.Font });
-                        }
+                data.Items.AddRange(annotations.Select(ToData).Where(d => d != null));
                 int frame = pageNumber - 1;
                 if (FileTypes.IsPDF(fileName))
                 {
@@ -323,7 +322,7 @@ namespace Simple.ImageEdit
                 else
                 {
                     LayerCollection layers = new LayerCollection();
-                    layers.Add(new LayerAnnotation(new AnnotationUICollection(data.Items.OfType<TextData>().Select(t => (AnnotationUI)new TextAnnotation(t)).ToArray())));
+                    layers.Add(new LayerAnnotation(data));
                     ReplacePage(fileName, frame, image, layers);
                 }
             }
@@ -331,6 +330,35 @@ namespace Simple.ImageEdit
             {
                 HandleErr(ex, true, "Save Image");
             }
+        }
+
+        /// <summary>The annotation's data in the image's pixels: text, a shape, markup or an image.</summary>
+        private static AnnotationData ToData(WpfAnnotationUI annotation)
+        {
+            RectangleF place = new RectangleF((float)annotation.Location.X, (float)annotation.Location.Y, (float)annotation.Size.Width, (float)annotation.Size.Height);
+            Func<System.Windows.Point[], PointF[]> points = p => (p ?? new System.Windows.Point[0]).Select(q => new PointF((float)q.X, (float)q.Y)).ToArray();
+            if (annotation is WpfTextAnnotationBase text)
+                return new TextData(place, text.Text) { Font = text.Font };
+            if (annotation is WpfRectangleAnnotation || annotation is WpfEllipseAnnotation)
+                return new ShapeData(annotation is WpfRectangleAnnotation ? "Square" : "Circle", new[] { place.Location, new PointF(place.Right, place.Bottom) }, annotation.Fill, annotation.Outline);
+            if (annotation is WpfLineAnnotation line)
+                return new ShapeData("Line", points(new[] { line.StartPoint, line.EndPoint }), null, line.Outline);
+            if (annotation is Atalasoft.Annotate.Wpf.Pdf.WpfPdfLineAnnotation pdfLine)
+                return new ShapeData("Line", points(new[] { pdfLine.StartPoint, pdfLine.EndPoint }), null, pdfLine.Outline);
+            if (annotation is WpfLinesAnnotation lines)
+                return new ShapeData("PolyLine", points(lines.Points), null, lines.Outline);
+            if (annotation is WpfPolygonAnnotation polygon)
+                return new ShapeData("Polygon", points(polygon.Points), polygon.Fill, polygon.Outline);
+            if (annotation is WpfFreehandAnnotation freehand)
+                return new ShapeData("Ink", points(freehand.Points), null, freehand.Outline);
+            if (annotation is Atalasoft.Annotate.Wpf.Pdf.WpfPdfMarkupAnnotation markup)
+                return new ShapeData(markup.MarkupType.ToString(), (markup.Quadrilaterals ?? new QuadrilateralF[0]).SelectMany(q => new[] { q.Point1, q.Point2, q.Point3, q.Point4 }).ToArray(), markup.Fill, markup.Outline);
+            if (annotation is WpfEmbeddedImageAnnotation || annotation is WpfReferencedImageAnnotation)
+            {
+                AnnotationImage picture = annotation is WpfEmbeddedImageAnnotation embedded ? embedded.Image : new AnnotationImage(((WpfReferencedImageAnnotation)annotation).FileName);
+                return new EmbeddedImageData(picture, place.Location) { Size = place.Size.IsEmpty ? new SizeF(picture.Width, picture.Height) : place.Size };
+            }
+            return null;
         }
 
         private void ReplacePage(string fileName, int frame, AtalaImage image, LayerCollection layers)

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using Atalasoft.Annotate;
 using Atalasoft.Annotate.UI;
 using Atalasoft.Imaging;
@@ -66,6 +67,44 @@ namespace Simple.ImageEdit
                         g.FillRectangle(fill, 0, 0, bounds.Width, bounds.Height);
                 using (Font font = new Font(text.Font.Name, text.Font.Size * g.DpiY / 72, GraphicsUnit.Pixel))
                     g.DrawString(text.Text, font, Brushes.Black, 0, 0);
+            }
+            else if (data is ShapeData shape && shape.Points.Length > 0)
+            {
+                PointF[] p = shape.Points;
+                RectangleF box = RectangleF.FromLTRB(p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X), p.Max(q => q.Y));
+                Color ink = shape.Outline != null ? shape.Outline.Color : shape.Fill.Color;
+                using (Pen pen = new Pen(ink, shape.Outline != null ? shape.Outline.Width : 1))
+                using (Brush fill = new SolidBrush(shape.Fill != null ? shape.Fill.Color : Color.Transparent))
+                {
+                    if (shape.Kind == "Square")
+                    {
+                        g.FillRectangle(fill, box);
+                        g.DrawRectangle(pen, box.X, box.Y, box.Width, box.Height);
+                    }
+                    else if (shape.Kind == "Circle")
+                    {
+                        g.FillEllipse(fill, box);
+                        g.DrawEllipse(pen, box);
+                    }
+                    else if (shape.Kind == "Polygon")
+                    {
+                        g.FillPolygon(fill, p);
+                        g.DrawPolygon(pen, p);
+                    }
+                    else if (shape.Kind == "Line" || shape.Kind == "PolyLine" || shape.Kind == "Ink")
+                        g.DrawLines(pen, p.Length > 1 ? p : new[] { p[0], p[0] });
+                    else
+                        // Markup: each quadrilateral (four points) highlighted, underlined or struck through.
+                        for (int i = 0; i + 3 < p.Length; i += 4)
+                        {
+                            RectangleF quad = RectangleF.FromLTRB(p.Skip(i).Take(4).Min(q => q.X), p.Skip(i).Take(4).Min(q => q.Y), p.Skip(i).Take(4).Max(q => q.X), p.Skip(i).Take(4).Max(q => q.Y));
+                            if (shape.Kind == "Highlight")
+                                using (Brush mark = new SolidBrush(shape.Fill != null ? shape.Fill.Color : Color.FromArgb(120, ink)))
+                                    g.FillRectangle(mark, quad);
+                            else
+                                g.DrawLine(pen, quad.Left, shape.Kind == "Underline" ? quad.Bottom : quad.Top + quad.Height / 2, quad.Right, shape.Kind == "Underline" ? quad.Bottom : quad.Top + quad.Height / 2);
+                        }
+                }
             }
             else if (data is EmbeddedImageData picture)
             {
