@@ -1,7 +1,7 @@
 // Stand-in for Atalasoft DotImage's WPF image viewer (Atalasoft.Imaging.Wpf): an element that draws
 // its AtalaImage at the zoom asked (or fitted to the view) and keeps the mouse tool it is given. The
-// mouse tools are plain: they hold their settings and selection, and the viewer does not act on the
-// mouse with them (a selection stays empty).
+// mouse tools hold their settings; a selection tool keeps the rectangle dragged with it (not drawn),
+// and the viewer does not act on the mouse with the other tools.
 using System;
 using System.Drawing.Imaging;
 using System.IO;
@@ -40,10 +40,17 @@ namespace Atalasoft.Imaging.Wpf
 
 	public delegate void SelectionMouseToolChangedEventHandler(object sender, SelectionMouseToolChangedEventArgs e);
 
-	/// <summary>A rubber-band selection (plain: no drag draws one, so it stays empty).</summary>
+	/// <summary>A rubber-band selection: the rectangle dragged with the left button, reported when
+	/// the button is released.</summary>
 	public class SelectionMouseTool : MouseTool
 	{
 		public event SelectionMouseToolChangedEventHandler SelectionChanged;
+
+		internal void Drag(Rect bounds, bool released)
+		{
+			Bounds = bounds;
+			if (released && SelectionChanged != null) SelectionChanged(this, new SelectionMouseToolChangedEventArgs());
+		}
 
 		public bool IsEmpty { get { return Bounds.IsEmpty || Bounds.Width <= 0 || Bounds.Height <= 0; } }
 	}
@@ -116,6 +123,43 @@ namespace Atalasoft.Imaging.Wpf
 			double zoom = Zoom;
 			ScrollPosition = new Point(Math.Max(0, (bounds.X + bounds.Width / 2) * zoom - ActualWidth / 2), Math.Max(0, (bounds.Y + bounds.Height / 2) * zoom - ActualHeight / 2));
 			InvalidateVisual();
+		}
+
+		private Point _dragStart;
+
+		protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+		{
+			base.OnMouseLeftButtonDown(e);
+			if (!(MouseTool is SelectionMouseTool) || _image == null) return;
+			_dragStart = ToImage(e.GetPosition(this));
+			CaptureMouse();
+			Drag(e, false);
+		}
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove(e);
+			if (IsMouseCaptured) Drag(e, false);
+		}
+
+		protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+		{
+			base.OnMouseLeftButtonUp(e);
+			if (!IsMouseCaptured) return;
+			ReleaseMouseCapture();
+			Drag(e, true);
+		}
+
+		/// <summary>Sets the selection tool's rectangle from the drag's start to the mouse, inside the image.</summary>
+		private void Drag(MouseEventArgs e, bool released)
+		{
+			SelectionMouseTool tool = MouseTool as SelectionMouseTool;
+			if (tool != null) tool.Drag(Rect.Intersect(new Rect(_dragStart, ToImage(e.GetPosition(this))), new Rect(0, 0, _image.Width, _image.Height)), released);
+		}
+
+		private Point ToImage(Point display)
+		{
+			return new Point((display.X + ScrollPosition.X) / Zoom, (display.Y + ScrollPosition.Y) / Zoom);
 		}
 
 		protected override void OnRender(DrawingContext drawingContext)
