@@ -1,9 +1,9 @@
 // Stand-in for Atalasoft DotImage's WPF annotation viewer (Atalasoft.Annotate.Wpf): an image viewer
 // with an annotation canvas over it. The canvas keeps the annotations in layers with the current
 // layer, the active and the selected annotations, and copies, cuts and pastes them through an
-// in-process clipboard. CreateAnnotation adds the annotation at once (there is no drawing by mouse),
-// and annotations are not drawn. Open loads a file's page with its annotations (read as
-// Atalasoft.Annotate's AnnotateViewer reads them).
+// in-process list that a mark on the system clipboard keeps current. CreateAnnotation adds the
+// annotation at once (there is no drawing by mouse), and annotations are not drawn. Open loads a
+// file's page with its annotations (read as Atalasoft.Annotate's AnnotateViewer reads them).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -111,6 +111,8 @@ namespace Atalasoft.Annotate.Wpf
 	public class WpfAnnotationCanvas : Canvas
 	{
 		private static List<WpfAnnotationUI> _clipboard = new List<WpfAnnotationUI>();
+		// What Copy put on the system clipboard: a later copy of pages or files replaces it there.
+		private static DataObject _clipboardData = new DataObject();
 		private WpfLayerAnnotation _currentLayer;
 		private WpfAnnotationUI _activeAnnotation;
 
@@ -134,7 +136,7 @@ namespace Atalasoft.Annotate.Wpf
 			get { return All.Where(a => a.IsSelected).ToList().AsReadOnly(); }
 		}
 
-		public bool CanPaste { get { return _clipboard.Count > 0; } }
+		public bool CanPaste { get { return _clipboard.Count > 0 && Clipboard.IsCurrent(_clipboardData); } }
 
 		private IEnumerable<WpfAnnotationUI> All { get { return Layers.SelectMany(l => l.Items); } }
 
@@ -156,6 +158,8 @@ namespace Atalasoft.Annotate.Wpf
 		public void Copy()
 		{
 			_clipboard = SelectedAnnotations.Select(a => a.Copy()).ToList();
+			_clipboardData = new DataObject(typeof(WpfAnnotationUI).FullName, _clipboard.Count);
+			Clipboard.SetDataObject(_clipboardData, false);
 		}
 
 		public void Cut()
