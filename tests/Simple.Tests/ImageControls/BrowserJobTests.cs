@@ -99,6 +99,24 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void ClicksSelectFilesInTheFolderView()
+		{
+			string[] files = Enumerable.Range(0, 4).Select(i => Samples.Image(_folder, "pick" + i + ".png")).ToArray();
+			using (FolderThumbnailView view = new FolderThumbnailView { ExtensionFilter = "*.png", ImageFolder = _folder, ThumbSize = new Size(40, 40), Size = new Size(100, 300) })
+			{
+				// A left button press on a cell, with Ctrl (8) or Shift (4) held, as the window sends it.
+				Action<int, int> click = (cell, keys) => typeof(System.Windows.Forms.Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+					.Invoke(view, new object[] { System.Windows.Forms.Message.Create(view.Handle, 0x201, (IntPtr)keys, (IntPtr)((cell * 40 + 5) << 16 | 10)) });
+				click(0, 0);
+				click(2, 4);
+				click(1, 8);
+				Assert.Equal(new[] { files[0], files[2] }, ThumbnailEdit.GetSelectedFiles(view));
+				click(3, 0);
+				Assert.Equal(new[] { files[3] }, ThumbnailEdit.GetSelectedFiles(view));
+			}
+		}
+
+		[Fact]
 		public void CutPagesGoThroughTheClipboardIntoAnotherFile()
 		{
 			string source = Samples.Tiff(_folder, "source.tif", 3);
@@ -153,6 +171,61 @@ namespace Simple.Tests.ImageControls
 			editor.DeleteAnnotations(deleted);
 			Assert.False(editor.PageHasAnnotation(deleted, 0));
 			Assert.True(editor.PageIsBlank(deleted, 0));
+		}
+
+		[Fact]
+		public void BurnsPdfAnnotationsWhereTheyWere()
+		{
+			string pdf = Samples.Pdf(_folder, "burnpdf.pdf", 1);
+			PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+			PdfSharp.Pdf.PdfDictionary note = new PdfSharp.Pdf.PdfDictionary(doc);
+			note.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
+			note.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/FreeText");
+			// 350-550 pt from the left, 500-560 pt from the top of the 612 x 792 pt page.
+			note.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(350), new PdfSharp.Pdf.PdfReal(232), new PdfSharp.Pdf.PdfReal(550), new PdfSharp.Pdf.PdfReal(292));
+			note.Elements["/Contents"] = new PdfSharp.Pdf.PdfString("BURNME");
+			doc.Internals.AddObject(note);
+			doc.Pages[0].Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(doc, note.Reference);
+			doc.Save(pdf);
+
+			Assert.True(Editor().BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, double, double, int> ink = (left, top, right, bottom) => Enumerable.Range((int)(top / 792 * bitmap.Height), (int)((bottom - top) / 792 * bitmap.Height))
+					.Sum(y => Enumerable.Range((int)(left / 612 * bitmap.Width), (int)((right - left) / 612 * bitmap.Width)).Count(x => bitmap.GetPixel(x, y).GetBrightness() < 0.5f));
+				Assert.True(ink(350, 500, 550, 560) > 200);
+				Assert.Equal(0, ink(100, 150, 350, 500));
+			}
+		}
+
+		[Fact]
+		public void SavedShapesAndMarkupAreBurnedWhereTheyWereDrawn()
+		{
+			string pdf = Samples.Pdf(_folder, "shapes.pdf", 1);
+			AnnoEditor editor = Editor();
+			using (AtalaImage shown = new AtalaImage(pdf, 0, null))
+			{
+				float w = shown.Width, h = shown.Height;
+				Atalasoft.Annotate.Wpf.WpfAnnotationUI[] drawn =
+				{
+					new Atalasoft.Annotate.Wpf.Pdf.WpfPdfMarkupAnnotation(new[] { new Atalasoft.Utils.Geometry.QuadrilateralF(new PointF(w * .5f, h * .5f), new PointF(w * .8f, h * .5f), new PointF(w * .8f, h * .55f), new PointF(w * .5f, h * .55f)) },
+						Atalasoft.Annotate.Pdf.PdfMarkupType.Highlight, new AnnotationBrush(Color.FromArgb(120, Color.Yellow)), null, "", "", DateTime.Now),
+					new Atalasoft.Annotate.Wpf.WpfEllipseAnnotation(new System.Windows.Rect(w * .1, h * .7, w * .2, h * .1), new AnnotationBrush(Color.Blue), new AnnotationPen(Color.Blue, 2)),
+					new Atalasoft.Annotate.Wpf.WpfLineAnnotation(new System.Windows.Point(w * .1, h * .3), new System.Windows.Point(w * .9, h * .3), new AnnotationPen(Color.Red, 6))
+				};
+				editor.SaveImage(pdf, 1, shown, drawn);
+			}
+			Assert.True(editor.BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, Color> at = (x, y) => bitmap.GetPixel((int)(x * bitmap.Width), (int)(y * bitmap.Height));
+				Assert.True(at(.65, .525).B < 200 && at(.65, .525).R > 200);
+				Assert.True(at(.2, .75).B > 200 && at(.2, .75).R < 100);
+				Assert.True(at(.5, .3).R > 200 && at(.5, .3).G < 100);
+				Assert.Equal(255, at(.65, .45).B);
+			}
 		}
 
 		[Fact]
