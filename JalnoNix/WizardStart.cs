@@ -99,7 +99,7 @@ namespace JalnoNix
 			{
 				steps.InsertRange(0, new[]
 				{
-					Step(new WizardRegisterVM(settings) { IsCurrentStep = true }, typeof(WizardRegister)),
+					Step(new WizardRegisterVM(settings), typeof(WizardRegister)),
 					Step(new WizardFileAssociationVM(settings), typeof(WizardFileAssociation)),
 					Step(new WizardFinereaderVM(settings), typeof(WizardFinereader)),
 					Step(new WizardDownloadVM(settings), typeof(WizardDownload)),

@@ -23,7 +23,6 @@ namespace Simple.ControlLibrary.Wizard.Models
         /// <summary>The step title.</summary>
         public abstract string DisplayName { get; }
 
-        /// <summary>Marks a step the wizard may open first: it starts at the first step so marked.</summary>
         public bool IsCurrentStep { get; set; }
 
         /// <summary>Whether the step's entries let the user leave it.</summary>

@@ -111,12 +111,12 @@ namespace Simple.ControlLibrary.Wizard.Models
             get { return RequestApply != null; }
         }
 
-        /// <summary>Takes the wizard's steps and opens the first one marked IsCurrentStep (else the first).</summary>
+        /// <summary>Takes the wizard's steps and opens the first visited one (else the first).</summary>
         public void ProvideSteps(List<CompleteStep<T>> steps)
         {
             _steps = steps ?? new List<CompleteStep<T>>();
             _route = BuildRoute();
-            CompleteStep<T> first = _route.FirstOrDefault(s => s.ViewModel.IsCurrentStep) ?? _route.FirstOrDefault();
+            CompleteStep<T> first = _route.FirstOrDefault(s => s.Visited) ?? _route.FirstOrDefault();
             Show(first);
         }
 
