@@ -2,7 +2,8 @@
 // thumbnail views keep their thumbnails and which of them are selected (a folder view lists the
 // folder's files that match its extension filter), and the print document prints an image
 // collection. A view shows each thumbnail as a cell with its text (no picture), one under the other,
-// and a click selects (Ctrl adds or takes away, Shift selects from the last one clicked).
+// and a click selects (Ctrl adds or takes away, Shift selects from the last one clicked); ScrollTo
+// scrolls a thumbnail's cell into view.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -161,8 +162,14 @@ namespace Atalasoft.Imaging.WinControls
 		}
 		private Size _thumbSize = new Size(200, 200);
 
-		/// <summary>Plain: nothing is drawn to scroll.</summary>
-		public void ScrollTo(Thumbnail thumbnail) { }
+		/// <summary>Scrolls the thumbnail's cell into view.</summary>
+		public void ScrollTo(Thumbnail thumbnail)
+		{
+			int top = Items.IndexOf(thumbnail) * ThumbSize.Height, shown = -AutoScrollPosition.Y;
+			if (top < 0) return;
+			if (top < shown) AutoScrollPosition = new Point(0, top);
+			else if (top + ThumbSize.Height > shown + ClientSize.Height) AutoScrollPosition = new Point(0, top + ThumbSize.Height - ClientSize.Height);
+		}
 
 		internal virtual void Reload() { }
 	}
