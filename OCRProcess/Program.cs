@@ -1,12 +1,14 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using System.Text.RegularExpressions;
+using Atalasoft.Imaging;
 using Atalasoft.Imaging.ImageProcessing.Transforms;
+using Atalasoft.Ocr;
+using Atalasoft.Ocr.Tesseract;
 using Simple.FileFunctions;
+using Simple.FileFunctions.LanguagePacks;
 using Simple.ImageEdit;
 using Simple.OCREdit;
 using Simple.Settings;
@@ -21,7 +23,7 @@ namespace OCRProcess
 	/// empty line only tests the pipe. Flags: p PDF/A, r rotate, c MRC, b binarize, f fast,
 	/// a FineReader, s the native engine, d delete the source afterwards, z the zones of the job
 	/// file's OCR zone fields. On the rotate channel (pipe SimpleRotate...) it writes the page
-	/// turned upright instead.
+	/// turned upright instead, each page by its own angle.
 	/// </summary>
 	public static class Program
 	{
@@ -120,20 +122,31 @@ namespace OCRProcess
 			}
 		}
 
-		/// <summary>The page turned upright by tesseract's orientation detection, written as an image.</summary>
+		/// <summary>Each page turned upright by its own angle, from the OCR engine's orientation detection,
+		/// written as an image; a failure is logged and the helper goes on.</summary>
 		private static void Rotate(string source, string destination)
 		{
-			string osd, upright = Files.TempFileExt(destination);
-			using (Process tesseract = Process.Start(new ProcessStartInfo("tesseract", "\"" + source + "\" stdout --psm 0") { UseShellExecute = false, RedirectStandardOutput = true }))
+			try
 			{
-				osd = tesseract.StandardOutput.ReadToEnd();
-				tesseract.WaitForExit();
+				string upright = Files.TempFileExt(destination);
+				FileClient client = new FileClient();
+				int[] angles;
+				LanguagePackStore.EnsureSeeded();
+				using (OcrEngine engine = new Tesseract5Engine(LanguagePackStore.Root))
+					angles = Enumerable.Range(0, client.GetPageCount(source)).Select(p =>
+					{
+						using (AtalaImage page = new AtalaImage(source, p, null))
+							return engine.GetUprightAngle(page);
+					}).ToArray();
+				File.Copy(source, upright);
+				foreach (IGrouping<int, int> turn in Enumerable.Range(0, angles.Length).GroupBy(p => angles[p]).Where(g => g.Key != 0))
+					client.ProcessFile(new RotateCommand(turn.Key), upright, turn.ToArray(), 300, 300);
+				Files.Move(upright, destination, true);
 			}
-			Match angle = Regex.Match(osd, @"Rotate: (\d+)");
-			File.Copy(source, upright);
-			if (angle.Success)
-				new FileClient().ProcessFile(new RotateCommand(int.Parse(angle.Groups[1].Value)), upright, null, 300, 300);
-			Files.Move(upright, destination, true);
+			catch (Exception ex)
+			{
+				Diag.Error("OCRProcess: auto-rotate of " + source + " failed: " + ex.Message);
+			}
 		}
 	}
 }

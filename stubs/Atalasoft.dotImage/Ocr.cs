@@ -1,7 +1,8 @@
 // Stand-in for Atalasoft DotImage's OCR (Atalasoft.Ocr, Atalasoft.Ocr.Tesseract): the engine hands
 // each page to the system's `tesseract` command (Debian tesseract-ocr) and builds pages, regions,
 // lines and words from its TSV output; translators write the recognised pages as text or as a
-// searchable PDF (PDFsharp: the page image over its text lines). Deskew and despeckle use the stand-in's
+// searchable PDF (PDFsharp: the page image over its text lines). Its orientation detection gives the
+// angle that turns a page upright. Deskew and despeckle use the stand-in's
 // plain cleanup commands.
 using System;
 using System.Collections.Generic;
@@ -282,6 +283,29 @@ namespace Atalasoft.Ocr
 				if (!ReferenceEquals(part, image)) part.Dispose();
 			}
 			return page;
+		}
+
+		/// <summary>The angle (0, 90, 180 or 270) that turns the page upright, from tesseract's orientation and
+		/// script detection; 0 where it finds none (no osd data, too little text).</summary>
+		public int GetUprightAngle(AtalaImage image)
+		{
+			Initialize();
+			if (!HasData("osd")) return 0;
+			string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+			try
+			{
+				using (Bitmap bitmap = image.ToBitmap()) bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+				System.Text.RegularExpressions.Match angle = System.Text.RegularExpressions.Regex.Match(Run("\"" + file + "\" stdout --psm 0"), @"Rotate: (\d+)");
+				return angle.Success ? int.Parse(angle.Groups[1].Value) : 0;
+			}
+			catch (OcrException)
+			{
+				return 0;
+			}
+			finally
+			{
+				File.Delete(file);
+			}
 		}
 
 		/// <summary>Recognises every image of the source and writes them with the translator for <paramref name="mimeType"/>.</summary>

@@ -146,21 +146,26 @@ namespace Simple.Tests.OCREdit
 		}
 
 		[Fact]
-		public void HelperTurnsThePageUprightOnAutoRotate()
+		public void HelperTurnsEachPageUprightOnAutoRotate()
 		{
-			string page = Page();
-			using (Bitmap bitmap = new Bitmap(page))
+			string tiff = Path.Combine(_folder, "pages.tif");
+			ImageCollection pages = new ImageCollection();
+			using (Bitmap bitmap = new Bitmap(Page()))
 			using (Bitmap sideways = (Bitmap)bitmap.Clone())
 			{
 				sideways.RotateFlip(RotateFlipType.Rotate90FlipNone);
-				sideways.Save(page, System.Drawing.Imaging.ImageFormat.Png);
+				pages.Add(AtalaImage.FromBitmap(sideways, false));
+				pages.Add(AtalaImage.FromBitmap(bitmap, false));
 			}
+			using (FileStream fs = new FileStream(tiff, FileMode.Create))
+				new Atalasoft.Imaging.Codec.TiffEncoder().Save(fs, pages, null);
 			FileClient client = new FileClient();
-			client.AutoRotate(page);
+			client.AutoRotate(tiff);
 			client.StopOCR();
 			using (OCREditor ocr = new OCREditor(OCREngines.Tesseract))
-			using (AtalaImage upright = new AtalaImage(page))
-				Assert.Equal("Invoice", ocr.GetWordAtPoint(100, 70, upright));
+				for (int frame = 0; frame < 2; frame++)
+					using (AtalaImage upright = new AtalaImage(tiff, frame, null))
+						Assert.Equal("Invoice", ocr.GetWordAtPoint(100, 70, upright));
 		}
 
 		[Fact]
