@@ -1,7 +1,7 @@
 // Stand-in for Atalasoft DotImage's annotation stack (Atalasoft.Annotate..., AnnotateViewer): plain
-// annotation data (text, shapes and embedded images) and layers. They go into a PDF as FreeText, shape
-// or markup annotations and stamps (an image by its file) and come back out of one; layers are written
-// to and read from an XML packet stored as an image's XMP. Wang (TIFF tag 32932) annotations are not
+// annotation data (text, shapes and images) and layers. They go into a PDF as FreeText, shape or markup
+// annotations and stamps (an embedded image with its data, a referenced one by its file) and come back
+// out of one; layers are written to and read from an XML packet stored as an image's XMP. Wang (TIFF tag 32932) annotations are not
 // decoded: they read as an empty layer.
 // Pens (with line caps), fonts and the PDF markup kinds are the settings the WPF annotations carry.
 using System;
@@ -110,16 +110,28 @@ namespace Atalasoft.Annotate
 		}
 	}
 
+	/// <summary>An annotation's image: embedded, it keeps the image's bytes; referenced, only its file.</summary>
 	public class AnnotationImage : IDisposable
 	{
-		public AnnotationImage(string file)
+		/// <summary>The image embedded: the file is read now and not needed afterwards.</summary>
+		public AnnotationImage(string file) : this(file, System.IO.File.ReadAllBytes(file)) { }
+
+		internal AnnotationImage(string file, byte[] data)
 		{
 			File = file;
-			ImageInfo info = RegisteredDecoders.GetImageInfo(file);
+			Data = data;
+			ImageInfo info = data != null ? RegisteredDecoders.GetImageInfo(new MemoryStream(data)) : RegisteredDecoders.GetImageInfo(file);
 			Width = info.Size.Width;
 			Height = info.Size.Height;
 		}
+
+		/// <summary>The image referenced by its file, which is read whenever the image is.</summary>
+		public static AnnotationImage Reference(string file) { return new AnnotationImage(file, null); }
+
 		public string File { get; }
+		/// <summary>The embedded image's bytes; null for a referenced image.</summary>
+		public byte[] Data { get; }
+		public Stream Open() { return Data != null ? new MemoryStream(Data) : (Stream)System.IO.File.OpenRead(File); }
 		public int Width { get; }
 		public int Height { get; }
 		public void Dispose() { }
@@ -230,8 +242,8 @@ namespace Atalasoft.Annotate.UI
 
 namespace Atalasoft.Annotate.Formatters
 {
-	/// <summary>Layers of text annotations, images (by their file) and shapes as an XML packet for an
-	/// image's XMP.</summary>
+	/// <summary>Layers of text annotations, images (embedded with their data, referenced by their file)
+	/// and shapes as an XML packet for an image's XMP.</summary>
 	public class XmpFormatter
 	{
 		private static readonly XNamespace Ns = "urn:simple:annotations";
@@ -247,7 +259,8 @@ namespace Atalasoft.Annotate.Formatters
 					new XAttribute("font", text.Font.Name), new XAttribute("size", text.Font.Size), text.Text));
 			foreach (EmbeddedImageData picture in Flatten(items).OfType<EmbeddedImageData>())
 				root.Add(new XElement(Ns + "image", new XAttribute("x", picture.Location.X), new XAttribute("y", picture.Location.Y),
-					new XAttribute("width", picture.Size.Width), new XAttribute("height", picture.Size.Height), picture.Image.File));
+					new XAttribute("width", picture.Size.Width), new XAttribute("height", picture.Size.Height),
+					picture.Image.Data == null ? null : new XAttribute("data", Convert.ToBase64String(picture.Image.Data)), picture.Image.File));
 			foreach (ShapeData shape in Flatten(items).OfType<ShapeData>())
 				root.Add(new XElement(Ns + "shape", new XAttribute("kind", shape.Kind), new XAttribute("points", string.Join(" ", shape.Points.Select(p => XmlConvert.ToString(p.X) + "," + XmlConvert.ToString(p.Y)))),
 					shape.Fill == null ? null : new XAttribute("fill", shape.Fill.Color.ToArgb()),
@@ -277,7 +290,7 @@ namespace Atalasoft.Annotate.Formatters
 				});
 			}
 			foreach (XElement picture in document.Descendants(Ns + "image"))
-				layer.Items.Add(new EmbeddedImageData(new AnnotationImage(picture.Value), new PointF((float)picture.Attribute("x"), (float)picture.Attribute("y")))
+				layer.Items.Add(new EmbeddedImageData(new AnnotationImage(picture.Value, picture.Attribute("data") == null ? null : Convert.FromBase64String((string)picture.Attribute("data"))), new PointF((float)picture.Attribute("x"), (float)picture.Attribute("y")))
 				{
 					Size = new SizeF((float)picture.Attribute("width"), (float)picture.Attribute("height"))
 				});
@@ -300,7 +313,8 @@ namespace Atalasoft.Annotate.Formatters
 namespace Atalasoft.Annotate.Exporters
 {
 	/// <summary>Adds each page's text annotations to a PDF as FreeText annotations, its shapes as the
-	/// annotations of their kind, its images as stamps naming the image's file.</summary>
+	/// annotations of their kind, its images as stamps holding an embedded image's data or naming a
+	/// referenced image's file.</summary>
 	public class PdfAnnotationDataExporter
 	{
 		public bool AlwaysEmbedAnnotationData { get; set; }
@@ -330,7 +344,14 @@ namespace Atalasoft.Annotate.Exporters
 						annotation.Elements["/Type"] = new PS.PdfName("/Annot");
 						annotation.Elements["/Subtype"] = new PS.PdfName(text != null ? "/FreeText" : "/Stamp");
 						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(left), new PS.PdfReal(top - b.Height * fy), new PS.PdfReal(left + b.Width * fx), new PS.PdfReal(top));
-						if (picture != null) annotation.Elements["/ImageFile"] = new PS.PdfString(picture.Image.File, PS.PdfStringEncoding.Unicode);
+						if (picture != null && picture.Image.Data == null) annotation.Elements["/ImageFile"] = new PS.PdfString(picture.Image.File, PS.PdfStringEncoding.Unicode);
+						if (picture != null && picture.Image.Data != null)
+						{
+							PS.PdfDictionary image = new PS.PdfDictionary(doc.Doc);
+							image.CreateStream(picture.Image.Data);
+							doc.Doc.Internals.AddObject(image);
+							annotation.Elements["/ImageData"] = image.Reference;
+						}
 						if (text != null) annotation.Elements["/Contents"] = new PS.PdfString(text.Text ?? "", PS.PdfStringEncoding.Unicode);
 						if (text != null) annotation.Elements["/DA"] = new PS.PdfString("/Helv " + (text.Font.Size * fy * 96 / 72).ToString("0.##", CultureInfo.InvariantCulture) + " Tf 0 g");
 						page.Annotations.Add(BaseAnnotation.Wrap(annotation));
@@ -365,7 +386,7 @@ namespace Atalasoft.Annotate.Exporters
 namespace Atalasoft.Annotate.Importers
 {
 	/// <summary>Reads a PDF's text and FreeText annotations as TextData, its shape and markup
-	/// annotations as ShapeData and its image stamps as EmbeddedImageData, in pixels at dpi (96 unless
+	/// annotations as ShapeData and its image stamps (with their data or file) as EmbeddedImageData, in pixels at dpi (96 unless
 	/// given) from the page's top left.</summary>
 	public class PdfAnnotationDataImporter
 	{
@@ -402,11 +423,12 @@ namespace Atalasoft.Annotate.Importers
 					continue;
 				}
 				string picture = PdfItems.Text(annotation.Dict.Elements["/ImageFile"]);
-				if ((subtype != "/FreeText" && subtype != "/Text" && picture == null) || rect == null || rect.Elements.Count < 4) continue;
+				PS.PdfDictionary data = PdfItems.Dictionary(annotation.Dict.Elements["/ImageData"]);
+				if ((subtype != "/FreeText" && subtype != "/Text" && picture == null && data == null) || rect == null || rect.Elements.Count < 4) continue;
 				double x1 = Math.Min(rect.Elements.GetReal(0), rect.Elements.GetReal(2)), x2 = Math.Max(rect.Elements.GetReal(0), rect.Elements.GetReal(2));
 				double y1 = Math.Min(rect.Elements.GetReal(1), rect.Elements.GetReal(3)), y2 = Math.Max(rect.Elements.GetReal(1), rect.Elements.GetReal(3));
 				RectangleF bounds = new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale));
-				layer.Items.Add(picture != null ? new EmbeddedImageData(new AnnotationImage(picture), bounds.Location) { Size = bounds.Size }
+				layer.Items.Add(picture != null || data != null ? new EmbeddedImageData(new AnnotationImage(picture, data?.Stream.UnfilteredValue), bounds.Location) { Size = bounds.Size }
 					: (AnnotationData)new TextData(bounds, PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
 			}
 			return layer;

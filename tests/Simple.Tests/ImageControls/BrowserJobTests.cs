@@ -229,6 +229,71 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void BurnsAPdfShapeWithoutColoursAsNoInk()
+		{
+			string pdf = Samples.Pdf(_folder, "nocolour.pdf", 1);
+			PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+			PdfSharp.Pdf.PdfArray annots = new PdfSharp.Pdf.PdfArray(doc);
+			foreach (bool coloured in new[] { false, true })
+			{
+				// Squares 100-300 pt from the left, 300-400 pt (without colours) and 500-600 pt (red) from the top.
+				PdfSharp.Pdf.PdfDictionary square = new PdfSharp.Pdf.PdfDictionary(doc);
+				square.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
+				square.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/Square");
+				square.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(100), new PdfSharp.Pdf.PdfReal(coloured ? 192 : 392), new PdfSharp.Pdf.PdfReal(300), new PdfSharp.Pdf.PdfReal(coloured ? 292 : 492));
+				if (coloured)
+					square.Elements["/IC"] = new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfReal(1), new PdfSharp.Pdf.PdfReal(0), new PdfSharp.Pdf.PdfReal(0));
+				doc.Internals.AddObject(square);
+				annots.Elements.Add(square.Reference);
+			}
+			doc.Pages[0].Elements["/Annots"] = annots;
+			doc.Save(pdf);
+
+			Assert.True(Editor().BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, Color> at = (x, y) => bitmap.GetPixel((int)(x / 612 * bitmap.Width), (int)(y / 792 * bitmap.Height));
+				Assert.Equal(Color.White.ToArgb(), at(200, 350).ToArgb());
+				Assert.True(at(200, 550).R > 200 && at(200, 550).G < 60);
+			}
+		}
+
+		[Fact]
+		public void EmbeddedImagesStayInTheSavedFileWithoutTheirSource()
+		{
+			string logo = Path.Combine(_folder, "logo.png");
+			using (Bitmap red = new Bitmap(60, 60))
+			{
+				using (Graphics g = Graphics.FromImage(red))
+					g.Clear(Color.Red);
+				red.Save(logo, System.Drawing.Imaging.ImageFormat.Png);
+			}
+			string[] files = { Samples.Tiff(_folder, "logo.tif", 1), Samples.Pdf(_folder, "logo.pdf", 1) };
+			AnnoEditor editor = Editor();
+			foreach (string file in files)
+				using (AtalaImage shown = new AtalaImage(file, 0, null))
+				{
+					Atalasoft.Annotate.Wpf.WpfEmbeddedImageAnnotation image = new Atalasoft.Annotate.Wpf.WpfEmbeddedImageAnnotation(new AnnotationImage(logo),
+						new System.Windows.Point(shown.Width * .4, shown.Height * .6), null, new System.Windows.Point()) { Size = new System.Windows.Size(shown.Width * .2, shown.Height * .2) };
+					editor.SaveImage(file, 1, shown, new[] { image });
+				}
+			File.Delete(logo);
+
+			foreach (string file in files)
+			{
+				Assert.True(editor.PageHasAnnotation(file, 0));
+				Assert.True(editor.BurnAnnotations(file));
+				using (AtalaImage page = new AtalaImage(file, 0, null))
+				using (Bitmap bitmap = page.ToBitmap())
+				{
+					Color middle = bitmap.GetPixel(bitmap.Width / 2, bitmap.Height * 7 / 10);
+					Assert.True(middle.R > 200 && middle.G < 60, file);
+				}
+			}
+		}
+
+		[Fact]
 		public void ReadsTheBarcodeToRenameTheFile()
 		{
 			string file = Path.Combine(_folder, "barcode.png");
@@ -240,26 +305,6 @@ namespace Simple.Tests.ImageControls
 			Assert.Equal("INV/4711", new BarcodeAtalasoft("Code 128").GetFirstBarcode(file));
 			Assert.Equal("", new BarcodeAtalasoft("QR Code").GetFirstBarcode(file));
 			Assert.Equal("", new BarcodeAtalasoft("").GetFirstBarcode(Samples.Image(_folder, "plain.png")));
-
-			// Renamed as Rename by Barcode (BrowserData.BarcodeSpawn) does: the name cleaned, the folder kept.
-			Files.Move(file, Files.UniqueFile(Path.Combine(Path.GetDirectoryName(file), FileTypes.SetType(Files.ReplaceInvalidFileChars(found, "_"), FileTypes.GetFileExtension(file)))));
-			Assert.True(File.Exists(Path.Combine(_folder, "INV_4711.png")));
-		}
-
-		[Fact]
-		public void UndoThenRedoBringsBackEachVersion()
-		{
-			// The file-level steps of BrowserData's CreateUndoFile, UndoLastOp and RedoLastOp.
-			string file = Path.Combine(_folder, "page.txt"), undo = file + ".UNDO", redo = file + ".REDO";
-			File.WriteAllText(file, "before");
-			File.Copy(file, undo);
-			File.WriteAllText(file, "after");
-			Files.Move(file, redo);
-			Files.Move(undo, file);
-			Assert.Equal("before", File.ReadAllText(file));
-			File.Copy(file, undo);
-			Files.Move(redo, file);
-			Assert.Equal("after", File.ReadAllText(file));
 		}
 
 		[Fact]

@@ -355,7 +355,7 @@ namespace Simple.ImageEdit
                 return new ShapeData(markup.MarkupType.ToString(), (markup.Quadrilaterals ?? new QuadrilateralF[0]).SelectMany(q => new[] { q.Point1, q.Point2, q.Point3, q.Point4 }).ToArray(), markup.Fill, markup.Outline);
             if (annotation is WpfEmbeddedImageAnnotation || annotation is WpfReferencedImageAnnotation)
             {
-                AnnotationImage picture = annotation is WpfEmbeddedImageAnnotation embedded ? embedded.Image : new AnnotationImage(((WpfReferencedImageAnnotation)annotation).FileName);
+                AnnotationImage picture = annotation is WpfEmbeddedImageAnnotation embedded ? embedded.Image : AnnotationImage.Reference(((WpfReferencedImageAnnotation)annotation).FileName);
                 return new EmbeddedImageData(picture, place.Location) { Size = place.Size.IsEmpty ? new SizeF(picture.Width, picture.Height) : place.Size };
             }
             return null;

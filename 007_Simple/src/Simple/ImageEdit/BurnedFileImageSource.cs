@@ -68,7 +68,8 @@ namespace Simple.ImageEdit
                 using (Font font = new Font(text.Font.Name, text.Font.Size * g.DpiY / 72, GraphicsUnit.Pixel))
                     g.DrawString(text.Text, font, Brushes.Black, 0, 0);
             }
-            else if (data is ShapeData shape && shape.Points.Length > 0)
+            // A shape with neither outline nor fill has no ink to burn.
+            else if (data is ShapeData shape && shape.Points.Length > 0 && (shape.Outline != null || shape.Fill != null))
             {
                 PointF[] p = shape.Points;
                 RectangleF box = RectangleF.FromLTRB(p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X), p.Max(q => q.Y));
@@ -110,7 +111,8 @@ namespace Simple.ImageEdit
             {
                 g.TranslateTransform(picture.Location.X, picture.Location.Y);
                 g.RotateTransform(picture.Rotation);
-                using (Image image = Image.FromFile(picture.Image.File))
+                using (System.IO.Stream stream = picture.Image.Open())
+                using (Image image = Image.FromStream(stream))
                     g.DrawImage(image, 0, 0, picture.Size.Width, picture.Size.Height);
             }
             g.Restore(state);
