@@ -1,8 +1,8 @@
 // Stand-in for Atalasoft DotImage's annotation stack (Atalasoft.Annotate..., AnnotateViewer): plain
 // annotation data (text, shapes and images) and layers. They go into a PDF as FreeText, shape or markup
 // annotations and stamps (an embedded image with its data, a referenced one by its file) and come back
-// out of one; layers are written to and read from an XML packet stored as an image's XMP. Wang (TIFF tag 32932) annotations are not
-// decoded: they read as an empty layer.
+// out of one; layers are written to and read from an XML packet stored as an image's XMP. Wang (TIFF
+// tag 32932) annotations are not decoded: they read as an empty layer.
 // Pens (with line caps), fonts and the PDF markup kinds are the settings the WPF annotations carry.
 using System;
 using System.Collections.Generic;
@@ -345,7 +345,7 @@ namespace Atalasoft.Annotate.Exporters
 						annotation.Elements["/Subtype"] = new PS.PdfName(text != null ? "/FreeText" : "/Stamp");
 						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(left), new PS.PdfReal(top - b.Height * fy), new PS.PdfReal(left + b.Width * fx), new PS.PdfReal(top));
 						if (picture != null && picture.Image.Data == null) annotation.Elements["/ImageFile"] = new PS.PdfString(picture.Image.File, PS.PdfStringEncoding.Unicode);
-						if (picture != null && picture.Image.Data != null)
+						else if (picture != null)
 						{
 							PS.PdfDictionary image = new PS.PdfDictionary(doc.Doc);
 							image.CreateStream(picture.Image.Data);
@@ -386,8 +386,8 @@ namespace Atalasoft.Annotate.Exporters
 namespace Atalasoft.Annotate.Importers
 {
 	/// <summary>Reads a PDF's text and FreeText annotations as TextData, its shape and markup
-	/// annotations as ShapeData and its image stamps (with their data or file) as EmbeddedImageData, in pixels at dpi (96 unless
-	/// given) from the page's top left.</summary>
+	/// annotations as ShapeData and its image stamps (with their data or file) as EmbeddedImageData, in
+	/// pixels at dpi (96 unless given) from the page's top left.</summary>
 	public class PdfAnnotationDataImporter
 	{
 		private readonly byte[] _pdf;

@@ -2,8 +2,7 @@
 // each page to the system's `tesseract` command (Debian tesseract-ocr) and builds pages, regions,
 // lines and words from its TSV output; translators write the recognised pages as text or as a
 // searchable PDF (PDFsharp: the page image over its text lines). Its orientation detection gives the
-// angle that turns a page upright. Deskew and despeckle use the stand-in's
-// plain cleanup commands.
+// angle that turns a page upright. Deskew and despeckle use the stand-in's plain cleanup commands.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
