@@ -19,11 +19,11 @@ namespace OCRProcess
 	/// The OCR helper <c>FileClient.StartOCR</c> starts beside the program:
 	/// <c>OCRProcess.exe &lt;pipe&gt; "&lt;source&gt;" "&lt;destination&gt;" [-&lt;flags&gt;] ["&lt;job file&gt;"]</c>.
 	/// It connects to the program's pipe and reads a line at a time: <c>source|destination</c>
-	/// recognises that file, <c>START</c> the files it was started with, <c>STOP</c> ends it, and an
-	/// empty line only tests the pipe. Flags: p PDF/A, r rotate, c MRC, b binarize, f fast,
-	/// a FineReader, s the native engine, d delete the source afterwards, z the zones of the job
-	/// file's OCR zone fields. On the rotate channel (pipe SimpleRotate...) it writes the page
-	/// turned upright instead, each page by its own angle.
+	/// recognises that file, <c>START</c> leaves the pipe, does the files it was started with and ends,
+	/// <c>STOP</c> ends it, and an empty line only tests the pipe. Flags: p PDF/A, r rotate, c MRC,
+	/// b binarize, f fast, a FineReader, s the native engine, d delete the source afterwards, z the
+	/// zones of the job file's OCR zone fields. On the rotate channel (pipe SimpleRotate...) it
+	/// writes the page turned upright instead, each page by its own angle.
 	/// </summary>
 	public static class Program
 	{
@@ -56,19 +56,19 @@ namespace OCRProcess
 				_flags = args[3].Substring(1);
 			_zoneFile = args.Length > 4 ? args[4] : null;
 			_rotate = args[0].StartsWith("SimpleRotate");
+			string line;
 			using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut))
 			{
 				pipe.Connect(30000);
 				StreamReader reader = new StreamReader(pipe);
-				string line;
-				while ((line = reader.ReadLine()) != null && line != "STOP")
+				while ((line = reader.ReadLine()) != null && line != "STOP" && line != "START")
 				{
-					if (line == "START")
-						Recognize(args[1], args[2]);
-					else if (line.Contains("|"))
+					if (line.Contains("|"))
 						Recognize(line.Substring(0, line.IndexOf('|')), line.Substring(line.IndexOf('|') + 1));
 				}
 			}
+			if (line == "START")
+				Recognize(args[1], args[2]);
 			Diag.Detach();
 			return 0;
 		}

@@ -117,9 +117,12 @@ namespace Atalasoft.Imaging.Wpf
 
 		public void InvalidateScrollInfo() { InvalidateVisual(); }
 
-		/// <summary>Scrolls so the rectangle (in image pixels) is in the middle of the view.</summary>
-		public void CenterInViewer(Rect bounds, bool animate)
+		/// <summary>Scrolls so the rectangle (in image pixels) is in the middle of the view; with fit it is
+		/// first zoomed to fill the view.</summary>
+		public void CenterInViewer(Rect bounds, bool fit)
 		{
+			if (fit && bounds.Width > 0 && bounds.Height > 0)
+				Zoom = Math.Min(ActualWidth / bounds.Width, ActualHeight / bounds.Height);
 			double zoom = Zoom;
 			ScrollPosition = new Point(Math.Max(0, (bounds.X + bounds.Width / 2) * zoom - ActualWidth / 2), Math.Max(0, (bounds.Y + bounds.Height / 2) * zoom - ActualHeight / 2));
 			InvalidateVisual();

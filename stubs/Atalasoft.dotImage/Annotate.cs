@@ -320,8 +320,8 @@ namespace Atalasoft.Annotate.Exporters
 		public bool AlwaysEmbedAnnotationData { get; set; }
 		public bool OverwriteExistingAnnotations { get; set; }
 
-		/// <summary>Annotation coordinates are in pixels at dpis[i] on a page sizes[i] big (top left
-		/// origin); data[i] holds page i's annotations.</summary>
+		/// <summary>Annotation coordinates are in pixels at dpis[i] on a page sizes[i] big as shown (top
+		/// left origin, the page turned by its rotation); data[i] holds page i's annotations.</summary>
 		public void ExportOver(Stream stream, SizeF[] sizes, AnnotationUnit unit, Dpi[] dpis, AnnotationDataCollection data)
 		{
 			MemoryStream output = new MemoryStream();
@@ -331,8 +331,9 @@ namespace Atalasoft.Annotate.Exporters
 				{
 					PdfGeneratedPage page = (PdfGeneratedPage)doc.Pages[i];
 					PdfDoc.Geometry.PdfBounds box = page.MediaBox;
-					double fx = sizes[i].Width > 0 ? box.Width / sizes[i].Width : 72 / Math.Max(1, dpis[i].X);
-					double fy = sizes[i].Height > 0 ? box.Height / sizes[i].Height : 72 / Math.Max(1, dpis[i].Y);
+					bool turned = page.Rotation == PdfDoc.PdfPageRotation.Rotate90 || page.Rotation == PdfDoc.PdfPageRotation.Rotate270;
+					double fx = sizes[i].Width > 0 ? (turned ? box.Height : box.Width) / sizes[i].Width : 72 / Math.Max(1, dpis[i].X);
+					double fy = sizes[i].Height > 0 ? (turned ? box.Width : box.Height) / sizes[i].Height : 72 / Math.Max(1, dpis[i].Y);
 					if (OverwriteExistingAnnotations) page.Annotations.RemoveAll(a => !(a is BaseWidgetAnnotation));
 					foreach (AnnotationData item in Formatters.XmpFormatter.Flatten(new[] { data[i] }).Where(d => d is TextData || d is EmbeddedImageData))
 					{
@@ -340,10 +341,10 @@ namespace Atalasoft.Annotate.Exporters
 						TextData text = item as TextData;
 						EmbeddedImageData picture = item as EmbeddedImageData;
 						RectangleF b = text != null ? text.Bounds : new RectangleF(picture.Location, picture.Size);
-						double left = box.Left + b.Left * fx, top = box.Bottom + box.Height - b.Top * fy;
+						PdfDoc.Geometry.PdfPoint p1 = page.FromShown(b.Left * fx, b.Top * fy), p2 = page.FromShown(b.Right * fx, b.Bottom * fy);
 						annotation.Elements["/Type"] = new PS.PdfName("/Annot");
 						annotation.Elements["/Subtype"] = new PS.PdfName(text != null ? "/FreeText" : "/Stamp");
-						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(left), new PS.PdfReal(top - b.Height * fy), new PS.PdfReal(left + b.Width * fx), new PS.PdfReal(top));
+						annotation.Elements["/Rect"] = new PS.PdfArray(doc.Doc, new PS.PdfReal(Math.Min(p1.X, p2.X)), new PS.PdfReal(Math.Min(p1.Y, p2.Y)), new PS.PdfReal(Math.Max(p1.X, p2.X)), new PS.PdfReal(Math.Max(p1.Y, p2.Y)));
 						if (picture != null && picture.Image.Data == null) annotation.Elements["/ImageFile"] = new PS.PdfString(picture.Image.File, PS.PdfStringEncoding.Unicode);
 						else if (picture != null)
 						{
@@ -358,7 +359,7 @@ namespace Atalasoft.Annotate.Exporters
 					}
 					foreach (ShapeData shape in Formatters.XmpFormatter.Flatten(new[] { data[i] }).OfType<ShapeData>().Where(d => d.Points.Length > 0))
 					{
-						double[] xy = shape.Points.SelectMany(p => new[] { box.Left + p.X * fx, box.Bottom + box.Height - p.Y * fy }).ToArray();
+						double[] xy = shape.Points.Select(p => page.FromShown(p.X * fx, p.Y * fy)).SelectMany(p => new[] { p.X, p.Y }).ToArray();
 						Func<IEnumerable<double>, PS.PdfArray> numbers = values => new PS.PdfArray(doc.Doc, values.Select(v => (PS.PdfItem)new PS.PdfReal(v)).ToArray());
 						IEnumerable<double> xs = xy.Where((v, k) => k % 2 == 0), ys = xy.Where((v, k) => k % 2 == 1);
 						PS.PdfDictionary annotation = new PS.PdfDictionary(doc.Doc);
@@ -387,7 +388,7 @@ namespace Atalasoft.Annotate.Importers
 {
 	/// <summary>Reads a PDF's text and FreeText annotations as TextData, its shape and markup
 	/// annotations as ShapeData and its image stamps (with their data or file) as EmbeddedImageData, in
-	/// pixels at dpi (96 unless given) from the page's top left.</summary>
+	/// pixels at dpi (96 unless given) from the top left of the page as shown (turned by its rotation).</summary>
 	public class PdfAnnotationDataImporter
 	{
 		private readonly byte[] _pdf;
@@ -403,7 +404,6 @@ namespace Atalasoft.Annotate.Importers
 		{
 			LayerData layer = new LayerData();
 			PdfGeneratedPage pdfPage = (PdfGeneratedPage)_doc.Pages[page];
-			PdfDoc.Geometry.PdfBounds box = pdfPage.MediaBox;
 			foreach (BaseAnnotation annotation in pdfPage.Annotations)
 			{
 				string subtype = annotation.Dict.Elements.GetName("/Subtype");
@@ -417,7 +417,7 @@ namespace Atalasoft.Annotate.Importers
 					PS.PdfDictionary bs = annotation.Dict.Elements.GetDictionary("/BS");
 					Func<PS.PdfArray, int, Color> colour = (rgb, alpha) => Color.FromArgb(alpha, (int)(rgb.Elements.GetReal(0) * 255), (int)(rgb.Elements.GetReal(1) * 255), (int)(rgb.Elements.GetReal(2) * 255));
 					if (xy != null) layer.Items.Add(new ShapeData(subtype.TrimStart('/'), Enumerable.Range(0, xy.Elements.Count / 2)
-						.Select(k => new PointF((float)((xy.Elements.GetReal(2 * k) - box.Left) * scale), (float)((box.Bottom + box.Height - xy.Elements.GetReal(2 * k + 1)) * scale))).ToArray(),
+						.Select(k => pdfPage.ToShown(xy.Elements.GetReal(2 * k), xy.Elements.GetReal(2 * k + 1))).Select(p => new PointF((float)(p.X * scale), (float)(p.Y * scale))).ToArray(),
 						ic == null ? null : new AnnotationBrush(colour(ic, (int)((annotation.Dict.Elements.ContainsKey("/CA") ? annotation.Dict.Elements.GetReal("/CA") : 1) * 255))),
 						c == null ? null : new AnnotationPen(colour(c, 255), (float)((bs == null || !bs.Elements.ContainsKey("/W") ? 1 : bs.Elements.GetReal("/W")) * scale))));
 					continue;
@@ -425,9 +425,8 @@ namespace Atalasoft.Annotate.Importers
 				string picture = PdfItems.Text(annotation.Dict.Elements["/ImageFile"]);
 				PS.PdfDictionary data = PdfItems.Dictionary(annotation.Dict.Elements["/ImageData"]);
 				if ((subtype != "/FreeText" && subtype != "/Text" && picture == null && data == null) || rect == null || rect.Elements.Count < 4) continue;
-				double x1 = Math.Min(rect.Elements.GetReal(0), rect.Elements.GetReal(2)), x2 = Math.Max(rect.Elements.GetReal(0), rect.Elements.GetReal(2));
-				double y1 = Math.Min(rect.Elements.GetReal(1), rect.Elements.GetReal(3)), y2 = Math.Max(rect.Elements.GetReal(1), rect.Elements.GetReal(3));
-				RectangleF bounds = new RectangleF((float)((x1 - box.Left) * scale), (float)((box.Bottom + box.Height - y2) * scale), (float)((x2 - x1) * scale), (float)((y2 - y1) * scale));
+				PdfDoc.Geometry.PdfPoint p1 = pdfPage.ToShown(rect.Elements.GetReal(0), rect.Elements.GetReal(1)), p2 = pdfPage.ToShown(rect.Elements.GetReal(2), rect.Elements.GetReal(3));
+				RectangleF bounds = new RectangleF((float)(Math.Min(p1.X, p2.X) * scale), (float)(Math.Min(p1.Y, p2.Y) * scale), (float)(Math.Abs(p2.X - p1.X) * scale), (float)(Math.Abs(p2.Y - p1.Y) * scale));
 				layer.Items.Add(picture != null || data != null ? new EmbeddedImageData(new AnnotationImage(picture, data?.Stream.UnfilteredValue), bounds.Location) { Size = bounds.Size }
 					: (AnnotationData)new TextData(bounds, PdfItems.Text(annotation.Dict.Elements["/Contents"]) ?? ""));
 			}

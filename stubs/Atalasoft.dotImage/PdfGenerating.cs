@@ -89,6 +89,33 @@ namespace Atalasoft.PdfDoc.Generating
 
 		public PdfPageRotation Rotation { get { return Page == null ? PdfPageRotation.None : (PdfPageRotation)((Page.Rotate % 360 + 360) % 360); } }
 
+		/// <summary>A point in points from the top left of the page as shown (turned by Rotation) in the
+		/// page's own space, from the MediaBox's bottom left with y up.</summary>
+		internal PdfPoint FromShown(double x, double y)
+		{
+			PdfBounds b = MediaBox;
+			switch (Rotation)
+			{
+				case PdfPageRotation.Rotate90: return new PdfPoint(b.Left + y, b.Bottom + x);
+				case PdfPageRotation.Rotate180: return new PdfPoint(b.Left + b.Width - x, b.Bottom + y);
+				case PdfPageRotation.Rotate270: return new PdfPoint(b.Left + b.Width - y, b.Bottom + b.Height - x);
+				default: return new PdfPoint(b.Left + x, b.Bottom + b.Height - y);
+			}
+		}
+
+		/// <summary>A point of the page's own space in points from the top left of the page as shown.</summary>
+		internal PdfPoint ToShown(double x, double y)
+		{
+			PdfBounds b = MediaBox;
+			switch (Rotation)
+			{
+				case PdfPageRotation.Rotate90: return new PdfPoint(y - b.Bottom, x - b.Left);
+				case PdfPageRotation.Rotate180: return new PdfPoint(b.Left + b.Width - x, y - b.Bottom);
+				case PdfPageRotation.Rotate270: return new PdfPoint(b.Bottom + b.Height - y, b.Left + b.Width - x);
+				default: return new PdfPoint(x - b.Left, b.Bottom + b.Height - y);
+			}
+		}
+
 		public PdfAnnotationCollection Annotations
 		{
 			get

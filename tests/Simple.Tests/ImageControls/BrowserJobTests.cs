@@ -294,6 +294,47 @@ namespace Simple.Tests.ImageControls
 		}
 
 		[Fact]
+		public void AnnotationsSavedOnPagesOfATiffStayOnEachPage()
+		{
+			string tif = Samples.Tiff(_folder, "pages.tif", 3);
+			AnnoEditor editor = Editor();
+			foreach (int page in new[] { 2, 1 })
+				using (AtalaImage shown = new AtalaImage(tif, page - 1, null))
+					editor.SaveImage(tif, page, shown, new[] { new Atalasoft.Annotate.Wpf.WpfRectangleAnnotation(new System.Windows.Rect(10, 10, 50, 50), new AnnotationBrush(Color.Red), null) });
+			Assert.Equal(new[] { 0, 1 }, editor.PagesWithAnnotations(tif));
+		}
+
+		[Fact]
+		public void AnnotationsOnATurnedPdfPageStayWhereTheyWereSaved()
+		{
+			string pdf = Samples.Pdf(_folder, "turned.pdf", 3);
+			new FileClient().ProcessPages(new Atalasoft.Imaging.ImageProcessing.Transforms.RotateCommand(90), new[] { new FileFramePair(pdf, 0) }, 300, 300);
+			AnnoEditor editor = Editor();
+			float w, h;
+			using (AtalaImage shown = new AtalaImage(pdf, 0, null))
+			{
+				w = shown.Width;
+				h = shown.Height;
+				Assert.True(w > h);
+				editor.SaveImage(pdf, 1, shown, new[] { new Atalasoft.Annotate.Wpf.WpfRectangleAnnotation(new System.Windows.Rect(w * .1, h * .2, w * .3, h * .25), new AnnotationBrush(Color.Red), null) });
+			}
+			using (AnnotateViewer viewer = new AnnotateViewer())
+			{
+				viewer.Open(pdf, 0, true);
+				PointF[] corners = ((ShapeData)((LayerData)viewer.Annotations.Layers[0].Data).Items[0]).Points;
+				Assert.Equal(new[] { w * .1, h * .2, w * .4, h * .45 }.Select(v => Math.Round(v)), corners.SelectMany(p => new[] { Math.Round(p.X), Math.Round(p.Y) }));
+			}
+			Assert.True(editor.BurnAnnotations(pdf));
+			using (AtalaImage page = new AtalaImage(pdf, 0, null))
+			using (Bitmap bitmap = page.ToBitmap())
+			{
+				Func<double, double, Color> at = (x, y) => bitmap.GetPixel((int)(x * bitmap.Width), (int)(y * bitmap.Height));
+				Assert.True(at(.25, .3).R > 200 && at(.25, .3).G < 60);
+				Assert.Equal(Color.White.ToArgb(), at(.25, .6).ToArgb());
+			}
+		}
+
+		[Fact]
 		public void ReadsTheBarcodeToRenameTheFile()
 		{
 			string file = Path.Combine(_folder, "barcode.png");

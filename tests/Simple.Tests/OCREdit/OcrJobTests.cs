@@ -148,24 +148,29 @@ namespace Simple.Tests.OCREdit
 		[Fact]
 		public void HelperTurnsEachPageUprightOnAutoRotate()
 		{
-			string tiff = Path.Combine(_folder, "pages.tif");
-			ImageCollection pages = new ImageCollection();
-			using (Bitmap bitmap = new Bitmap(Page()))
-			using (Bitmap sideways = (Bitmap)bitmap.Clone())
+			string[] tiffs = { Path.Combine(_folder, "pages.tif"), Path.Combine(_folder, "more.tif") };
+			foreach (string tiff in tiffs)
 			{
-				sideways.RotateFlip(RotateFlipType.Rotate90FlipNone);
-				pages.Add(AtalaImage.FromBitmap(sideways, false));
-				pages.Add(AtalaImage.FromBitmap(bitmap, false));
+				ImageCollection pages = new ImageCollection();
+				using (Bitmap bitmap = new Bitmap(Page()))
+				using (Bitmap sideways = (Bitmap)bitmap.Clone())
+				{
+					sideways.RotateFlip(RotateFlipType.Rotate90FlipNone);
+					pages.Add(AtalaImage.FromBitmap(sideways, false));
+					pages.Add(AtalaImage.FromBitmap(bitmap, false));
+				}
+				using (FileStream fs = new FileStream(tiff, FileMode.Create))
+					new Atalasoft.Imaging.Codec.TiffEncoder().Save(fs, pages, null);
 			}
-			using (FileStream fs = new FileStream(tiff, FileMode.Create))
-				new Atalasoft.Imaging.Codec.TiffEncoder().Save(fs, pages, null);
 			FileClient client = new FileClient();
-			client.AutoRotate(tiff);
+			foreach (string tiff in tiffs)
+				client.AutoRotate(tiff);
 			client.StopOCR();
 			using (OCREditor ocr = new OCREditor(OCREngines.Tesseract))
-				for (int frame = 0; frame < 2; frame++)
-					using (AtalaImage upright = new AtalaImage(tiff, frame, null))
-						Assert.Equal("Invoice", ocr.GetWordAtPoint(100, 70, upright));
+				foreach (string tiff in tiffs)
+					for (int frame = 0; frame < 2; frame++)
+						using (AtalaImage upright = new AtalaImage(tiff, frame, null))
+							Assert.Equal("Invoice", ocr.GetWordAtPoint(100, 70, upright));
 		}
 
 		[Fact]

@@ -33,8 +33,9 @@ namespace Simple.ImageEdit
                 catch (Exception e1)
                 {
                     // On a failure whose message holds "broken" the write is simply tried again
-                    // without touching the pipe.
-                    if (e1.Message.Contains("broken"))
+                    // without touching the pipe. Mono reports the first write to a pipe the helper
+                    // has left as "The socket has been shut down".
+                    if (e1.Message.Contains("broken") || e1.Message.Contains("shut down"))
                     {
                         continue;
                     }
