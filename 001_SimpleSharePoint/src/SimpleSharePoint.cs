@@ -88,6 +88,7 @@ namespace Simple.SharePoint
         private int LoginFailCount;
         // Cached list of site fields (avoids a round trip for every uploaded file)
         private FieldCollection _cachedFields;
+        private Guid _cachedFieldsListId;
 
         /// <summary>
         /// RequestTimeout is in milliseconds, so the default 36,000,000 allows a single CSOM
@@ -202,6 +203,8 @@ namespace Simple.SharePoint
                 _folderCache.Clear();
                 _graphFolderCache.Clear();
                 _cachedFields = null;
+                ClientContext = null;
+                _driveId = null;
                 Reconnect();
 
             }
@@ -514,7 +517,7 @@ namespace Simple.SharePoint
             }
 
             bool sFail = false;
-            using (var FS = new FileStream(SrcFile, FileMode.Open))
+            using (var FS = new FileStream(SrcFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 if (UseSaveBinaryDirect)
                 {
@@ -547,8 +550,8 @@ namespace Simple.SharePoint
                         var fci = new FileCreationInformation();
 
                         // The fallback buffers the whole file in memory. Convert.ToInt32 throws
-                        // for files over int.MaxValue bytes, and that exception is only logged
-                        // below.
+                        // for files over int.MaxValue bytes, and that exception is logged and
+                        // passed on below.
                         int intSize = Convert.ToInt32(FS.Length);
                         byte[] bytFile = new byte[intSize];
                         FS.Seek(0, SeekOrigin.Begin);
@@ -566,9 +569,9 @@ namespace Simple.SharePoint
                     }
                     catch (Exception ex)
                     {
-                        // Failure here is only logged. The caller notices through its post-upload
-                        // lookup or the field update.
+                        // Failure here is logged and passed on to the caller.
                         DebugMsg("Add File Failed: " + ex.Message);
+                        throw;
                     }
                 }
 
@@ -732,15 +735,16 @@ namespace Simple.SharePoint
 
                 var oItem = oFile.ListItemAllFields;
                 ClientContext.Load(oItem);
+                ClientContext.Load(oItem.ParentList, l => l.Id);
                 ClientContext.ExecuteQuery();
 
-                // Resolve fields against the library's field collection, loaded once per connection
-                if (_cachedFields == null)
+                // Resolve fields against the library's field collection, reloaded when the library changes
+                if (_cachedFields == null || _cachedFieldsListId != oItem.ParentList.Id)
                 {
-                    // Loaded from the list of the first item written after Connect and reused for
-                    // the whole connection. Later uploads resolve names against that same field
-                    // set.
+                    // Loaded from the list of the item being written and reused while later
+                    // uploads go to the same list.
                     _cachedFields = oItem.ParentList.Fields;
+                    _cachedFieldsListId = oItem.ParentList.Id;
                     ClientContext.Load(_cachedFields);
                     ClientContext.ExecuteQuery();
                 }

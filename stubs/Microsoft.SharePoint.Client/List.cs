@@ -78,9 +78,13 @@ namespace Microsoft.SharePoint.Client
 		{
 			Url = serverRelativeUrl;
 			Fields = new FieldCollection(this);
+			// A list's id: the same for every object of one library, taken from its address.
+			using (var md5 = System.Security.Cryptography.MD5.Create())
+				Id = new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(serverRelativeUrl.ToLowerInvariant())));
 		}
 
 		public FieldCollection Fields { get; }
+		public Guid Id { get; }
 
 		internal string LocalPath
 		{
