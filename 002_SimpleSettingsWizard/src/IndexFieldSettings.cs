@@ -944,7 +944,6 @@ namespace Simple.Settings.Wizard
                                 break;
                             case "Numbers to Letters":
                                 IndexField.OcrReplaceText.Add(new ReplacePair("1", "I"));
-                                IndexField.OcrReplaceText.Add(new ReplacePair("I", "1"));
                                 IndexField.OcrReplaceText.Add(new ReplacePair("0", "O"));
                                 IndexField.OcrReplaceText.Add(new ReplacePair("5", "S"));
                                 break;
