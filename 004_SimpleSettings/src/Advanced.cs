@@ -357,7 +357,7 @@ namespace Simple.Settings
                 if (_OcrLanguageMulti != value)
                 {
                     _OcrLanguageMulti = value;
-                    this.PropertyChanged.Notify(() => this.OcrLanguage);
+                    this.PropertyChanged.Notify(() => this.OcrLanguageMulti);
                 }
             }
         }
