@@ -107,7 +107,7 @@ namespace Simple.Settings {
                     // The provider names are matched case-insensitively anywhere in the text. This
                     // only ever turns SQL brackets off for the job's database; nothing here turns
                     // them back on.
-                    if (_MatchSource.ToLower().Contains("oracle") || _MatchSource.ToLower().Contains("msdaora") || _MatchSource.ToLower().Contains("oraoledb") || _MatchSource.ToLower().Contains("mysql")) {
+                    if (SettingsRoot != null && (_MatchSource.ToLower().Contains("oracle") || _MatchSource.ToLower().Contains("msdaora") || _MatchSource.ToLower().Contains("oraoledb") || _MatchSource.ToLower().Contains("mysql"))) {
                         SettingsRoot.ConfigFile.Job.Database.EnableSqlBrackets = false;
                     }
 
