@@ -1200,8 +1200,8 @@ namespace Simple.Settings
         }
 
         /// <summary>
-        /// Plain-text view for the UI, not serialized. Setting it goes through EmailPassword, which
-        /// encrypts.
+        /// Plain-text view for the UI, not serialized. Setting it encrypts the value and then goes
+        /// through EmailPassword.
         /// </summary>
         [XmlIgnore]
         public string EmailPasswordValue
@@ -1224,7 +1224,15 @@ namespace Simple.Settings
             }
             set
             {
-                EmailPassword = value;
+                if (string.IsNullOrEmpty(value))
+                {
+                    EmailPassword = value;
+                }
+                else
+                {
+                    string plainText = value;
+                    EmailPassword = EncryptionUtility.EncryptString(ref plainText);
+                }
             }
         }
 
