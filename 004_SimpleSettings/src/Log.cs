@@ -539,7 +539,7 @@ namespace Simple.Settings
 
 		private string _TransformLog = string.Empty;
 
-		private Encoding _LogEncoding = Encoding.UTF8;
+		private Encoding _LogEncoding = Encoding.Default;
 
 		private string _OutputPreview = "";
 
