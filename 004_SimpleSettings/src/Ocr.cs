@@ -142,11 +142,11 @@ namespace Simple.Settings
                 // alias for 4.
                 switch(value)
                 {
-                    case "AWSForms": OcrEngine = 6; break;
-                    case "AWSText": OcrEngine = 5; break;
-                    case "AWSInvoice": OcrEngine = 7; break;
-                    case "AWSFormsTables": OcrEngine = 8; break;
-                    case "AWSTables": OcrEngine = 9; break;
+                    case "AWSForms": SetCloudTarget(ProviderAwsTextract, ModelForms); break;
+                    case "AWSText": SetCloudTarget(ProviderAwsTextract, ModelText); break;
+                    case "AWSInvoice": SetCloudTarget(ProviderAwsTextract, ModelInvoice); break;
+                    case "AWSFormsTables": SetCloudTarget(ProviderAwsTextract, ModelFormsTables); break;
+                    case "AWSTables": SetCloudTarget(ProviderAwsTextract, ModelTextTables); break;
                     case "LLM": OcrEngine = 10; break;
                     case "Tesseract":
                     case ProviderStandard: OcrEngine = 4; break;
