@@ -700,7 +700,7 @@ namespace Simple.Settings
         public int OcrUseFullPage
         {
             get { return _OcrUseFullPage; }
-            set { if (_OcrUseFullPage != value) { _OcrUseFullPage = Strings.CInt(value, 0); PropertyChanged.Notify(() => OcrUseFullPage); PropertyChanged.Notify(() => OcrZoneType); } }
+            set { if (_OcrUseFullPage != value) { _OcrUseFullPage = Strings.CInt(value, 0); PropertyChanged.Notify(() => OcrUseFullPage); PropertyChanged.Notify(() => OcrZoneType); PropertyChanged.Notify(() => OcrTextType); } }
         }
 
         /// <summary>
