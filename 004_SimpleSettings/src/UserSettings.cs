@@ -1833,6 +1833,11 @@ namespace Simple.Settings
 
             selectedPath = Dialogs.OpenDialog(initialFolder, this.AppName + " configuration files (*.sic)|*.sic|All files (*.*)|*.*|Program Files (*.exe)|*.exe|Batch Files (*.bat)|*.bat|VBScript Files (*.vbs)|*.vbs", "sic");
 
+            if (string.IsNullOrEmpty(selectedPath))
+            {
+                return;
+            }
+
             switch (procType)
             {
                 case "Pre":
@@ -2104,13 +2109,13 @@ namespace Simple.Settings
         public string AddSpecialFields(string S, string Delimiter)
         {
             // Example: Delimiter "|", file paths on, full page OCR output on with a type other
-            // than "PDF", batch info on and S "Name|Date" give
+            // than PDF, batch info on and S "Name|Date" give
             // "Name|Date|IMAGEPATH|OCRFILE|PAGECOUNT|BATCHID".
             string SpecialFields = Delimiter;
             if (!this.ConfigFile.Job.Log.LogDisableFilePath)
             {
                 SpecialFields = SpecialFields + "IMAGEPATH" + Delimiter;
-                if (this.ConfigFile.Job.Ocr.EnableFullPage && this.ConfigFile.Job.Ocr.OutputFullPage && this.ConfigFile.Job.Advanced.OcrOutputType != "PDF")
+                if (this.ConfigFile.Job.Ocr.EnableFullPage && this.ConfigFile.Job.Ocr.OutputFullPage && this.ConfigFile.Job.Advanced.OcrOutputType != UserSettings.PdfOutputType)
                 {
                     SpecialFields = SpecialFields + "OCRFILE" + Delimiter;
                 }
@@ -2129,6 +2134,10 @@ namespace Simple.Settings
             }
 
             SpecialFields = SpecialFields.Substring(1);
+            if (SpecialFields.EndsWith(Delimiter))
+            {
+                SpecialFields = SpecialFields.Substring(0, SpecialFields.Length - Delimiter.Length);
+            }
 
             if (S.Length == 0)
             {
