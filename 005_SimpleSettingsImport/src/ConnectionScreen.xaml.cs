@@ -125,6 +125,7 @@ namespace Simple.Settings.Import
 
                 Import.GetDocumentTypes();
 
+                cboDocTypes.Items.Clear();
                 if (Import.DocTypes != null)
                 {
                     foreach (DocType doct in Import.DocTypes)
