@@ -188,7 +188,7 @@ namespace Simple.Settings.Import
                 ImportAssembly = Assembly.LoadFrom(ImportAssemblyPath);
                 // CreateInstance returns null when the type is missing, which leaves the link null
                 // just as when the file is absent.
-                ImportSettingsLink = (ISettingsLink)ImportAssembly.CreateInstance(ImportAssemblyName + ".SettingsLink");
+                ImportSettingsLink = (ISettingsLink)ImportAssembly.CreateInstance(Path.GetFileNameWithoutExtension(ImportAssemblyPath) + ".SettingsLink");
             }
             else
             {
