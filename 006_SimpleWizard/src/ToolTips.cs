@@ -26,12 +26,16 @@ namespace Simple.Wizard
 
             try
             {
-                // Entries in a merged dictionary act as fallbacks. A key missing from the
+                // Translated entries are copied over the base ones. A key missing from the
                 // translation still resolves to the base tooltip.
-                MergedDictionaries.Add(new ResourceDictionary
+                var translation = new ResourceDictionary
                 {
                     Source = new Uri("/SimpleWizard;component/" + source, UriKind.Relative)
-                });
+                };
+                foreach (object key in translation.Keys)
+                {
+                    this[key] = translation[key];
+                }
             }
             catch (Exception)
             {
