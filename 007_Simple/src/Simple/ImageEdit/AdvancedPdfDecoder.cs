@@ -88,11 +88,13 @@ namespace Simple.ImageEdit
 
       double _PDFWidth, _PDFHeight;
       // Opening the document reads the stream, so its position moves.
+      long start = stream.Position;
       using (Atalasoft.Imaging.Codec.Pdf.Document doc = new Atalasoft.Imaging.Codec.Pdf.Document(stream, this.Password))
       {
         _PDFWidth = doc.Pages[frame].Width;
         _PDFHeight = doc.Pages[frame].Height;
       }
+      stream.Position = start;
 
 
       int result = this.Resolution;
@@ -140,12 +142,14 @@ namespace Simple.ImageEdit
     public ImageCollection LoadAllIntoMemory(System.IO.Stream s)
     {
       ImageCollection col = new ImageCollection();
-      // This document is opened without the password, unlike OpenFrame.
-      using (Document pdf = new Document(s))
+      // This document is opened with the password, like OpenFrame.
+      long start = s.Position;
+      using (Document pdf = new Document(s, this.Password))
       {
         int index = 0;
         foreach (Page p in pdf.Pages)
         {
+          s.Position = start;
           var img = this.OpenFrame(s, p, index);
           col.Add(img);
           index++;
@@ -159,12 +163,14 @@ namespace Simple.ImageEdit
     {
 		    // Any failure while rendering a page yields null instead of an exception; an empty
 		    // document yields null as well.
+		    long start = s.Position;
 		    using (Document doc = new Document(s, this.Password))
       {
 	      if (doc.Pages.Count > 0)
 	      {
 		      try
 		      {
+			      s.Position = start;
 			      return this.OpenFrame(s, doc.Pages[frame], frame);
 		      }
 		      catch
@@ -181,13 +187,14 @@ namespace Simple.ImageEdit
     {
       //Scan the PDF and adjust the resoltuion as needed
       int AdjustedResolution = this.AdjustedResolution(stream, frame);
+      long start = stream.Position;
 
       PdfDecoder tempDecoder = null;
       // A separate decoder is built for an adjusted resolution so the owned decoder keeps its
       // configured one.
       if (AdjustedResolution != this.decoder.Resolution)
       {
-        tempDecoder = new PdfDecoder() { Resolution = AdjustedResolution };
+        tempDecoder = new PdfDecoder() { Resolution = AdjustedResolution, Password = this.decoder.Password, RenderSettings = this.decoder.RenderSettings };
       }
       else
       {
@@ -208,13 +215,15 @@ namespace Simple.ImageEdit
         {
           // Retries at 72 dpi, then at 25 dpi; a failure at 25 dpi is not caught. Each failure
           // counts in _errCount.
-          tempDecoder = new PdfDecoder() { Resolution = 72 };
+          stream.Position = start;
+          tempDecoder = new PdfDecoder() { Resolution = 72, Password = this.decoder.Password, RenderSettings = this.decoder.RenderSettings };
           img = new AtalaImage(stream, frame, tempDecoder, null);
         }
         catch
         {
           _errCount++;
           tempDecoder.Resolution = 25;
+          stream.Position = start;
           img = new AtalaImage(stream, frame, tempDecoder, null);
         }
       }
