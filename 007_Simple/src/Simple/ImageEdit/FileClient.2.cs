@@ -392,6 +392,7 @@ namespace Simple.ImageEdit {
 
             bool result = false;
             bool progress = false;
+            bool allSaved = true;
 
             try
             {
@@ -435,7 +436,8 @@ namespace Simple.ImageEdit {
                         // appended after the destination's own pages.
                         if (File.Exists(DestFile) && !Overwrite)      //Merge option automatically set from the check above
                         {
-                            AppendFiles(tmpDestFile, DestFile);
+                            if (!AppendFiles(tmpDestFile, DestFile))
+                                throw (LastException);
                             Files.Delete(tmpDestFile);
                         }
                         else
@@ -456,8 +458,9 @@ namespace Simple.ImageEdit {
                         {
                             // Each single-page source gets its own numbered name derived from
                             // DestFile.
-                            result = SaveImageAs(srcFile,
-                                       Files.UniqueFile(DestFile, FileNumberLength, FileSeparator, true), 0);
+                            if (!SaveImageAs(srcFile,
+                                       Files.UniqueFile(DestFile, FileNumberLength, FileSeparator, true), 0))
+                                allSaved = false;
                         }
                         else
                         {
@@ -469,7 +472,7 @@ namespace Simple.ImageEdit {
                         }
                     }
                 }//Multi-image check
-                result = true;
+                result = allSaved;
             }
             catch (Exception ex)
             {
@@ -521,7 +524,8 @@ namespace Simple.ImageEdit {
                 {
                     // Image formats hold one page per file, so pages are written straight out as
                     // single images.
-                    ExtractPages(SourceFiles[0].FileName, DestFile, psel.Pages, RemoveOriginals);
+                    if (!ExtractPages(SourceFiles[0].FileName, DestFile, psel.Pages, RemoveOriginals))
+                        throw (LastException);
                 }
                 else // Usual PDF, TIFF
                 {
@@ -530,8 +534,10 @@ namespace Simple.ImageEdit {
                     string tmpDestFile = Files.TempFileExt(srcFile);
 
                     //Pre process
-                    ExtractPages(SourceFiles[0].FileName, tmpDestFile, psel.Pages, RemoveOriginals);
-                    AppendFiles(tmpDestFile, DestFile);
+                    if (!ExtractPages(SourceFiles[0].FileName, tmpDestFile, psel.Pages, RemoveOriginals))
+                        throw (LastException);
+                    if (!AppendFiles(tmpDestFile, DestFile))
+                        throw (LastException);
                 }
 
                 EndProgress();
@@ -540,6 +546,7 @@ namespace Simple.ImageEdit {
             catch (Exception ex)
             {
                 HandleErr(ex, false, "Export Pages");
+                EndProgress();
                 result = false;
             }
             return result;
@@ -579,7 +586,7 @@ namespace Simple.ImageEdit {
                         else if (FileTypes.IsPDF(SourceFile))
                         {
                             using (PdfDocumentImageSource pds = new PdfDocumentImageSource(
-                                new PdfDocument(infs, new SecureString(), new SecureString(), null,
+                                new PdfDocument(infs, _PdfSecPassword, _PdfSecPassword, null,
                                 GetPDFRepairOptions()), null, pages, 300, 300, null))
                             {
                                 SaveToSinglePages(pds, DestFile, true);
