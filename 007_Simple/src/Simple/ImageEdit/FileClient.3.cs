@@ -76,6 +76,7 @@ namespace Simple.ImageEdit
 
                 DestFiles[cPage] = cFile;
 				cPage++;
+				dDoc.AllowSavingOfPreviouslySignedDocuments = true;			// Allows saving even if the original file has been signed
 				dDoc.Save(cFile);
                 written?.Add(cFile);
                 dDoc.Close();
@@ -381,12 +382,14 @@ namespace Simple.ImageEdit
 		#region Special Processing
         public void CropImage(string SourceFile, string DestFile, Rectangle Region, int Page, bool Binarize)
 		{
+			AtalaImage img = null;
+			AtalaImage img2 = null;
 			try
 			{
                 // Page is 1-based, and zero or below reads the first page.
                 if (Page <= 0)
                     Page = 1;
-                AtalaImage img = new AtalaImage(SourceFile, Page -1, null);
+                img = new AtalaImage(SourceFile, Page -1, null);
                 // A zero width or height means the full image extent. Example: on a 1000 px wide
                 // image, X 900 with Width 300 clamps to Width 100, and X 1200 clamps to 1000 with
                 // width 0, so nothing is written.
@@ -402,18 +405,27 @@ namespace Simple.ImageEdit
 					return;
 
 				CropCommand crpCommand = new CropCommand(Region);
-				AtalaImage img2 = crpCommand.Apply(img).Image;
+				img2 = crpCommand.Apply(img).Image;
 				// An image that is already 1-bit is saved as cropped.
 				if(Binarize && img2.PixelFormat!= PixelFormat.Pixel1bppIndexed)
 				{
 					BinarizeCommand binComm = new BinarizeCommand();
+					AtalaImage cropped = img2;
 					img2 = binComm.Apply(img2).Image;
+					if (!ReferenceEquals(cropped, img2) && !ReferenceEquals(cropped, img))
+						cropped.Dispose();
 				}
 				AtaFunctions.SaveEncodable(img2, DestFile, GetImageEncoder(DestFile));
 			}
 			catch (Exception ex)
 			{
 				HandleErr(ex, true, "OCR Crop");
+			}
+			finally
+			{
+				if (img2 != null && !ReferenceEquals(img2, img))
+					img2.Dispose();
+				img?.Dispose();
 			}
 		}
 
