@@ -278,6 +278,7 @@ namespace Simple.ImageEdit
                 // split in turn, each into its own set of files.
                 if(PageCount==1)
                 {
+                    afs.Seek(0, SeekOrigin.Begin);
                     AtalaImage ai = new AtalaImage(afs);
                     SplitPages(ai, SourceFile, Horizontal, Vertical,Magazine);
                 }
@@ -285,6 +286,7 @@ namespace Simple.ImageEdit
                 {
                     for (int pg = 0; pg < PageCount; pg++)
                     {
+                        afs.Seek(0, SeekOrigin.Begin);
                         AtalaImage ai = new AtalaImage(afs, pg);
                         SplitPages(ai, SourceFile, Horizontal, Vertical,Magazine);
                     }
@@ -829,9 +831,9 @@ namespace Simple.ImageEdit
         {
             try
             {
-                // Values are cached per file name. A later call for the same name, even after
-                // SetPDFFormField has rewritten that file, returns the cached values without
-                // reading it again.
+                // Values are cached per file name. A later call for the same name returns the
+                // cached values without reading the file again, until SetPDFFormField rewrites
+                // a file.
                 if (FileName != curPdfFormFile)
                 {
                     // The name is recorded before the file is read. If reading throws, later calls
@@ -954,6 +956,7 @@ namespace Simple.ImageEdit
                 // The original is replaced only after the whole document has been saved to the
                 // temporary file, and after the input stream is closed.
                 Files.Move(tmpfile, FileName, true, true);
+                curPdfFormFile = null;
                 return string.Empty;
             }
             catch (Exception ex)
