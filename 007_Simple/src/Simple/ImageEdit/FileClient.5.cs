@@ -239,6 +239,7 @@ namespace Simple.ImageEdit
             }
           try
             {
+            fs.Seek(0, SeekOrigin.Begin);
             ExaminerResults pdfInfo = ExaminerResults.FromStream(fs);
             Strings.TryAdd(ref TagData, nameof(ExtendedTagID.PDFVersion), pdfInfo.DocumentVersion.ToString(), false);
             Strings.TryAdd(ref TagData, nameof(ExtendedTagID.PDFErrors), (pdfInfo.ErrorsEncountered.Count > 0).ToString(), false);
@@ -390,6 +391,8 @@ namespace Simple.ImageEdit
               Strings.TryAdd(ref TagData, nameof(ExtendedTagID.PDFSigned), "False", false);
               }
             }
+          if (myImage != null)
+            myImage.Dispose();
           }
         }
     }
