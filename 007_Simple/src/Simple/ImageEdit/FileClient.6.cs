@@ -188,7 +188,11 @@ namespace Simple.ImageEdit
 
                                     if (!_saved)
                                     {
-                                        var sz = Canvas.CalculateTextSize(NewText, new System.Drawing.Font(FontName, FontSize));
+                                        float annSize = FontSize;
+                                        if (annSize <= 0)
+                                            using (AtalaImage img = new AtalaImage(files1[i]))
+                                                annSize = FitFontSizeToPage(NewText, FontName, (int)(img.Width * 96.0 / PDFXResolution), (int)(img.Height * 96.0 / PDFXResolution), Rotation);
+                                        var sz = Canvas.CalculateTextSize(NewText, new System.Drawing.Font(FontName, annSize));
                                         TextAnnotation tAnn = null;
                                         //Make compatible on 300 and 600dpi images                                
                                         double ratio = PDFXResolution / 96.0;
@@ -212,7 +216,7 @@ namespace Simple.ImageEdit
                                         tAnn.AllowEditing = false;  
                                         tAnn.AutoSize = true;
                                         tAnn.CanMove = false;
-                                        tAnn.Font = new AnnotationFont(FontName, FontSize);
+                                        tAnn.Font = new AnnotationFont(FontName, annSize);
 
                                         if (UseAnnotation == false)
                                         {
@@ -280,10 +284,11 @@ namespace Simple.ImageEdit
                                 }
                             }
                         }
-                        // The source is deleted before merging because the merge writes the pages
-                        // back under the same name.
-                        System.IO.File.Delete(FileName);
-                        MergeFile(new_files, FileName, true, false);
+                        // The pages are merged into a temp file first, and the source is replaced
+                        // only after the merge has succeeded.
+                        string mergedFile = Files.TempFileExt(ext, "Contoso Imaging");
+                        if (MergeFile(new_files, mergedFile, true, false))
+                            Files.Move(mergedFile, FileName, true);
                     }
                 }
             }
