@@ -78,7 +78,7 @@ namespace Simple.ImageEdit
                 using (FileStream fs = new FileStream(Filename, FileMode.Open, FileAccess.Read))
                 {
                     PdfDocument pd = new PdfDocument(fs, GetPDFRepairOptions());
-                    pd.DisplayMode = PdfPageDisplayMode.Outline;
+                    pd.DisplayMode = Show ? PdfPageDisplayMode.Outline : PdfPageDisplayMode.None;
                     using (FileStream fn = new FileStream(NewFile, FileMode.Create, FileAccess.Write))
                     {
                         pd.Save(fn);
@@ -190,10 +190,16 @@ namespace Simple.ImageEdit
                     {
                         try
                         {
+                            fs.Seek(0, SeekOrigin.Begin);
+                            fo.SetLength(0);
+                            fo.Seek(0, SeekOrigin.Begin);
                             PdfDocument.Repair(fs, fo, GetPDFRepairOptions(true));
                         }
                         catch (Exception ex1)
                         {
+                            fs.Seek(0, SeekOrigin.Begin);
+                            fo.SetLength(0);
+                            fo.Seek(0, SeekOrigin.Begin);
                             fs.CopyTo(fo);
                             return "FAILED! " + ex1.Message + System.Environment.NewLine + _PDFProblems;
                         }
@@ -341,10 +347,10 @@ namespace Simple.ImageEdit
                 {
                     try
                     {
-                        fileExt = Path.GetExtension(sf).ToLower().Substring(1);
+                        fileExt = Path.GetExtension(sf).ToLower().TrimStart('.');
                         if (!_IgnoreFiles.Contains(Path.GetFileName(sf).ToLower()))
                         {
-                            if (fileTypes.ToLower().Contains(fileExt) || fileTypes.ToLower().Contains("*"))
+                            if ((fileExt.Length > 0 && fileTypes.ToLower().Contains(fileExt)) || fileTypes.ToLower().Contains("*"))
                             {
                                 using (FileStream fs = new FileStream(sf, FileMode.Open, FileAccess.Read))
                                 {
@@ -353,6 +359,10 @@ namespace Simple.ImageEdit
                                     {
                                         ImageInfo imf = Atalasoft.Imaging.Codec.RegisteredDecoders.GetImageInfo(fs);
                                         int pgcnt = imf.FrameCount;
+                                    }
+                                    else
+                                    {
+                                        throw new Exception("No registered decoder can read the file.");
                                     }
                                 }
                             }
