@@ -485,7 +485,7 @@ namespace Simple.ImageEdit
             // annotations) as they are.
             exporter.OverwriteExistingAnnotations = false;
 
-            exporter.ExportOver(stream, sizes, AnnotationUnit.Point, dpis, data);
+            exporter.ExportOver(stream, sizes, AnnotationUnit.Pixel, dpis, data);
             output = stream.ToArray();
 
             return count;
