@@ -175,6 +175,8 @@ namespace Simple.ImageEdit
 
 					// A shared image (the same resource painted on several pages) is cleaned once.
 					HashSet<string> cleanedImages = new HashSet<string>( StringComparer.Ordinal );
+					// Cleaned images stay alive until the save has encoded them.
+					List<AtalaImage> cleanedPixels = new List<AtalaImage>();
 
 					// The loop walks document order, not the order of the pages array, and indices
 					// outside the document are ignored.
@@ -209,7 +211,8 @@ namespace Simple.ImageEdit
 										originalCodecs[ DepthKey( info ) ] = info.Compression.Codec;
 									try
 									{
-										using( AtalaImage cleaned = CleanImage( container, command, page ) )
+										AtalaImage cleaned = CleanImage( container, command, page );
+										cleanedPixels.Add( cleaned );
 										{
 											PdfImageResource replacement = doc.Resources.Images.FromImage( cleaned );
 											// Remove, then Add under the same name, keeps every
@@ -238,7 +241,15 @@ namespace Simple.ImageEdit
 
 					// This must happen while inFile is still open, because unchanged content is
 					// read from it during the save.
-					doc.Save( destFile );
+					try
+					{
+						doc.Save( destFile );
+					}
+					finally
+					{
+						foreach( AtalaImage img in cleanedPixels )
+							img.Dispose();
+					}
 				}
 			}
 
