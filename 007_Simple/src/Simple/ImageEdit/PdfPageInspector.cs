@@ -74,7 +74,7 @@ namespace Simple.ImageEdit
 				return null;
 			if( !entry.HasText[ pageIndex ].HasValue )
 			{
-				bool? result = ReadHasText( fileName, pageIndex );
+				bool? result = ReadHasText( fileName, pageIndex, password );
 				if( !result.HasValue )
 					return null;
 				// Only definite answers are cached, so a read failure is retried on the next call.
@@ -284,12 +284,12 @@ namespace Simple.ImageEdit
 		/// Text-layer presence through the library's text extraction, reading only the asked page.
 		/// Answers false for a page index out of range and null when the file cannot be read.
 		/// </summary>
-		private static bool? ReadHasText( string fileName, int pageIndex )
+		private static bool? ReadHasText( string fileName, int pageIndex, string password )
 		{
 			try
 			{
 				using( FileStream stream = new FileStream( fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
-				using( PdfTextDocument text = new PdfTextDocument( stream ) )
+				using( PdfTextDocument text = String.IsNullOrEmpty( password ) ? new PdfTextDocument( stream ) : new PdfTextDocument( fileName, password ) )
 				{
 					if( pageIndex < 0 || pageIndex >= text.PageCount )
 						return false;
