@@ -45,11 +45,17 @@ namespace Simple.ImageEdit
                     string font = doc.Resources.Fonts.AddFromFontName(LayerFont);
                     // This is ceiling division: for example, 10 lines over 3 pages gives 4 per
                     // page, so the last page gets 2 and none overflow.
-                    int perPage = (lines.Count + doc.Pages.Count - 1) / doc.Pages.Count;
+                    int usablePages = 0;
+                    for (int p = 0; p < doc.Pages.Count; p++)
+                    {
+                        PdfGeneratedPage candidate = doc.Pages[p] as PdfGeneratedPage;
+                        if (candidate != null && candidate.MediaBox.Height - (LayerMargin * 2) > 0) usablePages++;
+                    }
+                    int perPage = (lines.Count + usablePages - 1) / Math.Max(usablePages, 1);
                     if (perPage < 1) perPage = 1;
                     int written = 0;
                     // li only advances past lines actually placed. Pages that are skipped put no
-                    // lines down, so their share falls to the following pages.
+                    // lines down and are not counted in perPage.
                     for (int pageIndex = 0, li = 0; pageIndex < doc.Pages.Count && li < lines.Count; pageIndex++)
                     {
                         PdfGeneratedPage page = doc.Pages[pageIndex] as PdfGeneratedPage;
