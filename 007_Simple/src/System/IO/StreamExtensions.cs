@@ -34,6 +34,7 @@ namespace System.IO
                 encoding = Encoding.Unicode;
             }
             var ba = encoding.GetBytes(inputString);
+            ms.SetLength(0);
             ms.Write(ba, 0, ba.Length);
             // Rewound so the next reader starts at the written text, not after it.
             ms.Position = 0;
