@@ -152,6 +152,7 @@ public unsafe struct jVWAclEntry
 		Native.Free(Me);
 	}
 	public int getAclId() { return Native.I(Me, "AclId"); }
+	public int getId() { return Native.I(Me, "Id"); }
 	public int getType() { return Native.I(Me, "Type"); }
 	public void setAclId(int id) { Native.Set(Me, "AclId", id); }
 	public void setId(int id) { Native.Set(Me, "Id", id); }

@@ -39,7 +39,7 @@ public class JVWAclEntry : IDisposable
 	}
 	unsafe public int getId()
 	{
-		return umjVWAclEntry->getAclId();
+		return umjVWAclEntry->getId();
 	}
 	unsafe public int getType()
 	{
