@@ -47,7 +47,11 @@ public class JVWSearchArray : IDisposable
 			// If disposing equals true, dispose all managed 
 			// and unmanaged resources.
 			// Release unmanaged resources
-			HelperClass.delete(helper);
+			if (helper != null)
+			{
+				HelperClass.delete(helper);
+				helper = null;
+			}
 		}
 	}
 	public void Dispose(){
