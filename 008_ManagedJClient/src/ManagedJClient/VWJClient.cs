@@ -30,7 +30,7 @@ public partial class VWJClient : IDisposable
 	unsafe public void FreeNodes(JVWNodeArray nodeArray)
 	{
 		JVWNode firstNode = nodeArray.GetAt(0);
-		if(m_nodes[0] == firstNode.GetjNode())
+		if(m_nodes != null && m_nodes[0] == firstNode.GetjNode())
 		{
 			umVWClient->free_jnode_array(m_nodes);
 			m_nodes = null;
@@ -38,7 +38,7 @@ public partial class VWJClient : IDisposable
 	}
 	unsafe public void FreeDocuments(JVWDocumentArray docArray)
 	{
-		if(docArray.GetAt(0).GetjDocument() == m_docs[0])
+		if(m_docs != null && docArray.GetAt(0).GetjDocument() == m_docs[0])
 		{
 			umVWClient->free_jdoc_array(m_docs);
 			m_docs = null;
@@ -92,7 +92,11 @@ public partial class VWJClient : IDisposable
 	}
 	unsafe public void FreeDocTypes(JVWDocTypeArray docTypes)
 	{
-		umVWClient->free_jdoctype_array(m_docTypes);
+		if(m_docTypes != null)
+		{
+			umVWClient->free_jdoctype_array(m_docTypes);
+			m_docTypes = null;
+		}
 	}
 	unsafe public void FreeSearchs()
 	{
