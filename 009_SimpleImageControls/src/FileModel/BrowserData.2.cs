@@ -534,7 +534,7 @@ namespace Simple.ImageControls.FileModel
                 return new SimpleCommand
                 {
                     CanExecuteDelegate = x => ataThumbPage != null && ataThumbPage.SelectedItems.Count > 0,
-                    ExecuteDelegate = x => CopyPages()
+                    ExecuteDelegate = x => { _CutNotCopy = false; CopyPages(); }
                 };
             }
         }
@@ -673,8 +673,7 @@ namespace Simple.ImageControls.FileModel
                                     // others the file is placed under a unique name.
                                     if (FileTypes.IsMultiPage(DestPath))
                                     {
-                                        annoEdit.AppendFiles(strPath, DestPath);
-                                        if (Move)
+                                        if (annoEdit.AppendFiles(strPath, DestPath) && Move)
                                             fi.Delete();
                                     }
                                     else
