@@ -557,7 +557,7 @@ namespace Simple.ImageControls.FileModel
                 {
                     _ocrSettingsCommand = new SimpleCommand
                     {
-                        CanExecuteDelegate = x => true,
+                        CanExecuteDelegate = x => !ProcessingInBackground,
                         ExecuteDelegate = x =>
                         {
                             try
