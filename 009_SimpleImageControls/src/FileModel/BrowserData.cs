@@ -606,7 +606,7 @@ namespace Simple.ImageControls.FileModel
                 // prompts and goes straight to cleanup.
                 if (target != null || e != null)
                 {
-                    if (ProcessingInBackground && ControlLibrary.Dialogs.MsgBoxYesNo("Please wait for processing to complete before closing the program. Failing to do so could result in loss of files! Are you sure?", "Processing in Progress"))
+                    if (ProcessingInBackground && !ControlLibrary.Dialogs.MsgBoxYesNo("Please wait for processing to complete before closing the program. Failing to do so could result in loss of files! Are you sure?", "Processing in Progress"))
                     {
                         return;
                     }
