@@ -139,10 +139,11 @@ namespace Simple.ImageControls
                         // failure while loading is swallowed and leaves the editor as it was.
                         if (File.Exists(value))
                         {
+                            int frameCount = ImageInfoCache.GetOrThrow(value).FrameCount;
                             _Image = value;
                             SetValue(ImageProperty, value);
 
-                            PageCount = ImageInfoCache.GetOrThrow(_Image).FrameCount;
+                            PageCount = frameCount;
                             // Resets the stored page to 0 first so that PageNumber = 1 passes the
                             // setter's inequality check. Without it, page 1 would not be reopened
                             // when the previous document was also on page 1.
