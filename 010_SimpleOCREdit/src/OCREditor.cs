@@ -827,8 +827,8 @@ namespace Simple.OCREdit
         {
             using (fsOut = new FileStream(SaveFile, FileMode.Create, FileAccess.ReadWrite))
             {
-                // A fresh PDF translator is added on every call, so the engine's translator list
-                // grows by one each time a PDF is produced.
+                // A fresh PDF translator is added on every call and replaces any PDF translator
+                // the engine already holds.
                 if (_abbyy == null || PDFA || _LanguageString != "English")
                 {
                     PdfTranslator pdfTrans = new PdfTranslator();
@@ -847,6 +847,9 @@ namespace Simple.OCREdit
                         pdfTrans.DocumentType = PdfDocumentType.Pdf;
                         pdfTrans.UseCompressedObjectStreams = true;
                     }
+                    for (int t = OCREngine.Translators.Count - 1; t >= 0; t--)
+                        if (OCREngine.Translators[t] is PdfTranslator)
+                            OCREngine.Translators.RemoveAt(t);
                     OCREngine.Translators.Add(pdfTrans);
                     OCREngine.FontMapper = new InternalStaticFontMapper("Fixedsys Regular");
                 }
@@ -977,9 +980,11 @@ namespace Simple.OCREdit
             string finderWord = "";
             foreach (OcrRegion r in p.Regions)
             {
-                // Every region is cast to a text region, and the last word whose box contains the
+                // Only text regions are searched, and the last word whose box contains the
                 // point wins.
-                foreach (OcrLine l in ((OcrTextRegion)r).Lines)
+                OcrTextRegion tr = r as OcrTextRegion;
+                if (tr == null) continue;
+                foreach (OcrLine l in tr.Lines)
                     foreach (OcrWord w in l.Words)
                     {
 						Rectangle rect = w.Bounds;
@@ -999,15 +1004,26 @@ namespace Simple.OCREdit
                 if (_LastOCRImage != img || _LastOCRPage == null)
                 {
                     OcrEngine engine = new Tesseract3Engine();
-                    engine.PreprocessingOptions.Deskew = false;
-                    engine.Initialize();
-                    // Images above 24 bits per pixel are converted to 24-bit BGR before
-                    // recognition.
-                    if (img.ColorDepth > 24)
-                        _LastOCRImage = img.GetChangedPixelFormat(PixelFormat.Pixel24bppBgr);
-                    else
-                        _LastOCRImage = img;
-                    _LastOCRPage = engine.Recognize(_LastOCRImage);
+                    AtalaImage converted = null;
+                    try
+                    {
+                        engine.PreprocessingOptions.Deskew = false;
+                        engine.Initialize();
+                        // Images above 24 bits per pixel are converted to 24-bit BGR before
+                        // recognition.
+                        if (img.ColorDepth > 24)
+                            _LastOCRImage = converted = img.GetChangedPixelFormat(PixelFormat.Pixel24bppBgr);
+                        else
+                            _LastOCRImage = img;
+                        _LastOCRPage = engine.Recognize(_LastOCRImage);
+                    }
+                    finally
+                    {
+                        if (converted != null)
+                            converted.Dispose();
+                        engine.ShutDown();
+                        engine.Dispose();
+                    }
                 }
                 _LastOCRImage = img;
                 return GetWordAtPoint(x, y, _LastOCRPage);
