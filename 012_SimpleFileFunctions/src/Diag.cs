@@ -623,6 +623,8 @@ namespace Simple.FileFunctions
 					}
 				}
 				
+				// Any previous shared listener is gone, so no file stays attached until the new one is added.
+				_logFile = string.Empty;
 				string folder = Path.GetDirectoryName(logFile);
 				
 				if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
