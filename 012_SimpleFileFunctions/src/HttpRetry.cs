@@ -111,6 +111,8 @@ namespace Simple.FileFunctions
 
                 // A socket failure, bare or wrapped in an IOException, is transient too.
                 if (e is SocketException) return true;
+                // The client's timeout surfaces as a cancellation; a timed-out attempt is transient.
+                if (e is OperationCanceledException) return true;
                 IOException io = e as IOException;
                 // A SocketException is recognised only directly under an IOException, not deeper.
                 if (io != null && io.InnerException is SocketException) return true;
