@@ -244,10 +244,10 @@ namespace Simple.FileFunctions
 		{
 			DbCommand cmdWrite = Command;
 
-			// The field names are inserted as given, not bracketed or escaped; the two values go
+			// The field names are bracketed and escaped like the table name; the two values go
 			// in as "?" positional parameters, so the order of the AddParameter calls below must
 			// match.
-			cmdWrite.CommandText = "Update [" + EscapeName(sTableName) + "] set " + sFlagField + " = ? where " + sIDField + " = ?";
+			cmdWrite.CommandText = "Update [" + EscapeName(sTableName) + "] set [" + EscapeName(sFlagField) + "] = ? where [" + EscapeName(sIDField) + "] = ?";
 			AddParameter(cmdWrite, sValue);
 			AddParameter(cmdWrite, sIDValue);
 			// Uses the connection left open by a "-KeepOpen" call; without one first, dbcConn is
@@ -265,12 +265,12 @@ namespace Simple.FileFunctions
 		{
 			try
 			{
-				// Any failure, including a missing KeepOpen call, is swallowed, so callers get no
-				// sign the data was not written.
+				// Any failure, including a missing KeepOpen call, is passed on to the caller.
 				ddaAdapter.Update(table);
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -336,9 +336,9 @@ namespace Simple.FileFunctions
 			{
 				DbCommand dbwCmd = Command;
 
-				// The column name is inserted as given, without brackets; DISTINCT means each
+				// The column name is bracketed and escaped like the table name; DISTINCT means each
 				// value appears once.
-				dbwCmd.CommandText = "SELECT DISTINCT " + sColumnName + " FROM [" + EscapeName(sTableName) + "]";
+				dbwCmd.CommandText = "SELECT DISTINCT [" + EscapeName(sColumnName) + "] FROM [" + EscapeName(sTableName) + "]";
 				dbwCmd.Connection = dbcConnection;
 
 				dbcConnection.Open();
@@ -367,9 +367,10 @@ namespace Simple.FileFunctions
 		/// <returns></returns>
 		public DbDataReader GetDataReader(string sTableName)
 		{
-			// This connection is local and never stored in dbcConn, so CloseConnection does not
-			// close it; disposing the returned reader is the only handle left to it.
+			// This connection is stored in dbcConn, so CloseConnection closes it; disposing the
+			// returned reader closes it as well.
 			DbConnection dbcConnection = Connection;
+			dbcConn = dbcConnection;
 
 			DbCommand dbwCmd = Command;
 
@@ -378,7 +379,7 @@ namespace Simple.FileFunctions
 
 			dbcConnection.Open();
 
-			return dbwCmd.ExecuteReader();
+			return dbwCmd.ExecuteReader(CommandBehavior.CloseConnection);
 		}
 		#endregion
 
