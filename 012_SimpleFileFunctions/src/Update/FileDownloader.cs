@@ -94,11 +94,10 @@ namespace Simple.FileFunctions.Update
                     // A missing Content-Length becomes 0, which the progress arithmetic treats as
                     // an unknown total.
                     long onTheWire = response.Content.Headers.ContentLength.GetValueOrDefault();
-                    // When the server already declared gzip content encoding, the body is not
-                    // unzipped a second time; otherwise a Gunzip request wraps the stream in a
-                    // GZipStream.
-                    bool decompress = request.Gunzip &&
-                        !response.Content.Headers.ContentEncoding.Any(e => string.Equals(e, "gzip", StringComparison.OrdinalIgnoreCase));
+                    // The shared client does not decompress automatically, so a declared gzip
+                    // content encoding still arrives compressed; a Gunzip request wraps the stream
+                    // in a GZipStream.
+                    bool decompress = request.Gunzip;
 
                     using (var network = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var counted = new CountingStream(network))
