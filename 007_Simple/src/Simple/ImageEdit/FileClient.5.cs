@@ -671,10 +671,11 @@ namespace Simple.ImageEdit
                   }
                 }
 
-              // The original is deleted before MergeFile writes the burned pages back under the
-              // same name.
-              File.Delete(FileName);
-              MergeFile(sourceFiles, FileName, true);
+              // The burned pages are merged into a temp file first, and the original is replaced
+              // only after the merge has succeeded.
+              string mergedFile = Files.TempFileExt(FileName);
+              if (MergeFile(sourceFiles, mergedFile, true))
+                Files.Move(mergedFile, FileName, true);
               }
             }
           }

@@ -140,6 +140,8 @@ namespace Simple.ImageEdit
 
 			string temp = Files.TempFileExt("pdf", "Sample Vendor");
 			int rebuilt = 0;
+			// The burned pictures stay alive until the save has encoded them.
+			List<AtalaImage> burnedPictures = new List<AtalaImage>();
 			try
 			{
 				//DOC The kept text is read before any page is rebuilt; the characters under
@@ -180,7 +182,8 @@ namespace Simple.ImageEdit
 						bool bilevel, gray;
 						int resolution = PageResolution(doc, original, out bilevel, out gray);
 						PdfGeneratedPage replacement;
-						using (AtalaImage burned = BurnedPicture(renderStream, index, resolution, entry.Value, bilevel, gray))
+						AtalaImage burned = BurnedPicture(renderStream, index, resolution, entry.Value, bilevel, gray);
+						burnedPictures.Add(burned);
 						{
 							// The page size comes back from the raster. For example, 2550x3300 px
 							// at 300 dpi gives 612x792 points.
@@ -224,7 +227,11 @@ namespace Simple.ImageEdit
 				Diag.Error($"Redaction of {pdfFile} failed - the document was NOT redacted: {Strings.ExMessage(ex, " - ")}");
 				return -1;
 			}
-			finally { Files.Delete(temp, true, false, 2000); }
+			finally
+			{
+				Files.Delete(temp, true, false, 2000);
+				foreach (AtalaImage burned in burnedPictures) burned.Dispose();
+			}
 		}
 
 		/* The resolution the source page was drawn at: its page image's pixels over the
