@@ -28,7 +28,7 @@ namespace Simple.ImageEdit
 			PdfDocument tdoc = null;
 
 			PdfDocument dDoc = new PdfDocument();
-			tdoc = new PdfDocument(afs, null, null, null, GetPDFRepairOptions());
+			tdoc = new PdfDocument(afs, _PdfSecPassword, _PdfSecPassword, null, GetPDFRepairOptions());
 			// One slot per page at most, since split positions (SelPages) can make more files
 			// than FileSize alone; the array is cut to the files written below.
 			DestFiles = new string[tdoc.Pages.Count];
@@ -233,8 +233,8 @@ namespace Simple.ImageEdit
 				} else // Inserting a page into a PDF or text file. Output destination is a PDF
 				{
 					PdfDocument dDoc = new PdfDocument();
-					PdfDocument OldDoc = new PdfDocument(DestFile, new SecureString(), null, GetPDFRepairOptions());
-					PdfDocument InpDoc = new PdfDocument(SourceFile, new SecureString(), null, GetPDFRepairOptions());
+					PdfDocument OldDoc = new PdfDocument(DestFile, _PdfSecPassword, _PdfSecPassword, GetPDFRepairOptions());
+					PdfDocument InpDoc = new PdfDocument(SourceFile, _PdfSecPassword, _PdfSecPassword, GetPDFRepairOptions());
 					for (int i = 0; i < InsertBeforePage - 1; i++)
 						dDoc.Pages.Add(OldDoc.Pages[i]);
 					for (int i = 0; i < InpDoc.Pages.Count; i++)

@@ -77,7 +77,7 @@ namespace Simple.ImageEdit
                 string NewFile = Files.TempFileExt("pdf", "Northbrook Labs");
                 using (FileStream fs = new FileStream(Filename, FileMode.Open, FileAccess.Read))
                 {
-                    PdfDocument pd = new PdfDocument(fs, GetPDFRepairOptions());
+                    PdfDocument pd = new PdfDocument(fs, _PdfSecPassword, _PdfSecPassword, null, GetPDFRepairOptions());
                     pd.DisplayMode = Show ? PdfPageDisplayMode.Outline : PdfPageDisplayMode.None;
                     using (FileStream fn = new FileStream(NewFile, FileMode.Create, FileAccess.Write))
                     {
