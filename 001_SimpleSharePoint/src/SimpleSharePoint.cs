@@ -700,14 +700,16 @@ namespace Simple.SharePoint
                             // combined file is what gets uploaded.
                             if (AppendMode == (int)SrcDestFileOptions.Append)
                             {
-                                fileClient.AppendFiles(SrcFile, strTempFile);
+                                if (!fileClient.AppendFiles(SrcFile, strTempFile))
+                                    throw fileClient.LastException;
                                 Files.Move(strTempFile, SrcFile, true, true, false);
                             }
                             else
                             {
                                 // Merge: the temp copy is only an input to AppendFiles and is
                                 // deleted afterwards; SrcFile is what gets uploaded.
-                                fileClient.AppendFiles(strTempFile, SrcFile);
+                                if (!fileClient.AppendFiles(strTempFile, SrcFile))
+                                    throw fileClient.LastException;
                                 Files.Delete(strTempFile, true, false, 2000);
                             }
                         }
@@ -1241,12 +1243,14 @@ namespace Simple.SharePoint
                     var fileClient = new ImageEdit.FileClient();
                     if (AppendMode == (int)SrcDestFileOptions.Append)
                     {
-                        fileClient.AppendFiles(srcFile, strTempFile);
+                        if (!fileClient.AppendFiles(srcFile, strTempFile))
+                            throw fileClient.LastException;
                         Files.Move(strTempFile, srcFile, true, true, false);
                     }
                     else
                     {
-                        fileClient.AppendFiles(strTempFile, srcFile);
+                        if (!fileClient.AppendFiles(strTempFile, srcFile))
+                            throw fileClient.LastException;
                         Files.Delete(strTempFile, true, false, 2000);
                     }
                 }

@@ -268,7 +268,7 @@ namespace Simple.ImageEdit
 					return false;
 				if (!System.IO.File.Exists(DestFile))
 					// Destination file doesn't exist so just write out the source file
-					AppendFiles(SourceFile, DestFile);
+					return AppendFiles(SourceFile, DestFile);
 				else
 				{
 					int page = 0;
@@ -336,7 +336,7 @@ namespace Simple.ImageEdit
             try
             {
                 if (!System.IO.File.Exists(DestFile))
-                    AppendFiles(SourceFile, DestFile);
+                    return AppendFiles(SourceFile, DestFile);
                 else
                 {
                     PdfDocument IpdDoc = new PdfDocument(SourceFile, _PdfSecPassword, _PdfSecPassword, GetPDFRepairOptions());
@@ -348,7 +348,7 @@ namespace Simple.ImageEdit
                     {
                         IpdDoc.Close();
                         OpdDoc.Close();
-                        AppendFiles(SourceFile, DestFile);
+                        return AppendFiles(SourceFile, DestFile);
                     }
                     else
                     {
@@ -886,7 +886,8 @@ namespace Simple.ImageEdit
 					}
 					if (Append)
 					{
-						AppendFiles(OutFile, DestFile);
+						if (!AppendFiles(OutFile, DestFile))
+							return false;
 						Files.Delete(OutFile, true, false, 2000);
 					}
 				}
