@@ -209,6 +209,7 @@ namespace Simple.ImageEdit
 
                 // Pages are copied as document pages only when source and destination are the same
                 // multipage type. Anything else is saved page by page as images.
+                bool allSaved = true;
                 if (ft1 == ft2 && FileTypes.IsMultiPage(ft1))
                 {
                     if (ft1 == FileTypes.DocFileTypes.TIFF)
@@ -254,11 +255,12 @@ namespace Simple.ImageEdit
                     {
                         // Converts to the 1-based number SaveImageAs expects. Each per-page save
                         // reports its own errors through HandleErr and returns false without
-                        // throwing, so it does not change the result below.
-                        SaveImageAs(SourceFile, DestFile, pgnum + 1);
+                        // throwing; a failed page makes the result false.
+                        if (!SaveImageAs(SourceFile, DestFile, pgnum + 1))
+                            allSaved = false;
                     }
                 }
-                success = true;
+                success = allSaved;
             }
             catch (Exception ex)
             {
@@ -840,9 +842,9 @@ namespace Simple.ImageEdit
                     // for the same file return empty from the empty cache instead of trying again.
                     curPdfFormFile = FileName;
                     FieldValues = new Dictionary<string, string>();
-                    // FileStream with only a FileMode opens for read and write. A read-only or
-                    // locked file therefore ends in the catch and yields an empty string.
-                    using (var input = new System.IO.FileStream(FileName, FileMode.Open))
+                    // The file is only read, so a read-only file or one held open for reading
+                    // by another process can be read too.
+                    using (var input = new System.IO.FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                     using (var doc = new PDFDoc.Generating.PdfGeneratedDocument(input))
                     {                        
                         if(doc.Form !=null)
