@@ -48,7 +48,11 @@ public class JVWPrincipalArray : IDisposable
 			// If disposing equals true, dispose all managed 
 			// and unmanaged resources.
 			// Release unmanaged resources
-			HelperClass.delete(helper);
+			if (helper != null)
+			{
+				HelperClass.delete(helper);
+				helper = null;
+			}
 		}
 	}
 	public void Dispose(){

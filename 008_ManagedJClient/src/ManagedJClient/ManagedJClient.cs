@@ -1052,9 +1052,10 @@ public class JVWCreatorArray : IDisposable
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.delete( h);
+		h = null;
 	}
 }
 public void Dispose()
