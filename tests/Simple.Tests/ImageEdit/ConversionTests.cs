@@ -1,4 +1,5 @@
 using System.IO;
+using Simple.FileEditor;
 using Simple.ImageEdit;
 using Xunit;
 
@@ -30,6 +31,38 @@ namespace Simple.Tests.ImageEdit
 			Assert.True(_client.ExportFile(tif, Path.Combine(_folder, "page.png"), true, false));
 			Assert.True(File.Exists(Path.Combine(_folder, "page_0001.png")));
 			Assert.True(File.Exists(Path.Combine(_folder, "page_0002.png")));
+		}
+
+		[Fact]
+		public void ExportingToASinglePageFormatReportsAFileThatCouldNotBeSaved()
+		{
+			string png = Samples.Image(_folder, "photo.png");
+			string notes = Path.Combine(_folder, "notes.png");
+			File.WriteAllText(notes, "not a picture");
+			Assert.False(_client.ExportSelectedFiles(new[] { png, notes }, Path.Combine(_folder, "out.jpg"), true, false));
+		}
+
+		[Fact]
+		public void ExportingPagesReportsAnAppendThatFailed()
+		{
+			string pdf = Samples.Pdf(_folder, "doc.pdf", 2);
+			string dest = Path.Combine(_folder, "dest.pdf");
+			File.WriteAllText(dest, "not a PDF");
+			Assert.False(_client.ExportSelectedFrames(new[] { new FileFramePair(pdf, 0) }, dest, false, false));
+			Assert.True(_client.ProcessComplete);
+		}
+
+		[Fact]
+		public void MovesOnlyFilesNoDecoderCanRead()
+		{
+			string source = Path.Combine(_folder, "in"), bad = Path.Combine(_folder, "bad");
+			Directory.CreateDirectory(source);
+			string plain = Path.Combine(source, "README");
+			File.WriteAllText(plain, "healthy");
+			File.WriteAllText(Path.Combine(source, "broken.tif"), "not a TIFF");
+			_client.MoveBadImages(source, bad, "tif,pdf", false);
+			Assert.True(File.Exists(plain));
+			Assert.True(File.Exists(Path.Combine(bad, "broken.tif")));
 		}
 	}
 }

@@ -51,6 +51,19 @@ namespace Simple.Tests.ImageEdit
 				Assert.Equal(400, result.Width);
 		}
 
+		[Fact]
+		public void FindsTheTextOfAPasswordProtectedPdfWithItsPassword()
+		{
+			string plain = Samples.Pdf(_folder, "plain.pdf", 1, "text");
+			string locked = Path.Combine(_folder, "locked.pdf");
+			using (PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(plain, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+			{
+				doc.SecuritySettings.UserPassword = "secret";
+				doc.Save(locked);
+			}
+			Assert.Equal(true, PdfPageInspector.PageHasText(locked, 0, "secret"));
+		}
+
 		/// <summary>A dark halftone page (a dot screen) with a few black strokes, at 200 dpi.</summary>
 		private static AtalaImage Dark(int width, int height)
 		{

@@ -42,6 +42,19 @@ namespace Simple.Tests.ImageEdit
 			Assert.True(Ink(demo, 0, new Rectangle(50, 150, 100, 100), 0.95f) > 0);
 		}
 
+		[Fact]
+		public void StampsAnAutoSizedTextAnnotationThatFitsOnThePdfPage()
+		{
+			string pdf = Samples.Pdf(_folder, "letter.pdf", 1, "Dear reader");
+			_client.ImprintImage(pdf, "APPROVED", 1, 1, new Point(5, 5), 0, "DejaVu Sans", false, 0, "-", false, true, false, false, false, 1.0, 0);
+			using (UglyToad.PdfPig.PdfDocument doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+			{
+				UglyToad.PdfPig.Content.Page page = doc.GetPage(1);
+				var stamp = Assert.Single(page.ExperimentalAccess.GetAnnotations(), a => a.Content == "APPROVED").Rectangle;
+				Assert.True(stamp.Left >= 0 && stamp.Bottom >= 0 && stamp.Right <= page.Width && stamp.Top <= page.Height, stamp.ToString());
+			}
+		}
+
 		private static Bitmap Fill(int width, int height, Color color)
 		{
 			Bitmap bitmap = new Bitmap(width, height);

@@ -24,6 +24,16 @@ namespace Simple.Tests.ImageEdit
 			Assert.Equal(string.Empty, reader.GetPDFFormField(pdf, "Missing"));
 		}
 
+		[Fact]
+		public void ReadsTheNewValueAfterSettingAFieldItHadRead()
+		{
+			string pdf = Form("form.pdf", "Customer", "old");
+			FileClient client = new FileClient();
+			Assert.Equal("old", client.GetPDFFormField(pdf, "Customer"));
+			Assert.Equal(string.Empty, client.SetPDFFormField(pdf, new[] { "Customer" }, new[] { "Contoso" }));
+			Assert.Equal("Contoso", client.GetPDFFormField(pdf, "Customer"));
+		}
+
 		/// <summary>A one-page PDF with one text field holding <paramref name="value"/>.</summary>
 		private string Form(string name, string field, string value)
 		{

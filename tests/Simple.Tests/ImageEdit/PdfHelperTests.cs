@@ -62,5 +62,17 @@ namespace Simple.Tests.ImageEdit
 			Assert.DoesNotContain("FAILED", _client.FixPDF(source, repaired));
 			Assert.Equal(1, Samples.PdfPages(repaired));
 		}
+
+		[Fact]
+		public void WritesEveryLineOfATextLayerWhenAPageIsTooShortForTheMargins()
+		{
+			string pdf = Path.Combine(_folder, "strip.pdf");
+			UglyToad.PdfPig.Writer.PdfDocumentBuilder builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+			builder.AddPage(612, 40);
+			builder.AddPage(612, 792);
+			File.WriteAllBytes(pdf, builder.Build());
+			Assert.True(PlainTextPdfLayer.Add(pdf, "first\nsecond\nthird"));
+			Assert.Contains("third", _client.GetPDFText(pdf));
+		}
 	}
 }
