@@ -77,6 +77,19 @@ namespace Simple.Tests.FileFunctions
 		}
 
 		[Fact]
+		public void SwitchingToAFileWhoseFolderCannotBeMadeLeavesNoFileAttached()
+		{
+			Diag.Attach(Path.Combine(_folder, "first.txt"));
+			Assert.True(Diag.IsAttached);
+
+			string blocker = Path.Combine(_folder, "blocker");
+			File.WriteAllText(blocker, "a file, not a folder");
+			Diag.Attach(Path.Combine(blocker, "logs", "second.txt"));
+
+			Assert.False(Diag.IsAttached);
+		}
+
+		[Fact]
 		public void ProblemsGoToTheEventLogWhenNoFileIsAttached()
 		{
 			// Mono keeps the event log in files under this folder.

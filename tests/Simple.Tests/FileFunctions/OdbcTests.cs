@@ -49,6 +49,50 @@ namespace Simple.Tests.FileFunctions
 		}
 
 		[Fact]
+		public void CloseConnectionClosesTheReadersConnection()
+		{
+			var helper = new ODBCHelper(_connection, EConnectionType.ODBC);
+
+			var reader = helper.GetDataReader("Docs");
+			Assert.True(reader.Read());
+			helper.CloseConnection();
+
+			Assert.True(reader.IsClosed);
+		}
+
+		[Fact]
+		public void UpdatingRowsChangedElsewhereReportsTheFailure()
+		{
+			var helper = new ODBCHelper(_connection, EConnectionType.ODBC);
+			DataTable table = helper.GetDataTableKeepOpen("Docs");
+			Execute("UPDATE Docs SET Vendor = 'Other' WHERE ID = 1");
+
+			table.Rows[0]["Done"] = "1";
+
+			Assert.Throws<DBConcurrencyException>(() => helper.UpdateDataTable(table));
+			helper.CloseConnection();
+		}
+
+		[Fact]
+		public void ColumnDataIsReadFromAColumnWithASpaceInItsName()
+		{
+			Execute("ALTER TABLE Docs ADD COLUMN [Due Date] TEXT; UPDATE Docs SET [Due Date] = '2024-01-31'");
+
+			Assert.Equal(new[] { "2024-01-31" }, new ODBCHelper(_connection, EConnectionType.ODBC).GetColumnData("Docs", "Due Date"));
+		}
+
+		private void Execute(string sql)
+		{
+			using (var connection = new OdbcConnection(_connection))
+			using (var command = connection.CreateCommand())
+			{
+				connection.Open();
+				command.CommandText = sql;
+				command.ExecuteNonQuery();
+			}
+		}
+
+		[Fact]
 		public void DataSourceNamesComeFromTheDriverManager()
 		{
 			string ini = Path.Combine(_folder, "odbc.ini");

@@ -32,5 +32,39 @@ namespace Simple.Tests.SharePoint
 				Assert.Equal("2026-01-02", values[System.Array.IndexOf(names, "Due_x0020_Date")]);
 			}
 		}
+
+		[Fact]
+		public void UploadsToTwoLibrariesSetTheSecondLibrarysColumns()
+		{
+			using (var site = new SharePointSite())
+			{
+				var other = Path.Combine(Path.GetDirectoryName(site.Library(SharePointSite.OnPremHost)), "Contracts");
+				Directory.CreateDirectory(Path.Combine(other, "Forms"));
+				File.WriteAllText(Path.Combine(other, "Forms", "schema.xml"), "<List><Field DisplayName=\"Reviewer\" Name=\"Reviewer\"/></List>");
+				var sp = new SimpleSharePoint();
+				Assert.True(sp.Connect(Url));
+
+				Assert.Equal("", sp.UploadAndSetData(site.Source("a.pdf", 10), Url + "/a.pdf", "Title=A"));
+				Assert.Equal("", sp.UploadAndSetData(site.Source("b.pdf", 20), "http://" + SharePointSite.OnPremHost + "/sites/Team Site/Contracts/b.pdf", "Reviewer=Kim"));
+
+				Assert.Equal("Kim", SharePointSite.Field(Path.Combine(other, "b.pdf"), "Reviewer"));
+			}
+		}
+
+		[Fact]
+		public void UploadReadsASourceThatAnotherStreamHoldsOpenForReading()
+		{
+			using (var site = new SharePointSite())
+			{
+				var sp = new SimpleSharePoint();
+				Assert.True(sp.Connect(Url));
+				var src = site.Source("a.pdf", 100);
+
+				using (new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read))
+					Assert.Equal("", sp.UploadAndSetData(src, Url + "/a.pdf", "Title=A"));
+
+				Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(Path.Combine(site.Library(SharePointSite.OnPremHost), "a.pdf")));
+			}
+		}
 	}
 }

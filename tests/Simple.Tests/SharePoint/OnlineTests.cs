@@ -122,6 +122,24 @@ namespace Simple.Tests.SharePoint
 		}
 
 		[Fact]
+		public void ConnectingAgainWithAnotherSiteUploadsToThatSite()
+		{
+			using (var site = new SharePointSite())
+			{
+				var other = Path.Combine(site.Root, SharePointSite.Host, "sites", "Other", "Docs");
+				Directory.CreateDirectory(other);
+				var sp = new SimpleSharePoint { ServerMode = true };
+				Assert.True(sp.Connect(Url));
+				Assert.True(sp.Connect("https://" + SharePointSite.Host + "/sites/Other/Docs"));
+
+				Assert.Equal("", sp.UploadAndSetData(site.Source("b.pdf", 10), "https://" + SharePointSite.Host + "/sites/Other/Docs/b.pdf", ""));
+
+				Assert.True(File.Exists(Path.Combine(other, "b.pdf")));
+				Assert.False(File.Exists(Path.Combine(site.Library(), "b.pdf")));
+			}
+		}
+
+		[Fact]
 		public void UnknownSiteGivesTheErrorString()
 		{
 			using (var site = new SharePointSite())
