@@ -89,6 +89,39 @@ namespace Simple.Tests.ManagedJClient
 		}
 
 		[Fact]
+		public void FreeingNodesNeverFetchedAndDocumentsTwiceLeavesTheClientWorking()
+		{
+			using (VWJClient client = new VWJClient())
+			{
+				JVWNodeArray nodes = new JVWNodeArray();
+				nodes.Add(new JVWNode(VWServer.Node(invoices)));
+				client.FreeNodes(nodes);
+
+				JVWDocumentArray found = client.getDocumentByInfo(Sid, "Archive", "Invoice", "Number", "4711", true);
+				client.FreeDocuments(found);
+				client.FreeDocuments(found);
+
+				Assert.Equal("Delivery note", Find(client, "4712").getName());
+			}
+		}
+
+		[Fact]
+		public void EachAclEntryHasItsOwnId()
+		{
+			JVWNode node = new JVWNode(VWServer.Node(VWServer.AddNode(archive, "Contracts")));
+			JVWPrincipal alice = new JVWPrincipal(VWServer.ListPrincipals()[0]);
+			JVWPrincipal staff = new JVWPrincipal(VWServer.ListPrincipals()[1]);
+			using (JVWAcl acl = new JVWAcl(node))
+			{
+				acl.newEntry(alice).setType(1);
+				acl.newEntry(staff).setType(1);
+			}
+
+			using (JVWAcl acl = new JVWAcl(node))
+				Assert.NotEqual(acl.getEntry(alice).getId(), acl.getEntry(staff).getId());
+		}
+
+		[Fact]
 		public void AclRightsAreWrittenBackOnDispose()
 		{
 			JVWPrincipalArray principals = new JVWPrincipalArray();

@@ -125,6 +125,21 @@ namespace Simple.Tests.Settings
 			Assert.Null(importer.DocTypes);
 		}
 
+		[Fact]
+		public void ImporterNamedWithTheLibraryExtensionListsDocumentTypes()
+		{
+			// WizardStart hands over the IntegratedMode setting as it is, e.g. "DocServerImport.dll".
+			Importer importer = new Importer("DocServerImport.dll");
+			importer.ServerID = Environment.GetEnvironmentVariable("SIMPLE_PG_SERVER") ?? "127.0.0.1";
+			importer.DatabaseID = "simpletest";
+			importer.UserID = "simple";
+			importer.Password = Secure("simple");
+
+			importer.GetDocumentTypes();
+
+			Assert.NotNull(importer.DocTypes);
+		}
+
 		private static SecureString Secure(string text)
 		{
 			SecureString secure = new SecureString();

@@ -55,6 +55,52 @@ namespace Simple.Tests.Settings
 		}
 
 		[Fact]
+		public void EmailPasswordTypedAsPlainTextIsStoredEncryptedAndReadBack()
+		{
+			Batch batch = new UserSettings().ConfigFile.Job.Batch;
+
+			batch.EmailPasswordValue = "abcd1234";
+
+			Assert.NotEqual("abcd1234", batch.EmailPassword);
+			Assert.Equal("abcd1234", batch.EmailPasswordValue);
+		}
+
+		[Fact]
+		public void CancelledProcedureBrowserKeepsTheStoredProcedure()
+		{
+			UserSettings settings = new UserSettings();
+			settings.ConfigFilePath = Path.Combine(_folder, "Invoices.sic");
+			settings.ConfigFile.Job.Batch.PreProc = @"%CONFIGFILEFOLDER%\before.bat";
+
+			// No user answers the file dialog here, so it comes back cancelled.
+			settings.SetPrePostProc("Pre");
+
+			Assert.Equal(@"%CONFIGFILEFOLDER%\before.bat", settings.ConfigFile.Job.Batch.PreProc);
+		}
+
+		[Fact]
+		public void SpecialFieldsWithFilePathsButNoBatchInfoEndWithoutADelimiter()
+		{
+			UserSettings settings = new UserSettings();
+			settings.ConfigFile.Job.Log.LogDisableFilePath = false;
+			settings.ConfigFile.Job.Log.LogBatchInfo = false;
+
+			Assert.Equal("Name|Date|IMAGEPATH", settings.AddSpecialFields("Name|Date", "|"));
+		}
+
+		[Fact]
+		public void AwsEngineNameAfterAnotherCloudTargetSetsTheAwsProviderAndModel()
+		{
+			Ocr ocr = new UserSettings().ConfigFile.Job.Ocr;
+			ocr.SetCloudTarget(Ocr.ProviderAzureDocIntelligence, "prebuilt-read");
+
+			ocr.OcrEngineStr = "AWSForms";
+
+			Assert.Equal(Ocr.ProviderAwsTextract, ocr.CloudProvider);
+			Assert.Equal(Ocr.ModelForms, ocr.CloudModel);
+		}
+
+		[Fact]
 		public void LegacyJobIsMigratedOnOpen()
 		{
 			string path = Path.Combine(_folder, "legacy.sic");

@@ -39,6 +39,19 @@ namespace Simple.Tests.SettingsWizard
 		}
 
 		[Fact]
+		public void NumbersToLettersPresetTurnsOnesAndZerosIntoLetters()
+		{
+			IndexFieldSettings settings = Settings(FieldType.OCR.ToString(), string.Empty);
+			settings.IndexField.OcrReplaceErrors = "Numbers to Letters";
+			settings.AddReplaceCommand.Execute(null);
+
+			// The fixing TestTemplate and OCR apply with the field's replacements.
+			string fixedText = OCRMatch.OCRFixText("1I0", settings.IndexField.OcrReplaceTextDict, 0, 0, settings.IndexField.OcrReplace);
+
+			Assert.Equal("IIO", fixedText);
+		}
+
+		[Fact]
 		public void TableFieldKeepsTheTableMatchingStep()
 		{
 			IndexFieldSettings settings = Settings(FieldType.Table.ToString(), string.Empty);
