@@ -15,7 +15,7 @@ namespace Simple.Settings.Wizard
     {
         bool _OptionSelected;
         RouteOptionGroupViewModel<FieldType> _WizardTypes;
-        List<RouteOptionViewModel<FieldType>> liszt;
+        List<RouteOptionViewModel<FieldType>> routeOptions;
         public IndexFieldPage1VM(IndexFieldSettings settings) : base(settings)
         {
             IsCurrentStep = false;
@@ -63,7 +63,7 @@ namespace Simple.Settings.Wizard
 
         void CreateOptions()
         {
-            liszt = new List<RouteOptionViewModel<FieldType>>();
+            routeOptions = new List<RouteOptionViewModel<FieldType>>();
 
 
             // Outside edit mode, AutoZone skips the zones and dictionary pages. In edit mode it
@@ -77,25 +77,25 @@ namespace Simple.Settings.Wizard
 
             // Each list names the pages hidden for that type. For example, Email skips the
             // dictionary, template and zones pages, and NoPrompt also skips IndexFieldPage2.
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.AutoZone, 0) { ViewTypesToSkip = viewTypesToSkip });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Barcode, 1) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldZones), typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Date, 2) { ViewTypesToSkip = new List<Type>() });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Numbers, 3) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Email, 4) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict), typeof(IndexFieldTemplate), typeof(IndexFieldZones) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.EventLogic, 5) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.FolderBarcode, 6) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldTemplate) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Image, 7) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.LinkedReturn, 8) { ViewTypesToSkip = new List<Type>() });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.MessageBox, 9) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Table, 10) { ViewTypesToSkip = new List<Type>() });        
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Text, 11) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.Last, 12) { ViewTypesToSkip = new List<Type>() });
-            liszt.Add(new RouteOptionViewModel<FieldType>(FieldType.NoPrompt, 13) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldPage2), typeof(IndexFieldDict), typeof(IndexFieldTemplate), typeof(IndexFieldZones) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.AutoZone, 0) { ViewTypesToSkip = viewTypesToSkip });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Barcode, 1) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldZones), typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Date, 2) { ViewTypesToSkip = new List<Type>() });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Numbers, 3) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Email, 4) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict), typeof(IndexFieldTemplate), typeof(IndexFieldZones) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.EventLogic, 5) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.FolderBarcode, 6) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldTemplate) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Image, 7) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.LinkedReturn, 8) { ViewTypesToSkip = new List<Type>() });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.MessageBox, 9) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Table, 10) { ViewTypesToSkip = new List<Type>() });        
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Text, 11) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldDict) } });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.Last, 12) { ViewTypesToSkip = new List<Type>() });
+            routeOptions.Add(new RouteOptionViewModel<FieldType>(FieldType.NoPrompt, 13) { ViewTypesToSkip = new List<Type>() { typeof(IndexFieldPage2), typeof(IndexFieldDict), typeof(IndexFieldTemplate), typeof(IndexFieldZones) } });
 
             // Only Table shows IndexFieldTable, and Table always skips the template and dictionary
             // pages. Every other type gets IndexFieldTable added. The Contains checks keep each
             // entry once.
-            foreach (var item in liszt)
+            foreach (var item in routeOptions)
             {
                 if (item.GetValue() == FieldType.Table)
                 {
@@ -121,7 +121,7 @@ namespace Simple.Settings.Wizard
 
             // Handlers are attached before the edit-mode loop below, so any change notice raised
             // while preselecting reaches OptionChanged.
-            foreach (var option in liszt)
+            foreach (var option in routeOptions)
             {
                 option.PropertyChanged += OptionChanged;
             }
@@ -129,9 +129,9 @@ namespace Simple.Settings.Wizard
             // The items are copied one by one because List<RouteOptionViewModel<FieldType>> cannot
             // be passed as List<IRouteOption>; List<T> is invariant.
             List<IRouteOption> options = new List<IRouteOption>();
-            for(int i = 0; i < liszt.Count; i++)
+            for(int i = 0; i < routeOptions.Count; i++)
             {
-                options.Add(liszt[i]);
+                options.Add(routeOptions[i]);
             }
             
 
@@ -142,14 +142,14 @@ namespace Simple.Settings.Wizard
 
             _WizardTypes = new RouteOptionGroupViewModel<FieldType>(text)
             {
-                RouteOptionViewModels = new ReadOnlyCollection<RouteOptionViewModel<FieldType>>(liszt)
+                RouteOptionViewModels = new ReadOnlyCollection<RouteOptionViewModel<FieldType>>(routeOptions)
             };
 
             // The option whose DisplayName matches the stored type, ignoring case, is preselected.
             // If none match, every option ends up unselected.
             if (BusinessObject.IsEditMode)
             {
-                foreach(var item in liszt)
+                foreach(var item in routeOptions)
                 {
                     if(BusinessObject.IndexField.Type.ToLower() == item.DisplayName.ToLower())
                     {

@@ -55,7 +55,7 @@ namespace Simple.Settings.Wizard
         private bool _OptionSelected; // Track Select Routing Option state
         private RouteOptionGroupViewModel<WizardType> _WizardTypes;
 
-        private List<RouteOptionViewModel<WizardType>> liszt = new List<RouteOptionViewModel<WizardType>>();
+        private List<RouteOptionViewModel<WizardType>> routeOptions = new List<RouteOptionViewModel<WizardType>>();
 
         /// <summary>
         /// Constructor to set preselected controls e.g. CurrentStep
@@ -144,7 +144,7 @@ namespace Simple.Settings.Wizard
         {
             // A fresh list is built on each call; earlier option objects stay in the
             // ReadOnlyCollection held by _WizardTypes.
-            liszt = new List<RouteOptionViewModel<WizardType>>();
+            routeOptions = new List<RouteOptionViewModel<WizardType>>();
             RouteOptionViewModel<WizardType> option = null; // Temp variable
             // Scanner route hides the folder and email pages; the second argument is the option's
             // position, 0 to 3.
@@ -156,7 +156,7 @@ namespace Simple.Settings.Wizard
                 option.IsSelected = true;
             else
                 option.IsSelected = false;
-            liszt.Add(option);
+            routeOptions.Add(option);
 
             option = new RouteOptionViewModel<WizardType>(WizardType.Folder, 1)
             {
@@ -166,7 +166,7 @@ namespace Simple.Settings.Wizard
                 option.IsSelected = true;
             else
                 option.IsSelected = false;
-            liszt.Add(option);
+            routeOptions.Add(option);
 
             // Email route skips only the scanner page, so the folder input page stays in its
             // route.
@@ -178,7 +178,7 @@ namespace Simple.Settings.Wizard
                 option.IsSelected = true;
             else
                 option.IsSelected = false;
-            liszt.Add(option);
+            routeOptions.Add(option);
 
             // Multi-thread skips no pages, so every input page remains in the route.
             option = new RouteOptionViewModel<WizardType>(WizardType.Multi, 3)
@@ -189,15 +189,15 @@ namespace Simple.Settings.Wizard
                 option.IsSelected = true;
             else
                 option.IsSelected = false;
-            liszt.Add(option);
+            routeOptions.Add(option);
 
             // Wire an event
-            foreach (var op in liszt)
+            foreach (var op in routeOptions)
                 op.PropertyChanged += this.OptionChanged;
 
             List<IRouteOption> list = new List<IRouteOption>();
-            for (int i = 0; i < liszt.Count; i++)
-                list.Add(liszt[i]);
+            for (int i = 0; i < routeOptions.Count; i++)
+                list.Add(routeOptions[i]);
             // Passes the new options to the base class so the wizard recomputes which pages each
             // route skips.
             SetRouteOptionGroup(list);
@@ -208,15 +208,15 @@ namespace Simple.Settings.Wizard
             if (_WizardTypes == null)
                 return;
 
-            foreach (RouteOptionViewModel<WizardType> rov in _WizardTypes.RouteOptionViewModels)
+            foreach (RouteOptionViewModel<WizardType> routeOption in _WizardTypes.RouteOptionViewModels)
             {
-                if (rov.GetValue().Equals(WizardType.Email))
+                if (routeOption.GetValue().Equals(WizardType.Email))
                 {
                     // Email stays enabled for a config already set to Email even without a
                     // license, so an existing job is not locked out of its own input type.
-                    rov.IsEnabled = BusinessObject.EmailLicensed || BusinessObject.WizType == WizardType.Email;
+                    routeOption.IsEnabled = BusinessObject.EmailLicensed || BusinessObject.WizType == WizardType.Email;
                     // The reason is cleared when enabled so no stale license message shows.
-                    rov.DisabledReason = rov.IsEnabled ? null : "Importing from email is not included in this license." + Environment.NewLine + "Contact your reseller to add it.";
+                    routeOption.DisabledReason = routeOption.IsEnabled ? null : "Importing from email is not included in this license." + Environment.NewLine + "Contact your reseller to add it.";
                 }
             }
         }
@@ -227,7 +227,7 @@ namespace Simple.Settings.Wizard
             string groupName = "Input Type";// Name of the RouteOptionGroupViewModel
             _WizardTypes = new RouteOptionGroupViewModel<WizardType>(groupName)
             {
-                RouteOptionViewModels = new ReadOnlyCollection<RouteOptionViewModel<WizardType>>(liszt)
+                RouteOptionViewModels = new ReadOnlyCollection<RouteOptionViewModel<WizardType>>(routeOptions)
             };
 
             // Restores the saved input type; ConfigType codes are Scanner 0, Folder 1, MultiThread
@@ -235,39 +235,39 @@ namespace Simple.Settings.Wizard
             if (BusinessObject.IsConfigFileLoaded)
             {
                 // This method will look for any routing options that applied and update them
-                foreach (RouteOptionViewModel<WizardType> rov in liszt)
+                foreach (RouteOptionViewModel<WizardType> routeOption in routeOptions)
                 {
                     // Matches on DisplayName text, so these strings must equal the option names,
                     // such as "Multi" for MultiThread.
-                    if (rov.DisplayName == "Folder" && BusinessObject.WizType == WizardType.Folder)
+                    if (routeOption.DisplayName == "Folder" && BusinessObject.WizType == WizardType.Folder)
                     {
-                        rov.IsSelected = true;
+                        routeOption.IsSelected = true;
                         _OptionSelected = true;
-                        // OptionChanged rebuilds liszt through ConfigureRouting while this loop is
+                        // OptionChanged rebuilds routeOptions through ConfigureRouting while this loop is
                         // still running over the old list; the loop keeps going over the old list
                         // it began with.
-                        OptionChanged(rov, null); // Run this method to recalculate the route options.
+                        OptionChanged(routeOption, null); // Run this method to recalculate the route options.
                         BusinessObject.ConfigFile.Job.ConfigType = 1;
                     }
-                    if (rov.DisplayName == "Scanner" && BusinessObject.WizType == WizardType.Scanner)
+                    if (routeOption.DisplayName == "Scanner" && BusinessObject.WizType == WizardType.Scanner)
                     {
-                        rov.IsSelected = true;
+                        routeOption.IsSelected = true;
                         _OptionSelected = true;
-                        OptionChanged(rov, null); // Run this method to recalculate the route options.
+                        OptionChanged(routeOption, null); // Run this method to recalculate the route options.
                         BusinessObject.ConfigFile.Job.ConfigType = 0;
                     }
-                    if (rov.DisplayName == "Email" && BusinessObject.WizType == WizardType.Email)
+                    if (routeOption.DisplayName == "Email" && BusinessObject.WizType == WizardType.Email)
                     {
-                        rov.IsSelected = true;
+                        routeOption.IsSelected = true;
                         _OptionSelected = true;
-                        OptionChanged(rov, null); // Run this method to recalculate the route options.
+                        OptionChanged(routeOption, null); // Run this method to recalculate the route options.
                         BusinessObject.ConfigFile.Job.ConfigType = 3;
                     }
-                    if (rov.DisplayName == "Multi" && BusinessObject.WizType == WizardType.Multi)
+                    if (routeOption.DisplayName == "Multi" && BusinessObject.WizType == WizardType.Multi)
                     {
-                        rov.IsSelected = true;
+                        routeOption.IsSelected = true;
                         _OptionSelected = true;
-                        OptionChanged(rov, null); // Run this method to recalculate the route options.
+                        OptionChanged(routeOption, null); // Run this method to recalculate the route options.
                         BusinessObject.ConfigFile.Job.ConfigType = 2;
                     }
                 }
@@ -290,15 +290,15 @@ namespace Simple.Settings.Wizard
         /// <param name="e"></param>
         private void OptionChanged(object sender, PropertyChangedEventArgs e)
         {
-            var routOption = sender as RouteOptionViewModel<WizardType>; // Me thinks sender is the RouteOptionViewModel<T>.
+            var routeOption = sender as RouteOptionViewModel<WizardType>; // Me thinks sender is the RouteOptionViewModel<T>.
 
             // Deselect events are ignored; only the newly selected option updates the settings.
-            if (routOption.IsSelected)
+            if (routeOption.IsSelected)
             {
 
                 // WizType has to be stored before ConfigureRouting, which reads it to set each
                 // option's IsSelected.
-                BusinessObject.WizType = routOption.GetValue(); // Save the route option
+                BusinessObject.WizType = routeOption.GetValue(); // Save the route option
                                                                 // Setup the Model for routing
 
                 // Modify Routing here. 
@@ -333,7 +333,7 @@ namespace Simple.Settings.Wizard
                     BusinessObject.ConfigFile.Job.Batch.EmailHtml = false;
                 }
                 // Enable file page if file type is selected only
-                if (routOption.DisplayName == WizardType.Folder.ToString())
+                if (routeOption.DisplayName == WizardType.Folder.ToString())
                     BusinessObject.IsFileTypesEnabled = true;
                 else
                     BusinessObject.IsFileTypesEnabled = false;
