@@ -303,16 +303,14 @@ namespace Simple.OCREdit
 			// culture's English name becomes the recognition culture in turn, so the last match in
 			// the engine's list is the one used.
 			List<string> Languages = new List<string>(LanguageString.Split('|'));
-			List<CultureInfo> tester = new List<CultureInfo>();
-			CultureInfo[] TestList = GetSupportedLanguages();
+			CultureInfo[] supportedLanguages = GetSupportedLanguages();
 			// The raw string is stored even when no name matches; OCRToPDF tests it against
 			// "English".
 			_LanguageString = LanguageString;
-			foreach (CultureInfo Test in TestList)
-				if (Languages.Contains(Test.EnglishName))
+			foreach (CultureInfo culture in supportedLanguages)
+				if (Languages.Contains(culture.EnglishName))
 				{
-					Language = Test;
-					tester.Add(Test);
+					Language = culture;
 				}
 		}
 		public CultureInfo[] GetSupportedLanguages()

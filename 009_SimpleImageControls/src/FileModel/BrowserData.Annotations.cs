@@ -185,10 +185,10 @@ namespace Simple.ImageControls.FileModel
                 {
                     // Keeps the caller's setting. SavePrompt runs with auto burn forced on, and
                     // the old value is put back afterwards.
-                    bool refresh = AutoBurnAnnotations; //show message even if auto burn
+                    bool savedAutoBurn = AutoBurnAnnotations; //show message even if auto burn
                     AutoBurnAnnotations = true;
                     SavePrompt();
-                    AutoBurnAnnotations = refresh;
+                    AutoBurnAnnotations = savedAutoBurn;
                 }
             }
             else

@@ -18,12 +18,12 @@ namespace Simple.ImageEdit
 		public bool ResolutionDetected;
 
 		///<summary>Normal constructor</summary>
-		public PreRasterEventArgs(int resolution, double height, double width, bool Intel)
+		public PreRasterEventArgs(int resolution, double height, double width, bool resolutionDetected)
 		{
 			this.Resolution = resolution;
 			this.PdfHeight = height;
 			this.PdfWidth = width;
-			this.ResolutionDetected = Intel;
+			this.ResolutionDetected = resolutionDetected;
 		}
 	}
 }
