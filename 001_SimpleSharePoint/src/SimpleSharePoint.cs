@@ -414,9 +414,9 @@ namespace Simple.SharePoint
         private readonly Dictionary<string, Folder> _folderCache = new Dictionary<string, Folder>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Microsoft.Graph.Models.DriveItem> _graphFolderCache = new Dictionary<string, Microsoft.Graph.Models.DriveItem>(StringComparer.OrdinalIgnoreCase);
 
-        private Folder EnsureParentFolder(string destinUrl)
+        private Folder EnsureParentFolder(string destUrl)
         {
-            var parentFolderPath = GetFileFolder(destinUrl);
+            var parentFolderPath = GetFileFolder(destUrl);
             parentFolderPath = GetRelativePath(parentFolderPath);
 
             // Keyed case-insensitively on the server-relative parent path. Connect clears it, so
@@ -426,7 +426,7 @@ namespace Simple.SharePoint
 
             Folder folder;
 
-            DebugMsg("Checking Parent Folder: " + destinUrl);
+            DebugMsg("Checking Parent Folder: " + destUrl);
 
             // Walk up until an existing ancestor is found, then create the remainder
             int nInd = 1;
@@ -492,12 +492,12 @@ namespace Simple.SharePoint
             // The folder adds are only queued here and are all sent by the single ExecuteQuery
             // after the loop. Each Add chains from the previous one, so the segments are created
             // nested in path order.
-            foreach (string tfolder in newFolder.Split('/'))
+            foreach (string folderName in newFolder.Split('/'))
             {
-                if (tfolder.Length > 0)
+                if (folderName.Length > 0)
                 {
-                    DebugMsg("Adding Folder: " + tfolder);
-                    folder = folder.Folders.Add(tfolder);
+                    DebugMsg("Adding Folder: " + folderName);
+                    folder = folder.Folders.Add(folderName);
                     folder.Update();
                 }
             }
@@ -1165,9 +1165,9 @@ namespace Simple.SharePoint
         }
 
         // Ensures every ancestor folder of destUrl exists, returns the immediate parent folder
-        private Microsoft.Graph.Models.DriveItem EnsureParentFolderGraph(string destinUrl)
+        private Microsoft.Graph.Models.DriveItem EnsureParentFolderGraph(string destUrl)
         {
-            var parent = ToDriveRelativePath(destinUrl);
+            var parent = ToDriveRelativePath(destUrl);
             var idx = parent.LastIndexOf('/');
             // The parent is everything before the last slash. A file directly in the library root
             // gives "", which GetGraphItem resolves to the drive root.
@@ -1177,14 +1177,14 @@ namespace Simple.SharePoint
             var existing = GetGraphItem(parentPath);
             if (existing != null) { _graphFolderCache[parentPath] = existing; return existing; }
             var current = RunSync(() => _graphClient.Drives[_driveId].Root.GetAsync());
-            var acc = string.Empty;
+            var pathSoFar = string.Empty;
             foreach (var seg in parentPath.Split('/'))
             {
                 if (seg.Length == 0) continue;
-                acc = string.IsNullOrEmpty(acc) ? seg : acc + "/" + seg;
-                if (!_graphFolderCache.TryGetValue(acc, out var next) || next == null)
+                pathSoFar = string.IsNullOrEmpty(pathSoFar) ? seg : pathSoFar + "/" + seg;
+                if (!_graphFolderCache.TryGetValue(pathSoFar, out var next) || next == null)
                 {
-                    next = GetGraphItem(acc);
+                    next = GetGraphItem(pathSoFar);
                     if (next == null)
                     {
                         DebugMsg("Adding Folder: " + seg);
@@ -1212,11 +1212,11 @@ namespace Simple.SharePoint
                             // If another run created the folder first, the lookup now finds it and
                             // the upload continues. Only a folder that still cannot be found
                             // rethrows the creation error.
-                            next = GetGraphItem(acc);
+                            next = GetGraphItem(pathSoFar);
                             if (next == null) throw;
                         }
                     }
-                    _graphFolderCache[acc] = next;
+                    _graphFolderCache[pathSoFar] = next;
                 }
                 current = next;
             }
@@ -1481,9 +1481,9 @@ namespace Simple.SharePoint
                 string filePath = Path.Combine(targetFolderUrl, fileName);
 
 
-                var firstChunck = true;
+                var firstChunk = true;
                 var uploadId = System.Guid.NewGuid();
-                long offest = 0;
+                long offset = 0;
 
                 using (FileStream inStream = System.IO.File.OpenRead(sourcePath))
                 {
@@ -1491,18 +1491,18 @@ namespace Simple.SharePoint
                     int bytesRead;
                     while ((bytesRead = inStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        if (firstChunck)
+                        if (firstChunk)
                         {
                             string startUploadUrl = String.Format("/_api/web/getfilebyserverrelativeurl('{0}')/startupload(uploadId=guid'{1}')", filePath, uploadId);
                             webClient.UploadData(startUploadUrl, buffer);
-                            firstChunck = false;
+                            firstChunk = false;
                         }
                         else if (inStream.Position == inStream.Length)
                         {
                             // fileOffset is the number of bytes already sent. With 1,000,000-byte
                             // chunks and a 2,500,000-byte file: start, continue at 1,000,000, then
                             // finish at 2,000,000 with 500,000 bytes.
-                            string finishUploadUrl = String.Format("/_api/web/getfilebyserverrelativeurl('{0}')/finishupload(uploadId=guid'{1}',fileOffset={2})", filePath, uploadId, offest);
+                            string finishUploadUrl = String.Format("/_api/web/getfilebyserverrelativeurl('{0}')/finishupload(uploadId=guid'{1}',fileOffset={2})", filePath, uploadId, offset);
                             byte[] chunk = new byte[bytesRead];
 
                             // we need to ensure the final buffer is exactly the right size
@@ -1512,12 +1512,12 @@ namespace Simple.SharePoint
                         }
                         else
                         {
-                            string continueUploadUrl = String.Format("/_api/web/getfilebyserverrelativeurl('{0}')/continueupload(uploadId=guid'{1}',fileOffset={2})", filePath, uploadId, offest);
+                            string continueUploadUrl = String.Format("/_api/web/getfilebyserverrelativeurl('{0}')/continueupload(uploadId=guid'{1}',fileOffset={2})", filePath, uploadId, offset);
                             webClient.UploadData(continueUploadUrl, buffer);
                         }
-                        offest = offest + bytesRead;
+                        offset = offset + bytesRead;
                         // Reports bytes sent so far and the total file length after every chunk.
-                        chunkUploaded(offest, inStream.Length);
+                        chunkUploaded(offset, inStream.Length);
                     }
                 }
             }

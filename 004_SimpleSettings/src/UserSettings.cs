@@ -2243,15 +2243,15 @@ namespace Simple.Settings
             }
         }
 
-        private void SetTemplateFields(Simple.Export.SimpleExport sex)
+        private void SetTemplateFields(Simple.Export.SimpleExport export)
         {
             string fn = string.Empty;
             string xsltfn = string.Empty;
             string name = string.Empty;
             string type = string.Empty;
 
-            string[] sexn = sex.Settings.FieldNames.Split(new char[] { '|' });
-            string[] sext = sex.Settings.FieldTypes.Split(new char[] { '|' });
+            string[] exportFieldNames = export.Settings.FieldNames.Split(new char[] { '|' });
+            string[] exportFieldTypes = export.Settings.FieldTypes.Split(new char[] { '|' });
 
             int count = 0;
 
@@ -2270,9 +2270,9 @@ namespace Simple.Settings
                     // i - count is the position among the fields that are not Unused, which is how
                     // the template lists them. A template type replaces the job type only when the
                     // names match at that position.
-                    if ((sexn.Length > (i - count)) && sexn[i - count] == name)
+                    if ((exportFieldNames.Length > (i - count)) && exportFieldNames[i - count] == name)
                     {
-                        type = sext[i - count];
+                        type = exportFieldTypes[i - count];
                     }
 
                     fn = fn + "|" + name;
@@ -2292,8 +2292,8 @@ namespace Simple.Settings
 
             fn = this.AddSpecialFields(fn, "|");
             xsltfn = this.AddSpecialFields(xsltfn, "|");
-            sex.Settings.FieldNames = fn;
-            sex.Settings.FieldTypes = xsltfn;
+            export.Settings.FieldNames = fn;
+            export.Settings.FieldTypes = xsltfn;
         }
 
         public string ProcessLogPath()
