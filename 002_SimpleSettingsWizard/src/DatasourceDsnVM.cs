@@ -8,7 +8,7 @@ namespace Simple.Settings.Wizard
  internal class DatasourceDsnVM : ControlLibrary.Wizard.Models.WizardStepViewModelBase<DatasourceSettings>
   {
   #region Constructor
-  public DatasourceDsnVM(DatasourceSettings a) : base(a)
+  public DatasourceDsnVM(DatasourceSettings settings) : base(settings)
    {
    base.IsCurrentStep = true;
    }

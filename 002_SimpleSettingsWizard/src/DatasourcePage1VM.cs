@@ -17,7 +17,7 @@ namespace Simple.Settings.Wizard
   #endregion
 
   #region Constructor
-  public DatasourcePage1VM(DatasourceSettings a) : base(a)
+  public DatasourcePage1VM(DatasourceSettings settings) : base(settings)
    {
    base.IsCurrentStep = true;
    }

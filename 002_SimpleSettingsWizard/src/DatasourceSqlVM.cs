@@ -8,7 +8,7 @@ namespace Simple.Settings.Wizard
  internal class DatasourceSqlVM : ControlLibrary.Wizard.Models.WizardStepViewModelBase<DatasourceSettings>
   {
   #region Constructor
-  public DatasourceSqlVM(DatasourceSettings u) : base(u)
+  public DatasourceSqlVM(DatasourceSettings settings) : base(settings)
    {
    base.IsCurrentStep = true;
    }

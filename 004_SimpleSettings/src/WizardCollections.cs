@@ -109,7 +109,7 @@ namespace Simple.Settings {
 
       public static ObservableCollection<BarcodeSelect> GetBarcodeEngineTypes(string barcodeEngine) {
          List<string> TypeList = new List<string>();
-         ObservableCollection<BarcodeSelect> EngineList = new ObservableCollection<BarcodeSelect>();
+         ObservableCollection<BarcodeSelect> TypeChoices = new ObservableCollection<BarcodeSelect>();
          // ToLower lets both the short engine names from GetBarcodeEngines and their
          // "bar"-prefixed forms match. A null engine throws here. An unrecognized engine returns
          // an empty collection, not an error.
@@ -154,14 +154,14 @@ namespace Simple.Settings {
             default:
                break;
          }
-         foreach (string Barcode in TypeList) {
-            BarcodeSelect Barcoder = new BarcodeSelect();
-            Barcoder.Name = Barcode;
+         foreach (string TypeName in TypeList) {
+            BarcodeSelect Choice = new BarcodeSelect();
+            Choice.Name = TypeName;
             // Every entry starts unchecked; the caller applies any saved selection afterwards.
-            Barcoder.IsSelected = false;
-            EngineList.Add(Barcoder);
+            Choice.IsSelected = false;
+            TypeChoices.Add(Choice);
          }
-         return EngineList;
+         return TypeChoices;
       }
 
       public static List<String> GetDefaultFolders() {
