@@ -27,7 +27,7 @@ namespace FtpLib
         private bool debug;
         private int m_retValue;
         private string m_reply;
-        private bool m_logined;
+        private bool m_loggedIn;
         private Stream m_controlStream;
         private Socket m_controlSocket;
         private byte[] m_buffer = new byte[BLOCK_SIZE];
@@ -67,7 +67,7 @@ namespace FtpLib
             m_usePassive = true;
             m_enableSsl = false;
             m_iFtpTransferMode = 0;
-            m_logined = false;
+            m_loggedIn = false;
         }
 
         public string RemoteHost
@@ -189,7 +189,7 @@ namespace FtpLib
                 }
             }
 
-            m_logined = true;
+            m_loggedIn = true;
 
             chdir(m_remotePath);
         }
@@ -201,7 +201,7 @@ namespace FtpLib
 
         public string[] getFileListDetailed(string mask)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -254,7 +254,7 @@ namespace FtpLib
 
         public long getFileSize(string fileName)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -279,7 +279,7 @@ namespace FtpLib
         public void upload(string fileName, bool resume)
         {
             Socket dataSocket = null;
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -398,7 +398,7 @@ namespace FtpLib
 
         public string GetCurrentDirectory()
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -422,7 +422,7 @@ namespace FtpLib
             {
                 return;
             }
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -467,7 +467,7 @@ namespace FtpLib
         public string[] getFileList(string mask)
         {
             string result = "";
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -507,7 +507,7 @@ namespace FtpLib
 
         public void deleteRemoteFile(string fileName)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -542,7 +542,7 @@ namespace FtpLib
 
             try
             {
-                if (m_logined == false)
+                if (m_loggedIn == false)
                 {
                     login();
                 }
@@ -682,7 +682,7 @@ namespace FtpLib
 
         public void renameRemoteFile(string oldFileName, string newFileName)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -702,7 +702,7 @@ namespace FtpLib
 
         public void mkdir(string dirName)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -715,7 +715,7 @@ namespace FtpLib
 
         public void rmdir(string dirName)
         {
-            if (m_logined == false)
+            if (m_loggedIn == false)
             {
                 login();
             }
@@ -754,7 +754,7 @@ namespace FtpLib
                 m_controlStream.Close();
                 m_controlStream = null;
             }
-            m_logined = false;
+            m_loggedIn = false;
         }
 
         // Send command to ftp and read the reply if there is one

@@ -101,13 +101,13 @@ namespace Simple.ImageEdit
       if (this._AdjustedHeight > 0)
       {
 
-        double maxDimention = Math.Max(_PDFHeight, _PDFWidth);
+        double maxDimension = Math.Max(_PDFHeight, _PDFWidth);
 
         // Only pages more than twice the adjusted height are scaled down. Example: with 792 and
         // 300 dpi, a 2376-high page gives 300 / 3 = 100 dpi.
-        if (maxDimention > (this._AdjustedHeight) * 2)
+        if (maxDimension > (this._AdjustedHeight) * 2)
         {
-          result = (int)(result / ((double)(maxDimention / this._AdjustedHeight)));
+          result = (int)(result / ((double)(maxDimension / this._AdjustedHeight)));
         }
       }
 

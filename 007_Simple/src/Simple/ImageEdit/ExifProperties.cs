@@ -456,7 +456,7 @@ namespace Simple.ImageEdit
 			var myImageCodecInfo = GetEncoderInfo("image/tiff");
 
 			//Set the new page to have the same resolution as the original
-			var origVeriticalResolution = _image.VerticalResolution;
+			var origVerticalResolution = _image.VerticalResolution;
 			var origHorizontalResolution = _image.HorizontalResolution;
 
 			var compressionType = Compression;
@@ -524,7 +524,7 @@ namespace Simple.ImageEdit
 				// single page, because its Flush closes the file.
 				myEncoderParameters.Param[1] = new EncoderParameter(Encoder.SaveFlag, Convert.ToInt64(EncoderValue.MultiFrame));
 
-				pageImage.SetResolution(origHorizontalResolution, origVeriticalResolution);
+				pageImage.SetResolution(origHorizontalResolution, origVerticalResolution);
 				//Save to file
 				pageImage.Save(newFileName, myImageCodecInfo, myEncoderParameters);
 
@@ -561,7 +561,7 @@ namespace Simple.ImageEdit
 				myEncoderParameters.Param[1] = new EncoderParameter(Encoder.SaveFlag, Convert.ToInt64(EncoderValue.MultiFrame));
 
                 //Set resolution
-                myBitmap.SetResolution(origHorizontalResolution, origVeriticalResolution);
+                myBitmap.SetResolution(origHorizontalResolution, origVerticalResolution);
 				//Save to file
 				myBitmap.Save(newFileName, myImageCodecInfo, myEncoderParameters);
 
@@ -622,7 +622,7 @@ namespace Simple.ImageEdit
 			var mybitmap = new Bitmap(_image);
 			_imageProperties = _image.PropertyItems;
 
-			var origVeriticalResolution = _image.VerticalResolution;
+			var origVerticalResolution = _image.VerticalResolution;
 			var origHorizontalResolution = _image.HorizontalResolution;
 
 			foreach (var item in _imageProperties)
@@ -637,7 +637,7 @@ namespace Simple.ImageEdit
 
 
 			//Set resolution
-			mybitmap.SetResolution(origHorizontalResolution, origVeriticalResolution);
+			mybitmap.SetResolution(origHorizontalResolution, origVerticalResolution);
 
 			//Save to file
 			mybitmap.Save(newFileName, ImageFormat.Jpeg);

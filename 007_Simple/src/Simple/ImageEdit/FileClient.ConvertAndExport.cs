@@ -203,7 +203,7 @@ namespace Simple.ImageEdit {
                                     // Partial output from the failed Combine is removed before the
                                     // file is written again.
                                     Files.Delete(newDestFile);
-                                    MergePdfWithFormsConflicResolution(DestFile, SourceFile, newDestFile);
+                                    MergePdfWithFormsConflictResolution(DestFile, SourceFile, newDestFile);
                                 }
                                 else
                                 {
@@ -226,7 +226,7 @@ namespace Simple.ImageEdit {
                                 // method returns false.
                                 if (re.Message.Contains("multiple AcroForm objects"))
                                 {
-                                    MergePdfWithFormsConflicResolution(DestFile, SourceFile, newDestFile);
+                                    MergePdfWithFormsConflictResolution(DestFile, SourceFile, newDestFile);
                                 }
                                 else
                                     throw re;
@@ -322,7 +322,7 @@ namespace Simple.ImageEdit {
         /// Appends importFile's pages after baseFile's pages into outFile and resolves form fields
         /// that share a name. Used when Combine fails on multiple AcroForms or on signed input.
         /// </summary>
-        private void MergePdfWithFormsConflicResolution(string baseFile, string importFile, string outFile)
+        private void MergePdfWithFormsConflictResolution(string baseFile, string importFile, string outFile)
         {
             // FileShare.Read lets other readers keep the file open during the merge.
             using (var fs = new FileStream(baseFile, FileMode.Open, FileAccess.Read, FileShare.Read))
