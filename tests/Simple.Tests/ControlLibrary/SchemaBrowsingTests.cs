@@ -12,7 +12,7 @@ using Xunit;
 namespace Simple.Tests.ControlLibrary
 {
     /// <summary>
-    /// Job 7: GenericSchemaProvider over ODBC, the way the program connects, against the servers
+    /// GenericSchemaProvider over ODBC, the way the program connects, against the servers
     /// .ci/postgres.sh and .ci/mariadb.sh start (connection strings overridable by
     /// SIMPLE_PG_ODBC / SIMPLE_MARIADB_ODBC).
     /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Simple.Tests.FtpLib
 {
-	// Job 11: FTPFactory against the vsftpd that .ci/vsftpd.sh starts on 127.0.0.1.
+	// FTPFactory against the vsftpd that .ci/vsftpd.sh starts on 127.0.0.1.
 	public class FtpFactoryTests : IDisposable
 	{
 		static string Env(string name, string value) => Environment.GetEnvironmentVariable(name) ?? value;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 1: format conversion.</summary>
+	/// <summary>Format conversion.</summary>
 	public class ConversionTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 9: the PDF decoder, the caches, the memory budget and the cleanup helpers.</summary>
+	/// <summary>The PDF decoder, the caches, the memory budget and the cleanup helpers.</summary>
 	public class DecoderCacheTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 3: image commands run on the pages of a file.</summary>
+	/// <summary>Image commands run on the pages of a file.</summary>
 	public class ImageProcessingTests
 	{
 		private readonly string _folder = Samples.Folder();

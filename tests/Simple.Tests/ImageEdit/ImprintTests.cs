@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 7: imprint, watermark and the burned demo stamp.</summary>
+	/// <summary>Imprint, watermark and the burned demo stamp.</summary>
 	public class ImprintTests
 	{
 		private readonly string _folder = Samples.Folder();

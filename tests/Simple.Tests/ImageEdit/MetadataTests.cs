@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 6: file tags read and put into %tag% text.</summary>
+	/// <summary>File tags read and put into %tag% text.</summary>
 	public class MetadataTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 2: page surgery on PDF and TIFF files, page counts checked after each step.</summary>
+	/// <summary>Page surgery on PDF and TIFF files, page counts checked after each step.</summary>
 	public class PageSurgeryTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 5: PDF form fields.</summary>
+	/// <summary>PDF form fields.</summary>
 	public class PdfFormTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -9,7 +9,7 @@ using Xunit;
 namespace Simple.Tests.ImageEdit
 {
 	/// <summary>
-	/// Job 8: redaction, invisible text layer, translated PDF, PDF/A, in-place page cleanup and
+	/// Redaction, invisible text layer, translated PDF, PDF/A, in-place page cleanup and
 	/// repair, each run to its result on the stand-in.
 	/// </summary>
 	public class PdfHelperTests

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Simple.Tests.ImageEdit
 {
-	/// <summary>Job 4: PDF text and line geometry.</summary>
+	/// <summary>PDF text and line geometry.</summary>
 	public class PdfTextTests
 	{
 		private readonly string _folder = Samples.Folder();

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Simple.Tests.JalnoNix
 {
-	/// <summary>JalnoNix.exe /c:"job" runs the job: issue 5 job 9 and issue 6 job 7.</summary>
+	/// <summary>JalnoNix.exe /c:"job" runs the job.</summary>
 	[Collection("FileFunctions")]
 	public class JobRunTests
 	{
@@ -109,7 +109,7 @@ namespace Simple.Tests.JalnoNix
 			Assert.Contains("failed", errors);
 		}
 
-		/// <summary>Issue 14: an OCR engine that is not installed fails the job; outputs named by index fields are refused.</summary>
+		/// <summary>An OCR engine that is not installed fails the job; outputs named by index fields are refused.</summary>
 		[Fact]
 		public void AMissingOcrEngineFailsAndOutputsNamedByFieldsAreRefused()
 		{

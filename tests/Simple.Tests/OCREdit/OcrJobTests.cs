@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Simple.Tests.OCREdit
 {
-	/// <summary>The OCR jobs of issue 4, through OCREditor as the viewer and the job processor call it.</summary>
+	/// <summary>The OCR jobs, through OCREditor as the viewer and the job processor call it.</summary>
 	public class OcrJobTests
 	{
 		private readonly string _folder = Path.Combine(Path.GetTempPath(), "p010-" + Guid.NewGuid().ToString("N").Substring(0, 8));

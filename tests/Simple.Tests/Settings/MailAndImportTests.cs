@@ -49,7 +49,7 @@ namespace Simple.Tests.Settings
 		}
 
 		/// <summary>
-		/// Job 5 reads the column through ODBCHelper, whose given SQL quotes the table in brackets
+		/// The dictionary job reads the column through ODBCHelper, whose given SQL quotes the table in brackets
 		/// (SQL Server, Access and SQLite take that; PostgreSQL does not), so the database here is
 		/// SQLite through its ODBC driver.
 		/// </summary>

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Simple.Tests.SharePoint
 {
-	/// <summary>Issue 6 job 8: the Settings Wizard's SharePoint pickers over UserSettings, on the Graph stand-in.</summary>
+	/// <summary>The Settings Wizard's SharePoint pickers over UserSettings, on the Graph stand-in.</summary>
 	[Collection("FileFunctions")]
 	public class PickerTests
 	{
