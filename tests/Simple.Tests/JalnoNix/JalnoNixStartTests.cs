@@ -33,7 +33,7 @@ namespace Simple.Tests
 			string errors;
 			int code = Run(Scratch.Job(Scratch.Folder(), "<BATCH><SCAN_INPUT>1</SCAN_INPUT></BATCH>"), out errors);
 
-			Assert.Equal(1, code);
+			Assert.Equal(global::JalnoNix.Program.ResultRefused, code);
 			Assert.Contains("cannot run unattended. Its input is the scanner", errors);
 		}
 	}

@@ -105,7 +105,7 @@ namespace Simple.Tests.JalnoNix
 			Directory.Delete(Path.Combine(_folder, "In"), true);
 
 			string errors;
-			Assert.Equal(2, JalnoNixStartTests.Run(job, out errors));
+			Assert.Equal(Simple.FileFunctions.JobHandoff.ResultError, JalnoNixStartTests.Run(job, out errors));
 			Assert.Contains("failed", errors);
 		}
 
@@ -119,12 +119,12 @@ namespace Simple.Tests.JalnoNix
 			Assert.True(settings.SaveConfigFile(settings.ConfigFilePath, false));
 
 			string errors;
-			Assert.Equal(2, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
+			Assert.Equal(Simple.FileFunctions.JobHandoff.ResultError, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
 			Assert.Contains("is not installed", errors);
 
 			settings.ConfigFile.Job.Index.FieldList.Add(new IndexField { Name = "DocNo", FileName = true });
 			Assert.True(settings.SaveConfigFile(settings.ConfigFilePath, false));
-			Assert.Equal(1, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
+			Assert.Equal(global::JalnoNix.Program.ResultRefused, JalnoNixStartTests.Run(settings.ConfigFilePath, out errors));
 			Assert.Contains("names its outputs by index fields", errors);
 			Assert.False(Directory.Exists(Path.Combine(_folder, "Out")));
 		}
