@@ -54,13 +54,7 @@ namespace Simple.Tests.ImageEdit
 		[Fact]
 		public void FindsTheTextOfAPasswordProtectedPdfWithItsPassword()
 		{
-			string plain = Samples.Pdf(_folder, "plain.pdf", 1, "text");
-			string locked = Path.Combine(_folder, "locked.pdf");
-			using (PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(plain, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
-			{
-				doc.SecuritySettings.UserPassword = "secret";
-				doc.Save(locked);
-			}
+			string locked = Samples.LockedPdf(_folder, "locked.pdf", 1, "text");
 			Assert.Equal(true, PdfPageInspector.PageHasText(locked, 0, "secret"));
 		}
 

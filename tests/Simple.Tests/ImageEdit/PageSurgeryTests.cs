@@ -56,7 +56,7 @@ namespace Simple.Tests.ImageEdit
 		[Fact]
 		public void OpensAPasswordProtectedPdfWithTheClientsPassword()
 		{
-			string locked = Locked("locked.pdf", 3);
+			string locked = Samples.LockedPdf(_folder, "locked.pdf", 3);
 			_client.PdfPassword = "secret";
 			Assert.True(_client.DeletePages(locked, new[] { 1 }));
 			Assert.Equal(2, Samples.PdfPages(locked));
@@ -65,25 +65,11 @@ namespace Simple.Tests.ImageEdit
 		[Fact]
 		public void ExtractsPagesOfAPasswordProtectedPdfToImagesWithTheClientsPassword()
 		{
-			string locked = Locked("locked.pdf", 2);
+			string locked = Samples.LockedPdf(_folder, "locked.pdf", 2);
 			_client.PdfPassword = "secret";
 			Assert.True(_client.ExtractPages(locked, Path.Combine(_folder, "page.png"), new[] { 0, 1 }, false), _client.LastException?.ToString());
 			Assert.True(File.Exists(Path.Combine(_folder, "page_0001.png")));
 			Assert.True(File.Exists(Path.Combine(_folder, "page_0002.png")));
-		}
-
-		/// <summary>A PDF of <paramref name="pages"/> pages locked with the password "secret".</summary>
-		private string Locked(string name, int pages)
-		{
-			string plain = Samples.Pdf(_folder, "plain-" + name, pages);
-			string locked = Path.Combine(_folder, name);
-			using (PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(plain, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
-			{
-				doc.SecuritySettings.UserPassword = "secret";
-				doc.SecuritySettings.OwnerPassword = "secret";
-				doc.Save(locked);
-			}
-			return locked;
 		}
 
 		private string Make(string name, int pages)

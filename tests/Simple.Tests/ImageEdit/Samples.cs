@@ -70,6 +70,20 @@ namespace Simple.Tests.ImageEdit
 			return path;
 		}
 
+		/// <summary>A PDF as <see cref="Pdf"/> makes it, locked with the password "secret".</summary>
+		public static string LockedPdf(string folder, string name, int pages, string text = "")
+		{
+			string plain = Pdf(folder, "plain-" + name, pages, text);
+			string locked = Path.Combine(folder, name);
+			using (PdfSharp.Pdf.PdfDocument doc = PdfSharp.Pdf.IO.PdfReader.Open(plain, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+			{
+				doc.SecuritySettings.UserPassword = "secret";
+				doc.SecuritySettings.OwnerPassword = "secret";
+				doc.Save(locked);
+			}
+			return locked;
+		}
+
 		/// <summary>The number of pages PdfPig reads from a PDF.</summary>
 		public static int PdfPages(string path)
 		{
