@@ -452,7 +452,7 @@ namespace FtpLib
 
         public void close()
         {
-            if (m_controlSocket != null)
+            if (m_controlStream != null)
             {
                 sendCommand("QUIT");
             }

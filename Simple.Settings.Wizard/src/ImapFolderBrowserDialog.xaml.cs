@@ -75,7 +75,7 @@ namespace Simple.Settings.Wizard
                         IsChecked   = _initialSelection.Contains(folderData.Name)
                     }).ToList();
 
-                // With no folders the list stays collapsed, and OK then returns an empty
+                // With no folders the list stays collapsed, and OK then keeps the previous
                 // selection.
                 if (items.Count == 0)
                 {
@@ -128,14 +128,14 @@ namespace Simple.Settings.Wizard
         /// <summary>Handles the Click event of the OK button.</summary>
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            // If loading failed or returned nothing, ItemsSource was never set and the result is
-            // an empty string, which replaces the previous folder list.
+            // If loading failed or returned nothing, ItemsSource was never set: the dialog ends
+            // as cancelled, so the previous folder list is kept.
             if (FolderList.ItemsSource is List<FolderItem> items)
                 SelectedFolders = string.Join("|", items.Where(i => i.IsChecked).Select(i => i.Name));
             else
                 SelectedFolders = "";
 
-            DialogResult = true;
+            DialogResult = FolderList.ItemsSource != null;
             Close();
         }
 

@@ -261,11 +261,11 @@ namespace Simple.Settings
                 if (_AuditField != value)
                 {
                     // if index field is more than how many we have, set it to off
-                    if (this.SettingsRoot != null && value >= this.SettingsRoot.ConfigFile.Job.Index.FieldCount)
+                    if (this.SettingsRoot != null && value > this.SettingsRoot.ConfigFile.Job.Index.FieldCount)
                     {
-                        // The limit here is inclusive: with FieldCount 2, a value of 2 becomes -1
-                        // and 1 is kept. The check runs only while SettingsRoot is attached, and
-                        // negative values pass unchanged.
+                        // FieldCount is the zero-based position of the last used field: with
+                        // FieldCount 1, a value of 2 becomes -1 and 1 is kept. The check runs only
+                        // while SettingsRoot is attached, and negative values pass unchanged.
                         value = -1;
                     }
 

@@ -170,16 +170,17 @@ public class Search : SettingsBase, INotifyPropertyChanged
         {
             if (string.IsNullOrEmpty(value)) // prevents Exceptions when user clears value
             {
-                // Null is stored as empty, so PdfPasswordSaved and the Base64 check below never
+                // Null is stored as empty, so PdfPasswordSaved and the decrypt check below never
                 // see null.
                 this._PdfPassword = string.Empty;
             }
             else
             {
-                // Text that is already Base64 is kept as is, so the encrypted value read back from
-                // the file is not encrypted a second time. Any other text is encrypted before it
-                // is stored.
-                if (!Strings.IsBase64String(value)) // Not encrypted
+                // Text that already decrypts is kept as is, so the encrypted value read back from
+                // the file is not encrypted a second time. Any other text, Base64-like or not, is
+                // encrypted before it is stored.
+                string plain = value;
+                if (EncryptionUtility.DecryptString(ref plain) == value) // Not encrypted
                 {
                     this._PdfPassword = EncryptionUtility.EncryptString(ref value);
                 }
@@ -204,7 +205,8 @@ public class Search : SettingsBase, INotifyPropertyChanged
     {
         get
         {
-            return EncryptionUtility.DecryptString(ref this._PdfPassword);
+            string stored = this._PdfPassword;
+            return EncryptionUtility.DecryptString(ref stored);
         }
     }
 

@@ -1478,7 +1478,7 @@ namespace Simple.SharePoint
                 webClient.UploadString(createFileUrl, "POST");
 
                 //calculate the file path in SP based on its targetFolderUrl plus the sourcePath
-                string filePath = Path.Combine(targetFolderUrl, fileName);
+                string filePath = targetFolderUrl.TrimEnd('/') + "/" + fileName;
 
 
                 var firstChunk = true;

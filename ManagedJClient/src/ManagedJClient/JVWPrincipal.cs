@@ -71,7 +71,7 @@ public class JVWPrincipal : IDisposable
 	unsafe
 	protected virtual void Dispose(bool disposing)
 	{
-		if (disposing)
+		if (disposing && helper != null)
 		{
 		// Release unmanaged resources
 		// If disposing equals true, dispose all managed 
@@ -80,6 +80,7 @@ public class JVWPrincipal : IDisposable
 		umjVWPrincipal->update_and_free_jprincipal();
 		//Just free the helper pointer obj
 		HelperClass.delete(helper);
+		helper = null;
 		}
 	}
 	public void Dispose(){

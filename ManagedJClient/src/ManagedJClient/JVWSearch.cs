@@ -397,7 +397,7 @@ public class JVWSearch : IDisposable
 	unsafe
 	protected virtual void Dispose(bool disposing)
 	{
-		if (disposing)
+		if (disposing && helper != null)
 		{
 		// Release unmanaged resources
 		// If disposing equals true, dispose all managed 
@@ -406,6 +406,7 @@ public class JVWSearch : IDisposable
 		umjVWSearch->update_and_free_jsearch();
 		//Just free the helper pointer obj
 		HelperClass.delete(helper);
+		helper = null;
 		}
 	}
 	public void Dispose(){

@@ -162,11 +162,11 @@ unsafe public	void	setSessionId(int sessionId)
 
 /// <summary>
 /// Native memory is freed only on an explicit Dispose; there is no finalizer, so an object that is
-/// never disposed leaks. Calling Dispose twice deletes the same pointers twice.
+/// never disposed leaks. A second Dispose frees nothing.
 /// </summary>
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		if(unManagedNode != null)
 		{
@@ -174,6 +174,7 @@ unsafe protected virtual void Dispose(bool disposing)
 		}
 		
 		Module1.delete( h);
+		h = null;
 	}
 }
 public void Dispose()
@@ -308,11 +309,12 @@ unsafe public	void	setType(int type)
 /// </summary>
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 
 		Module1.deletejVWIndex( unmanagedjVWIndex);
 		Module1.delete( h);
+		h = null;
 	}
 }
 public void Dispose()
@@ -513,11 +515,12 @@ unsafe public	String	getSubject()
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.deletejVWDocType( unmanagedjVWDocType);
 		m_indices = null;
 		Module1.delete( h);
+		h = null;
 		
 	}
 }
@@ -767,10 +770,11 @@ unsafe public	bool	isNotificationPresent()
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.deletejVWDocument( unmanagedjVWDocument);
 		Module1.delete( h);
+		h = null;
 	}
 }
 public void Dispose()
@@ -897,12 +901,13 @@ unsafe public	void	setUser(String user)
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.delete( h);
+		h = null;
 		Module1.deletejVWDocComment( unmObj);
 		// Clearing the pointer leaves later native calls with null instead of freed memory; a
-		// second Dispose still deletes the helper twice.
+		// second Dispose frees nothing.
 		unmObj = null;
 		
 	}
@@ -994,10 +999,11 @@ unsafe public	void	setName(String sName)
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.deletejVWCreator(umjVWcreator);
 		Module1.delete( h);
+		h = null;
 	}
 }
 public void Dispose()
@@ -1154,10 +1160,11 @@ unsafe public	void	setValue2(String  sValue2)
 
 unsafe protected virtual void Dispose(bool disposing)
 {
-	if (disposing)
+	if (disposing && h != null)
 	{
 		Module1.deletejVWSearchCond(umjVWSearchCond);
 		Module1.delete( h);
+		h = null;
 		
 	}
 }

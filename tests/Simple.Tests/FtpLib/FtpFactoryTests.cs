@@ -46,6 +46,7 @@ namespace Simple.Tests.FtpLib
 			ftp.login();
 			UploadAndDownload(ftp);
 			ftp.close();
+			ftp.close();
 		}
 
 		[Fact]

@@ -72,6 +72,16 @@ namespace Simple.Tests.ImageEdit
 			Assert.True(File.Exists(Path.Combine(_folder, "page_0002.png")));
 		}
 
+		[Fact]
+		public void SavesSeveralPagesToAnImageTypeAsOneFileEach()
+		{
+			string tif = Samples.Tiff(_folder, "pages.tif", 3);
+			Assert.True(_client.SavePagesAs(tif, Path.Combine(_folder, "saved.png"), new[] { 0, 2 }));
+			using (Bitmap first = new Bitmap(Path.Combine(_folder, "saved_0001.png")))
+			using (Bitmap third = new Bitmap(Path.Combine(_folder, "saved_0002.png")))
+				Assert.Equal(new[] { 200, 202 }, new[] { first.Width, third.Width });
+		}
+
 		private string Make(string name, int pages)
 		{
 			return name.EndsWith("pdf") ? Samples.Pdf(_folder, name, pages) : Samples.Tiff(_folder, name, pages);

@@ -106,6 +106,17 @@ namespace Simple.Tests.ManagedJClient
 		}
 
 		[Fact]
+		public void NodeDisposedTwiceFreesItsNativeMemoryOnce()
+		{
+			JVWNode node = new JVWNode(VWServer.Node(archive));
+			node.Dispose();
+			node.Dispose();
+
+			using (JVWNode other = new JVWNode(VWServer.Node(invoices)))
+				Assert.Equal("Invoices", other.getName());
+		}
+
+		[Fact]
 		public void EachAclEntryHasItsOwnId()
 		{
 			JVWNode node = new JVWNode(VWServer.Node(VWServer.AddNode(archive, "Contracts")));

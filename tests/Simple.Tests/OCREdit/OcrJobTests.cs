@@ -203,6 +203,21 @@ namespace Simple.Tests.OCREdit
 			Assert.DoesNotContain("Invoice", zone);
 		}
 
+		[Fact]
+		public void HelperStillRunningTakesTheNextFileToo()
+		{
+			string page = Page();
+			string[] dests = { Path.Combine(_folder, "first.txt"), Path.Combine(_folder, "second.txt") };
+			FileClient client = new FileClient();
+			foreach (string dest in dests)
+				client.StartOCR(page, dest, false, false, " -m");
+			for (int waited = 0; !dests.All(File.Exists) && waited < 60000; waited += 200)
+				Thread.Sleep(200);
+			client.StopOCR();
+			foreach (string dest in dests)
+				Assert.Contains("Invoice number 4711", File.ReadAllText(dest));
+		}
+
 		/// <summary>The ids of the running OCRProcess.exe helpers.</summary>
 		private static int[] Helpers()
 		{

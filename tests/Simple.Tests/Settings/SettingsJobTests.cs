@@ -66,6 +66,33 @@ namespace Simple.Tests.Settings
 		}
 
 		[Fact]
+		public void PdfPasswordThatLooksLikeBase64IsStoredEncryptedAndStaysSoWhenRead()
+		{
+			Search search = new UserSettings().ConfigFile.Job.Search;
+
+			search.PdfPassword = "abcd1234";
+			string stored = search.PdfPassword;
+
+			Assert.NotEqual("abcd1234", stored);
+			Assert.Equal("abcd1234", search.PdfPasswordValue);
+			Assert.Equal(stored, search.PdfPassword);
+		}
+
+		[Fact]
+		public void AuditFieldMayNameTheLastUsedField()
+		{
+			UserSettings settings = new UserSettings();
+			Index index = settings.ConfigFile.Job.Index;
+			foreach (FieldType type in new[] { FieldType.Text, FieldType.Text, FieldType.Unused, FieldType.Unused })
+				index.FieldList.Add(new IndexField { Name = type.ToString(), Type = type.ToString() });
+
+			index.AuditField = 1;
+			Assert.Equal(1, index.AuditField);
+			index.AuditField = 2;
+			Assert.Equal(-1, index.AuditField);
+		}
+
+		[Fact]
 		public void CancelledProcedureBrowserKeepsTheStoredProcedure()
 		{
 			UserSettings settings = new UserSettings();

@@ -720,11 +720,14 @@ namespace Simple.ImageEdit
                     if (string.IsNullOrEmpty(exif.Keywords) && !string.IsNullOrEmpty(keywordsFallback))
                         exif.Keywords = keywordsFallback;
 
-                    // Every file that is not TIFF is written as JPEG.
+                    // TIFF and JPEG files are written in their own format; any other image is
+                    // left as it was, since writing it as JPEG under its own name would lose data.
                     if (FileTypes.IsTIFF(filePath))
                         exif.SaveAsTiff(filePath);
-                    else
+                    else if (FileTypes.GetFileType(filePath) == FileTypes.DocFileTypes.Jpeg)
                         exif.SaveAsJpeg(filePath);
+                    else
+                        return "Index fields are written to TIFF and JPEG images only: " + filePath;
                 }
                 return string.Empty;
             }

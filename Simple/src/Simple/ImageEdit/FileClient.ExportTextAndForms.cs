@@ -253,10 +253,12 @@ namespace Simple.ImageEdit
                 {
                     foreach (int pgnum in PageNumbers)
                     {
-                        // Converts to the 1-based number SaveImageAs expects. Each per-page save
-                        // reports its own errors through HandleErr and returns false without
-                        // throwing; a failed page makes the result false.
-                        if (!SaveImageAs(SourceFile, DestFile, pgnum + 1))
+                        // Converts to the 1-based number SaveImageAs expects. Several pages each
+                        // get their own numbered file, as SaveToSinglePages names them. Each
+                        // per-page save reports its own errors through HandleErr and returns false
+                        // without throwing; a failed page makes the result false.
+                        string pageFile = PageNumbers.Length > 1 ? FileFunctions.Files.UniqueFile(DestFile, FileNumberLength, FileSeparator, true) : DestFile;
+                        if (!SaveImageAs(SourceFile, pageFile, pgnum + 1))
                             allSaved = false;
                     }
                 }

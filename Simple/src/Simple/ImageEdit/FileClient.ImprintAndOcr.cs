@@ -635,15 +635,15 @@ namespace Simple.ImageEdit
                 {
                     EnsureChannelReady(ref _pidRotate, ref _pipeRotateServer, ref _pipeRotateWriter,
                         "SimpleRotate", SourceFile, DestFile, fr, Arguments, "Starting Autorotate.");
-                    // Rotate and zones helpers receive only the start message. Their files were
-                    // passed on the command line when the helper was started.
-                    SendPipe(_pipeRotateServer, _pipeRotateWriter, _msgStart);
+                    // Like the full page channel, each call sends its own files, so a helper that
+                    // is still running from an earlier call takes the new file as well.
+                    SendPipe(_pipeRotateServer, _pipeRotateWriter, "" + SourceFile + @"|" + DestFile + @"");
                 }
                 else
                 {
                     EnsureChannelReady(ref _pidZones, ref _pipeZonesServer, ref _pipeZonesWriter,
                         "SimpleZones", SourceFile, DestFile, fr, Arguments, "Starting OCR.");
-                    SendPipe(_pipeZonesServer, _pipeZonesWriter, _msgStart);
+                    SendPipe(_pipeZonesServer, _pipeZonesWriter, "" + SourceFile + @"|" + DestFile + @"");
                 }
                 }
             }

@@ -489,7 +489,11 @@ namespace Simple.ImageEdit
                 {
                     return cmd.GetType().Name + " can't be applied to an image of type " + System.Enum.GetName(typeof(Atalasoft.Imaging.PixelFormat), image.PixelFormat) + ".";
                 }
-                Atalasoft.Imaging.ImageProcessing.ImageCommandResult result = cmd.Apply(image);
+                Atalasoft.Imaging.ImageProcessing.ImageResults result = cmd.Apply(image);
+                // A command that makes a new image leaves the source's image as it was; the new
+                // one has nowhere to go, so it is freed.
+                if (!result.IsImageSourceImage)
+                    result.Image.Dispose();
                 return "";
             }
             catch (Exception error)
